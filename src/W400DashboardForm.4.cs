@@ -1,4 +1,3 @@
-using SchiesssportManager;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -6,14 +6,8 @@ using System.Windows.Forms;
 using Drawing2D = System.Drawing.Drawing2D;
 namespace SchiesssportManagerW
 {
-    internal sealed class W400DashboardForm : Form
+    internal sealed partial class W400DashboardForm : Form
     {
-        private readonly ThemeDefinition[] themes;
-        private readonly string[] layoutNames;
-        private int languageIndex;
-        private int themeIndex;
-        private int layoutIndex;
-        private string settingsFile;
         private void ShowServerCloseProtection(string protectionMessage)
         {
             // The dialog and its controls are disposed when the using block ends.
