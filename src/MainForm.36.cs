@@ -326,7 +326,7 @@ namespace SchiesssportManagerW
         };
         private static readonly string[] DocumentLanguageCodes = { "DE", "RU", "EN", "NL", "FR", "ES", "PT", "EL" };
         private sealed class WPChoice { public string Key { get; set; } public string Label { get; set; } public override string ToString() { return Label; } }
-        private sealed class WV2FilterState
+        private sealed partial class WV2FilterState
         {
             internal bool TrainingOnly;
             internal DateTime From = DateTime.Today.AddMonths(-6);

@@ -19,7 +19,7 @@ namespace SchiesssportManagerW
             Action refresh = delegate {
                 string selected = devices.SelectedIndex >= 0 && devices.SelectedIndex < displayed.Count ? displayed[devices.SelectedIndex].DeviceId : "";
                 devices.Items.Clear(); displayed.Clear();
-                foreach (WPMTrainingDevice device in wpTrainingStore.Devices.OrderByDescending(d => d.CreatedUtc)) {
+                foreach (WPMTrainingDevice device in wpTrainingStore.Devices().OrderByDescending(d => d.CreatedUtc)) {
                     devices.Items.Add(W500Localization.T(device.Status == "revoked" ? "WPTrainingRevoked" : device.Status == "pending" ? "WPTrainingExpired" : "WPTrainingActive") + " · " + device.DeviceId.Substring(0, 8) + " · " + device.DeviceName);
                     displayed.Add(device);
                 }
@@ -36,7 +36,7 @@ namespace SchiesssportManagerW
                 }
                 refresh();
             };
-            TextBox club = Text(W500Localization.T("WPTrainingClub"), data.ClubName ?? "", 640);
+            TextBox club = TextField(W500Localization.T("WPTrainingClub"), data.ClubName ?? "", 640);
             club.Tag = new W500ApiSettingControl("ClubName", club, null, null);
             Button start = Button(W500Localization.T("WPTrainingEnable"), delegate {
                 run(delegate {
@@ -53,7 +53,7 @@ namespace SchiesssportManagerW
                     wpTrainingServer = null;
                 });
             });
-            TextBox credentials = Text(W500Localization.T("WPTrainingInvitation"), string.Empty, 800);
+            TextBox credentials = TextField(W500Localization.T("WPTrainingInvitation"), string.Empty, 800);
             credentials.Multiline = true; credentials.ReadOnly = true;
             ComboBox address = Choice(W500Localization.T("DeviceInfo"), WPTrainingAddresses());
             ComboBox members = MemberChoice(W500Localization.T("WPTrainingTargetMember") + ":");
@@ -105,7 +105,7 @@ namespace SchiesssportManagerW
             List<CompetitionRecord> competitions = data.Competitions.Where(x=>x.Active).OrderByDescending(x=>x.StartDate==null?DateTime.MinValue:x.StartDate.Value).ThenBy(x=>x.Name, StringComparer.OrdinalIgnoreCase).ToList();
             string previousCompetition = data.WPWorkflow == null ? "" : data.WPWorkflow.CompetitionId;
             foreach(CompetitionRecord record in competitions) competition.Items.Add(record); WV2AnalysisCore.TrySelectById(competition, previousCompetition);
-            NumericUpDown size = Number(WV2Text.T(""),0,1000,2); NumericUpDown countedScores = Number(WV2Text.T(""), 0, 1000, 1); TextBox teamRule = Text(WV2Text.T(""), WPWorkflowState.Normalise(data.WPWorkflow).TeamRule, 600);
+            NumericUpDown size = Number(WV2Text.T(""),0,1000,2); NumericUpDown countedScores = Number(WV2Text.T(""), 0, 1000, 1); TextBox teamRule = TextField(WV2Text.T(""), WPWorkflowState.Normalise(data.WPWorkflow).TeamRule, 600);
             Action applyCompetitionRule = delegate {
                 WPWorkflowState normalized = WPWorkflowCore.State(competition.SelectedIndex < 0 ? null : competitions[competition.SelectedIndex]);
                 size.Value = (decimal)Math.Max(0,Math.Min(1000,normalized.TeamSize));
@@ -160,7 +160,7 @@ namespace SchiesssportManagerW
             });
             WV2TeamDraft activeDraft = null;
             ComboBox drafts = new ComboBox(); drafts.DropDownStyle = ComboBoxStyle.DropDownList; drafts.Width = 520;
-            TextBox teamName = Text(WV2Text.T(""), "", 520);
+            TextBox teamName = TextField(WV2Text.T(""), "", 520);
             WV2TeamStore store = WV2AnalysisCore.LoadTeams(dataDirectory);
             drafts.Items.Add(WV2Text.T("")); foreach(WV2TeamDraft item in store.Drafts) drafts.Items.Add(item); drafts.SelectedIndex = 0;
             FlowLayoutPanel commands = new FlowLayoutPanel(); commands.AutoSize = true; commands.Margin = new Padding(4, 10, 4, 4);

@@ -182,7 +182,7 @@ namespace SchiesssportManagerW
                                     if(store.Requests.Any(x=>string.Equals(x.PersonId,id,StringComparison.OrdinalIgnoreCase))) continue;
                                     MemberRecord person=data.Members.FirstOrDefault(x=>string.Equals(x.Id,id,StringComparison.OrdinalIgnoreCase));if(person==null) continue;
                                     string club=(person.Clubs!=null?string.Join(";",person.Clubs):"")+" "+string.Join(";",person.Registrations??new List<string>());
-                                    EntrySportRecord entry=data.Entries.FirstOrDefault(x=>string.Equals(x.Member,id,StringComparison.OrdinalIgnoreCase) && (string.Equals(x.Name,"Mannschaft",StringComparison.OrdinalIgnoreCase)||string.Equals(x.Name,"Mannschaftsmeldung",StringComparison.OrdinalIgnoreCase))&&Guid.TryParse(x.Competition??"",out Guid x_id)&&x_id==target.Id);if(entry==null) continue;
+                                    EntrySportRecord entry=data.Entries.FirstOrDefault(x=>string.Equals(x.Member,id,StringComparison.OrdinalIgnoreCase) && (string.Equals(x.Name,"Mannschaft",StringComparison.OrdinalIgnoreCase)||string.Equals(x.Name,"Mannschaftsmeldung",StringComparison.OrdinalIgnoreCase))&&Guid.TryParse(x.Competition??"",out Guid x_id)&&Guid.TryParse(target.Id,out Guid t_id)&&x_id==t_id);if(entry==null) continue;
                                     WPRegistrationCore.Upsert(store,new WPRegistrationRequest{PersonId=person.Id,Entry=entry,ClubOrRajon=(club.IndexOf("Rajon",StringComparison.OrdinalIgnoreCase)>=0?
                                         ("Rajon "+person.Clubs.First().Replace("Rajon","").Trim()):person.Clubs.First()),DecisionNote=WPWorkflowText.T("Registration_DecisionNote")});
                                 }

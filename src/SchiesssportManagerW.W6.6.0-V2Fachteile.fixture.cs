@@ -70,7 +70,7 @@ namespace SchiesssportManagerW {
             return data;
         }
     }
-    internal static class WV2AnalysisCore {
+    internal static partial class WV2AnalysisCore {
         internal static bool Same(string a, string b) { return String.Equals((a ?? "").Trim(), (b ?? "").Trim(), StringComparison.OrdinalIgnoreCase); }
         /// <summary>
         /// Synced training records count only with a comparable total, a known unit and a

@@ -12,7 +12,7 @@ namespace SchiesssportManagerW
     // ============================================================
 
     [Serializable]
-    public class MemberRecord
+    public partial class MemberRecord
     {
         public string MExchangeShooterId { get; set; }
         public string Id { get; set; }

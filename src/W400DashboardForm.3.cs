@@ -171,7 +171,7 @@ namespace SchiesssportManagerW
             // Nothing to do when enabling while server authorization is already active, or when
             // disabling with both configured and active role at None. In that case it reports the
             // current status as success and leaves workspaces untouched.
-            if ((enabled && W6100MultiUser.ServerAuthorizationActive) || (!enabled && W6100MultiUser.ConfiguredRole == W6000MultiUserRole.None && W6100MultiUser.ActiveRole == W6000MultiUserRole.None))
+            if ((enabled && W6100MultiUser.ServerAuthorizationActive) || (!enabled && W6100MultiUser.ConfiguredRole == W6100NetworkRole.Local && W6100MultiUser.ActiveRole == W6100NetworkRole.Local))
             {
                 message = W6100MultiUser.StatusMessage;
                 return true;

@@ -41,7 +41,7 @@ namespace SchiesssportManagerW
     /// Registrations is an unsynchronized List that is read and changed by Register, Save and
     /// Apply.
     /// </summary>
-    internal static class W1101UiSettings
+    internal static partial class W1101UiSettings
     {
         internal const string PreparedUpdateEndpoint = "https://downloads.example/updates/ww.zip";
         /// <summary>

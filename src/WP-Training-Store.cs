@@ -7,7 +7,7 @@ namespace SchiesssportManagerW
     /// Plain field holder; Revoked and the other values are only stored here and not enforced by
     /// this class.
     /// </summary>
-    public sealed class WPMTrainingDevice
+    public sealed partial class WPMTrainingDevice
     {
         public string DeviceId;
         public string DeviceLabel;

@@ -13,7 +13,7 @@ namespace SchiesssportManagerW
     /// <summary>
     /// Journal of training revisions received from paired mobile devices.
     /// </summary>
-    internal sealed class WPMTrainingStore : IDisposable
+    internal sealed partial class WPMTrainingStore : IDisposable
     {
         /// <summary>
         /// 134217728 bytes is 128 × 1024 × 1024, i.e. 128 MiB for the journal file.

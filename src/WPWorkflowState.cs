@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace SchiesssportManagerW {
  [Serializable]
- public sealed class WPWorkflowState {
+ public sealed partial class WPWorkflowState {
   public int ActivePhase { get; set; }
   public string Purpose { get; set; }
   public string Classes { get; set; }

@@ -1,7 +1,7 @@
 namespace SchiesssportManagerW
 {
     /// <summary>Performance observation from imported SSV-M files.</summary>
-    public sealed class WV2PerformanceRow
+    public sealed partial class WV2PerformanceRow
     {
         public string MemberId, Shooter, Discipline, Weapon, Profile, Unit, Direction;
         /// <summary>

@@ -6,7 +6,7 @@ using System.Web.Script.Serialization;
 namespace SchiesssportManagerW
 {
     /// <summary>Performance-based team proposal. Only a compatible comparison profile is required.</summary>
-    public sealed class WV2TeamDraft
+    public sealed partial class WV2TeamDraft
     {
         public string Id { get; set; }
         public string Name { get; set; }
