@@ -644,7 +644,7 @@ namespace SchiesssportManagerW
 		{
 			Form f = control as Form ?? control.FindForm();
 			int deviceDpi;
-			if ((f != null)) deviceDpi = f.DeviceDpi; else deviceDpi = 96;
+			if ((f != null)) deviceDpi = W2309Dpi.Of(f); else deviceDpi = 96;
 			int dpi = deviceDpi;
 			return Math.Max(1, (int)Math.Round(logical * dpi / 96.0));
 		}

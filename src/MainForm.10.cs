@@ -183,23 +183,23 @@ namespace SchiesssportManagerW
 			{
 				// DeviceDpi is only meaningful once a handle exists; the control's own value wins,
 				// then its form.
-				if (control.IsHandleCreated && control.DeviceDpi > 0)
+				if (control.IsHandleCreated && W2309Dpi.Of(control) > 0)
 				{
-					return control.DeviceDpi;
+					return W2309Dpi.Of(control);
 				}
 				Form owner = control as Form ?? control.FindForm();
-				if (owner != null && owner.IsHandleCreated && owner.DeviceDpi > 0)
+				if (owner != null && owner.IsHandleCreated && W2309Dpi.Of(owner) > 0)
 				{
-					return owner.DeviceDpi;
+					return W2309Dpi.Of(owner);
 				}
 			}
 			foreach (Form openForm in Application.OpenForms)
 			{
 				// InvokeRequired false limits this to forms on the calling thread, avoiding
 				// cross-thread access.
-				if (openForm != null && !openForm.InvokeRequired && !openForm.IsDisposed && openForm.IsHandleCreated && openForm.DeviceDpi > 0)
+				if (openForm != null && !openForm.InvokeRequired && !openForm.IsDisposed && openForm.IsHandleCreated && W2309Dpi.Of(openForm) > 0)
 				{
-					return openForm.DeviceDpi;
+					return W2309Dpi.Of(openForm);
 				}
 			}
 			try

@@ -117,7 +117,7 @@ namespace SchiesssportManagerW
             if (pnlProfileDetailOverlay == null || txtProfileSummary == null || disciplineGroupControl == null || lblProfileDetailText == null) return;
             try
             {
-                int dpi = DeviceDpi <= 0 ? 96 : DeviceDpi;
+                int dpi = W2309Dpi.Of(this) <= 0 ? 96 : W2309Dpi.Of(this);
                 // 75.6 px at 96 dpi, scaled to the screen, for example about 113 px at 144 dpi. It
                 // is never below 40.
                 int labelWidth = Math.Max(40, (int)Math.Round(75.6d * dpi / 96d));

@@ -259,7 +259,7 @@ namespace SchiesssportManagerW {
                     TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
             }
 
-            int dpiY = DeviceDpi > 0 ? DeviceDpi : 96;
+            int dpiY = W2309Dpi.Of(this) > 0 ? W2309Dpi.Of(this) : 96;
             // At least 14 px, scaled with DPI, e.g. 21 px at 144 DPI.
             int fourPointGap = Math.Max(14, (int)Math.Ceiling(14.0 * dpiY / 96.0));
             return textSize.Height + footerGrid.Padding.Vertical + copyrightPanel.Margin.Vertical + copyrightPanel.Padding.Vertical + fourPointGap;

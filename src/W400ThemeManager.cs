@@ -338,7 +338,7 @@ namespace SchiesssportManagerW {
                         var layoutOwnsSize = button.Dock == DockStyle.Fill
                             && button.Parent is TableLayoutPanel;
                         // DPI is taken as at least 96. At 144 dpi the minimum becomes 270x66.
-                        var dpi = Math.Max(96, button.DeviceDpi);
+                        var dpi = Math.Max(96, W2309Dpi.Of(button));
                         // Named back buttons, and buttons filling a TableLayoutPanel cell, get no
                         // minimum because their container decides their size.
                         var referenceMinimumSize = namedBackButton || layoutOwnsSize

@@ -622,3 +622,15 @@ namespace SchiesssportManagerW
         }
     }
 }
+namespace SchiesssportManagerW
+{
+    public partial class MainForm
+    {
+        private void ShowW1101ClientSetup() { throw new NotImplementedException(); }
+        private void ShowW1101LegacyLicenseMove(System.Windows.Forms.IWin32Window owner) { throw new NotImplementedException(); }
+    }
+    internal static class W2300AutoUpdateUi
+    {
+        internal static void Check(System.Windows.Forms.IWin32Window owner, bool manual) { throw new NotImplementedException(); }
+    }
+}

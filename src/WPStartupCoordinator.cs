@@ -65,6 +65,9 @@ namespace SchiesssportManagerW
                 splash.SetApartmentState(ApartmentState.STA);
                 splash.Start();
                 introStarted.WaitOne();
+                // Mono's X11 driver shares one display connection between the threads and stalls
+                // when both build windows, so there the dashboard is built after the intro.
+                if(Type.GetType("Mono.Runtime")!=null){workReady.Set();finished.WaitOne();}
                 W400DashboardForm dashboard=null;Exception workerError=null;
                 try
                 {
