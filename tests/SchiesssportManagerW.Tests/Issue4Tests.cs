@@ -1,0 +1,331 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Printing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using SchiesssportManagerW;
+using Xunit;
+
+public class Issue4Tests
+{
+    // J6: an empty name is refused with the program's message; a complete competition is saved
+    // and read back from the data file.
+    [Fact]
+    public void CompetitionIsRefusedWithoutNameThenSavedAndReadBack()
+    {
+        using (var host = NewHost())
+        using (var driver = new ModalDriver())
+        {
+            string id = CreateSavedCompetition(host, driver, "J6 " + Guid.NewGuid().ToString("N").Substring(0, 6));
+            Assert.Contains("Bitte eine Wettkampfbezeichnung eingeben.", driver.Messages);
+            Assert.Contains(driver.Messages, m => m.Contains("gespeichert und zurückgelesen"));
+            CompetitionRecord stored = ReadBack(host, id);
+            Assert.Equal("Max Leiter", stored.Director);
+            Assert.Equal(new[] { "SG Nachbarort", "SK Bergdorf" }, stored.GuestClubs.ToArray());
+            Assert.Equal("DSU", stored.Federation);
+        }
+    }
+
+    // J7: phase 1 stays while its checks are open; with the planning filled in, "Phase abschließen
+    // und weiter" stores phase 2 in the competition's workflow.
+    [Fact]
+    public void WorkflowAdvancesOnlyWhenPhaseChecksPass()
+    {
+        using (var host = NewHost())
+        using (var driver = new ModalDriver())
+        {
+            string id = CreateSavedCompetition(host, driver, "J7 " + Guid.NewGuid().ToString("N").Substring(0, 6));
+            Assert.False(host.WPAdvancePhase());
+            Assert.Contains(driver.Messages, m => m.Contains("Zweck"));
+            CompetitionRecord current = (CompetitionRecord)Get(host, "current");
+            current.Location = "Stand 1";
+            current.RuleVersion = "2026";
+            WPWorkflowState state = WPWorkflowCore.Clone(WPWorkflowCore.State(current));
+            state.Purpose = "Vereinsmeisterschaft"; state.Classes = "Offen"; state.Capacity = 20; state.Roles = "Leitung";
+            Call(host, "WPSaveWorkflow", state, "2026");
+            Assert.Empty(host.WPGetPhaseIssues(1));
+            Assert.True(host.WPAdvancePhase());
+            CompetitionRecord stored = ReadBack(host, id);
+            Assert.Equal(2, WPWorkflowCore.Phase(stored.Workflow));
+            Assert.Equal("Vereinsmeisterschaft", stored.Workflow.Purpose);
+        }
+    }
+
+    // J8: three participants entered through W-03, one updated, one deleted and entered again;
+    // the ranking shares place 1 on a tie; the 6.2 close stores "Abgeschlossen".
+    [Fact]
+    public void ResultsAreRankedCheckedAndClosed()
+    {
+        using (var host = NewHost())
+        using (var driver = new ModalDriver())
+        {
+            string id = CreateSavedCompetition(host, driver, "J8 " + Guid.NewGuid().ToString("N").Substring(0, 6));
+            EnterThreeParticipants(host);
+            var current = (CompetitionRecord)Get(host, "current");
+            Assert.Equal(3, current.Participants.Count);
+
+            Assert.Equal(new[] { 1, 1, 3 }, Ranking(host).Select(r => r.Place).ToArray());
+
+            // The tie is decided by the smaller measured distance (W-03.60).
+            UpdateWithTieDistance(host, current, "Adler", "1", "Anna", 10.5m, "48", "47", "49", "46");
+            UpdateWithTieDistance(host, current, "Berger", "2", "Bernd", 12m, "47", "48", "46", "49");
+            Assert.Equal(new[] { "Anna Adler", "Bernd Berger", "Carla Conrad" }, Ranking(host).Select(r => r.Name).ToArray());
+            Assert.Equal(new[] { 1, 2, 3 }, Ranking(host).Select(r => r.Place).ToArray());
+
+            Set(host, "selectedParticipantId", current.Participants.Single(p => p.LastName == "Conrad").Id);
+            driver.OnForm = form =>
+            {
+                Button delete = Descendants(form).OfType<Button>().FirstOrDefault(b => b.Text == "Löschung weiter prüfen" || b.Text == "Jetzt endgültig löschen");
+                if (delete != null) delete.PerformClick();
+                return delete != null;
+            };
+            Call(host, "DeleteParticipant");
+            Assert.Equal(2, current.Participants.Count);
+            FillParticipant(host, "3", "Carla", "Conrad", "45", "45", "45", "45");
+            Call(host, "AddParticipant");
+            Assert.Equal(3, current.Participants.Count);
+
+            Assert.Empty(host.WPGetPhaseIssues(6).Where(x => x.StartsWith("W-")));
+            driver.Answer = DialogResult.Yes;
+            Call(host, "CompleteCompetition");
+            Assert.True(driver.Messages.Any(m => m.Contains("als abgeschlossen gespeichert")), string.Join("\n", driver.Messages));
+            Assert.Equal("Abgeschlossen", ReadBack(host, id).Status);
+        }
+    }
+
+    // J9: 7.1 renders the ranking pages with the demo watermark; 7.2 writes the CSV with the demo
+    // marker and the places.
+    [Fact]
+    public void RankingPrintsAndExportsCsv()
+    {
+        using (var host = NewHost())
+        using (var driver = new ModalDriver())
+        {
+            CreateSavedCompetition(host, driver, "J9 " + Guid.NewGuid().ToString("N").Substring(0, 6));
+            EnterThreeParticipants(host);
+
+            driver.Answer = DialogResult.Cancel;
+            Call(host, "PrintRanking");
+            List<Bitmap> pages = RenderPages((PrintDocument)Get(host, "printDocument"), true, 100, "J9-Rangliste");
+            Assert.Single(pages);
+            Assert.True(HasDarkPixels(pages[0]));
+
+            string csv = Path.Combine(Path.GetTempPath(), "h4-" + Guid.NewGuid().ToString("N") + ".csv");
+            driver.SaveAs = csv;
+            Call(host, "ExportCsv");
+            string[] lines = File.ReadAllLines(csv);
+            Assert.Equal(W6320DemoOutput.CsvMarker, lines[0]);
+            Assert.StartsWith("1;\"1\";\"Anna Adler\"", lines.First(l => l.Contains("Anna")));
+            Assert.StartsWith("3;", lines.First(l => l.Contains("Conrad")));
+        }
+    }
+
+    // J10: 10.0 "Platz 1–3" selects the three placed shooters; the preview renders one page per
+    // certificate with the demo watermark.
+    [Fact]
+    public void CertificatesForFirstThreePlacesRender()
+    {
+        using (var host = NewHost())
+        using (var driver = new ModalDriver())
+        {
+            CreateSavedCompetition(host, driver, "J10 " + Guid.NewGuid().ToString("N").Substring(0, 6));
+            EnterThreeParticipants(host);
+            List<Bitmap> pages = null;
+            bool clicked = false;
+            driver.OnForm = form =>
+            {
+                PrintPreviewControl control = Descendants(form).OfType<PrintPreviewControl>().FirstOrDefault();
+                if (control != null) pages = RenderPages(control.Document, false, 35, "J10-Urkunde");
+                if (control != null || pages != null) { form.Close(); return true; }
+                Button top3 = Descendants(form).OfType<Button>().FirstOrDefault(b => b.Text.Contains("Platz 1–3"));
+                Button preview = Descendants(form).OfType<Button>().FirstOrDefault(b => b.Text.Contains("Auswahl als Vorschau"));
+                if (clicked || top3 == null || preview == null) return false;
+                clicked = true;
+                form.BeginInvoke((Action)(() => { top3.PerformClick(); preview.PerformClick(); }));
+                return false;
+            };
+            Call(host, "ShowCertificateCreator");
+            Assert.NotNull(pages);
+            Assert.Equal(3, pages.Count);
+        }
+    }
+
+    // Helpers: the program's own form and methods, driven as the buttons drive them.
+
+    private static MainForm NewHost()
+    {
+        W1703InstalledRole.Initialize();
+        var host = new MainForm(true);
+        host.CreateControl();
+        return host;
+    }
+
+    private static string CreateSavedCompetition(MainForm host, ModalDriver driver, string name)
+    {
+        Call(host, "NewCompetition", false);
+        Control("txtCompetitionName", host).Text = "";
+        Control("cmbHostClub", host).Text = "SV Musterstadt";
+        Control("txtDirector", host).Text = "Max Leiter";
+        Control("txtLocation", host).Text = "Stand 1";
+        Call(host, "SaveCurrentCompetition");
+        Control("txtCompetitionName", host).Text = name;
+        var current = (CompetitionRecord)Get(host, "current");
+        current.GuestClubs = new List<string> { "SG Nachbarort", "SK Bergdorf" };
+        Call(host, "SaveCurrentCompetition");
+        return ((CompetitionRecord)Get(host, "current")).Id;
+    }
+
+    private static void EnterThreeParticipants(MainForm host)
+    {
+        FillParticipant(host, "1", "Anna", "Adler", "48", "47", "49", "46");
+        Call(host, "AddParticipant");
+        FillParticipant(host, "2", "Bernd", "Berger", "47", "48", "46", "49");
+        Call(host, "AddParticipant");
+        FillParticipant(host, "3", "Carla", "Conrad", "45", "45", "45", "45");
+        Call(host, "AddParticipant");
+    }
+
+    private static void FillParticipant(MainForm host, string start, string first, string last, params string[] series)
+    {
+        Control("txtStartNumber", host).Text = start;
+        Control("txtFirstName", host).Text = first;
+        Control("txtLastName", host).Text = last;
+        var inputs = (List<TextBox>)Get(host, "seriesValueInputs");
+        for (int i = 0; i < series.Length; i++) inputs[i].Text = series[i];
+    }
+
+    private static void UpdateWithTieDistance(MainForm host, CompetitionRecord current, string last, string start, string first, decimal distance, params string[] series)
+    {
+        Set(host, "selectedParticipantId", current.Participants.Single(p => p.LastName == last).Id);
+        FillParticipant(host, start, first, last, series);
+        ((NumericUpDown)Get(host, "numTieDistance")).Value = distance;
+        ((CheckBox)Get(host, "chkTieDistanceEntered")).Checked = true;
+        Call(host, "UpdateParticipant");
+    }
+
+    private static List<RankedRow> Ranking(MainForm host) { return (List<RankedRow>)Call(host, "BuildRanking"); }
+
+    private static CompetitionRecord ReadBack(MainForm host, string id)
+    {
+        AppData stored = W6100DataSafety.LoadPair((string)Get(host, "dataFile"), (string)Get(host, "sharedDataFile"));
+        return stored.Competitions.Single(c => c != null && c.Id == id);
+    }
+
+    /// <summary>Runs the document's own BeginPrint and PrintPage handlers onto A4 bitmaps, as a preview does (Mono's preview needs an installed printer).</summary>
+    private static List<Bitmap> RenderPages(PrintDocument document, bool landscape, int margin, string name)
+    {
+        var pages = new List<Bitmap>();
+        Type type = typeof(PrintDocument);
+        type.GetMethod("OnBeginPrint", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(document, new object[] { new PrintEventArgs() });
+        var pageBounds = new Rectangle(0, 0, landscape ? 1169 : 827, landscape ? 827 : 1169);
+        var marginBounds = new Rectangle(margin, margin, pageBounds.Width - 2 * margin, pageBounds.Height - 2 * margin);
+        bool more = true;
+        while (more && pages.Count < 20)
+        {
+            var page = new Bitmap(pageBounds.Width, pageBounds.Height);
+            using (Graphics g = Graphics.FromImage(page))
+            {
+                g.Clear(Color.White);
+                var args = new PrintPageEventArgs(g, marginBounds, pageBounds, null);
+                type.GetMethod("OnPrintPage", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(document, new object[] { args });
+                more = args.HasMorePages;
+            }
+            string dir = Environment.GetEnvironmentVariable("H4_PAGES");
+            if (!string.IsNullOrEmpty(dir)) page.Save(Path.Combine(dir, name + "-" + (pages.Count + 1) + ".png"));
+            pages.Add(page);
+        }
+        return pages;
+    }
+
+    private static bool HasDarkPixels(Bitmap page)
+    {
+        for (int y = 0; y < page.Height; y += 3)
+            for (int x = 0; x < page.Width; x += 3)
+                if (page.GetPixel(x, y).GetBrightness() < 0.3f) return true;
+        return false;
+    }
+
+    private static Control Control(string field, MainForm host) { return (Control)Get(host, field); }
+
+    private static object Get(object target, string field)
+    {
+        return target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+    }
+
+    private static void Set(object target, string field, object value)
+    {
+        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+    }
+
+    private static object Call(object target, string method, params object[] args)
+    {
+        MethodInfo info = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+            .First(m => m.Name == method && m.GetParameters().Length == args.Length);
+        try { return info.Invoke(target, args); }
+        catch (TargetInvocationException ex) { throw ex.InnerException; }
+    }
+
+    private static IEnumerable<Control> Descendants(Control root)
+    {
+        foreach (Control child in root.Controls)
+        {
+            yield return child;
+            foreach (Control grandchild in Descendants(child)) yield return grandchild;
+        }
+    }
+
+    /// <summary>
+    /// Closes the modal windows the program opens while a test runs: message boxes (text kept,
+    /// answered with Answer or OK), file dialogs (SaveAs typed in), print dialogs (cancelled),
+    /// and hands other forms to OnForm.
+    /// </summary>
+    private sealed class ModalDriver : IDisposable
+    {
+        private readonly Timer timer = new Timer { Interval = 150 };
+        internal readonly List<string> Messages = new List<string>();
+        internal DialogResult Answer = DialogResult.OK;
+        internal string SaveAs;
+        internal Func<Form, bool> OnForm;
+
+        internal ModalDriver()
+        {
+            timer.Tick += delegate { Tick(); };
+            timer.Start();
+        }
+
+        private void Tick()
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && !f.IsDisposed).ToList())
+            {
+                string typeName = form.GetType().Name;
+                if (typeName.Contains("MessageBox"))
+                {
+                    FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                    Messages.Add(text == null ? form.Text : (string)text.GetValue(form));
+                    List<Button> buttons = Descendants(form).OfType<Button>().ToList();
+                    (buttons.FirstOrDefault(b => b.Text.Replace("&", "") == Answer.ToString()) ?? buttons.First()).PerformClick();
+                }
+                else if (SaveAs != null && Descendants(form).OfType<Button>().Any(b => b.Text.Replace("&", "") == "Save"))
+                {
+                    ComboBox name = Descendants(form).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                    name.Text = SaveAs;
+                    Descendants(form).OfType<Button>().First(b => b.Text.Replace("&", "") == "Save").PerformClick();
+                    SaveAs = null;
+                }
+                else if (Descendants(form).OfType<CheckBox>().Any(c => c.Text.Replace("&", "").Contains("Print to file")))
+                {
+                    Descendants(form).OfType<Button>().First(b => b.Text.Replace("&", "") == "Cancel").PerformClick();
+                }
+                else if (form.Modal && OnForm != null)
+                {
+                    OnForm(form);
+                }
+            }
+        }
+
+        public void Dispose() { timer.Stop(); timer.Dispose(); }
+    }
+}
