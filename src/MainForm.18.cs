@@ -158,7 +158,7 @@ namespace SchiesssportManagerW
                 txtBirthDate.Text = participantBirthDate;
 
                 var cmbGender = NewComboEditable();
-                cmbGender.Items.AddRange(new object[] { "", "männlich", "weiblich", "divers" });
+                cmbGender.Items.AddRange(new object[] { "", "Herr", "Frau", "divers" });
                 cmbGender.Text = participantGender;
 
                 var cmbValueClass = NewComboEditable();
@@ -270,9 +270,11 @@ namespace SchiesssportManagerW
             {
                 ReadControlsToCurrent();
                 // Clearing the selection before reading makes ReadParticipantFields generate a new
-                // Id.
+                // Id; it is restored afterwards so ClearParticipantFields releases its lock.
+                string previousParticipantId = selectedParticipantId;
                 selectedParticipantId = null;
                 var participant = ReadParticipantFields();
+                selectedParticipantId = previousParticipantId;
                 ValidateParticipantUniqueness(participant);
                 current.Participants.Add(participant);
                 AddClub(participant.Club);

@@ -22,10 +22,22 @@ public class Issue4Tests
             string id = CreateSavedCompetition(host, driver, "J6 " + Guid.NewGuid().ToString("N").Substring(0, 6));
             Assert.Contains("Bitte eine Wettkampfbezeichnung eingeben.", driver.Messages);
             Assert.Contains(driver.Messages, m => m.Contains("gespeichert und zurückgelesen"));
+
+            // Federation -> weapon -> discipline, as a pick from the lists.
+            Set(host, "profileSnapshotRefreshRequested", true);
+            ((ComboBox)Get(host, "cmbFederation")).SelectedItem = "DSB";
+            var weapon = (ComboBox)Get(host, "cmbWeaponType");
+            weapon.SelectedItem = "Druckluft";
+            var discipline = (ComboBox)Get(host, "cmbDiscipline");
+            discipline.SelectedItem = discipline.Items.Cast<object>().Single(x => x.ToString() == "2.10 – Luftpistole 10 m");
+            Call(host, "SaveCurrentCompetition");
+
             CompetitionRecord stored = ReadBack(host, id);
             Assert.Equal("Max Leiter", stored.Director);
             Assert.Equal(new[] { "SG Nachbarort", "SK Bergdorf" }, stored.GuestClubs.ToArray());
-            Assert.Equal("DSU", stored.Federation);
+            Assert.Equal(new object[] { "DSB", "Druckluft", "2.10", 4, 10 }, new object[] { stored.Federation, stored.WeaponType, stored.DisciplineCode, stored.SeriesCount, stored.ShotsPerSeries });
+            var profiles = (Dictionary<string, DisciplineProfile>)Get(host, "disciplines");
+            Assert.StartsWith("2026-07-21", profiles["DSB|Druckluft|2.10"].CatalogStand);
         }
     }
 
