@@ -123,7 +123,8 @@ public class Issue4Tests
             Call(host, "PrintRanking");
             List<Bitmap> pages = RenderPages((PrintDocument)Get(host, "printDocument"), true, 100, "J9-Rangliste");
             Assert.Single(pages);
-            Assert.True(HasDarkPixels(pages[0]));
+            Assert.True(HasPixels(pages[0], c => c.GetBrightness() < 0.3f));
+            Assert.True(HasPixels(pages[0], IsWatermark));
 
             string csv = Path.Combine(Path.GetTempPath(), "h4-" + Guid.NewGuid().ToString("N") + ".csv");
             driver.SaveAs = csv;
@@ -162,6 +163,136 @@ public class Issue4Tests
             Call(host, "ShowCertificateCreator");
             Assert.NotNull(pages);
             Assert.Equal(3, pages.Count);
+            Assert.All(pages, page => Assert.True(HasPixels(page, IsWatermark)));
+        }
+    }
+
+    // Ranking: standard competition places per value class; the measured distance decides before
+    // the manual priority; a tie without either shares the place.
+    [Fact]
+    public void RankingTiesAndTieBreaks()
+    {
+        var competition = new CompetitionRecord { DisciplineCode = "2.10" };
+        Func<string, decimal, string, ParticipantResult> shooter = (name, total, valueClass) =>
+            new ParticipantResult { Id = name, LastName = name, ValueClass = valueClass, SeriesValues = new List<decimal> { total } };
+        competition.Participants = new List<ParticipantResult>
+        {
+            shooter("A", 98, "Herren"), shooter("B", 97, "Herren"), shooter("C", 97, "Herren"), shooter("D", 95, "Herren"),
+            shooter("E", 90, "Damen"), shooter("F", 90, "Damen"), shooter("G", 90, "Damen"), shooter("H", 90, "Damen")
+        };
+        Func<string, RankedRow> row = id => W1130Ranking.Build(competition, new AppData()).Single(r => r.ParticipantId == id);
+        Assert.Equal(new[] { 1, 2, 2, 4 }, new[] { "A", "B", "C", "D" }.Select(x => row(x).Place).ToArray());
+        Assert.Equal("Gleichstand – Trefferlage oder Priorität fehlt", row("B").Decision);
+
+        ParticipantResult f = competition.Participants[5], g = competition.Participants[6], h = competition.Participants[7];
+        f.TieDistanceEntered = true; f.TieDistanceMm = 14m;
+        g.TieDistanceEntered = true; g.TieDistanceMm = 9.5m;
+        h.ManualPriority = 1;
+        Assert.Equal(new[] { "G", "F", "H", "E" }, W1130Ranking.Build(competition, new AppData()).Where(r => r.ValueClass == "Damen").Select(r => r.ParticipantId).ToArray());
+        Assert.Equal(new[] { 1, 2, 3, 4 }, W1130Ranking.Build(competition, new AppData()).Where(r => r.ValueClass == "Damen").Select(r => r.Place).ToArray());
+        Assert.Equal("Trefferlage 9.50 mm".Replace(".", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator), row("G").Decision);
+    }
+
+    // W-03 input checks: a series above shots x maximum, a doubled start number and a corrected
+    // total without a reason are refused; nothing is added.
+    [Fact]
+    public void ParticipantEntryRefusesOutOfRangeSeriesDuplicatesAndUnexplainedCorrections()
+    {
+        using (var host = NewHost())
+        using (var driver = new ModalDriver())
+        {
+            CreateSavedCompetition(host, driver, "R " + Guid.NewGuid().ToString("N").Substring(0, 6));
+            var current = (CompetitionRecord)Get(host, "current");
+            FillParticipant(host, "1", "Anna", "Adler", "51", "47", "49", "46");
+            Call(host, "AddParticipant");
+            Assert.Contains("Serie 1 muss zwischen 0 und 50 Ringen liegen.", driver.Messages);
+            FillParticipant(host, "1", "Anna", "Adler", "50", "47", "49", "-1");
+            Call(host, "AddParticipant");
+            Assert.Contains("Serie 4 muss zwischen 0 und 50 Ringen liegen.", driver.Messages);
+            FillParticipant(host, "1", "Anna", "Adler", "50", "47", "49", "46");
+            Call(host, "AddParticipant");
+            FillParticipant(host, "1", "Bernd", "Berger", "47", "48", "46", "49");
+            Call(host, "AddParticipant");
+            Assert.Contains("Die Startnummer 1 ist in diesem Wettkampf bereits vergeben.", driver.Messages);
+            FillParticipant(host, "2", "Bernd", "Berger", "47", "48", "46", "49");
+            ((CheckBox)Get(host, "chkUseCorrectedTotal")).Checked = true;
+            ((NumericUpDown)Get(host, "numCorrectedTotal")).Value = 180;
+            Call(host, "AddParticipant");
+            Assert.Contains("Bitte bei einer korrigierten Gesamtringzahl den Korrekturgrund angeben.", driver.Messages);
+            Assert.Single(current.Participants);
+        }
+    }
+
+    // Checks before saving: host club, both guest clubs and a real director name are required.
+    [Fact]
+    public void SavingRequiresHostGuestClubsAndDirector()
+    {
+        using (var host = NewHost())
+        using (var driver = new ModalDriver())
+        {
+            Call(host, "NewCompetition", false);
+            Control("txtCompetitionName", host).Text = "S " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Control("cmbHostClub", host).Text = "";
+            Call(host, "SaveCurrentCompetition");
+            Control("cmbHostClub", host).Text = "SV Musterstadt";
+            ((CompetitionRecord)Get(host, "current")).GuestClubs = new List<string> { "SG Nachbarort", "" };
+            Call(host, "SaveCurrentCompetition");
+            ((CompetitionRecord)Get(host, "current")).GuestClubs = new List<string> { "SG Nachbarort", "SK Bergdorf" };
+            Call(host, "SaveCurrentCompetition");
+            Assert.Equal(new[] { "Bitte einen gastgebenden Verein eintragen.", "Bitte über 'Vereine ...' alle 2 zusätzlichen Gastvereine eintragen.", "Bitte den Namen der Wettkampfleitung eintragen." }, driver.Messages.ToArray());
+            Assert.DoesNotContain(((AppData)Get(host, "data")).Competitions, c => c.Id == ((CompetitionRecord)Get(host, "current")).Id);
+        }
+    }
+
+    // Checks before closing (6.1/6.2): doubled start numbers, a missing series and an undecided
+    // tie keep the competition open.
+    [Fact]
+    public void ClosingIsRefusedWhileChecksAreOpen()
+    {
+        using (var host = NewHost())
+        using (var driver = new ModalDriver())
+        {
+            CreateSavedCompetition(host, driver, "C " + Guid.NewGuid().ToString("N").Substring(0, 6));
+            EnterThreeParticipants(host);
+            var current = (CompetitionRecord)Get(host, "current");
+            current.Participants[2].StartNumber = "1";
+            current.Participants[2].SeriesValues.RemoveAt(3);
+            List<string> issues = (List<string>)Call(host, "W1805ClosureIssues");
+            Assert.Contains("Doppelte Startnummern: 1", issues);
+            Assert.Contains("Carla Conrad: W-03.50 enthält nicht genau 4 Serienwerte.", issues);
+            Assert.Contains("Mindestens ein Gleichstand ist in W-03.60/W-03.62 noch nicht nachvollziehbar entschieden.", issues);
+            driver.Answer = DialogResult.Yes;
+            Call(host, "CompleteCompetition");
+            Assert.Contains(driver.Messages, m => m.StartsWith("Der Wettkampf kann noch nicht abgeschlossen werden."));
+            Assert.NotEqual("Abgeschlossen", current.Status);
+        }
+    }
+
+    // Certificate place texts: overlapping or touching ranges are refused, 1–3 and 4–10 are kept
+    // and give each place its text.
+    [Fact]
+    public void CertificatePlaceRangesMustNotOverlap()
+    {
+        using (var host = NewHost())
+        using (var driver = new ModalDriver())
+        {
+            var rules = new List<CertificateTextRule>();
+            int attempt = 0;
+            driver.OnForm = form =>
+            {
+                DataGridView grid = Descendants(form).OfType<DataGridView>().FirstOrDefault();
+                Button save = Descendants(form).OfType<Button>().FirstOrDefault(b => b.Text.Contains("Bereiche übernehmen"));
+                if (grid == null || save == null || attempt > 1) return false;
+                grid.Rows.Clear();
+                grid.Rows.Add(1, 3, "Sieger");
+                grid.Rows.Add(attempt == 0 ? 3 : 4, 10, "Teilnahme");
+                attempt++;
+                form.BeginInvoke((Action)(() => save.PerformClick()));
+                return true;
+            };
+            Assert.True((bool)Call(host, "EditCertificateTextRules", host, rules));
+            Assert.Equal(new[] { "Die Platzierungsbereiche dürfen sich nicht überschneiden." }, driver.Messages.ToArray());
+            Assert.Equal(new[] { "Sieger", "Sieger", "Teilnahme", "frei" }, new[] { 1, 3, 4, 11 }.Select(place => (string)Call(host, "ResolveCertificateBodyText", place, "frei", rules)).ToArray());
         }
     }
 
@@ -252,13 +383,16 @@ public class Issue4Tests
         return pages;
     }
 
-    private static bool HasDarkPixels(Bitmap page)
+    private static bool HasPixels(Bitmap page, Func<Color, bool> match)
     {
         for (int y = 0; y < page.Height; y += 3)
             for (int x = 0; x < page.Width; x += 3)
-                if (page.GetPixel(x, y).GetBrightness() < 0.3f) return true;
+                if (match(page.GetPixel(x, y))) return true;
         return false;
     }
+
+    /// <summary>The demo watermark is the only reddish ink on these pages.</summary>
+    private static bool IsWatermark(Color c) { return c.R - c.G > 40 && c.R - c.B > 40; }
 
     private static Control Control(string field, MainForm host) { return (Control)Get(host, field); }
 
