@@ -293,6 +293,9 @@ namespace SchiesssportManagerW
                 for (int i = 0; i < items.Length; i++) { panel.Controls.Add(new Label { Text = W2500Text.T(labels[i]), AutoSize = true, MaximumSize = new Size(280, 0), Tag = "NO_LOCALIZE" }, 0, i + 2); panel.Controls.Add(items[i], 1, i + 2); }
                 var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true };
                 panel.Controls.Add(buttons, 0, 5); panel.SetColumnSpan(buttons, 2); panel.Controls.Add(status, 0, 6); panel.SetColumnSpan(status, 2);
+                var context = new W2500DialogContext { owner = this, settings = settings, f = f };
+                var controls = w2500Dialog = new W2500DialogControls { folder = folder, sync = sync, backup = backup, username = username, password = password, status = status, context = context };
+                controls.persist = controls.PersistSettings; controls.saveFlags = controls.SaveFlags; controls.run = controls.Run;
                 // Username and folder are saved before every cloud operation, so each one uses
                 // what is currently typed in.
                 Action persist = () => { settings.Username = username.Text; settings.Folder = folder.Text; W2500LocalState.SaveSettings(settings); };
@@ -301,19 +304,18 @@ namespace SchiesssportManagerW
                 // overlap. Failures are shown in the status line, and only the exception type name
                 // is audited.
                 bool resetFlags = false; Action<Func<System.Threading.Tasks.Task>> run = async delegate(Func<System.Threading.Tasks.Task> work) { try { buttons.Enabled = false; await work(); } catch (OperationCanceledException) { } catch (Exception ex) { status.Text = W2500Text.T("Failed") + " " + W2500ErrorText(ex); W2500Audit("Fehler", ex.GetType().Name); } finally { if (resetFlags) { sync.CheckedChanged -= sync.Checked ? (EventHandler)W2500OnlyChanged : (EventHandler)W2500OnlyBackupChanged; sync.Checked = settings.SyncEnabled; backup.Checked = settings.BackupEnabled; sync.CheckedChanged += sync.Checked ? (EventHandler)W2500OnlyChanged : (EventHandler)W2500OnlyBackupChanged; resetFlags = false; } buttons.Enabled = true; } };
-                buttons.Controls.Add(W2500Button("Browse", delegate { using (var d = new FolderBrowserDialog { SelectedPath = folder.Text }) if (d.ShowDialog(f) == DialogResult.OK) folder.Text = d.SelectedPath; }));
-                buttons.Controls.Add(W2500Button("Save", delegate { persist(); status.Text = W2500Text.T("Saved"); }));
-                // Test builds its settings from the current text fields and saves nothing.
-                buttons.Controls.Add(W2500Button("Test", delegate { var s = new W2500Settings { Username = username.Text, Folder = folder.Text }; string text = new W2500CloudFolder(s).Test(); MessageBox.Show(f, W2500Text.T("Test") + "\r\n\r\n" + W2500Text.T("Ok") + "\r\n" + text, W2500Text.T("Title")); }));
-                buttons.Controls.Add(W2500Button("Create", delegate { using (var d = new FolderBrowserDialog { SelectedPath = folder.Text }) if (d.ShowDialog(f) == DialogResult.OK) { folder.Text = d.SelectedPath; persist(); status.Text = W2500Text.T("Saved"); } }));
-                buttons.Controls.Add(W2500Button("Merge", delegate { run(async delegate() { persist(); await W2500Merge(f, settings); status.Text = W2500Text.T("Done"); }); }));
-                buttons.Controls.Add(W2500Button("MakeBackup", delegate { run(async delegate() { persist(); bool done = await W2500Backup(f, settings); if (done) status.Text = W2500Text.T("Done"); }); }));
-                buttons.Controls.Add(W2500Button("Restore", delegate { run(async delegate() { persist(); await W2500Restore(f, settings); status.Text = W2500Text.T("Done"); }); }));
-                buttons.Controls.Add(W2500Button("Help", delegate { W2500Message(f, "W0"); }));
-                buttons.Controls.Add(W2500Button("Close", delegate { f.Close(); }));
+                buttons.Controls.Add(W2500Button("Browse", controls.BrowseFolder));
+                buttons.Controls.Add(W2500Button("Save", controls.SaveClicked));
+                buttons.Controls.Add(W2500Button("Test", controls.TestClicked));
+                buttons.Controls.Add(W2500Button("Create", controls.CreateClicked));
+                buttons.Controls.Add(W2500Button("Merge", controls.MergeClicked));
+                buttons.Controls.Add(W2500Button("MakeBackup", controls.BackupClicked));
+                buttons.Controls.Add(W2500Button("Restore", controls.RestoreClicked));
+                buttons.Controls.Add(W2500Button("Help", context.ShowHelp));
+                buttons.Controls.Add(W2500Button("Close", context.CloseDialog));
                 // The handlers are attached after the initial Checked values have been set, so
                 // loading the settings does not fire them.
-                sync.CheckedChanged += W2500OnlyChanged; backup.CheckedChanged += W2500OnlyBackupChanged;
+                sync.CheckedChanged += controls.SyncChanged; backup.CheckedChanged += controls.BackupChanged;
                 f.Controls.Add(panel); W400ThemeManager.ApplyNow(f); W400ThemeManager.ShowDialogPrepared(f, this);
             }
         }
