@@ -93,7 +93,7 @@ namespace SchiesssportManagerW {
             EventHandler fitAfterLoad = null;
             EventHandler fitAfterShown = null;
             EventHandler visibleChanged = null;
-            DpiChangedEventHandler dpiChanged = null;
+            Action detachDpiChanged = null;
             Action<bool> queueFinalFit = null;
             var finalFitPending = false;
             var finalFitMustCenter = false;
@@ -134,13 +134,12 @@ namespace SchiesssportManagerW {
             visibleChanged = (a, b) => {
                 if (form.Visible) queueFinalFit(true);
             };
-            // A DPI change only refits and clamps; it does not recenter a dialog the user may have
-            // moved.
-            dpiChanged = (a, b) => queueFinalFit(false);
             form.Load += fitAfterLoad;
             form.Shown += fitAfterShown;
             form.VisibleChanged += visibleChanged;
-            form.DpiChanged += dpiChanged;
+            // A DPI change only refits and clamps; it does not recenter a dialog the user may have
+            // moved.
+            detachDpiChanged = W2309Dpi.OnChanged(form, () => queueFinalFit(false));
             try {
                 return owner == null ? form.ShowDialog() : form.ShowDialog(owner);
             } finally {
@@ -150,7 +149,7 @@ namespace SchiesssportManagerW {
                 form.Load -= fitAfterLoad;
                 form.Shown -= fitAfterShown;
                 form.VisibleChanged -= visibleChanged;
-                form.DpiChanged -= dpiChanged;
+                detachDpiChanged();
                 RestoreDialogOwnerFocus(owner);
             }
         }
