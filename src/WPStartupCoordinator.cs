@@ -53,6 +53,9 @@ namespace SchiesssportManagerW
             {
                 Exception splashError=null;
                 Screen monitor=Screen.FromPoint(Cursor.Position);
+                // Mono's Windows Forms posts every awaited continuation to the thread that made its
+                // first WindowsFormsSynchronizationContext: that is to be this thread, not the intro's.
+                if(Type.GetType("Mono.Runtime")!=null)SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 var splash=new Thread(delegate()
                 {
                     try{using(var intro=new WPRequiredIntroForm(monitor,introStarted,workReady))Application.Run(intro);}
