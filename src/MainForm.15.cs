@@ -240,11 +240,13 @@ namespace SchiesssportManagerW
                 {
                     W6100DataSafety.CreateVerifiedMergedSnapshot(data, Path.Combine(dataDirectory, "Datenrettung"), "NOTFALL-VOR-DEMO-MIGRATION");
                     W1713DemoData.CreateOrReplace(data);
+                    NormalizeLoadedData(data);
                     data = W6100MultiUser.SaveAuthoritativeData(data, w6100LoadedGeneration);
                 }
                 else if (!W6100MultiUser.IsClient && data.Settings != null && !data.Settings.K2DemoDataProvisioned)
                 {
                     W1713DemoData.CreateOrReplace(data);
+                    NormalizeLoadedData(data);
                     data = W6100MultiUser.SaveAuthoritativeData(data, w6100LoadedGeneration);
                 }
                 else if (metadataMigration)
