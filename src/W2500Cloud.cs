@@ -218,7 +218,13 @@ namespace SchiesssportManagerW
         private static W2500Record Record(string key, string collection, XElement element)
         {
             var record = new W2500Record { Key = key, Collection = collection };
-            foreach (XElement field in element.Elements()) record.Fields[field.Name.LocalName] = field.ToString(SaveOptions.DisableFormatting);
+            foreach (XElement field in element.Elements())
+            {
+                // A list of plain values repeats one name: later ones are numbered.
+                string name = field.Name.LocalName;
+                for (int n = 2; record.Fields.ContainsKey(name); n++) name = field.Name.LocalName + "#" + n.ToString(CultureInfo.InvariantCulture);
+                record.Fields[name] = field.ToString(SaveOptions.DisableFormatting);
+            }
             return record;
         }
 

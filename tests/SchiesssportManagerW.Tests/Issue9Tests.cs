@@ -11,7 +11,7 @@ public class Issue9Tests
 {
     private static string Xml(params string[] members)
     {
-        var data = new AppData();
+        var data = new AppData { Clubs = { "SV Nord", "SV Süd" } };
         foreach (string m in members) { var parts = m.Split(':'); data.Members.Add(new MemberRecord { Id = parts[0], FirstName = parts[1], LastName = "Test", CreatedAt = DateTime.MinValue, ModifiedAt = DateTime.MinValue }); }
         using (var writer = new StringWriter()) { new XmlSerializer(typeof(AppData)).Serialize(writer, data); return writer.ToString(); }
     }
@@ -42,6 +42,7 @@ public class Issue9Tests
             merged = W2500SyncCore.Merge(merged, W2500SyncCore.Decode(cloud.Read(name), b.Group), null, c => { throw new InvalidOperationException(); }, new List<W2500Conflict>());
         string mergedXml = W2500SyncCore.ApplyToXml(localB, merged);
         Assert.Equal(new[] { "Anna", "Bernd" }, Read(mergedXml).Members.Select(x => x.FirstName).OrderBy(x => x));
+        Assert.Equal(2, Read(mergedXml).Clubs.Count);
 
         var backup = W2500SyncCore.Capture(mergedXml, merged, b.Group, b.Device);
         cloud.WriteVerified("W-backup-20260101-000001-" + backup.SnapshotId + ".json", backup);
