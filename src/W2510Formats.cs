@@ -105,15 +105,145 @@ namespace SchiesssportManagerW
             if (!string.Equals(Fingerprint(data), OriginalFingerprint, StringComparison.Ordinal)) throw new InvalidDataException(W2510ClubText.T("Changed"));
         }
 
-        internal static W2510ClubImportPlan Read(AppData snapshot, string path) { throw new NotImplementedException(); }
-        internal bool ClubSectionsMatch(AppData data) { throw new NotImplementedException(); }
-        internal AppData BuildCandidate() { throw new NotImplementedException(); }
+        private AppData snapshot;
+        private string sourceFile = "";
+        internal readonly List<W2510ClubImportRow> Rows = new List<W2510ClubImportRow>();
+
+        // Template column → club field, in the template's order.
+        internal static readonly string[][] Columns = {
+            new[] { "Vereinsname", "Name" }, new[] { "Kurzname", "ShortName" }, new[] { "Strasse", "StreetAddress" }, new[] { "PLZ", "PostalCode" },
+            new[] { "Ort", "City" }, new[] { "Bundesland", "State" }, new[] { "Verband", "Federation" }, new[] { "Landesverband", "StateFederation" },
+            new[] { "Bezirk_Kreis_Landesgruppe", "District" }, new[] { "Website", "Website" }, new[] { "E-Mail", "Email" }, new[] { "Ansprechpartner", "ContactName" },
+            new[] { "Funktion", "ContactRole" }, new[] { "Kontakt-E-Mail", "ContactEmail" }, new[] { "Telefon", "Phone" }, new[] { "Weitere_Kontakte", "AdditionalContactsText" },
+            new[] { "Bevorzugte_Ausgabe", "PreferredDispatch" }, new[] { "Kontakt_geprueft_am", "LastContactCheck" }, new[] { "Vereinskennung", "OrganizationCode" },
+            new[] { "Aliase", "AliasesText" }, new[] { "Datenquelle", "DataSource" } };
+
+        /// <summary>
+        /// Reads the club CSV (template layout) against a copy of the full snapshot: each row becomes a new club or
+        /// the differences to the club with the same code or name; blank cells keep existing values.
+        /// </summary>
+        internal static W2510ClubImportPlan Read(AppData snapshot, string path)
+        {
+            var plan = new W2510ClubImportPlan { snapshot = Clone(snapshot), OriginalFingerprint = Fingerprint(snapshot), sourceFile = Path.GetFileName(path) };
+            List<string> lines = File.ReadAllLines(path, Encoding.UTF8).Where(x => !string.IsNullOrWhiteSpace(x)).ToList();
+            if (lines.Count == 0) throw new InvalidDataException(W2510ClubText.T("Failed"));
+            List<string> header = W31ClubDirectoryForm.ParseCsvLine(lines[0]);
+            var map = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            for (int i = 0; i < header.Count; i++) if (!map.ContainsKey(header[i].Trim())) map[header[i].Trim()] = i;
+            if (!map.ContainsKey("Vereinsname")) throw new InvalidDataException(W2510ClubText.T("Failed") + ": Vereinsname");
+            var seen = new HashSet<string>(StringComparer.Ordinal);
+            for (int line = 1; line < lines.Count; line++)
+            {
+                List<string> values = W31ClubDirectoryForm.ParseCsvLine(lines[line]);
+                var row = new W2510ClubImportRow { Line = line + 1 };
+                foreach (string[] column in Columns) row.Values[column[1]] = W31ClubDirectoryForm.CsvValue(values, map, column[0]).Trim();
+                string name = row.Values["Name"], code = row.Values["OrganizationCode"];
+                DateTime check;
+                if (row.Values["LastContactCheck"].Length > 0)
+                    row.Values["LastContactCheck"] = W31ClubDirectoryForm.TryParseImportedDate(row.Values["LastContactCheck"], out check) ? check.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture) : "";
+                ClubDirectoryRecord existing = plan.snapshot.ClubDirectory.FirstOrDefault(x => x != null && code.Length > 0 && string.Equals(x.OrganizationCode, code, StringComparison.OrdinalIgnoreCase))
+                    ?? plan.snapshot.ClubDirectory.FirstOrDefault(x => x != null && name.Length > 0 && W31ClubDirectoryTools.SearchKey(x.Name) == W31ClubDirectoryTools.SearchKey(name));
+                if (name.Length == 0 && existing == null || !seen.Add(existing != null ? existing.Id : W31ClubDirectoryTools.SearchKey(name))) { row.Skipped = true; plan.Rows.Add(row); continue; }
+                if (existing != null) { row.ExistingId = existing.Id; row.Name = existing.Name; if (name.Length == 0) row.Values["Name"] = existing.Name; }
+                else row.Name = name;
+                foreach (string[] column in Columns)
+                {
+                    string after = row.Values[column[1]], before = existing == null ? "" : FieldText(existing, column[1]);
+                    if (after.Length > 0 && !string.Equals(before, after, StringComparison.Ordinal)) row.Differences.Add(new W2510ClubDifference { Field = column[0], Before = before, After = after });
+                }
+                plan.Rows.Add(row);
+            }
+            return plan;
+        }
+
+        private static string FieldText(ClubDirectoryRecord club, string field)
+        {
+            if (field == "LastContactCheck") return club.LastContactCheck == DateTime.MinValue ? "" : club.LastContactCheck.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
+            return Convert.ToString(typeof(ClubDirectoryRecord).GetProperty(field).GetValue(club, null), CultureInfo.InvariantCulture) ?? "";
+        }
+
+        private static string ClubSections(AppData data)
+        {
+            var text = new StringBuilder();
+            foreach (object part in new object[] { data.Clubs, data.ClubDirectory, data.Organizations, data.ImportLogs })
+                using (var writer = new StringWriter(CultureInfo.InvariantCulture)) { new XmlSerializer(part.GetType()).Serialize(writer, part); text.Append(writer.ToString()); }
+            return text.ToString();
+        }
+
+        /// <summary>True while the club lists, directory, organisations and import log of data equal those of the snapshot.</summary>
+        internal bool ClubSectionsMatch(AppData data) { return string.Equals(ClubSections(data), ClubSections(snapshot), StringComparison.Ordinal); }
+
+        /// <summary>A fresh copy of the snapshot with the rows applied, the organisations synchronised and an import log entry.</summary>
+        internal AppData BuildCandidate()
+        {
+            AppData candidate = Clone(snapshot);
+            var log = new ImportLogRecord { SourceSystem = "W", SourceFile = sourceFile, ImportType = "Vereins-CSV" };
+            foreach (W2510ClubImportRow row in Rows)
+            {
+                if (row.Skipped || row.Differences.Count == 0) { log.SkippedRecords++; continue; }
+                ClubDirectoryRecord club = row.ExistingId == null ? new ClubDirectoryRecord { UserDefined = true } : candidate.ClubDirectory.First(x => x != null && x.Id == row.ExistingId);
+                foreach (W2510ClubDifference difference in row.Differences)
+                {
+                    string field = Columns.First(x => x[0] == difference.Field)[1];
+                    if (field == "LastContactCheck") club.LastContactCheck = DateTime.ParseExact(difference.After, "dd.MM.yyyy", CultureInfo.InvariantCulture);
+                    else typeof(ClubDirectoryRecord).GetProperty(field).SetValue(club, difference.After, null);
+                }
+                club.OrganizationCode = W3DataTools.AssignedOrganizationCode(club.Name, club.OrganizationCode);
+                club.ModifiedAt = DateTime.Now; club.Revision = Math.Max(1, club.Revision) + 1; club.SourceSystem = "W"; club.DataStatus = "importiert";
+                if (string.IsNullOrWhiteSpace(club.PreferredDispatch)) club.PreferredDispatch = "E-Mail-Programm";
+                if (row.ExistingId == null) { candidate.ClubDirectory.Add(club); log.NewRecords++; } else log.UpdatedRecords++;
+                if (!candidate.Clubs.Any(x => string.Equals(x, club.Name, StringComparison.OrdinalIgnoreCase))) candidate.Clubs.Add(club.Name);
+                W31ClubDirectoryTools.SynchronizeOrganization(candidate, club);
+            }
+            log.Details = Summary();
+            candidate.ImportLogs.Add(log);
+            return candidate;
+        }
+
+        internal string Summary()
+        {
+            int added = Rows.Count(x => !x.Skipped && x.ExistingId == null && x.Differences.Count > 0), changed = Rows.Count(x => !x.Skipped && x.ExistingId != null && x.Differences.Count > 0);
+            return string.Format(CultureInfo.CurrentCulture, W2510FormatsText.T("Summary"), added, changed, Rows.Count - added - changed);
+        }
+    }
+
+    internal sealed class W2510ClubImportRow
+    {
+        internal int Line;
+        internal string Name = "";
+        internal string ExistingId;
+        internal bool Skipped;
+        internal readonly Dictionary<string, string> Values = new Dictionary<string, string>(StringComparer.Ordinal);
+        internal readonly List<W2510ClubDifference> Differences = new List<W2510ClubDifference>();
     }
 
     internal static class W2510ClubImportUi
     {
-        internal static bool Review(IWin32Window owner, W2510ClubImportPlan plan) { throw new NotImplementedException(); }
-        internal static string Summary(W2510ClubImportPlan plan) { throw new NotImplementedException(); }
+        /// <summary>Shows every row with its field changes; true only when the user takes them over.</summary>
+        internal static bool Review(IWin32Window owner, W2510ClubImportPlan plan)
+        {
+            using (var form = new Form { Text = W2510ClubText.T("Preview"), StartPosition = FormStartPosition.CenterParent, Size = new System.Drawing.Size(1000, 640), MinimumSize = new System.Drawing.Size(760, 480) })
+            {
+                var grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, SelectionMode = DataGridViewSelectionMode.FullRowSelect };
+                foreach (string key in new[] { "Row", "Name", "Status", "Field", "Before", "After" }) grid.Columns.Add(key, W2510FormatsText.T(key));
+                foreach (W2510ClubImportRow row in plan.Rows)
+                {
+                    string status = row.Skipped || row.Differences.Count == 0 ? W2510FormatsText.T("Same") : row.ExistingId == null ? W2510FormatsText.T("New") : W2510FormatsText.T("Conflict");
+                    if (row.Differences.Count == 0 || row.Skipped) grid.Rows.Add(row.Line, row.Name, status, "", "", "");
+                    foreach (W2510ClubDifference difference in row.Skipped ? new List<W2510ClubDifference>() : row.Differences) grid.Rows.Add(row.Line, row.Name, status, difference.Field, difference.Before, difference.After);
+                }
+                var summary = new Label { Dock = DockStyle.Top, Height = 48, Padding = new Padding(8), Text = Summary(plan) + "\r\n" + W2510FormatsText.T("BlankRule") };
+                var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 52, FlowDirection = FlowDirection.RightToLeft };
+                var cancel = new Button { Text = W2510FormatsText.T("Cancel"), DialogResult = DialogResult.Cancel, Width = 140, Height = 38 };
+                var apply = new Button { Text = W2510FormatsText.T("Apply"), DialogResult = DialogResult.OK, Width = 140, Height = 38, Enabled = plan.Rows.Any(x => !x.Skipped && x.Differences.Count > 0) };
+                buttons.Controls.Add(cancel); buttons.Controls.Add(apply);
+                form.Controls.Add(grid); form.Controls.Add(summary); form.Controls.Add(buttons);
+                form.AcceptButton = apply; form.CancelButton = cancel;
+                return W400ThemeManager.ShowDialogPrepared(form, owner) == DialogResult.OK;
+            }
+        }
+
+        internal static string Summary(W2510ClubImportPlan plan) { return plan.Summary(); }
     }
 
     /// <summary>Windows speech recogniser behind the voice input (host component).</summary>

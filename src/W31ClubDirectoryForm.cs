@@ -838,7 +838,7 @@ namespace SchiesssportManagerW
         /// quoting on and off and are not copied into the value. A doubled quote inside a quoted
         /// value becomes one literal quote. Example: a;"b;c";"d""e" → [a, b;c, d"e].
         /// </summary>
-        private List<string> ParseCsvLine(string line)
+        internal static List<string> ParseCsvLine(string line)
         {
             var values = new List<string>();
             var current = new StringBuilder();
@@ -864,7 +864,7 @@ namespace SchiesssportManagerW
         /// Returns "" when the column is not in the header map or the row has fewer fields than the
         /// header.
         /// </summary>
-        private string CsvValue(List<string> values, Dictionary<string, int> map, string name)
+        internal static string CsvValue(List<string> values, Dictionary<string, int> map, string name)
         {
             int index;
             if (!map.TryGetValue(name, out index) || index < 0 || index >= values.Count) return "";
@@ -875,7 +875,7 @@ namespace SchiesssportManagerW
         /// Parsing uses the invariant culture with fixed formats, so the result does not depend on
         /// the machine's locale. The single-letter forms accept one-digit days and months.
         /// </summary>
-        private static bool TryParseImportedDate(string text, out DateTime date)
+        internal static bool TryParseImportedDate(string text, out DateTime date)
         {
             string[] formats = {
                 "dd.MM.yyyy", "d.M.yyyy", "yyyy-MM-dd", "dd/MM/yyyy", "d/M/yyyy",

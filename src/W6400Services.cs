@@ -107,10 +107,99 @@ namespace SchiesssportManagerW
             }
         }
 
-        internal static bool IsSubmittedByCurrentCustomer(CustomDisciplineRecord record) { throw new NotImplementedException(); }
-        internal static string SemanticHash(CustomDisciplineRecord record) { throw new NotImplementedException(); }
-        internal static CustomDisciplineRecord SaveEditedRecord(List<CustomDisciplineRecord> records, CustomDisciplineRecord selected, CustomDisciplineRecord edited, out bool foreignSave) { throw new NotImplementedException(); }
-        internal static string Export(string path, List<CustomDisciplineRecord> records) { throw new NotImplementedException(); }
-        internal static W6400DisciplineImportReport Import(string path, List<CustomDisciplineRecord> records, bool onlyOwn) { throw new NotImplementedException(); }
+        /// <summary>Own records, including variants of other customers' records saved here; a record without owner counts as own.</summary>
+        internal static bool IsSubmittedByCurrentCustomer(CustomDisciplineRecord record) { return record != null && (string.IsNullOrWhiteSpace(record.OwnerCustomerId) || IsOwnedByCurrentCustomer(record)); }
+
+        /// <summary>SHA-256 (hex) over the fields that define the discipline; the note is outside it.</summary>
+        internal static string SemanticHash(CustomDisciplineRecord record)
+        {
+            string text = string.Join("\n", new[] { record.Code, record.Name, record.WeaponType, record.Caliber, record.Distance, record.SeriesCount.ToString(CultureInfo.InvariantCulture), record.ShotsPerSeries.ToString(CultureInfo.InvariantCulture), record.MaxPerShot.ToString("0.###", CultureInfo.InvariantCulture), record.TimeText, record.Position, record.Target, record.RuleVersion }.Select(x => (x ?? "").Trim().ToUpperInvariant()));
+            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "");
+        }
+
+        /// <summary>
+        /// A new record is added with its own identity. A changed record of another customer stays as it is and the
+        /// edit is added as this customer's variant pointing at it; otherwise the selected record takes the edited values.
+        /// </summary>
+        internal static CustomDisciplineRecord SaveEditedRecord(List<CustomDisciplineRecord> records, CustomDisciplineRecord selected, CustomDisciplineRecord edited, out bool foreignSave)
+        {
+            foreignSave = selected != null && !IsOwnedByCurrentCustomer(selected) && !string.Equals(SemanticHash(selected), SemanticHash(edited), StringComparison.OrdinalIgnoreCase);
+            if (records.Any(x => x != null && x != selected && string.Equals(x.Code, edited.Code, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException(W6400Text.T("CodeAlreadyExists"));
+            if (selected == null || foreignSave)
+            {
+                edited.DisciplineId = Guid.NewGuid().ToString("N");
+                edited.OwnerCustomerId = W1703EditionConfig.CustomerId;
+                edited.OriginDisciplineId = foreignSave ? selected.DisciplineId : null;
+                records.Add(edited);
+                return edited;
+            }
+            EnsureMetadata(selected);
+            CopyContent(edited, selected);
+            return selected;
+        }
+
+        private static void CopyContent(CustomDisciplineRecord from, CustomDisciplineRecord to)
+        {
+            to.Code = from.Code; to.Name = from.Name; to.WeaponType = from.WeaponType; to.Caliber = from.Caliber; to.Distance = from.Distance;
+            to.SeriesCount = from.SeriesCount; to.ShotsPerSeries = from.ShotsPerSeries; to.MaxPerShot = from.MaxPerShot;
+            to.TimeText = from.TimeText; to.Position = from.Position; to.Target = from.Target; to.Note = from.Note; to.RuleVersion = from.RuleVersion;
+        }
+
+        private const string WfdFormat = "W-FREIE-DISZIPLINEN-1";
+
+        /// <summary>Writes the .wfd (format line, SHA-256 line, records as XML), checks it by reading it back and returns the SHA-256.</summary>
+        internal static string Export(string path, List<CustomDisciplineRecord> records)
+        {
+            List<CustomDisciplineRecord> copy = CloneRecords(records);
+            foreach (CustomDisciplineRecord record in copy) EnsureMetadata(record);
+            string payload;
+            using (var writer = new StringWriter(CultureInfo.InvariantCulture)) { new XmlSerializer(typeof(List<CustomDisciplineRecord>)).Serialize(writer, copy); payload = writer.ToString(); }
+            string sha = PayloadHash(payload);
+            W6400ReportBuilder.WriteVerifiedTextFile(path, WfdFormat + "\n" + "SHA256=" + sha + "\n" + payload, false);
+            if (ReadWfd(path).Count != copy.Count) throw new IOException(path);
+            return sha;
+        }
+
+        private static string PayloadHash(string payload) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(payload))).Replace("-", ""); }
+
+        private static List<CustomDisciplineRecord> ReadWfd(string path)
+        {
+            string text = File.ReadAllText(path, new UTF8Encoding(false));
+            int first = text.IndexOf('\n'), second = first < 0 ? -1 : text.IndexOf('\n', first + 1);
+            if (second < 0 || text.Substring(0, first).Trim() != WfdFormat || !text.Substring(first + 1, second - first - 1).StartsWith("SHA256=", StringComparison.Ordinal))
+                throw new InvalidDataException(W6400Text.T("WfdInvalid"));
+            string payload = text.Substring(second + 1);
+            if (!string.Equals(text.Substring(first + 8, second - first - 8).Trim(), PayloadHash(payload), StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException(W6400Text.T("WfdHashMismatch"));
+            using (var reader = new StringReader(payload)) return ((List<CustomDisciplineRecord>)new XmlSerializer(typeof(List<CustomDisciplineRecord>)).Deserialize(reader)).Where(x => x != null).ToList();
+        }
+
+        /// <summary>
+        /// Verifies the .wfd and merges it into records: a known discipline id takes the file's values, a new one is
+        /// added, one whose code another discipline already uses is a conflict and stays out. With onlyOwn, records of
+        /// other customers are skipped.
+        /// </summary>
+        internal static W6400DisciplineImportReport Import(string path, List<CustomDisciplineRecord> records, bool onlyOwn)
+        {
+            var report = new W6400DisciplineImportReport();
+            int added = 0, updated = 0, unchanged = 0, skipped = 0;
+            foreach (CustomDisciplineRecord incoming in ReadWfd(path))
+            {
+                EnsureMetadata(incoming);
+                if (onlyOwn && !IsSubmittedByCurrentCustomer(incoming)) { skipped++; continue; }
+                CustomDisciplineRecord existing = records.FirstOrDefault(x => x != null && string.Equals(x.DisciplineId, incoming.DisciplineId, StringComparison.OrdinalIgnoreCase));
+                if (records.Any(x => x != null && x != existing && string.Equals(x.Code, incoming.Code, StringComparison.OrdinalIgnoreCase)))
+                {
+                    report.Conflicts++;
+                    report.Messages.Add(W6400Text.F("WfdConflict", incoming.Code, incoming.Name));
+                    continue;
+                }
+                if (existing == null) { incoming.Hidden = false; records.Add(incoming); added++; }
+                else if (string.Equals(SemanticHash(existing), SemanticHash(incoming), StringComparison.OrdinalIgnoreCase) && existing.Note == incoming.Note) unchanged++;
+                else { CopyContent(incoming, existing); updated++; }
+            }
+            report.Messages.Insert(0, W6400Text.F("WfdSummary", added, updated, unchanged, skipped, report.Conflicts));
+            return report;
+        }
     }
 }
