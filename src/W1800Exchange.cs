@@ -161,7 +161,44 @@ namespace SchiesssportManagerW
     {
         private void CreateW1800SubmissionPackage() { throw new NotImplementedException(); }
         private void ImportW1800SubmissionPackages() { throw new NotImplementedException(); }
-        private void ImportW1800CatalogContribution() { throw new NotImplementedException(); }
+        /// <summary>
+        /// 4.4: an XML catalogue supplement (DisciplineCatalog) is checked by the catalogue loader itself: it is
+        /// placed beside the shipped catalogues and the whole batch is reloaded; a rejected batch removes it again.
+        /// </summary>
+        private void ImportW1800CatalogContribution()
+        {
+            if (readOnlyMode) { ShowExpiredNotice(); return; }
+            string title = W1800Text.T("Katalogergänzung prüfen");
+            using (var dialog = new OpenFileDialog { Filter = W500Localization.ProgramText("Katalogdatei (*.xml)|*.xml"), Title = title })
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KATALOGE");
+                string target = Path.Combine(folder, "Ergaenzung-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + SanitizeW1800FileName(Path.GetFileName(dialog.FileName)));
+                try
+                {
+                    int entries = System.Xml.Linq.XDocument.Load(dialog.FileName).Descendants("Discipline").Count();
+                    if (W500Localization.ShowMessage(W1800Text.T("Katalogeinträge: ") + entries + "\r\n\r\n" + W1800Text.T("Die Katalogergänzung prüfen und übernehmen? Vorher wird eine Schutzsicherung angelegt."), title, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+                    string backup = CreateW1703ImportSafetyBackup();
+                    Directory.CreateDirectory(folder);
+                    File.Copy(dialog.FileName, target, false);
+                    catalogLoadFailure = "";
+                    LoadExternalDisciplineCatalogs();
+                    string failure = catalogLoadFailure;
+                    catalogLoadFailure = "";
+                    if (failure.Length > 0) { File.Delete(target); throw new InvalidDataException(failure); }
+                    bool previous = suppressProfileApplication;
+                    try { suppressProfileApplication = true; RefreshCatalogFilters(); } finally { suppressProfileApplication = previous; }
+                    W1800ExchangeStoreData store = W1800Storage.LoadExchangeStore(dataDirectory);
+                    store.Audit.Add(new W1800ExchangeAuditRecord { Action = "Katalogergänzung", SourceFile = Path.GetFileName(dialog.FileName), NewRecords = entries, Details = target });
+                    W1800Storage.SaveExchangeStore(dataDirectory, store);
+                    W500Localization.ShowMessage(W1800Text.T("Die Katalogergänzung wurde geprüft und übernommen.") + "\r\n" + target + "\r\n\r\n" + W2103CatalogText.T("Saved") + backup, title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                }
+                catch (Exception ex)
+                {
+                    W500Localization.ShowMessage(W1800Text.T("Die Katalogergänzung wurde abgewiesen.") + "\r\n\r\n" + ex.Message, title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+            }
+        }
 
         /// <summary>Characters not allowed in file names become "_"; an empty result becomes "W".</summary>
         private string SanitizeW1800FileName(string value)
