@@ -53,7 +53,7 @@ namespace SchiesssportManagerW {
         /// override shared ones with the same key. Failures are only recorded. A failure of the
         /// second catalog replaces the message from the first.
         /// </summary>
-        private void LoadW2103SharedCatalog() { string shared=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"KATALOGE","official-shared-master.sdx"); try { ApplyW2103Catalog(W2103CatalogExchange.Read(shared)); } catch(Exception ex) { catalogLoadFailure = W2103CatalogText.T("Error") + " " + W2103CatalogText.Detail(ex.Message); } if(File.Exists(W2103CatalogPath)) { try { ApplyW2103Catalog(W2103CatalogExchange.Read(W2103CatalogPath)); } catch(Exception ex) { catalogLoadFailure = W2103CatalogText.T("Error") + " " + W2103CatalogText.Detail(ex.Message); } } }
+        private void LoadW2103SharedCatalog() { string shared=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"KATALOGE","official-shared-master.sdx"); if(File.Exists(shared)) { try { ApplyW2103Catalog(W2103CatalogExchange.Read(shared)); } catch(Exception ex) { catalogLoadFailure = W2103CatalogText.T("Error") + " " + W2103CatalogText.Detail(ex.Message); } } if(File.Exists(W2103CatalogPath)) { try { ApplyW2103Catalog(W2103CatalogExchange.Read(W2103CatalogPath)); } catch(Exception ex) { catalogLoadFailure = W2103CatalogText.T("Error") + " " + W2103CatalogText.Detail(ex.Message); } } }
         /// <summary>
         /// Every profile is validated before the confirmation, which defaults to No. The backup is
         /// made and the file written before the in-memory mapping changes. This means a failed
