@@ -153,7 +153,7 @@ namespace SchiesssportManagerW
             List<CustomDisciplineRecord> copy = CloneRecords(records);
             foreach (CustomDisciplineRecord record in copy) EnsureMetadata(record);
             string payload;
-            using (var writer = new StringWriter(CultureInfo.InvariantCulture)) { new XmlSerializer(typeof(List<CustomDisciplineRecord>)).Serialize(writer, copy); payload = writer.ToString(); }
+            using (var stream = new MemoryStream()) using (var writer = new StreamWriter(stream, new UTF8Encoding(false))) { new XmlSerializer(typeof(List<CustomDisciplineRecord>)).Serialize(writer, copy); writer.Flush(); payload = Encoding.UTF8.GetString(stream.ToArray()); }
             string sha = PayloadHash(payload);
             W6400ReportBuilder.WriteVerifiedTextFile(path, WfdFormat + "\n" + "SHA256=" + sha + "\n" + payload, false);
             if (ReadWfd(path).Count != copy.Count) throw new IOException(path);
