@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Reflection;
+using System.Windows.Forms;
 using System.Xml.Linq;
 using SchiesssportManagerW;
 using Xunit;
@@ -181,5 +183,90 @@ public class Issue6Tests
         string sdx = TempFile("forged.sdx");
         File.WriteAllText(sdx, "FORMAT=" + W2103CatalogExchange.Format + "\nSTAND=2026-07-21\nSIGNATUR_ALGORITHMUS=RSA-SHA256\nDISZIPLIN=DSB|Kurzwaffe|2.10|Luftpistole|10 m|4|10|10.9\nSIGNATUR=" + Convert.ToBase64String(new byte[384]) + "\n", new UTF8Encoding(false));
         Assert.Throws<InvalidDataException>(() => W2103CatalogExchange.Read(sdx));
+    }
+
+    // Runs act while a timer answers the dialogs it opens: message boxes are read and closed, other new forms go to
+    // onForm; once a message was read, those forms are closed too.
+    private static List<string> AnswerDialogs(Action act, Action<Form> onForm)
+    {
+        var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+        var others = new List<Form>();
+        var messages = new List<string>();
+        var timer = new Timer { Interval = 50 };
+        timer.Tick += delegate
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (!seen.Add(form)) continue;
+                if (form.GetType().Name.Contains("MessageBox"))
+                {
+                    messages.Add(string.Join("|", form.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(form))));
+                    form.BeginInvoke(new Action(form.Close));
+                }
+                else { others.Add(form); form.BeginInvoke(new Action(() => onForm(form))); }
+            }
+            if (messages.Count > 0) foreach (Form form in others.Where(f => !f.IsDisposed && f.Visible).ToList()) form.BeginInvoke(new Action(form.Close));
+        };
+        timer.Start();
+        try { act(); } finally { timer.Stop(); timer.Dispose(); }
+        return messages;
+    }
+
+    private static IEnumerable<Control> Descendants(Control root)
+    {
+        foreach (Control child in root.Controls) { yield return child; foreach (Control inner in Descendants(child)) yield return inner; }
+    }
+
+    private static void Click(Control root, string text) { Descendants(root).OfType<Button>().First(b => b.Text == text).PerformClick(); }
+
+    // J14: a local organisation without a federation is refused with the program's message; with one it is saved.
+    // Deleting an organisation that has sub-organisations is refused.
+    [Fact]
+    public void MasterDataRefusesOrganisationWithoutFederationAndDeletingParent()
+    {
+        var data = new AppData();
+        W3DataTools.EnsureW3Data(data);
+        int saves = 0;
+        using (var form = new W3MasterDataForm(data, () => saves++))
+        {
+            form.Show();
+            string federation = "";
+            Action<Form> fill = editor =>
+            {
+                ComboBox[] boxes = Descendants(editor).OfType<ComboBox>().ToArray();
+                Descendants(editor).OfType<TextBox>().Where(x => !x.ReadOnly).First().Text = "SV Prüfstand";
+                boxes[0].SelectedItem = "Verein / lokale Organisation";
+                if (federation.Length > 0) boxes[1].SelectedItem = federation;
+                Click(editor, "Übernehmen");
+            };
+            List<string> messages = AnswerDialogs(() => Click(form, "3.1.01 Neu"), fill);
+            Assert.Contains(messages, x => x.Contains("einen Verband aus dem vorhandenen Bestand zuordnen"));
+            Assert.DoesNotContain(data.Organizations, x => x.Name == "SV Prüfstand");
+
+            federation = "DSB";
+            Assert.Empty(AnswerDialogs(() => Click(form, "3.1.01 Neu"), fill));
+            Assert.Contains(data.Organizations, x => x.Name == "SV Prüfstand" && x.Federation == "DSB");
+
+            OrganizationRecord parent = data.Organizations.First(x => data.Organizations.Any(c => c.ParentId == x.Id));
+            DataGridView grid = Descendants(form).OfType<DataGridView>().First();
+            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[1].Value == parent.Name).Cells[1];
+            messages = AnswerDialogs(() => Click(form, "3.1.03 Löschen"), f => { });
+            Assert.Contains(messages, x => x.Contains("Untergliederungen"));
+            Assert.Contains(parent, data.Organizations);
+        }
+    }
+
+    // A club without a name is refused with the program's message and nothing is added.
+    [Fact]
+    public void ClubWithoutNameIsRefused()
+    {
+        var data = new AppData();
+        using (var form = new W31ClubDirectoryForm(data, () => { }, false))
+        {
+            form.Show();
+            List<string> messages = AnswerDialogs(() => Click(form, "Verein neu"), editor => Click(editor, "Speichern"));
+            Assert.Contains(messages, x => x.Contains("Bitte einen Vereinsnamen eingeben."));
+            Assert.Empty(data.ClubDirectory);
+        }
     }
 }
