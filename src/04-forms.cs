@@ -134,7 +134,7 @@ private sealed class InvitationScope
 {
     public Form form;
     public W1800StarterPackage invitation;
-    public MainForm owner;
+    public MainForm caa;
     internal void CloseForm(object sender, EventArgs actionEventArgs)
     {
         form.Close();
@@ -148,7 +148,7 @@ private sealed class InvitationScope
 private sealed partial class hf
 {
     public DataGridView grid;
-    public MainForm.InvitationScope invitationScope;
+    public MainForm.InvitationScope cad;
 }
 }
 }

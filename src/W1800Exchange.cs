@@ -21,8 +21,51 @@ namespace SchiesssportManagerW
         internal static void SaveSettings(string dataDirectory, W1800FeatureSettings settings) { WriteXml(Path.Combine(dataDirectory, SettingsFile), settings); }
         internal static W1800ExchangeStoreData LoadExchangeStore(string dataDirectory) { return ReadXml<W1800ExchangeStoreData>(Path.Combine(dataDirectory, StoreFile)); }
         internal static void SaveExchangeStore(string dataDirectory, W1800ExchangeStoreData store) { WriteXml(Path.Combine(dataDirectory, StoreFile), store); }
-        internal static W1800StarterPackage LoadStarterPackage(string path) { throw new NotImplementedException(); }
-        internal static void SaveStarterPackage(string path, W1800StarterPackage package) { throw new NotImplementedException(); }
+        private const string PackageFormat = "W-STARTERAUSTAUSCH-1";
+
+        /// <summary>.wsx: the format line, "SHA256=" of the XML below, then the package as XML (UTF-8).</summary>
+        internal static W1800StarterPackage LoadStarterPackage(string path)
+        {
+            string text = File.ReadAllText(path, new UTF8Encoding(false));
+            int first = text.IndexOf('\n'), second = first < 0 ? -1 : text.IndexOf('\n', first + 1);
+            if (second < 0 || text.Substring(0, first).Trim() != PackageFormat || !text.Substring(first + 1, second - first - 1).StartsWith("SHA256=", StringComparison.Ordinal))
+                throw new InvalidDataException("Die Datei ist kein W-Starteraustauschpaket.");
+            string payload = text.Substring(second + 1);
+            if (!string.Equals(text.Substring(first + 1, second - first - 1).Substring(7).Trim(), PayloadHash(payload), StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("Die SHA-256-Prüfsumme des Pakets stimmt nicht; die Datei wurde verändert oder ist beschädigt.");
+            W1800StarterPackage package;
+            using (var reader = new StringReader(payload)) package = (W1800StarterPackage)new XmlSerializer(typeof(W1800StarterPackage)).Deserialize(reader);
+            if (package == null || string.IsNullOrWhiteSpace(package.PackageId) || package.Revision < 1 || (package.PackageType != "Invitation" && package.PackageType != "Submission"))
+                throw new InvalidDataException("Das Paket ist unvollständig (Kennung, Art oder Revision fehlt).");
+            return package;
+        }
+
+        /// <summary>
+        /// A package without an id gets a stable one, so every revision for the same competition, clubs
+        /// and parent keeps it. The file is read back and checked before it replaces the target.
+        /// </summary>
+        internal static void SaveStarterPackage(string path, W1800StarterPackage package)
+        {
+            if (string.IsNullOrWhiteSpace(package.PackageId))
+                package.PackageId = StableId(new[] { "package", package.PackageType, package.CompetitionId, package.HostClubId, package.ParentPackageId, string.IsNullOrWhiteSpace(package.GuestClubId) ? (package.GuestClubName ?? "").Trim().ToLowerInvariant() : package.GuestClubId.Trim().ToLowerInvariant() });
+            string payload;
+            using (var writer = new Utf8StringWriter()) { new XmlSerializer(typeof(W1800StarterPackage)).Serialize(writer, package); payload = writer.ToString(); }
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            string temp = path + ".tmp";
+            File.WriteAllText(temp, PackageFormat + "\nSHA256=" + PayloadHash(payload) + "\n" + payload, new UTF8Encoding(false));
+            try
+            {
+                W1800StarterPackage check = LoadStarterPackage(temp);
+                if (check.PackageId != package.PackageId || check.Revision != package.Revision || check.Entries.Count != package.Entries.Count) throw new InvalidDataException("Das geschriebene Paket weicht ab.");
+                if (File.Exists(path)) File.Delete(path);
+                File.Move(temp, path);
+            }
+            finally { if (File.Exists(temp)) File.Delete(temp); }
+        }
+
+        private static string PayloadHash(string payload) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(payload))).Replace("-", ""); }
+
+        private sealed class Utf8StringWriter : StringWriter { public override Encoding Encoding { get { return Encoding.UTF8; } } }
 
         /// <summary>The same parts always give the same id: SHA-256 (hex) of the joined parts.</summary>
         internal static string StableId(string[] parts)
@@ -159,8 +202,109 @@ namespace SchiesssportManagerW
 
     public partial class MainForm : Form
     {
-        private void CreateW1800SubmissionPackage() { throw new NotImplementedException(); }
-        private void ImportW1800SubmissionPackages() { throw new NotImplementedException(); }
+        /// <summary>
+        /// "Schützen melden": pick a read invitation and the shooters with discipline, class and start;
+        /// hf.CreateSubmission writes the package. The latest earlier submission fills the rows in.
+        /// </summary>
+        private void CreateW1800SubmissionPackage()
+        {
+            if (readOnlyMode) { ShowExpiredNotice(); return; }
+            List<W1800StarterPackage> invitations = W1800Storage.LoadExchangeStore(dataDirectory).Invitations.Where(x => x != null).OrderByDescending(x => x.CompetitionDate).ToList();
+            if (invitations.Count == 0)
+            {
+                W500Localization.ShowMessage("Es wurde noch kein Einladungspaket eingelesen.");
+                return;
+            }
+            using (Form dialog = new Form())
+            {
+                dialog.Text = W1800Text.T("Schützen melden");
+                dialog.StartPosition = FormStartPosition.CenterParent;
+                dialog.Size = new System.Drawing.Size(1100, 680);
+                var scope = new InvitationScope { form = dialog, caa = this };
+                ComboBox invitationBox = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
+                invitationBox.Format += (s, e) => { var x = (W1800StarterPackage)e.ListItem; e.Value = x.CompetitionDate.ToString("dd.MM.yyyy") + " – " + x.CompetitionName + " – " + x.HostClubName + " (R" + x.Revision + ", " + W1800Text.T("Meldefrist") + " " + x.Deadline.ToString("dd.MM.yyyy") + ")"; };
+                foreach (W1800StarterPackage invitation in invitations) invitationBox.Items.Add(invitation);
+                DataGridView grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
+                grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Selected", HeaderText = W1800Text.T("Melden"), FillWeight = 40 });
+                grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Name", HeaderText = W1800Text.T("Schütze"), ReadOnly = true });
+                grid.Columns.Add(new DataGridViewComboBoxColumn { Name = "Status", HeaderText = W1800Text.T("Status"), DataSource = new[] { "neu", "geändert", "abgemeldet" }, FillWeight = 60 });
+                grid.Columns.Add(new DataGridViewComboBoxColumn { Name = "Discipline", HeaderText = W1800Text.T("Disziplin") });
+                grid.Columns.Add(new DataGridViewComboBoxColumn { Name = "Class", HeaderText = W1800Text.T("Klasse") });
+                grid.Columns.Add(new DataGridViewComboBoxColumn { Name = "Start", HeaderText = W1800Text.T("Start") });
+                grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Team", HeaderText = W1800Text.T("Mannschaft") });
+                Action fill = delegate
+                {
+                    scope.invitation = (W1800StarterPackage)invitationBox.SelectedItem;
+                    ((DataGridViewComboBoxColumn)grid.Columns["Discipline"]).DataSource = scope.invitation.AllowedDisciplines.ToList();
+                    ((DataGridViewComboBoxColumn)grid.Columns["Class"]).DataSource = scope.invitation.AllowedClasses.ToList();
+                    ((DataGridViewComboBoxColumn)grid.Columns["Start"]).DataSource = scope.invitation.AllowedStarts.ToList();
+                    W1800StarterPackage previous = W1800Storage.LoadExchangeStore(dataDirectory).Submissions.Where(scope.IsFollowUpPackage).OrderByDescending(x => x.Revision).FirstOrDefault();
+                    grid.Rows.Clear();
+                    foreach (MemberRecord member in data.Members.Where(x => x != null).OrderBy(x => x.LastName).ThenBy(x => x.FirstName))
+                    {
+                        W1800StarterEntry last = previous == null ? null : previous.Entries.FirstOrDefault(x => x.MemberId == member.Id);
+                        Func<List<string>, string, string> pick = (allowed, value) => allowed.Contains(value) ? value : allowed.Count == 1 ? allowed[0] : null;
+                        int index = grid.Rows.Add(last != null, member.LastName + ", " + member.FirstName, last == null ? "neu" : last.Status,
+                            pick(scope.invitation.AllowedDisciplines, last == null ? null : last.Discipline), pick(scope.invitation.AllowedClasses, last == null ? null : last.ClassName),
+                            pick(scope.invitation.AllowedStarts, last == null ? null : last.StartLabel), last == null ? "" : last.Team);
+                        grid.Rows[index].Tag = member;
+                    }
+                };
+                invitationBox.SelectedIndexChanged += delegate { fill(); };
+                var handler = new hf { grid = grid, cad = scope };
+                FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 58, FlowDirection = FlowDirection.RightToLeft };
+                buttons.Controls.Add(MakeButton(W1800Text.T("Abbrechen"), scope.CloseForm, false));
+                buttons.Controls.Add(MakeButton(W1800Text.T("Startermeldung erstellen"), handler.CreateSubmission, true));
+                dialog.Controls.Add(grid);
+                dialog.Controls.Add(invitationBox);
+                dialog.Controls.Add(buttons);
+                invitationBox.SelectedIndex = 0;
+                W400ThemeManager.ShowDialogPrepared(dialog, this);
+            }
+        }
+
+        /// <summary>
+        /// Reads starter submissions (.wsx) sent back for this club's invitations. Only a newer revision
+        /// replaces a stored one; the counts compare it with the stored revision. Each accepted one
+        /// marks its club in the 8.0 campaign.
+        /// </summary>
+        private void ImportW1800SubmissionPackages()
+        {
+            if (readOnlyMode) { ShowExpiredNotice(); return; }
+            using (OpenFileDialog dialog = new OpenFileDialog { Filter = "W-Starteraustausch (*.wsx)|*.wsx", Multiselect = true, Title = W1800Text.T("Starterliste einlesen") })
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                W1800ExchangeStoreData store = W1800Storage.LoadExchangeStore(dataDirectory);
+                int accepted = 0, skipped = 0;
+                foreach (string path in dialog.FileNames)
+                {
+                    try
+                    {
+                        W1800StarterPackage package = W1800Storage.LoadStarterPackage(path);
+                        if (package.PackageType != "Submission") throw new InvalidDataException("Die Datei ist keine Startermeldung.");
+                        if (!store.Invitations.Any(x => x != null && x.PackageId == package.ParentPackageId)) throw new InvalidDataException("Zu dieser Startermeldung gibt es hier keine Einladung.");
+                        W1800StarterPackage existing = store.Submissions.FirstOrDefault(x => x != null && x.PackageId == package.PackageId);
+                        if (existing != null && existing.Revision >= package.Revision) { skipped++; continue; }
+                        List<W1800StarterEntry> before = existing == null ? new List<W1800StarterEntry>() : existing.Entries;
+                        int removed = package.Entries.Count(x => x.Status == "abgemeldet");
+                        int added = package.Entries.Count(x => x.Status != "abgemeldet" && !before.Any(y => y.RecordId == x.RecordId));
+                        if (existing != null) store.Submissions.Remove(existing);
+                        store.Submissions.Add(package);
+                        store.Audit.Add(new W1800ExchangeAuditRecord { Action = "Startermeldung eingelesen", PackageId = package.PackageId, ParentPackageId = package.ParentPackageId, CompetitionId = package.CompetitionId, ClubName = package.GuestClubName, Revision = package.Revision, NewRecords = added, UpdatedRecords = package.Entries.Count - added - removed, RemovedRecords = removed, SourceFile = path, Details = "SHA-256 geprüft" });
+                        UpdateW2007FromSubmission(package);
+                        accepted++;
+                    }
+                    catch (Exception ex)
+                    {
+                        skipped++;
+                        store.Audit.Add(new W1800ExchangeAuditRecord { Action = "Startermeldung abgelehnt", SourceFile = path, SkippedRecords = 1, Details = ex.Message });
+                    }
+                }
+                W1800Storage.SaveExchangeStore(dataDirectory, store);
+                if (accepted > 0) SaveData();
+                W500Localization.ShowMessage("Startermeldungen eingelesen: " + accepted + "\nÜbersprungen/abgelehnt: " + skipped, W1800Text.T("Starterliste einlesen"), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            }
+        }
         /// <summary>
         /// 4.4: an XML catalogue supplement (DisciplineCatalog) is checked by the catalogue loader itself: it is
         /// placed beside the shipped catalogues and the whole batch is reloaded; a rejected batch removes it again.
