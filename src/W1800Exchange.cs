@@ -41,13 +41,13 @@ namespace SchiesssportManagerW
         }
 
         /// <summary>
-        /// A package without an id gets a stable one, so every revision for the same competition, clubs
-        /// and parent keeps it. The file is read back and checked before it replaces the target.
+        /// A package without an id gets a stable one, so every revision keeps it: an invitation per
+        /// competition and guest club, a submission per invitation. The file is read back and checked before it replaces the target.
         /// </summary>
         internal static void SaveStarterPackage(string path, W1800StarterPackage package)
         {
             if (string.IsNullOrWhiteSpace(package.PackageId))
-                package.PackageId = StableId(new[] { "package", package.PackageType, package.CompetitionId, package.HostClubId, package.ParentPackageId, string.IsNullOrWhiteSpace(package.GuestClubId) ? (package.GuestClubName ?? "").Trim().ToLowerInvariant() : package.GuestClubId.Trim().ToLowerInvariant() });
+                package.PackageId = StableId(new[] { "package", package.PackageType, package.CompetitionId, package.HostClubId, package.ParentPackageId, package.ParentPackageId.Length > 0 ? "" : string.IsNullOrWhiteSpace(package.GuestClubId) ? (package.GuestClubName ?? "").Trim().ToLowerInvariant() : package.GuestClubId.Trim().ToLowerInvariant() });
             string payload;
             using (var writer = new Utf8StringWriter()) { new XmlSerializer(typeof(W1800StarterPackage)).Serialize(writer, package); payload = writer.ToString(); }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
@@ -222,8 +222,7 @@ namespace SchiesssportManagerW
                 dialog.Size = new System.Drawing.Size(1100, 680);
                 var scope = new InvitationScope { form = dialog, caa = this };
                 ComboBox invitationBox = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
-                invitationBox.Format += (s, e) => { var x = (W1800StarterPackage)e.ListItem; e.Value = x.CompetitionDate.ToString("dd.MM.yyyy") + " – " + x.CompetitionName + " – " + x.HostClubName + " (R" + x.Revision + ", " + W1800Text.T("Meldefrist") + " " + x.Deadline.ToString("dd.MM.yyyy") + ")"; };
-                foreach (W1800StarterPackage invitation in invitations) invitationBox.Items.Add(invitation);
+                foreach (string item in invitations.Select(x => x.CompetitionDate.ToString("dd.MM.yyyy") + " – " + x.CompetitionName + " – " + x.HostClubName + " (R" + x.Revision + ", " + W1800Text.T("Meldefrist") + " " + x.Deadline.ToString("dd.MM.yyyy") + ")")) invitationBox.Items.Add(item);
                 DataGridView grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
                 grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Selected", HeaderText = W1800Text.T("Melden"), FillWeight = 40 });
                 grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Name", HeaderText = W1800Text.T("Schütze"), ReadOnly = true });
@@ -234,7 +233,7 @@ namespace SchiesssportManagerW
                 grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Team", HeaderText = W1800Text.T("Mannschaft") });
                 Action fill = delegate
                 {
-                    scope.invitation = (W1800StarterPackage)invitationBox.SelectedItem;
+                    scope.invitation = invitations[invitationBox.SelectedIndex];
                     ((DataGridViewComboBoxColumn)grid.Columns["Discipline"]).DataSource = scope.invitation.AllowedDisciplines.ToList();
                     ((DataGridViewComboBoxColumn)grid.Columns["Class"]).DataSource = scope.invitation.AllowedClasses.ToList();
                     ((DataGridViewComboBoxColumn)grid.Columns["Start"]).DataSource = scope.invitation.AllowedStarts.ToList();
