@@ -247,6 +247,11 @@ namespace SchiesssportManagerW
             try
             {
                 XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+                // A full backup (6.3, licence move) carries the data in its checked envelope.
+                bool envelope;
+                using (XmlReader probe = XmlReader.Create(path, settings))
+                    envelope = probe.MoveToContent() == XmlNodeType.Element && probe.LocalName == "W-VOLLSICHERUNG";
+                if (envelope) return W6100DataSafety.TryLoadVerifiedFullBackup(path, out loaded, out failure);
                 using (XmlReader reader = XmlReader.Create(path, settings))
                     loaded = (AppData)new XmlSerializer(typeof(AppData)).Deserialize(reader);
                 if (loaded == null) failure = "Die Datei enthält keinen W-Datenbestand.";

@@ -93,7 +93,7 @@ namespace SchiesssportManagerW {
             EventHandler fitAfterLoad = null;
             EventHandler fitAfterShown = null;
             EventHandler visibleChanged = null;
-            DpiChangedEventHandler dpiChanged = null;
+            object dpiChanged = null;
             Action<bool> queueFinalFit = null;
             var finalFitPending = false;
             var finalFitMustCenter = false;
@@ -136,11 +136,10 @@ namespace SchiesssportManagerW {
             };
             // A DPI change only refits and clamps; it does not recenter a dialog the user may have
             // moved.
-            dpiChanged = (a, b) => queueFinalFit(false);
             form.Load += fitAfterLoad;
             form.Shown += fitAfterShown;
             form.VisibleChanged += visibleChanged;
-            form.DpiChanged += dpiChanged;
+            try { dpiChanged = AddDpiChanged(form, () => queueFinalFit(false)); } catch (TypeLoadException) { }
             try {
                 return owner == null ? form.ShowDialog() : form.ShowDialog(owner);
             } finally {
@@ -150,10 +149,20 @@ namespace SchiesssportManagerW {
                 form.Load -= fitAfterLoad;
                 form.Shown -= fitAfterShown;
                 form.VisibleChanged -= visibleChanged;
-                form.DpiChanged -= dpiChanged;
+                if (dpiChanged != null) RemoveDpiChanged(form, dpiChanged);
                 RestoreDialogOwnerFocus(owner);
             }
         }
+
+        // Apart so that a Windows Forms without DpiChanged (Mono) fails only this call.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static object AddDpiChanged(Form form, Action refit) {
+            DpiChangedEventHandler handler = (a, b) => refit();
+            form.DpiChanged += handler;
+            return handler;
+        }
+
+        private static void RemoveDpiChanged(Form form, object handler) { form.DpiChanged -= (DpiChangedEventHandler)handler; }
 
         /// <summary>
         /// When the owner is a fully transparent MainForm owned by the dashboard, the dialog is
