@@ -93,7 +93,7 @@ namespace SchiesssportManagerW {
             EventHandler fitAfterLoad = null;
             EventHandler fitAfterShown = null;
             EventHandler visibleChanged = null;
-            object dpiChanged = null;
+            Action detachDpiChanged = null;
             Action<bool> queueFinalFit = null;
             var finalFitPending = false;
             var finalFitMustCenter = false;
@@ -134,12 +134,12 @@ namespace SchiesssportManagerW {
             visibleChanged = (a, b) => {
                 if (form.Visible) queueFinalFit(true);
             };
-            // A DPI change only refits and clamps; it does not recenter a dialog the user may have
-            // moved.
             form.Load += fitAfterLoad;
             form.Shown += fitAfterShown;
             form.VisibleChanged += visibleChanged;
-            try { dpiChanged = AddDpiChanged(form, () => queueFinalFit(false)); } catch (TypeLoadException) { }
+            // A DPI change only refits and clamps; it does not recenter a dialog the user may have
+            // moved.
+            detachDpiChanged = W2309Dpi.OnChanged(form, () => queueFinalFit(false));
             try {
                 return owner == null ? form.ShowDialog() : form.ShowDialog(owner);
             } finally {
@@ -149,20 +149,10 @@ namespace SchiesssportManagerW {
                 form.Load -= fitAfterLoad;
                 form.Shown -= fitAfterShown;
                 form.VisibleChanged -= visibleChanged;
-                if (dpiChanged != null) RemoveDpiChanged(form, dpiChanged);
+                detachDpiChanged();
                 RestoreDialogOwnerFocus(owner);
             }
         }
-
-        // Apart so that a Windows Forms without DpiChanged (Mono) fails only this call.
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static object AddDpiChanged(Form form, Action refit) {
-            DpiChangedEventHandler handler = (a, b) => refit();
-            form.DpiChanged += handler;
-            return handler;
-        }
-
-        private static void RemoveDpiChanged(Form form, object handler) { form.DpiChanged -= (DpiChangedEventHandler)handler; }
 
         /// <summary>
         /// When the owner is a fully transparent MainForm owned by the dashboard, the dialog is
