@@ -8,10 +8,6 @@ using System.Text;
 using SchiesssportManagerW;
 using Xunit;
 
-// The tests share one data folder and the program's static state (demo clock, licence and network
-// files), so test classes must not run at the same time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 // J19 backup and restore, J20 data management, J32 demo licence (issue 3).
 public class Issue3Tests
 {
