@@ -52,6 +52,21 @@ public class Issue3Tests
         }
     }
 
+    // J19: a save from the main window passes the installation guard and writes a new verified
+    // data generation.
+    [Fact]
+    public void SaveWritesANewDataGeneration()
+    {
+        W1703InstalledRole.Initialize();
+        string generations = Path.Combine(DataRoot, "Generationen");
+        using (var form = new MainForm(true))
+        {
+            int before = Directory.Exists(generations) ? Directory.GetDirectories(generations).Length : 0;
+            Call(form, "SaveData");
+            Assert.True(Directory.GetDirectories(generations).Length > before);
+        }
+    }
+
     // J19 6.3 / 6.4: the W/M backup reads back to the saved data; a changed archive is refused;
     // a backup whose read-back fails leaves the earlier file as it was.
     [Fact]
