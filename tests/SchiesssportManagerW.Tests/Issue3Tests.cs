@@ -30,6 +30,14 @@ public class Issue3Tests
         catch (TargetInvocationException ex) { throw ex.InnerException; }
     }
 
+    // The main window's sync timer outlives the disposed form, and its first start queues a
+    // notification for the dashboard; both are cleared so nothing reaches later tests' dialogs.
+    private static void StopSync(MainForm form)
+    {
+        ((System.Windows.Forms.Timer)typeof(MainForm).GetField("w6100SyncTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Dispose();
+        W6100MultiUser.TakeNotifications();
+    }
+
     // Writes the stored demo state as W1703LicenseManager reads it, into both copies.
     private static void WriteDemoState(string licenseFile, DateTime firstUtc, DateTime lastUtc)
     {
@@ -61,9 +69,13 @@ public class Issue3Tests
         string generations = Path.Combine(DataRoot, "Generationen");
         using (var form = new MainForm(true))
         {
-            int before = Directory.Exists(generations) ? Directory.GetDirectories(generations).Length : 0;
-            Call(form, "SaveData");
-            Assert.True(Directory.GetDirectories(generations).Length > before);
+            try
+            {
+                int before = Directory.Exists(generations) ? Directory.GetDirectories(generations).Length : 0;
+                Call(form, "SaveData");
+                Assert.True(Directory.GetDirectories(generations).Length > before);
+            }
+            finally { StopSync(form); }
         }
     }
 
@@ -190,16 +202,27 @@ public class Issue3Tests
         });
     }
 
-    // J32: with the demo past 45 days, saving the club directory import is refused as read-only
-    // before anything is loaded or written.
+    // J32: with the demo past 45 days the main window opens read-only: its save writes no
+    // generation, and the club import commit is refused as read-only.
     [Fact]
-    public void ExpiredDemoRefusesASave()
+    public void ExpiredDemoRefusesSaves()
     {
-        string folder = TempFolder(), licenseFile = Path.Combine(folder, "lizenz-w1703.dat");
+        W1703InstalledRole.Initialize();
+        string licenseFile = Path.Combine(DataRoot, "lizenz-w1703.dat"), generations = Path.Combine(DataRoot, "Generationen");
         WithDemoState(licenseFile, delegate
         {
             WriteDemoState(licenseFile, DateTime.UtcNow.AddDays(-50), DateTime.UtcNow.AddHours(-1));
-            var refused = Assert.Throws<InvalidOperationException>(() => W2510ClubCommit.LoadSnapshot(new AppData(), folder, null));
+            using (var form = new MainForm(true))
+            {
+                try
+                {
+                    int before = Directory.Exists(generations) ? Directory.GetDirectories(generations).Length : 0;
+                    Call(form, "SaveData");
+                    Assert.Equal(before, Directory.Exists(generations) ? Directory.GetDirectories(generations).Length : 0);
+                }
+                finally { StopSync(form); }
+            }
+            var refused = Assert.Throws<InvalidOperationException>(() => W2510ClubCommit.LoadSnapshot(new AppData(), DataRoot, null));
             Assert.Equal(W2510ClubText.T("ReadOnly"), refused.Message);
         });
     }
