@@ -299,7 +299,7 @@ namespace SchiesssportManagerW
                 ? W6100NetworkRole.Client
                 : TryGetW1NetworkAuthorization(out ignoredId, out ignoredExpires, out ignoredError) && configuredRole == W6100NetworkRole.Server
                 ? W6100NetworkRole.Server
-                : W6100NetworkRole.Standalone;
+                : W6100NetworkRole.Local;
             if (configuredRole != role)
             {
                 configuredRole = role;
@@ -307,10 +307,10 @@ namespace SchiesssportManagerW
             }
             // Network roles start as Unavailable until a connection or listener is actually
             // established.
-            activeRole = configuredRole == W6100NetworkRole.Standalone
-                ? W6100NetworkRole.Standalone
+            activeRole = configuredRole == W6100NetworkRole.Local
+                ? W6100NetworkRole.Local
                 : W6100NetworkRole.Unavailable;
-            if (configuredRole == W6100NetworkRole.Standalone)
+            if (configuredRole == W6100NetworkRole.Local)
                 statusMessage = "Lokaler Einzelplatz";
             else if (configuredRole == W6100NetworkRole.Client)
             {

@@ -1,4 +1,5 @@
 using System;
+using static SchiesssportManagerW.W6320ProLicense;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;

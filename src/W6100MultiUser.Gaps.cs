@@ -1,4 +1,5 @@
 using System;
+using static SchiesssportManagerW.W6320ProLicense;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -17,15 +18,6 @@ namespace SchiesssportManagerW
             byte[] bytes = new byte[count];
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);
             return bytes;
-        }
-
-        /// <summary>
-        /// 64 uppercase hex digits, the form the anchor readers require.
-        /// </summary>
-        private static string Sha256Hex(byte[] bytes)
-        {
-            using (SHA256 sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(bytes ?? new byte[0])).Replace("-", "");
         }
 
         private static bool IsHex(string value, int length)
@@ -90,19 +82,6 @@ namespace SchiesssportManagerW
             }
             session.RequestsInWindow++;
             return session.RequestsInWindow <= MaximumRequestsPerMinute;
-        }
-
-        /// <summary>
-        /// Flush(true) pushes the data to disk before the file is renamed into place. An existing
-        /// file is never overwritten.
-        /// </summary>
-        private static void WriteBytesDurably(string path, byte[] bytes)
-        {
-            using (FileStream stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            {
-                stream.Write(bytes, 0, bytes.Length);
-                stream.Flush(true);
-            }
         }
 
         /// <summary>

@@ -3,14 +3,9 @@ using System.Collections.Generic;
 
 namespace SchiesssportManagerW
 {
-    /// <summary>
-    /// Standalone is the same value as Local (a local single workstation), so the settings files
-    /// keep writing "Mode=Local". Local stays the first name so ToString() returns "Local".
-    /// </summary>
     internal enum W6100NetworkRole
     {
-        Local = 0,
-        Standalone = Local,
+        Local,
         Server,
         Client,
         ClientConfigurationRequired,

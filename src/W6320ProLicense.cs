@@ -2789,7 +2789,7 @@ namespace SchiesssportManagerW
         /// Flush(true) pushes the data through the OS cache to disk before the file is renamed into
         /// place.
         /// </summary>
-        private static void WriteLicenseBytesDurably(string path, byte[] bytes)
+        internal static void WriteBytesDurably(string path, byte[] bytes)
         {
             using (FileStream stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
@@ -2813,7 +2813,7 @@ namespace SchiesssportManagerW
             string temporaryPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
-                WriteLicenseBytesDurably(temporaryPath, bytes);
+                WriteBytesDurably(temporaryPath, bytes);
                 if (File.Exists(path))
                     File.Replace(temporaryPath, path, null, true);
                 else
@@ -2921,7 +2921,7 @@ namespace SchiesssportManagerW
         /// <summary>
         /// A null array hashes like an empty one.
         /// </summary>
-        private static string Sha256Hex(byte[] bytes)
+        internal static string Sha256Hex(byte[] bytes)
         {
             using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
                 return BitConverter.ToString(sha.ComputeHash(bytes ?? new byte[0])).Replace("-", "");

@@ -1,4 +1,5 @@
 using System;
+using static SchiesssportManagerW.W6320ProLicense;
 using System.IO;
 using System.Web.Script.Serialization;
 using System.Net;
