@@ -93,7 +93,7 @@ namespace SchiesssportManagerW {
             EventHandler fitAfterLoad = null;
             EventHandler fitAfterShown = null;
             EventHandler visibleChanged = null;
-            DpiChangedEventHandler dpiChanged = null;
+            Action detachDpiChanged = null;
             Action<bool> queueFinalFit = null;
             var finalFitPending = false;
             var finalFitMustCenter = false;
@@ -136,11 +136,10 @@ namespace SchiesssportManagerW {
             };
             // A DPI change only refits and clamps; it does not recenter a dialog the user may have
             // moved.
-            dpiChanged = (a, b) => queueFinalFit(false);
             form.Load += fitAfterLoad;
             form.Shown += fitAfterShown;
             form.VisibleChanged += visibleChanged;
-            form.DpiChanged += dpiChanged;
+            detachDpiChanged = AttachDpiChanged(form, () => queueFinalFit(false));
             try {
                 return owner == null ? form.ShowDialog() : form.ShowDialog(owner);
             } finally {
@@ -150,9 +149,20 @@ namespace SchiesssportManagerW {
                 form.Load -= fitAfterLoad;
                 form.Shown -= fitAfterShown;
                 form.VisibleChanged -= visibleChanged;
-                form.DpiChanged -= dpiChanged;
+                detachDpiChanged();
                 RestoreDialogOwnerFocus(owner);
             }
+        }
+
+        /// <summary>Mono's Windows Forms has no DpiChanged event; there the dialog simply gets no DPI refit.</summary>
+        private static Action AttachDpiChanged(Form form, Action refit) {
+            try { return SubscribeDpiChanged(form, refit); } catch (TypeLoadException) { return () => { }; }
+        }
+
+        private static Action SubscribeDpiChanged(Form form, Action refit) {
+            DpiChangedEventHandler dpiChanged = (a, b) => refit();
+            form.DpiChanged += dpiChanged;
+            return () => form.DpiChanged -= dpiChanged;
         }
 
         /// <summary>
