@@ -33,14 +33,14 @@ namespace SchiesssportManagerW
                 if (!W6100MultiUser.RequireClientConnectionAtStartup(out error))
                     throw new W6100W2StartupBlockedException(error);
             }
-            W400ThemeManager.SetTheme(themeIndex);
-            W5210ControlNumbering.SetEnabled(true);
-            W400ThemeManager.StartWatcher();
-            RebuildLayoutAndApplyTheme();
             // Only non-client editions start their configured role here. The client connection was
             // already established above.
             if (!W1703EditionConfig.RequiresClientRole)
                 W6100MultiUser.StartConfiguredRole();
+            W400ThemeManager.SetTheme(themeIndex);
+            W5210ControlNumbering.SetEnabled(true);
+            W400ThemeManager.StartWatcher();
+            RebuildLayoutAndApplyTheme();
             UpdateNetworkHeader();
             // This one-second tick drives the header, notifications and guide banner. The banner
             // rereads licence data only once a minute unless forced.
