@@ -370,10 +370,11 @@ namespace SchiesssportManagerW
                 {
                     string[] parts = lines[i].Split(new[] { '|' });
                     Guid workstationGuid;
-                    // The GUID must be 32 hex digits ("N"), and the computer name must be 1 to 64
-                    // characters and unchanged by CleanComputerName. A duplicate key, compared
-                    // case-insensitively, rejects the whole file.
-                    if (parts.Length != 3 || !Guid.TryParseExact(parts[0], "N", out workstationGuid) ||
+                    // The GUID must be 32 hex digits ("N"), after the "browser-" prefix of a browser
+                    // login, and the computer name must be 1 to 64 characters and unchanged by
+                    // CleanComputerName. A duplicate key, compared case-insensitively, rejects the
+                    // whole file.
+                    if (parts.Length != 3 || !Guid.TryParseExact(parts[0].StartsWith("browser-", StringComparison.Ordinal) ? parts[0].Substring(8) : parts[0], "N", out workstationGuid) ||
                         !IsValidIdentifier(parts[1], 96) ||
                         parts[2].Length <= 0 || parts[2].Length > 64 ||
                         !string.Equals(parts[2], CleanComputerName(parts[2]), StringComparison.Ordinal) ||
