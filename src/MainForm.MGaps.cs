@@ -49,6 +49,21 @@ namespace SchiesssportManagerW
         }
 
         /// <summary>Runs the change and saves through the W6100 commit; false when it was not committed.</summary>
-        private bool TryCommitW6100(AppData target, Action change, string operation) { throw new NotImplementedException(); }
+        private bool TryCommitW6100(AppData target, Action change, string operation)
+        {
+            try
+            {
+                change();
+                data = W6100MultiUser.SaveAuthoritativeData(target, w6100LoadedGeneration);
+                NormalizeLoadedData(data);
+                w6100LoadedGeneration = W6100MultiUser.KnownGeneration;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                W500Localization.ShowMessage(ex.Message, operation, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                return false;
+            }
+        }
     }
 }
