@@ -9,9 +9,6 @@ using System.Web.Script.Serialization;
 using SchiesssportManagerW;
 using Xunit;
 
-// The program's network, data and licence state is static, so tests run one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 // J33-J35: W1 server, a W2 workstation's wire requests and browser access, on loopback.
 public class Issue12Tests : IDisposable
 {
