@@ -327,6 +327,9 @@ namespace SchiesssportManagerW
     public class WPMTrainingArchiveRecord
     {
         public string MemberId { get; set; }
+        public string KeyId { get; set; }
+        public string File { get; set; }
+        public DateTime RotatedUtc { get; set; }
     }
 
     public class CertificateTextRule

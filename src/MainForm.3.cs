@@ -215,7 +215,7 @@ namespace SchiesssportManagerW
                     foreach (var device in wpTrainingStore.Devices())
                     {
                         displayed.Add(device);
-                        devices.Items.Add(device.DeviceId + " · " + device.DeviceName + " · " + device.DeviceModel + " · " + device.Agent + " · " + (device.Revoked ? WPMTrainingText.T("DeviceRevoked") : WPMTrainingText.T("DeviceActive")) + " · " + device.LastSeenLocal);
+                        devices.Items.Add(device.DeviceId + " · " + device.DeviceLabel + " · " + device.MemberName + " · " + (device.Revoked ? WPMTrainingText.T("DeviceRevoked") : WPMTrainingText.T("DeviceActive")) + " · " + device.PairedUtc.ToLocalTime());
                     }
                     devices.EndUpdate();
                 });
@@ -236,11 +236,11 @@ namespace SchiesssportManagerW
                         // A result that is not Completed is reported as no devices being
                         // available.
                         try { if (!form.IsDisposed) form.BeginInvoke(new Action(delegate { hint.Text = WPMTrainingText.T("Hint"); refresh(); var completed = result.Result; if (!completed.Completed) W500Localization.ShowMessage(WPMTrainingText.T("NoDevices"), WPMTrainingText.T("Title"), MessageBoxButtons.OK, MessageBoxIcon.Information); RefreshWPMTrainingAnalysis(); RefreshViews(); })); }
-                        catch (Exception ex) { try { if (!form.IsDisposed) form.BeginInvoke(new Action(delegate { hint.Text = WPMTrainingText.T("Hint"); W500Localization.ShowMessage(ex.Message, WPMTrainingText.T("Title"), MessageBoxButtons.OK, MessageBoxIcon.Error); })); } catch (InvalidOperationException) { } }
+                        catch (Exception ex) { try { if (!form.IsDisposed) form.BeginInvoke(new Action(delegate { hint.Text = WPMTrainingText.T("Hint"); W500Localization.ShowMessage(ex.GetBaseException().Message, WPMTrainingText.T("Title"), MessageBoxButtons.OK, MessageBoxIcon.Error); })); } catch (InvalidOperationException) { } }
                     }, TaskScheduler.Current);
                 });
                 long invitationExpires = 0;
-                start.Click += delegate { runTraining(delegate { wpTrainingStore.Start(); wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, 52110, false, -1); }); };
+                start.Click += delegate { runTraining(delegate { wpTrainingStore.Start(); if (wpTrainingServer == null) wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, 52110, false, -1); }); };
                 // The server is disposed before the store is paused, in the same order as on
                 // shutdown.
                 pause.Click += delegate { runTraining(delegate { if (wpTrainingServer != null) wpTrainingServer.Dispose(); wpTrainingServer = null; wpTrainingStore.Pause(); }); };
@@ -253,7 +253,7 @@ namespace SchiesssportManagerW
                         // A member without an archive gets one rotated in before the invitation is
                         // created.
                         if (WPMTrainingArchive.Find(data, member) == null) WPMTrainingArchive.Rotate(((IList)data.WPMTrainingArchives).Cast<WPMTrainingArchiveRecord>(), member);
-                        string credentialText = wpTrainingStore.CreateInvitation(member, address.SelectedItem.ToString());
+                        string credentialText = wpTrainingStore.CreateInvitation(address.SelectedItem.ToString(), member);
                         string managedPath = null;
                         try
                         {
@@ -291,7 +291,7 @@ namespace SchiesssportManagerW
                     runTraining(delegate
                     {
                         wpTrainingStore.Revoke(device.DeviceId);
-                        wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, 52110, false, -1);
+                        if (wpTrainingServer != null) { wpTrainingServer.Dispose(); wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, 52110, false, -1); }
                     });
                 };
                 close.Click += delegate { form.Close(); };

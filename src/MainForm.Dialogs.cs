@@ -8,106 +8,6 @@ namespace SchiesssportManagerW
 {
     public partial class MainForm : Form
     {
-        private sealed class PageInfo { internal Control Control; }
-
-        // Page helpers of the flow-layout pages in MainForm.37.cs.
-        private Panel Page(string title)
-        {
-            return new FlowLayoutPanel { Text = title, Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(12) };
-        }
-
-        private Form OverviewPage(string subtitle, Panel page)
-        {
-            Form form = new Form { Text = page.Text, Size = new Size(1180, 820), MinimumSize = new Size(800, 560), StartPosition = FormStartPosition.CenterParent };
-            form.Controls.Add(page);
-            form.Controls.Add(new Label { Text = subtitle, Dock = DockStyle.Top, Height = 40, Padding = new Padding(12, 0, 12, 0), TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI", 11F, FontStyle.Bold) });
-            return form;
-        }
-
-        /// <summary>Shows the page window modeless, so the caller can fill it afterwards.</summary>
-        private void Adjust(Form form)
-        {
-            W400ThemeManager.PrepareForDisplay(form);
-            form.Show(this);
-        }
-
-        private PageInfo Info(string text)
-        {
-            return new PageInfo { Control = new Label { Text = text, AutoSize = true, MaximumSize = new Size(1100, 0), Margin = new Padding(4, 4, 4, 8) } };
-        }
-
-        private Label Label(string text)
-        {
-            return new Label { Text = text, AutoSize = true, MaximumSize = new Size(1100, 0), Margin = new Padding(4) };
-        }
-
-        private Button Button(string text, EventHandler click)
-        {
-            return MakeButton(text, click, false);
-        }
-
-        /// <summary>Text box behind a caption; the caller adds the returned box's Parent row.</summary>
-        private TextBox TextField(string label, string value, int width)
-        {
-            FlowLayoutPanel row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
-            TextBox box = new TextBox { Text = value, Width = width, AccessibleName = label };
-            row.Controls.Add(new Label { Text = label, AutoSize = true, Margin = new Padding(4, 8, 8, 4) });
-            row.Controls.Add(box);
-            return box;
-        }
-
-        private TextBox ReadOnly(string text)
-        {
-            return new TextBox { Text = text, ReadOnly = true, Multiline = true, Width = 900, Height = 64, ScrollBars = ScrollBars.Vertical };
-        }
-
-        private NumericUpDown Number(string label, decimal minimum, decimal maximum, decimal value)
-        {
-            return new NumericUpDown { Minimum = minimum, Maximum = maximum, Value = Math.Max(minimum, Math.Min(maximum, value)), Width = 120, AccessibleName = label };
-        }
-
-        private DateTimePicker Date(string label, DateTime value)
-        {
-            return new DateTimePicker { Format = DateTimePickerFormat.Short, Value = value, AccessibleName = label };
-        }
-
-        private CheckBox Check(string text, bool value)
-        {
-            return new CheckBox { Text = text, Checked = value, AutoSize = true };
-        }
-
-        private ComboBox Choice(string label, IEnumerable<string> items)
-        {
-            ComboBox combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 580, AccessibleName = label };
-            foreach (string item in items) combo.Items.Add(item);
-            if (combo.Items.Count > 0) combo.SelectedIndex = 0;
-            return combo;
-        }
-
-        private ComboBox Combo(string label, List<string> items, int selectedIndex)
-        {
-            ComboBox combo = Choice(label, items);
-            if (selectedIndex >= 0 && selectedIndex < combo.Items.Count) combo.SelectedIndex = selectedIndex;
-            return combo;
-        }
-
-        private ComboBox MemberChoice(string label)
-        {
-            ComboBox combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 580, AccessibleName = label, DisplayMember = "FullName" };
-            foreach (MemberRecord member in data.Members.Where(x => x.Active).OrderBy(x => x.LastName).ThenBy(x => x.FirstName)) combo.Items.Add(member);
-            if (combo.Items.Count > 0) combo.SelectedIndex = 0;
-            return combo;
-        }
-
-        /// <summary>Member list; unless required, item 0 is an empty entry meaning "all".</summary>
-        private ComboBox Members(string label, List<MemberRecord> members, bool required)
-        {
-            ComboBox combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 580, AccessibleName = label };
-            if (!required) combo.Items.Add("");
-            foreach (MemberRecord member in members) combo.Items.Add(member.FullName);
-            return combo;
-        }
-
         // Closure scopes of the team comparison page (ax.TransferTeam in 04-forms.cs).
         private sealed class WV2TeamPageScope { public MainForm bhu; }
 
@@ -146,20 +46,6 @@ namespace SchiesssportManagerW
         {
             throw new NotImplementedException();
         }
-    }
-
-    /// <summary>Marks a text box as the editor of a named setting.</summary>
-    internal sealed class W500ApiSettingControl
-    {
-        internal W500ApiSettingControl(string key, Control control, Func<string> read, Action<string> write)
-        {
-            Key = key; Control = control; Read = read; Write = write;
-        }
-
-        internal string Key { get; }
-        internal Control Control { get; }
-        internal Func<string> Read { get; }
-        internal Action<string> Write { get; }
     }
 
     internal static partial class W1101UiSettings

@@ -39,7 +39,16 @@ namespace SchiesssportManagerW
             RefreshParticipantViews();
         }
 
-        private byte[] WriteWPMTrainingBackupBytes() { throw new NotImplementedException(); }
+        /// <summary>Writes the training journal as it stands to AutoSicherungen and returns its bytes; null without a store.</summary>
+        private byte[] WriteWPMTrainingBackupBytes()
+        {
+            if (wpTrainingStore == null) return null;
+            byte[] journal = wpTrainingStore.ExportJournal();
+            string folder = Path.Combine(dataDirectory, "AutoSicherungen");
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "Trainingsjournal-letzter-Stand.xml"), journal);
+            return journal;
+        }
 
         /// <summary>A failed training synchronisation is shown in the training status line.</summary>
         private void ApplyWPMSyncHealthAlert(Exception error)

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using SchiesssportManagerW;
+using SchiesssportManagerW.Stubs;
+using Xunit;
+
+public class Issue11Tests
+{
+    private static List<Dictionary<string, object>> Trainings()
+    {
+        string file = Path.Combine(Path.GetDirectoryName(typeof(Issue11Tests).Assembly.Location), "data", "m-trainings.json");
+        return ((object[])TrainingSyncCrypto.Json().DeserializeObject(File.ReadAllText(file))).Cast<Dictionary<string, object>>().ToList();
+    }
+
+    private static string TempRoot()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "issue11-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        return root;
+    }
+
+    // J28: receiving released, an invitation for a member, the phone pairs and sends three
+    // sessions that land in the journal and are merged into the M data.
+    [Fact]
+    public void PhonePairsAndItsSessionsReachTheMData()
+    {
+        MemberRecord member = new MemberRecord { FirstName = "Anna", LastName = "Ziel", Active = true };
+        AppData data = new AppData();
+        data.Members.Add(member);
+        using (WPMTrainingStore store = new WPMTrainingStore(TempRoot(), "SV Test", b => (byte[])b.Clone(), b => (byte[])b.Clone()))
+        {
+            store.Start();
+            using (WPMTrainingServer server = new WPMTrainingServer(store, IPAddress.Loopback, 0, true, 0))
+            {
+                MPhone phone = new MPhone();
+                Assert.Equal("paired", phone.Pair(store.CreateInvitation("http://127.0.0.1:" + server.BoundPort, member), "Test", "shooter-1", "Anna Ziel")["status"]);
+                Dictionary<string, object> reply = phone.Send(Trainings());
+                Assert.Equal("committed", reply["status"]);
+            }
+            store.ApplyAnalysis(data);
+        }
+        Assert.Equal(3, data.MobileSessions.Count(x => x.MemberId == member.Id && x.TrainingSyncDeviceId != null));
+        Assert.Equal(3, data.MobileSessions.Count(WV2AnalysisCore.Active));
+    }
+
+    // Commit rules: a session committed twice is stored once; a conflicting revision, a demo
+    // session and a revoked device are refused.
+    [Fact]
+    public void ReceptionRefusesDuplicatesConflictsDemoDataAndRevokedDevices()
+    {
+        MemberRecord member = new MemberRecord { FirstName = "Ben", LastName = "Ziel", Active = true };
+        using (WPMTrainingStore store = new WPMTrainingStore(TempRoot(), "SV Test", b => (byte[])b.Clone(), b => (byte[])b.Clone()))
+        {
+            store.Start();
+            using (WPMTrainingServer server = new WPMTrainingServer(store, IPAddress.Loopback, 0, true, 0))
+            {
+                MPhone phone = new MPhone();
+                phone.Pair(store.CreateInvitation("http://127.0.0.1:" + server.BoundPort, member), "Test", "shooter-2", "");
+                List<Dictionary<string, object>> trainings = Trainings();
+                phone.Send(trainings.Take(1));
+                Dictionary<string, object> again = phone.Send(trainings.Take(1));
+                Assert.Equal("duplicate", ((Dictionary<string, object>)((object[])again["receipts"])[0])["status"]);
+                Assert.Equal(1, store.CurrentCount);
+
+                trainings[0]["Total"] = 399;
+                Assert.Equal("revision-conflict", phone.Send(trainings.Take(1))["code"]);
+
+                trainings[1]["SessionSnapshot"] = TrainingSyncCrypto.Object("type", "training", "isDemo", true);
+                Assert.Equal("Demodaten werden nicht übertragen.", phone.Send(trainings.Skip(1).Take(1))["error"]);
+
+                store.Revoke(phone.DeviceId);
+                Assert.Equal("unauthorized", phone.Send(trainings.Skip(2))["code"]);
+                Assert.Equal(1, store.CurrentCount);
+            }
+        }
+    }
+}
