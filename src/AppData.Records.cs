@@ -10,17 +10,6 @@ namespace SchiesssportManagerW
         public string Category { get; set; }
         // Members flagged here are left out of the WLAN training invitation list.
         public bool DeleteManaged { get; set; }
-        public List<string> Registrations { get; set; } = new List<string>();
-        [XmlIgnore] public List<string> Clubs { get { return string.IsNullOrWhiteSpace(Club) ? new List<string>() : new List<string> { Club.Trim() }; } }
-    }
-
-    /// <summary>A sport entry of a member for a competition (e.g. a team registration).</summary>
-    [Serializable]
-    public class EntrySportRecord
-    {
-        public string Member { get; set; }
-        public string Name { get; set; }
-        public string Competition { get; set; }
     }
 
     [Serializable]

@@ -27,7 +27,6 @@ namespace SchiesssportManagerW
         public List<InvitationCampaignRecord> InvitationCampaigns { get; set; } = new List<InvitationCampaignRecord>();
         public List<DemoGroupRecord> DemoGroups { get; set; } = new List<DemoGroupRecord>();
         public List<CompetitionEventRecord> CompetitionEvents { get; set; } = new List<CompetitionEventRecord>();
-        public List<EntrySportRecord> Entries { get; set; } = new List<EntrySportRecord>();
         public List<WPMTrainingArchiveRecord> WPMTrainingArchives { get; set; } = new List<WPMTrainingArchiveRecord>();
         public StandSettings Settings { get; set; } = StandSettings.CreateDefaults();
         public WPWorkflowState WPWorkflow { get; set; }

@@ -58,6 +58,17 @@ namespace SchiesssportManagerW
         }
 
         /// <summary>Runs the change and saves through the W6100 commit; false when it was not committed.</summary>
-        private bool TryCommitW6100(AppData target, Action change, string operation) { throw new NotImplementedException(); }
+        private bool TryCommitW6100(AppData target, Action change, string operation)
+        {
+            if (readOnlyMode || !ReferenceEquals(target, data)) return false;
+            change();
+            try { SaveData(); }
+            catch (Exception error) when (IsW6100GenerationConflict(error))
+            {
+                W500Localization.ShowMessage(operation + "\r\n" + error.Message);
+                return false;
+            }
+            return true;
+        }
     }
 }

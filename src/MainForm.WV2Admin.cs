@@ -116,7 +116,7 @@ namespace SchiesssportManagerW
                         List<string> lines=new List<string>{ string.Join(";",new[]{ "Schütze","Disziplin","Waffengattung","Einheiten","Durchschnitt","Bestwert","Letzter Wert","Datum","Vergleichsprofil" }) };
                         lines.AddRange(visibleRows.Select(r=>string.Join(";",new[]{ r.Member,r.DisciplineCode,r.WeaponType,r.Units.ToString(),r.Average.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Best.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Last.ToString(System.Globalization.CultureInfo.CurrentCulture),r.LastDate.ToString("dd.MM.yyyy"),r.ProfileLabel}.Select(WV2Csv))));
                         WV2AnalysisCore.WriteTextAtomic(dialog.FileName,string.Join(Environment.NewLine,lines));
-                        W500Localization.ShowMessage(WV2Text.T("CsvSaved"));
+                        W500Localization.ShowMessage(WV2Text.Format("CsvSaved"));
                     }
                 };
                 if(teams)
@@ -141,7 +141,7 @@ namespace SchiesssportManagerW
                             if(WV2AnalysisCore.MissingPersonIdsBySelectedOrExistingTeams(teamStore,activeDraft,selected).Count>0) { W500Localization.ShowMessage("Alle Schützen einer betroffenen Mannschaft müssen geladen und ausgewählt sein. Bitte Zeitraum prüfen."); return; }
                             if(!TryCommitW6100(data, delegate
                             {
-                                WV2TeamDraft saved=WV2AnalysisCore.SaveDraft(activeDraft,teamName.Text.Trim(),teamSize.Value==0?Math.Max(1,selected.Count):(int)teamSize.Value,selected,competition.SelectedIndex>=0 && competition.SelectedIndex<competitions.Count ? competitions[competition.SelectedIndex] : null);
+                                WV2TeamDraft saved=WV2AnalysisCore.SaveDraft(teamStore,activeDraft,teamName.Text.Trim(),teamSize.Value==0?Math.Max(1,selected.Count):(int)teamSize.Value,selected,competition.SelectedIndex>=0 && competition.SelectedIndex<competitions.Count ? competitions[competition.SelectedIndex] : null);
                                 WV2AnalysisCore.SaveTeams(dataDirectory,teamStore);
                                 activeDraft=saved;
                                 if(saved.TargetCompetitionId.Length>0 && selected.Count>=(int)countedScores.Value)
@@ -162,7 +162,7 @@ namespace SchiesssportManagerW
                     };
                     assign.Enabled=!readOnlyMode && !W6100MultiUser.ClientModeSelected; assign.Click+=delegate
                     {
-                        if(competition.SelectedIndex<0 || competition.SelectedIndex>=competitions.Count) { W500Localization.ShowMessage(WPWorkflowText.T("Noice")); return; }
+                        if(competition.SelectedIndex<0 || competition.SelectedIndex>=competitions.Count) { W500Localization.ShowMessage(WPWorkflowText.T("Der Zielwettkampf fehlt.")); return; }
                         try
                         {
                             CompetitionRecord target=competitions[competition.SelectedIndex];
@@ -171,20 +171,22 @@ namespace SchiesssportManagerW
                             if(!TryCommitW6100(data, delegate
                             {
                                 List<string> selectedIds=selected.Select(x=>x.MemberId).ToList();
-                                WV2TeamDraft saved=WV2AnalysisCore.SaveDraft(activeDraft,teamName.Text.Trim(),teamSize.Value==0?Math.Max(1,selected.Count):(int)teamSize.Value,selected,target);
+                                WV2TeamDraft saved=WV2AnalysisCore.SaveDraft(teamStore,activeDraft,teamName.Text.Trim(),teamSize.Value==0?Math.Max(1,selected.Count):(int)teamSize.Value,selected,target);
                                 WV2AnalysisCore.SaveTeams(dataDirectory,teamStore);
                                 activeDraft=saved;
                                 requireTeamRule();
+                                saved.CountedScores=(int)countedScores.Value;saved.RuleDescription=teamRule.Text;WV2AnalysisCore.Handoff(data,saved);
                                 string file=System.IO.Path.Combine(dataDirectory,"Ausschreibungen",RecordFileName.Clean(target.Id+"-"+target.Name)+".xml");
                                 WPRegistrationStore store=WPRegistrationCore.Load(file);
                                 foreach(string id in selectedIds)
                                 {
                                     if(store.Requests.Any(x=>string.Equals(x.PersonId,id,StringComparison.OrdinalIgnoreCase))) continue;
                                     MemberRecord person=data.Members.FirstOrDefault(x=>string.Equals(x.Id,id,StringComparison.OrdinalIgnoreCase));if(person==null) continue;
-                                    string club=(person.Clubs!=null?string.Join(";",person.Clubs):"")+" "+string.Join(";",person.Registrations??new List<string>());
-                                    EntrySportRecord entry=data.Entries.FirstOrDefault(x=>string.Equals(x.Member,id,StringComparison.OrdinalIgnoreCase) && (string.Equals(x.Name,"Mannschaft",StringComparison.OrdinalIgnoreCase)||string.Equals(x.Name,"Mannschaftsmeldung",StringComparison.OrdinalIgnoreCase))&&Guid.TryParse(x.Competition??"",out Guid x_id)&&Guid.TryParse(target.Id,out Guid t_id)&&x_id==t_id);if(entry==null) continue;
+                                    List<string> clubs=data.Memberships.Where(x=>x!=null && x.Active && WV2AnalysisCore.Same(x.MemberId,id)).Select(x=>x.OrganizationName).DefaultIfEmpty(person.Club??"").ToList();
+                                    string club=string.Join(";",clubs)+" "+string.Join(";",data.StartRegistrations.Where(x=>x!=null && WV2AnalysisCore.Same(x.MemberId,id)).Select(x=>x.GuestClub));
+                                    StartRegistration entry=data.StartRegistrations.FirstOrDefault(x=>string.Equals(x.MemberId,id,StringComparison.OrdinalIgnoreCase) && string.Equals(x.Team,saved.Name,StringComparison.OrdinalIgnoreCase)&&Guid.TryParse(x.CompetitionId??"",out Guid x_id)&&Guid.TryParse(target.Id,out Guid t_id)&&x_id==t_id);if(entry==null) continue;
                                     WPRegistrationCore.Upsert(store,new WPRegistrationRequest{PersonId=person.Id,Entry=entry,ClubOrRajon=(club.IndexOf("Rajon",StringComparison.OrdinalIgnoreCase)>=0?
-                                        ("Rajon "+person.Clubs.First().Replace("Rajon","").Trim()):person.Clubs.First()),DecisionNote=WPWorkflowText.T("Registration_DecisionNote")});
+                                        ("Rajon "+clubs.First().Replace("Rajon","").Trim()):clubs.First()),DecisionNote=WPWorkflowText.T("Registration_DecisionNote")});
                                 }
                                 WPRegistrationCore.ReplaceTeam(store,saved);
                                 WPRegistrationCore.Save(file,store);

@@ -27,43 +27,40 @@ namespace SchiesssportManagerW
             return Compare(data, Sessions(data, selection.From, selection.To, selection.DisciplineCode, selection.WeaponType, selection.MemberId, selection.TrainingOnly));
         }
 
-        /// <summary>Read-only result grid; with teams a leading "Selected" check box column.</summary>
-        internal static DataGridView Grid(bool teams)
+        /// <summary>Member ids of the best team of one comparison profile: the profile with most shooters, best averages first.</summary>
+        internal static List<string> SelectBestTeamRows(List<WV2PerformanceRow> rows, int teamSize)
         {
-            DataGridView grid = new DataGridView { Name = "WV2AnalysisGrid", Width = 940, Height = 360, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false };
-            if (teams) grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "Selected", HeaderText = WV2Text.T("Auswahl"), FillWeight = 45 });
-            string[] names = { "Schütze", "Disziplin", "Waffengattung", "Einheiten", "Durchschnitt", "Bestwert", "Letzter Wert", "Datum", "Vergleichsprofil" };
-            for (int i = 0; i < names.Length; i++) { int c = grid.Columns.Add("V" + i, WV2Text.T(names[i])); grid.Columns[c].ReadOnly = true; }
-            return grid;
+            if (teamSize <= 0) throw new InvalidOperationException(WPWorkflowText.T("Mannschaftsgröße und gewertete Leistungen ausdrücklich festlegen."));
+            List<WV2PerformanceRow> best = rows.Where(x => x != null && x.Units >= teamSize).GroupBy(x => x.ProfileKey, StringComparer.Ordinal).Select(g => g.OrderBy(x => Lower(x.Direction) ? x.Average : -x.Average).ToList()).Where(g => g.Select(x => x.MemberId).Distinct(StringComparer.OrdinalIgnoreCase).Count() >= teamSize).OrderByDescending(g => g.Count).FirstOrDefault();
+            if (best == null) throw new InvalidOperationException("Für diese Mannschaftsgröße liegen nicht genug Schützen mit gleichem Vergleichsprofil vor.");
+            return best.Select(x => x.MemberId).Distinct(StringComparer.OrdinalIgnoreCase).Take(teamSize).ToList();
         }
 
-        /// <summary>One line of two labelled controls.</summary>
-        internal static Control Row(string firstLabel, Control first, string secondLabel, Control second)
+        /// <summary>Members of the edited team that are not among the selected rows.</summary>
+        internal static List<string> MissingPersonIdsBySelectedOrExistingTeams(WV2TeamStore store, WV2TeamDraft draft, List<WV2PerformanceRow> selected)
         {
-            FlowLayoutPanel row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Tag = "NO_NUMBER" };
-            row.Controls.Add(new Label { Text = firstLabel, AutoSize = true, Margin = new Padding(4, 8, 4, 4) });
-            row.Controls.Add(first);
-            row.Controls.Add(new Label { Text = secondLabel, AutoSize = true, Margin = new Padding(12, 8, 4, 4) });
-            row.Controls.Add(second);
-            return row;
+            if (draft == null) return new List<string>();
+            return draft.MemberIds.Where(id => !selected.Any(x => x != null && Same(x.MemberId, id))).ToList();
         }
 
-        /// <summary>Selects the competition with that id; false when the list holds none.</summary>
-        internal static bool TrySelectById(ComboBox box, string id)
+        /// <summary>Updates the draft (a new one joins the store) from the selected rows, all of one comparison profile.</summary>
+        internal static WV2TeamDraft SaveDraft(WV2TeamStore store, WV2TeamDraft draft, string name, int teamSize, List<WV2PerformanceRow> selected, CompetitionRecord target)
         {
-            for (int i = 0; i < box.Items.Count; i++)
-            {
-                CompetitionRecord c = box.Items[i] as CompetitionRecord;
-                if (c != null && !string.IsNullOrEmpty(id) && Same(c.Id, id)) { box.SelectedIndex = i; return true; }
-            }
-            return false;
+            if (string.IsNullOrWhiteSpace(name)) throw new InvalidOperationException("Der Mannschaftsname fehlt.");
+            if (selected.Count == 0) throw new InvalidOperationException("Es sind keine Schützen ausgewählt.");
+            if (selected.Select(x => x.ProfileKey).Distinct(StringComparer.Ordinal).Count() > 1) throw new InvalidOperationException("Nur gleiche Vergleichsprofile auswählen.");
+            if (draft == null) { draft = new WV2TeamDraft(); store.Drafts.Add(draft); }
+            // Profile order: federation, discipline code, name, key, id, revision, rule version, weapon type, distance, ...
+            string[] profile = selected[0].ProfileKey.Split(new[] { " | " }, StringSplitOptions.None);
+            draft.Name = name; draft.TeamSize = teamSize; draft.Profile = selected[0].ProfileKey;
+            draft.Federation = profile[0]; draft.DisciplineCode = profile[1]; draft.WeaponType = profile[7]; draft.Distance = profile[8];
+            draft.MemberIds = selected.Select(x => x.MemberId).ToList(); draft.Rows = selected.ToList();
+            draft.CompetitionId = target == null ? "" : target.Id;
+            draft.TargetCompetitionLabel = target == null ? "" : target.ToString();
+            draft.TargetCompetitionFile = target == null ? "" : Path.Combine(W1703DataSeparation.DataRoot(W400Edition.DataSubfolder), "Ausschreibungen", string.Concat((target.Id + "-" + target.Name).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim() + ".xml");
+            draft.ModifiedUtc = DateTime.UtcNow;
+            return draft;
         }
-
-        internal static List<string> SelectBestTeamRows(List<WV2PerformanceRow> rows, int teamSize) { throw new NotImplementedException(); }
-
-        internal static List<string> MissingPersonIdsBySelectedOrExistingTeams(WV2TeamStore store, WV2TeamDraft draft, List<WV2PerformanceRow> selected) { throw new NotImplementedException(); }
-
-        internal static WV2TeamDraft SaveDraft(WV2TeamDraft draft, string name, int teamSize, List<WV2PerformanceRow> selected, CompetitionRecord target) { throw new NotImplementedException(); }
 
         /// <summary>Writes UTF-8 text with BOM through a temp file; the old file is kept as .bak.</summary>
         internal static void WriteTextAtomic(string path, string text)
@@ -111,7 +108,7 @@ namespace SchiesssportManagerW
     public sealed class WPRegistrationRequest
     {
         public string PersonId { get; set; }
-        public EntrySportRecord Entry { get; set; }
+        public StartRegistration Entry { get; set; }
         public string ClubOrRajon { get; set; }
         public string DecisionNote { get; set; }
     }
@@ -152,6 +149,13 @@ namespace SchiesssportManagerW
             store.Requests.Add(request);
         }
 
-        internal static void ReplaceTeam(WPRegistrationStore store, WV2TeamDraft draft) { throw new NotImplementedException(); }
+        /// <summary>The team's requests become exactly its members' requests; counted scores follow the draft when set.</summary>
+        internal static void ReplaceTeam(WPRegistrationStore store, WV2TeamDraft draft)
+        {
+            store.Requests.RemoveAll(x => x != null && x.Entry != null && WV2AnalysisCore.Same(x.Entry.Team, draft.Name) && !draft.MemberIds.Any(id => WV2AnalysisCore.Same(id, x.PersonId)));
+            foreach (string id in draft.MemberIds.Where(id => !store.Requests.Any(x => x != null && WV2AnalysisCore.Same(x.PersonId, id))))
+                store.Requests.Add(new WPRegistrationRequest { PersonId = id, Entry = new StartRegistration { MemberId = id, CompetitionId = draft.CompetitionId, DisciplineCode = draft.DisciplineCode, Team = draft.Name }, DecisionNote = "" });
+            if (draft.CountedScores > 0) store.CountedScoreCount = draft.CountedScores;
+        }
     }
 }

@@ -76,7 +76,7 @@ namespace SchiesssportManagerW
         /// lookup and the fallback.
         /// </summary>
         internal static string T(string text) { string[] versions; return Words.TryGetValue(text ?? "", out versions) ? versions[Math.Max(0, Math.Min(7, W500Localization.CurrentIndex))] : W500Localization.ProgramText(text ?? ""); }
-        static readonly Dictionary<string, string> Formats = new Dictionary<string, string> { {"NoResults","Keine Leistungen im Zeitraum {0} bis {1}."}, {"AnalysisDetails","{0} Zeilen · Ø {1} · gewichteter Ø {2} · Ø Bestwert {3} · {4} Einheiten"}, {"TeamAssigned","{0} Schützen wurden an „{1}“ übergeben."} };
+        static readonly Dictionary<string, string> Formats = new Dictionary<string, string> { {"NoResults","Keine Leistungen im Zeitraum {0} bis {1}."}, {"AnalysisDetails","{0} Zeilen · Ø {1} · gewichteter Ø {2} · Ø Bestwert {3} · {4} Einheiten"}, {"TeamAssigned","{0} Schützen wurden an „{1}“ übergeben."}, {"CsvSaved","Die CSV-Datei wurde gespeichert."} };
         internal static string Format(string key, params object[] args) { string text; return string.Format(System.Globalization.CultureInfo.CurrentCulture, T(Formats.TryGetValue(key, out text) ? text : key), args); }
     }
 }

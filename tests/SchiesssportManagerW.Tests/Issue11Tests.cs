@@ -77,4 +77,53 @@ public class Issue11Tests
             }
         }
     }
+
+    private static AppData TeamData(out CompetitionRecord target)
+    {
+        AppData data = new AppData();
+        target = new CompetitionRecord { Id = Guid.NewGuid().ToString("N"), Name = "Pokal", DisciplineCode = "1.10", WeaponType = "Luftgewehr", Distance = "10 m" };
+        data.Competitions.Add(target);
+        decimal total = 370;
+        foreach (string name in new[] { "Erste", "Zweite", "Dritte" })
+        {
+            MemberRecord member = new MemberRecord { FirstName = "Anna", LastName = name, Active = true };
+            data.Members.Add(member);
+            foreach (string date in new[] { "2026-10-01", "2026-10-15" })
+                data.MobileSessions.Add(new MobileSessionRecord { Id = Guid.NewGuid().ToString("N"), MemberId = member.Id, Type = "training", Date = date, DisciplineCode = "1.10", WeaponType = "Luftgewehr", Distance = "10 m", ScoreUnit = "Ringe", ScoreDirection = "higher", ShotCount = 40, MaxScore = 400, Total = total++ });
+        }
+        return data;
+    }
+
+    // J29: the best two of one profile are drafted, saved to Mannschaften.xml and handed over:
+    // their start registrations appear in the target competition under the team's name.
+    [Fact]
+    public void BestTeamOfTwoIsDraftedSavedAndHandedOver()
+    {
+        CompetitionRecord target;
+        AppData data = TeamData(out target);
+        List<WV2PerformanceRow> rows = WV2AnalysisCore.BuildRows(new WV2AnalysisSelection { From = new DateTime(2026, 9, 1), To = new DateTime(2026, 12, 31) }, data);
+        List<string> best = WV2AnalysisCore.SelectBestTeamRows(rows, 2);
+        Assert.Equal(new[] { data.Members[2].Id, data.Members[1].Id }, best);
+        WV2TeamStore store = new WV2TeamStore();
+        WV2TeamDraft draft = WV2AnalysisCore.SaveDraft(store, null, "Mannschaft 1", 2, rows.Where(x => best.Contains(x.MemberId)).ToList(), target);
+        string root = TempRoot();
+        WV2AnalysisCore.SaveTeams(root, store);
+        Assert.Single(WV2AnalysisCore.LoadTeams(root).Drafts);
+        draft.CountedScores = 2; draft.RuleDescription = "Summe";
+        Assert.Equal(2, WV2AnalysisCore.Handoff(data, draft));
+        Assert.Equal(best.OrderBy(x => x), data.StartRegistrations.Where(x => x.CompetitionId == target.Id && x.Team == "Mannschaft 1").Select(x => x.MemberId).OrderBy(x => x));
+    }
+
+    // A team without its size and counted scores set is refused and nothing is registered.
+    [Fact]
+    public void TeamWithoutSizeAndCountedScoresIsRefused()
+    {
+        CompetitionRecord target;
+        AppData data = TeamData(out target);
+        List<WV2PerformanceRow> rows = WV2AnalysisCore.BuildRows(new WV2AnalysisSelection { From = new DateTime(2026, 9, 1), To = new DateTime(2026, 12, 31) }, data);
+        WV2TeamDraft draft = WV2AnalysisCore.SaveDraft(new WV2TeamStore(), null, "Mannschaft 2", 2, rows.Take(2).ToList(), target);
+        draft.RuleDescription = "Summe";
+        Assert.Throws<InvalidOperationException>(() => WV2AnalysisCore.Handoff(data, draft));
+        Assert.Empty(data.StartRegistrations);
+    }
 }
