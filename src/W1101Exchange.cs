@@ -99,7 +99,24 @@ namespace SchiesssportManagerW
 
     internal static class W1101Performance
     {
-        internal static List<W1101PerformanceSample> Build(AppData data, string memberId, DateTime from, DateTime to, string type) { throw new NotImplementedException(); }
+        /// <summary>The member's valid sessions in the period (both ends inclusive), of one type unless type is empty; external competitions only when the member includes them.</summary>
+        internal static List<W1101PerformanceSample> Build(AppData data, string memberId, DateTime from, DateTime to, string type)
+        {
+            MemberRecord member = data.Members.FirstOrDefault(x => x != null && string.Equals(x.Id, memberId, StringComparison.OrdinalIgnoreCase));
+            bool external = member != null && member.ExternalResultsInOverallStatistics == true;
+            List<W1101PerformanceSample> result = new List<W1101PerformanceSample>();
+            foreach (MobileSessionRecord s in (data.MobileSessions ?? new List<MobileSessionRecord>()).Where(x => x != null && string.Equals(x.MemberId, memberId, StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(x.WithdrawnAt) && !x.IsInvalid && !x.VoidByReferee))
+            {
+                DateTime date;
+                if (!TryDate(s.Date, out date) || date.Date < from.Date || date.Date > to.Date) continue;
+                if ((type ?? "").Length > 0 && TypeKey(s.Type) != type) continue;
+                if (!external && !string.IsNullOrWhiteSpace(s.ExternalCompetitionId)) continue;
+                string discipline = (s.DisciplineCode + " " + s.DisciplineName).Trim();
+                string source = string.IsNullOrWhiteSpace(s.ExternalCompetitionId) ? (s.SourceSystem ?? "") : "extern";
+                result.Add(new W1101PerformanceSample { Date = date.Date, Type = TypeKey(s.Type), Discipline = discipline, RuleVersion = s.RuleVersion ?? "", RuleKey = discipline + "|" + (s.RuleVersion ?? "") + "|" + source, Source = source, ScoreUnit = s.ScoreUnit ?? "", DerivedMetricsAvailable = s.DerivedMetricsAvailable, Total = s.Total, Maximum = s.MaxScore, Percent = s.MaxScore > 0m ? Math.Round(s.Total / s.MaxScore * 100m, 2) : (decimal?)null });
+            }
+            return result.OrderBy(x => x.Date).ToList();
+        }
 
         /// <summary>Session type as compared in lists: trimmed, lower case ("training", "wettkampf", "meisterschaft").</summary>
         internal static string TypeKey(string type) { return (type ?? "").Trim().ToLowerInvariant(); }
@@ -188,9 +205,34 @@ namespace SchiesssportManagerW
 
     public partial class MainForm
     {
-        private void W1101PrintGrid(DataGridView grid, string title) { throw new NotImplementedException(); }
+        private static IEnumerable<string[]> W1101GridLines(DataGridView grid)
+        {
+            yield return grid.Columns.Cast<DataGridViewColumn>().Select(c => c.HeaderText).ToArray();
+            foreach (DataGridViewRow row in grid.Rows) yield return row.Cells.Cast<DataGridViewCell>().Select(c => Convert.ToString(c.Value, CultureInfo.CurrentCulture)).ToArray();
+        }
 
-        private void W1101ExportGridCsv(DataGridView grid) { throw new NotImplementedException(); }
+        /// <summary>Writes the grid as a PDF report the user can print.</summary>
+        private void W1101PrintGrid(DataGridView grid, string title)
+        {
+            using (SaveFileDialog dialog = new SaveFileDialog { Filter = "PDF (*.pdf)|*.pdf", FileName = "W-Leistung-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".pdf", OverwritePrompt = true })
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                try { W1101ReportWriter.WritePdf(dialog.FileName, (W6320DemoOutput.IsDemo ? "DEMO | " : "") + title, W1101ReportWriter.Paginate(W1101GridLines(grid).Select(x => string.Join(" | ", x)))); }
+                catch (Exception ex) { W500Localization.ShowMessage(ex.Message); }
+            }
+        }
+
+        private void W1101ExportGridCsv(DataGridView grid)
+        {
+            using (SaveFileDialog dialog = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = "W-Leistung-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".csv", OverwritePrompt = true })
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                List<string[]> lines = W1101GridLines(grid).ToList();
+                if (W6320DemoOutput.IsDemo) lines[0][0] = "DEMO | " + lines[0][0];
+                try { WV2AnalysisCore.WriteTextAtomic(dialog.FileName, string.Join(Environment.NewLine, lines.Select(x => string.Join(";", x.Select(W2510FormatsCore.SafeCsv))))); }
+                catch (Exception ex) { W500Localization.ShowMessage(ex.Message); }
+            }
+        }
 
         /// <summary>Saves the data after a named safety backup.</summary>
         private void SaveData(string backupName) { throw new NotImplementedException(); }

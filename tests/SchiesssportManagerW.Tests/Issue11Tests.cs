@@ -126,4 +126,28 @@ public class Issue11Tests
         Assert.Throws<InvalidOperationException>(() => WV2AnalysisCore.Handoff(data, draft));
         Assert.Empty(data.StartRegistrations);
     }
+
+    // J30: the personal development takes the member's sessions of the chosen type and period.
+    [Fact]
+    public void PersonalDevelopmentTakesTheMembersSessionsOfTypeAndPeriod()
+    {
+        CompetitionRecord target;
+        AppData data = TeamData(out target);
+        data.MobileSessions[1].Type = "wettkampf";
+        List<W1101PerformanceSample> samples = W1101Performance.Build(data, data.Members[0].Id, new DateTime(2026, 10, 1), new DateTime(2026, 10, 14), "training");
+        Assert.Single(samples);
+        Assert.Equal(92.5m, samples[0].Percent);
+        Assert.Equal(2, W1101Performance.Build(data, data.Members[0].Id, new DateTime(2026, 9, 1), new DateTime(2026, 10, 31), "").Count);
+    }
+
+    // Comparison periods: presets are whole months before today's month; a reversed free range is
+    // swapped and compared with the same number of days before it.
+    [Fact]
+    public void DevelopmentPeriodsResolvePresetsAndAReversedFreeRange()
+    {
+        DateTime today = new DateTime(2026, 5, 15);
+        Assert.Equal(new[] { new DateTime(2026, 4, 1), new DateTime(2026, 4, 30), new DateTime(2026, 3, 1), new DateTime(2026, 3, 31) }, WDevelopmentPeriods.Resolve(0, today, today, today));
+        Assert.Equal(new[] { new DateTime(2026, 2, 1), new DateTime(2026, 4, 30), new DateTime(2025, 11, 1), new DateTime(2026, 1, 31) }, WDevelopmentPeriods.Resolve(1, today, today, today));
+        Assert.Equal(new[] { new DateTime(2026, 3, 11), new DateTime(2026, 3, 20), new DateTime(2026, 3, 1), new DateTime(2026, 3, 10) }, WDevelopmentPeriods.Resolve(WDevelopmentPeriods.CustomIndex, today, new DateTime(2026, 3, 20, 18, 0, 0), new DateTime(2026, 3, 11)));
+    }
 }
