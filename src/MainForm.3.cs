@@ -297,6 +297,7 @@ namespace SchiesssportManagerW
                 close.Click += delegate { form.Close(); };
                 using (var systemTimer = new System.Windows.Forms.Timer { Interval = 2000 })
                 {
+                    systemTimer.Tick += delegate { if (displayed.Count != wpTrainingStore.Devices().Count) refresh(); if (invitationExpires > 0 && DateTime.UtcNow.Ticks >= invitationExpires) { credentials.Clear(); copy.Enabled = false; invitationExpires = 0; } };
                     form.Controls.Add(panel); form.CancelButton = close; refresh(); systemTimer.Start();
                     try
                     {

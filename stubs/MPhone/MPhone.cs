@@ -16,7 +16,7 @@ namespace SchiesssportManagerW.Stubs
         /// <summary>Pairs with the invitation; afterwards DeviceKey holds the device key.</summary>
         internal Dictionary<string, object> Pair(string invitationLine, string deviceLabel, string shooterId, string shooterName)
         {
-            Dictionary<string, object> invitation = TrainingSyncCrypto.Parse(invitationLine.Trim());
+            Dictionary<string, object> invitation = TrainingSyncCrypto.Parse(invitationLine.Split('\n').First(x => x.TrimStart().StartsWith("{", StringComparison.Ordinal)).Trim());
             Address = TrainingSyncCrypto.Text(invitation, "address"); ServerId = TrainingSyncCrypto.Text(invitation, "serverId");
             DeviceId = DeviceId ?? Guid.NewGuid().ToString("N");
             byte[] secret = TrainingSyncCrypto.Unhex(TrainingSyncCrypto.Text(invitation, "secret"));
