@@ -31,7 +31,7 @@ namespace SchiesssportManagerW
         internal static List<string> SelectBestTeamRows(List<WV2PerformanceRow> rows, int teamSize)
         {
             if (teamSize <= 0) throw new InvalidOperationException(WPWorkflowText.T("Mannschaftsgröße und gewertete Leistungen ausdrücklich festlegen."));
-            List<WV2PerformanceRow> best = rows.Where(x => x != null && x.Units >= teamSize).GroupBy(x => x.ProfileKey, StringComparer.Ordinal).Select(g => g.OrderBy(x => Lower(x.Direction) ? x.Average : -x.Average).ToList()).Where(g => g.Select(x => x.MemberId).Distinct(StringComparer.OrdinalIgnoreCase).Count() >= teamSize).OrderByDescending(g => g.Count).FirstOrDefault();
+            List<WV2PerformanceRow> best = rows.Where(x => x != null && x.Count >= teamSize).GroupBy(x => x.Profile, StringComparer.Ordinal).Select(g => g.OrderBy(x => Lower(x.Direction) ? x.Average : -x.Average).ToList()).Where(g => g.Select(x => x.MemberId).Distinct(StringComparer.OrdinalIgnoreCase).Count() >= teamSize).OrderByDescending(g => g.Count).FirstOrDefault();
             if (best == null) throw new InvalidOperationException("Für diese Mannschaftsgröße liegen nicht genug Schützen mit gleichem Vergleichsprofil vor.");
             return best.Select(x => x.MemberId).Distinct(StringComparer.OrdinalIgnoreCase).Take(teamSize).ToList();
         }
@@ -48,11 +48,11 @@ namespace SchiesssportManagerW
         {
             if (string.IsNullOrWhiteSpace(name)) throw new InvalidOperationException("Der Mannschaftsname fehlt.");
             if (selected.Count == 0) throw new InvalidOperationException("Es sind keine Schützen ausgewählt.");
-            if (selected.Select(x => x.ProfileKey).Distinct(StringComparer.Ordinal).Count() > 1) throw new InvalidOperationException("Nur gleiche Vergleichsprofile auswählen.");
+            if (selected.Select(x => x.Profile).Distinct(StringComparer.Ordinal).Count() > 1) throw new InvalidOperationException("Nur gleiche Vergleichsprofile auswählen.");
             if (draft == null) { draft = new WV2TeamDraft(); store.Drafts.Add(draft); }
             // Profile order: federation, discipline code, name, key, id, revision, rule version, weapon type, distance, ...
-            string[] profile = selected[0].ProfileKey.Split(new[] { " | " }, StringSplitOptions.None);
-            draft.Name = name; draft.TeamSize = teamSize; draft.Profile = selected[0].ProfileKey;
+            string[] profile = selected[0].Profile.Split(new[] { " | " }, StringSplitOptions.None);
+            draft.Name = name; draft.TeamSize = teamSize; draft.Profile = selected[0].Profile;
             draft.Federation = profile[0]; draft.DisciplineCode = profile[1]; draft.WeaponType = profile[7]; draft.Distance = profile[8];
             draft.MemberIds = selected.Select(x => x.MemberId).ToList(); draft.Rows = selected.ToList();
             draft.CompetitionId = target == null ? "" : target.Id;
@@ -75,33 +75,11 @@ namespace SchiesssportManagerW
         }
     }
 
-    public sealed partial class WV2PerformanceRow
-    {
-        public string Member { get { return Shooter; } }
-        public string DisciplineCode { get { return Discipline; } }
-        public string WeaponType { get { return Weapon; } }
-        public int Units { get { return Count; } }
-        public System.DateTime LastDate { get { return Latest; } }
-        public string ProfileKey { get { return Profile; } }
-        public string ProfileLabel { get { return Profile; } }
-    }
-
     public sealed partial class WV2TeamDraft
     {
         public List<WV2PerformanceRow> Rows { get; set; } = new List<WV2PerformanceRow>();
         public string TargetCompetitionLabel { get; set; }
         public string TargetCompetitionFile { get; set; }
-        [XmlIgnore] public string TargetCompetitionId { get { return CompetitionId ?? ""; } set { CompetitionId = value; } }
-    }
-
-    public partial class MainForm
-    {
-        private sealed partial class WV2FilterState
-        {
-            internal string DisciplineCode { get { return Discipline; } set { Discipline = value; } }
-            internal string WeaponType { get { return Weapon; } set { Weapon = value; } }
-            internal string MemberId { get { return Member; } set { Member = value; } }
-        }
     }
 
     /// <summary>Entry request of one person for a competition.</summary>
