@@ -186,7 +186,7 @@ namespace SchiesssportManagerW
                                     string club=string.Join(";",clubs)+" "+string.Join(";",data.StartRegistrations.Where(x=>x!=null && WV2AnalysisCore.Same(x.MemberId,id)).Select(x=>x.GuestClub));
                                     StartRegistration entry=data.StartRegistrations.FirstOrDefault(x=>string.Equals(x.MemberId,id,StringComparison.OrdinalIgnoreCase) && string.Equals(x.Team,saved.Name,StringComparison.OrdinalIgnoreCase)&&Guid.TryParse(x.CompetitionId??"",out Guid x_id)&&Guid.TryParse(target.Id,out Guid t_id)&&x_id==t_id);if(entry==null) continue;
                                     WPRegistrationCore.Upsert(store,new WPRegistrationRequest{PersonId=person.Id,Entry=entry,ClubOrRajon=(club.IndexOf("Rajon",StringComparison.OrdinalIgnoreCase)>=0?
-                                        ("Rajon "+clubs.First().Replace("Rajon","").Trim()):clubs.First()),DecisionNote=WPWorkflowText.T("Registration_DecisionNote")});
+                                        ("Rajon "+clubs.First().Replace("Rajon","").Trim()):clubs.First()),DecisionNote=WPWorkflowText.T("Mannschaftsmeldung aus der M-Analyse")});
                                 }
                                 WPRegistrationCore.ReplaceTeam(store,saved);
                                 WPRegistrationCore.Save(file,store);
