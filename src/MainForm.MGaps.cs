@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
 
 namespace SchiesssportManagerW
 {
@@ -16,20 +15,6 @@ namespace SchiesssportManagerW
                 char[] invalid = Path.GetInvalidFileNameChars();
                 return new string((value ?? "").Select(c => Array.IndexOf(invalid, c) >= 0 ? '_' : c).ToArray()).Trim();
             }
-        }
-
-        /// <summary>Invitation addresses of the training reception: http://address:52110 for every private IPv4 address that is up.</summary>
-        private List<string> WPTrainingAddresses()
-        {
-            List<string> result = new List<string>();
-            foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces().Where(x => x.OperationalStatus == OperationalStatus.Up))
-                foreach (UnicastIPAddressInformation unicast in nic.GetIPProperties().UnicastAddresses)
-                    if (WPMTrainingServer.PrivateAddress(unicast.Address, false))
-                    {
-                        string value = "http://" + unicast.Address + ":" + WPMTrainingServer.Port;
-                        if (!result.Contains(value)) result.Add(value);
-                    }
-            return result;
         }
 
         /// <summary>Shows changed data in the competition list and the participant views.</summary>
