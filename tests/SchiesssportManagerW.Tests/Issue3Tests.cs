@@ -237,6 +237,9 @@ public class Issue3Tests
         W6320ActivationImportResult result = W6320Activation.ImportFile(wliz);
         Assert.False(result.Success);
         Assert.False(string.IsNullOrWhiteSpace(result.Message));
+        W6320LicenseState state; string reason;
+        Assert.False(W6320ProLicense.TryParseAndVerify(File.ReadAllText(wliz), out state, out reason));
+        Assert.Equal("Die Lizenzkennung der W-Freischaltdatei ist ungültig.", reason);
         Assert.False(W6320Activation.IsFullVersion);
         Assert.True(W6320DemoOutput.IsDemo);
 
