@@ -161,7 +161,6 @@ namespace SchiesssportManagerW
         public string DisciplineId { get; set; }
         public string DisciplineCode { get; set; }
         public string DisciplineName { get; set; }
-        public string CurrentDisciplineName { get; set; }
         public int DisciplineRevision { get; set; }
         public string LocalDisciplineKey { get; set; }
         public string Federation { get; set; }
@@ -177,7 +176,6 @@ namespace SchiesssportManagerW
         public string MemberNumberSnapshot { get; set; }
         public int ShotCount { get; set; }
         public decimal Total { get; set; }
-        public decimal FinalScore { get; set; }
         public decimal MaxScore { get; set; }
         public decimal Percent { get; set; }
         public decimal AveragePerShot { get; set; }
@@ -186,7 +184,6 @@ namespace SchiesssportManagerW
         public bool IsInvalid { get; set; }
         public bool VoidByReferee { get; set; }
         public string ProofOfOrigin { get; set; }
-        public int RevisionSequence { get; set; }
         public int MobileVersionMajor { get; set; }
         public int MobileVersionMinor { get; set; }
         public int MobileVersionRevision { get; set; }

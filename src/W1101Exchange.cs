@@ -34,34 +34,192 @@ namespace SchiesssportManagerW
             return new[] { "zurueckgezogen", "zurückgezogen", "withdrawn", "gelöscht", "geloescht", "deleted" }.Any(x => string.Equals(x, (recordStatus ?? "").Trim(), StringComparison.OrdinalIgnoreCase));
         }
 
-        internal static bool IsExtended(SmxJsonNode root) { throw new NotImplementedException(); }
+        /// <summary>A package of the M1970 extension: records carry an immutable SessionSnapshot.</summary>
+        internal static bool IsExtended(SmxJsonNode root) { return Text(root, "Extension") == "M1970"; }
 
-        internal static List<W1101ExchangePreview> Preview(SmxJsonNode root, IEnumerable<MobileSessionRecord> sessions) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Compares every incoming record with the stored session of the same UUID. The content
+        /// checksum is taken over the snapshot (extended) or the whole record (plain SMX).
+        /// </summary>
+        internal static List<W1101ExchangePreview> Preview(SmxJsonNode root, IEnumerable<MobileSessionRecord> sessions)
+        {
+            bool extended = IsExtended(root);
+            List<W1101ExchangePreview> result = new List<W1101ExchangePreview>();
+            foreach (SmxJsonNode record in root.Get("Records").ArrayItems)
+            {
+                string id = Text(record, "Id");
+                MobileSessionRecord existing = id == "" ? null : sessions.FirstOrDefault(x => x != null && (x.Id == id || (x.OriginSystem == "M" && x.OriginRecordId == id)));
+                SmxJsonNode snapshot = extended ? record.Get("SessionSnapshot") : null;
+                string hash = Hash(Canonical(snapshot ?? record));
+                W1101ExchangePreview item = new W1101ExchangePreview { Incoming = record, Existing = existing, CanApplyIncoming = true, LocalDisciplineKey = existing == null ? "" : existing.LocalDisciplineKey, ExternalCompetitionId = existing == null ? "" : existing.ExternalCompetitionId, RuleChecksum = snapshot == null ? "" : Hash(Canonical(snapshot.Get("ruleSnapshot"))) };
+                string changed = W1101Text.T(IsWithdrawn(Text(record, "RecordStatus")) ? "StatusWithdrawn" : "StatusChanged");
+                bool localChange = existing != null && !string.IsNullOrEmpty(existing.ImportedContentChecksum) && existing.ContentChecksum != existing.ImportedContentChecksum;
+                if (existing == null) { item.Status = IsWithdrawn(Text(record, "RecordStatus")) ? changed : W1101Text.T("StatusNew"); item.Apply = true; }
+                else if (!extended && !string.IsNullOrEmpty(existing.SessionSnapshotJson)) { item.Status = W1101Text.T("StatusConflict"); item.Reason = W1101Text.T("LegacyConflict"); item.Conflict = true; item.CanApplyIncoming = false; }
+                else if (hash == existing.ContentChecksum) item.Status = W1101Text.T("StatusUnchanged");
+                else if (localChange && hash != existing.ImportedContentChecksum) { item.Status = W1101Text.T("StatusConflict"); item.Reason = W1101Text.T("ParallelChanges"); item.Conflict = true; }
+                else if (Math.Max(1, record.Get("Revision") == null ? 0 : record.Get("Revision").AsInt()) > existing.Revision) { item.Status = changed; item.Apply = true; }
+                else item.Status = W1101Text.T("StatusOlder");
+                result.Add(item);
+            }
+            return result;
+        }
 
         /// <summary>Only an explicit "M-Stand" takes the incoming record, and only where it may be applied.</summary>
         internal static bool ShouldApply(W1101ExchangePreview item, string decision) { return item.CanApplyIncoming && decision == "M-Stand"; }
 
-        internal static MemberRecord ResolveMember(IEnumerable<MemberRecord> members, SmxJsonNode sender, IEnumerable<MobileSessionRecord> sessions) { throw new NotImplementedException(); }
-
+        /// <summary>
+        /// The member this sender belongs to: by its M shooter id, by a member created under that
+        /// id, by sessions imported from it, then by user code. Never by name.
+        /// </summary>
+        internal static MemberRecord ResolveMember(IEnumerable<MemberRecord> members, SmxJsonNode sender, IEnumerable<MobileSessionRecord> sessions)
+        {
+            string shooterId = Text(sender, "Id"), userCode = Text(sender, "UserCode");
+            List<MemberRecord> list = (members ?? new MemberRecord[0]).Where(x => x != null).ToList();
+            MemberRecord member = shooterId == "" ? null : list.FirstOrDefault(x => x.MExchangeShooterId == shooterId) ?? list.FirstOrDefault(x => string.Equals(x.Id, shooterId, StringComparison.OrdinalIgnoreCase));
+            if (member == null && shooterId != "")
+            {
+                string memberId = (sessions ?? new MobileSessionRecord[0]).Where(x => x != null && x.ExchangeShooterId == shooterId).Select(x => x.MemberId).FirstOrDefault(x => !string.IsNullOrEmpty(x));
+                if (memberId != null) member = list.FirstOrDefault(x => string.Equals(x.Id, memberId, StringComparison.OrdinalIgnoreCase));
+            }
+            return member ?? (userCode == "" ? null : list.FirstOrDefault(x => x.UserCode == userCode));
+        }
         internal static void ValidateMembershipOwner(string ownerMemberId, string memberId)
         {
             if (!string.IsNullOrEmpty(ownerMemberId) && !string.Equals(ownerMemberId, memberId, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Die Mitgliedschaft gehört zu einem anderen Schützen. Der Import wurde abgebrochen.");
         }
 
-        internal static void Capture(MobileSessionRecord target, SmxJsonNode source, SmxJsonNode package) { throw new NotImplementedException(); }
+        /// <summary>Takes over what FillMobileSession leaves: origin, event, snapshot and the checksums of this import.</summary>
+        internal static void Capture(MobileSessionRecord target, SmxJsonNode source, SmxJsonNode package)
+        {
+            SmxJsonNode snapshot = IsExtended(package) ? source.Get("SessionSnapshot") : null;
+            if (snapshot != null && snapshot.Kind != SmxJsonKind.Object) snapshot = null;
+            target.ExchangeShooterId = target.OriginShooterId = Text(package.Get("Sender"), "Id");
+            target.OriginSystem = "M"; target.OriginRecordId = Text(source, "Id"); target.SmxExportId = Text(package, "PackageId");
+            string checksum = Text(package, "Checksum");
+            target.ProofOfOrigin = checksum.Length < 16 ? "" : "SHA-256 " + checksum.Substring(0, 16);
+            int[] version = (Text(package, "AppVersion") + ".0.0.0").Split('.').Take(3).Select(x => { int v; return int.TryParse(x, NumberStyles.None, CultureInfo.InvariantCulture, out v) ? v : 0; }).ToArray();
+            target.MobileVersionMajor = version[0]; target.MobileVersionMinor = version[1]; target.MobileVersionRevision = version[2];
+            target.IsInvalid = Flag(source, "IsInvalid"); target.VoidByReferee = Flag(source, "VoidByReferee");
+            target.EventName = Text(source, "EventName"); target.EventLocation = Text(source, "EventLocation"); target.EventOrganizer = Text(source, "EventOrganizer");
+            target.Placement = Text(source, "Placement"); target.ParticipantCount = Text(source, "ParticipantCount");
+            target.SessionSnapshotJson = snapshot == null ? "" : snapshot.ToCompactJson(false);
+            if (snapshot != null) ApplySnapshot(target, snapshot);
+            target.ContentChecksum = target.ImportedContentChecksum = Hash(Canonical(snapshot ?? source));
+            target.ImportedRevision = target.Revision;
+        }
 
-        internal static void ApplySnapshot(MobileSessionRecord session, SmxJsonNode snapshot) { throw new NotImplementedException(); }
+        /// <summary>Sets the session's event, note, status and result fields from its snapshot.</summary>
+        internal static void ApplySnapshot(MobileSessionRecord session, SmxJsonNode snapshot)
+        {
+            session.EventName = Text(snapshot, "eventName"); session.EventLocation = Text(snapshot, "eventLocation"); session.EventOrganizer = Text(snapshot, "eventOrganizer");
+            session.ChampionshipLevel = Text(snapshot, "championshipLevel"); session.Placement = Text(snapshot, "placement"); session.ParticipantCount = Text(snapshot, "participantCount");
+            session.Note = Text(snapshot, "note");
+            if (Text(snapshot, "recordStatus") != "") session.RecordStatus = Text(snapshot, "recordStatus");
+            if (Text(snapshot, "inputMode") != "") session.InputMode = Text(snapshot, "inputMode");
+            SmxJsonNode values = snapshot.Get("shotValues");
+            if (session.InputMode == "total" && snapshot.Get("totalScore") != null) { session.Total = snapshot.Get("totalScore").AsDecimal(); session.ShotSeries = new List<MobileShotSeries>(); }
+            else if (values != null && values.Kind == SmxJsonKind.Array)
+            {
+                session.ShotSeries = values.ArrayItems.Select((row, i) => new MobileShotSeries { Number = i + 1, Values = row.Kind == SmxJsonKind.Array ? row.ArrayItems.Select(x => x.AsDecimal()).ToList() : new List<decimal>() }).ToList();
+                session.Total = session.ShotSeries.Sum(x => x.Total); session.ShotCount = session.ShotSeries.Sum(x => x.Values.Count);
+            }
+            SmxJsonNode rule = snapshot.Get("ruleSnapshot");
+            if (rule != null && rule.Get("maximumScore") != null) session.MaxScore = rule.Get("maximumScore").AsDecimal();
+            if (session.MaxScore > 0) session.Percent = Math.Round(session.Total * 100M / session.MaxScore, 2);
+        }
 
-        internal static void ValidateSnapshot(SmxJsonNode snapshot) { throw new NotImplementedException(); }
+        /// <summary>Refuses a snapshot that a new revision may not hold.</summary>
+        internal static void ValidateSnapshot(SmxJsonNode snapshot)
+        {
+            if (snapshot == null || snapshot.Kind != SmxJsonKind.Object || snapshot.Get("ruleSnapshot") == null || snapshot.Get("ruleSnapshot").Kind != SmxJsonKind.Object)
+                throw new InvalidDataException(W1101Text.T("ExtendedRequired"));
+            string status = Text(snapshot, "recordStatus");
+            if (status != "" && status != "aktiv" && !IsWithdrawn(status)) throw new InvalidDataException("Unbekannter Datensatzstatus: " + status);
+            decimal maximum = snapshot.Get("ruleSnapshot").Get("maximumScore") == null ? 0M : snapshot.Get("ruleSnapshot").Get("maximumScore").AsDecimal();
+            decimal total = snapshot.Get("totalScore") == null ? 0M : snapshot.Get("totalScore").AsDecimal();
+            if (Text(snapshot, "inputMode") == "total" && (total < 0 || (maximum > 0 && total > maximum)))
+                throw new InvalidDataException("Das Gesamtergebnis liegt außerhalb von 0 bis " + maximum.ToString("G29", CultureInfo.InvariantCulture) + ".");
+            int place, count;
+            if (int.TryParse(Text(snapshot, "placement"), NumberStyles.None, CultureInfo.InvariantCulture, out place) && int.TryParse(Text(snapshot, "participantCount"), NumberStyles.None, CultureInfo.InvariantCulture, out count) && (place < 1 || place > count))
+                throw new InvalidDataException("Die Platzierung muss zwischen 1 und der Teilnehmerzahl liegen.");
+        }
 
-        internal static void SetCorrectedTotal(SmxJsonNode snapshot, string total) { throw new NotImplementedException(); }
+        /// <summary>Replaces the shot values by an explicitly confirmed total.</summary>
+        internal static void SetCorrectedTotal(SmxJsonNode snapshot, string total)
+        {
+            decimal value;
+            if (!decimal.TryParse((total ?? "").Trim(), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out value)) throw new InvalidDataException("Das Gesamtergebnis muss eine Zahl sein, z. B. 385.4.");
+            snapshot.Set("inputMode", SmxJsonNode.String("total"));
+            snapshot.Set("totalScore", SmxJsonNode.Number(value));
+            snapshot.Set("shotValues", new SmxJsonNode(SmxJsonKind.Array));
+        }
 
-        internal static string SemanticRuleChecksum(SmxJsonNode snapshot) { throw new NotImplementedException(); }
+        /// <summary>Checksum of the rule parameters only, so a new rule label alone keeps a confirmed mapping.</summary>
+        internal static string SemanticRuleChecksum(SmxJsonNode snapshot)
+        {
+            SmxJsonNode rule = snapshot == null ? null : snapshot.Get("ruleSnapshot");
+            SmxJsonNode semantic = new SmxJsonNode(SmxJsonKind.Object);
+            foreach (string key in new[] { "serien", "schuesseProSerie", "maxProSchuss", "maximumScore", "distance", "stance", "caliber", "timeRule" })
+                semantic.Set(key, rule == null ? null : rule.Get(key));
+            return Hash(Canonical(semantic));
+        }
 
-        internal static SmxJsonNode CreateReturn(IEnumerable<MobileSessionRecord> sessions, string packageId, DateTime createdUtc) { throw new NotImplementedException(); }
+        /// <summary>A personal return package for the one M shooter the sessions came from, with its SHA-256.</summary>
+        internal static SmxJsonNode CreateReturn(IEnumerable<MobileSessionRecord> sessions, string packageId, DateTime createdUtc)
+        {
+            List<MobileSessionRecord> list = (sessions ?? new MobileSessionRecord[0]).Where(x => x != null).ToList();
+            if (list.Count == 0) throw new InvalidDataException(W1101Text.T("SelectRows"));
+            List<string> recipients = list.Select(x => x.ExchangeShooterId ?? "").Distinct(StringComparer.Ordinal).ToList();
+            if (recipients.Count != 1) throw new InvalidDataException(W1101Text.T("ChooseShooter"));
+            if (recipients[0] == "") throw new InvalidDataException(W1101Text.T("ImportMIdentityFirst"));
+            SmxJsonNode root = Node("Format", "SCHIESSSPORT-MANAGER-EXCHANGE", "FormatVersion", "1.0", "SchemaVersion", 9, "SourceSystem", "W", "Extension", "M1970", "PackageId", packageId, "CreatedAt", createdUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture), "ReleaseLevel", "full");
+            root.Set("Recipient", Node("Id", recipients[0], "Name", list[0].SenderName, "UserCode", list[0].UserCode));
+            SmxJsonNode records = new SmxJsonNode(SmxJsonKind.Array);
+            foreach (MobileSessionRecord m in list)
+            {
+                SmxJsonNode record = Node("Id", m.OriginSystem == "M" && !string.IsNullOrEmpty(m.OriginRecordId) ? m.OriginRecordId : m.Id, "Revision", m.Revision, "SourceSystem", m.SourceSystem, "OriginSystem", m.OriginSystem, "Type", m.Type, "InputMode", m.InputMode, "ScoreUnit", m.ScoreUnit, "ScoreDirection", m.ScoreDirection,
+                    "Date", m.Date, "StartTime", m.StartTime, "EndTime", m.EndTime, "DisciplineId", m.DisciplineId, "DisciplineCode", m.DisciplineCode, "DisciplineName", m.DisciplineName, "Federation", m.Federation, "WeaponType", m.WeaponType, "RuleVersion", m.RuleVersion,
+                    "ShotCount", m.ShotCount, "Total", m.Total, "MaxScore", m.MaxScore, "Percent", m.Percent, "Distance", m.Distance, "Position", m.Position, "Caliber", m.Caliber, "TimeRule", m.TimeRule,
+                    "ChampionshipLevel", m.ChampionshipLevel, "EventName", m.EventName, "EventLocation", m.EventLocation, "EventOrganizer", m.EventOrganizer, "Placement", m.Placement, "ParticipantCount", m.ParticipantCount, "Note", m.Note,
+                    "RecordStatus", m.RecordStatus, "WithdrawnAt", m.WithdrawnAt, "ModifiedAt", m.ModifiedAt.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture), "ContentChecksum", m.ContentChecksum);
+                SmxJsonNode values = new SmxJsonNode(SmxJsonKind.Array);
+                foreach (MobileShotSeries series in m.ShotSeries ?? new List<MobileShotSeries>())
+                {
+                    SmxJsonNode row = new SmxJsonNode(SmxJsonKind.Array);
+                    foreach (decimal v in series.Values) row.ArrayItems.Add(SmxJsonNode.Number(v));
+                    values.ArrayItems.Add(row);
+                }
+                record.Set("ShotValues", values);
+                record.Set("SessionSnapshot", string.IsNullOrEmpty(m.SessionSnapshotJson) ? null : SmxJsonParser.Parse(m.SessionSnapshotJson));
+                records.ArrayItems.Add(record);
+            }
+            root.Set("Records", records);
+            List<string> dates = list.Select(x => x.Date ?? "").Where(x => x != "").OrderBy(x => x, StringComparer.Ordinal).ToList();
+            root.Set("Summary", Node("RecordCount", list.Count, "FirstDate", dates.FirstOrDefault() ?? "", "LastDate", dates.LastOrDefault() ?? "", "TotalShots", list.Sum(x => x.ShotCount)));
+            root.Set("ChecksumAlgorithm", SmxJsonNode.String("SHA-256"));
+            root.Set("Checksum", SmxJsonNode.String(Hash(root.ToCompactJson(true))));
+            return root;
+        }
 
         internal static MobileSessionRecord PrepareNativeReturn(CompetitionRecord competition, ParticipantResult participant, MemberRecord recipientMember, string recipient, MobileSessionRecord existing, DateTime createdUtc, int place, int participantCount) { throw new NotImplementedException(); }
+
+        private static string Text(SmxJsonNode node, string name) { SmxJsonNode x = node == null ? null : node.Get(name); return x == null ? "" : x.AsString(); }
+
+        private static bool Flag(SmxJsonNode node, string name) { SmxJsonNode x = node == null ? null : node.Get(name); return x != null && x.AsBool(); }
+
+        /// <summary>An object node from name/value pairs: strings, ints and decimals.</summary>
+        private static SmxJsonNode Node(params object[] pairs)
+        {
+            SmxJsonNode node = new SmxJsonNode(SmxJsonKind.Object);
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                object v = pairs[i + 1];
+                node.Set((string)pairs[i], v is int ? SmxJsonNode.Number((int)v) : v is decimal ? SmxJsonNode.Number((decimal)v) : SmxJsonNode.String((string)v ?? ""));
+            }
+            return node;
+        }
 
         internal static void Set(SmxJsonNode node, string name, SmxJsonNode value) { node.Set(name, value); }
 
@@ -192,7 +350,13 @@ namespace SchiesssportManagerW
 
         private void W1101ExportGridCsv(DataGridView grid) { throw new NotImplementedException(); }
 
-        /// <summary>Saves the data after a named safety backup.</summary>
-        private void SaveData(string backupName) { throw new NotImplementedException(); }
+        /// <summary>Saves the data after a named safety backup (W and M data as a verified ZIP in Import-Sicherungen).</summary>
+        private void SaveData(string backupName)
+        {
+            string folder = Path.Combine(dataDirectory, "Import-Sicherungen");
+            Directory.CreateDirectory(folder);
+            WV2BackupCore.Create(data, dataDirectory, Path.Combine(folder, backupName));
+            SaveData();
+        }
     }
 }
