@@ -158,6 +158,9 @@ namespace SchiesssportManagerW
     internal static class W2520InstallationGuard
     {
         /// <summary>Throws when this installation may not write data or start a receiver.</summary>
-        internal static void Check() { throw new NotImplementedException(); }
+        internal static void Check()
+        {
+            if (W1101LicenseMove.IsDeactivated) throw new InvalidOperationException(W1101LicenseWords.Inactive);
+        }
     }
 }

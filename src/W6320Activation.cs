@@ -626,8 +626,50 @@ namespace SchiesssportManagerW
 {
     public partial class MainForm
     {
-        private void ShowW1101ClientSetup() { throw new NotImplementedException(); }
-        private void ShowW1101LegacyLicenseMove(System.Windows.Forms.IWin32Window owner) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Sets this W1 demo up as W2 for the next start: open input is saved, a full backup is
+        /// written and checked, then the role file W-ROLLE.ini names W2.
+        /// </summary>
+        private void ShowW1101ClientSetup()
+        {
+            string title = W1101RoleSetupWords.ConfirmTitle;
+            if (!W1703InstalledRole.IsW1 || W6320Activation.IsFullVersion || W1101LicenseMove.IsDeactivated)
+            { MessageBox.Show(this, W1101RoleSetupWords.Blocked, title, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            if (MessageBox.Show(this, W1101RoleSetupWords.Hint, title, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            if (File.Exists(Path.Combine(baseDirectory, "ROLLE", W1703InstalledRole.RoleFileName)) || File.Exists(Path.Combine(baseDirectory, W1703InstalledRole.RoleFileName)))
+            { MessageBox.Show(this, W1101RoleSetupWords.ExistingAssignment, title, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            try
+            {
+                SaveData();
+                string backup = W6100DataSafety.CreateVerifiedMergedSnapshot(data, Path.Combine(dataDirectory, "Datenrettung"), "W-VOR-W2-EINRICHTUNG");
+                string recorded = File.ReadAllText(backup + ".sha256.txt").Split(' ')[0];
+                string actual;
+                using (var sha = System.Security.Cryptography.SHA256.Create())
+                using (var stream = File.OpenRead(backup))
+                    actual = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+                AppData verified; string error;
+                if (!string.Equals(recorded, actual, StringComparison.OrdinalIgnoreCase) || !W6100DataSafety.TryLoadVerifiedFullBackup(backup, out verified, out error))
+                    throw new InvalidDataException();
+            }
+            catch { MessageBox.Show(this, W1101RoleSetupWords.BackupFailed, title, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            if (MessageBox.Show(this, W1101RoleSetupWords.Confirm, title, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+            string roleFile = Path.Combine(W1101Installation.ProductRoot, "ROLLE", W1703InstalledRole.RoleFileName);
+            Directory.CreateDirectory(Path.GetDirectoryName(roleFile));
+            File.WriteAllText(roleFile, "FORMAT=FENRIDOR-W-ROLLE-1\r\nROLLE=W2\r\n", new UTF8Encoding(false));
+            W1101RoleSetup.RoleChangePending = true;
+            MessageBox.Show(this, W1101RoleSetupWords.PendingMessage, title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        /// <summary>
+        /// The move with deactivation needs an active full version; this edition keeps no move
+        /// state, so it reports the licence state instead.
+        /// </summary>
+        private void ShowW1101LegacyLicenseMove(System.Windows.Forms.IWin32Window owner)
+        {
+            string text = W1101LicenseMove.IsDeactivated ? W1130GuideWords.T("MoveHelp") : W1130ActivationGuide.LicenseCenterStatusText();
+            MessageBox.Show(owner, text, W1101LicenseWords.Move, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
     }
     internal static class W2300AutoUpdateUi
     {
