@@ -68,8 +68,13 @@ public class Issue10Tests
             Dialogs.Controls(form).OfType<ComboBox>().First().SelectedIndex = 0;
             return Dialogs.Click(form, "Zuordnung bestätigen");
         }
-        form.DialogResult = Dialogs.Controls(form).OfType<Button>().Any(b => b.DialogResult == DialogResult.Yes) ? DialogResult.Yes : DialogResult.OK;
-        return true;
+        return Answer(form, "Yes");
+    }
+
+    /// <summary>Clicks the message box button Yes, No or Cancel when it has one, else OK.</summary>
+    private static bool Answer(Form form, string choice)
+    {
+        return Dialogs.Click(form, choice) || Dialogs.Click(form, "OK");
     }
 
     // J26: two M packages (three sessions of two shooters) are imported, shown in 5.2, and a
@@ -85,7 +90,7 @@ public class Issue10Tests
             Assert.False(dialogs.Seen.Any(x => x.Contains("fehlgeschlagen")), string.Join("\n", dialogs.Seen));
             AppData data = Field<AppData>(form, "data");
             List<MobileSessionRecord> sessions = data.MobileSessions.Where(x => x.ExchangeShooterId == "m-anna-berger" || x.ExchangeShooterId == "m-ben-krause").ToList();
-            Assert.Equal(3, sessions.Count);
+            Assert.True(sessions.Count == 3, string.Join("\n", dialogs.Seen));
             MobileSessionRecord championship = sessions.Single(x => x.Type == "meisterschaft");
             Assert.Equal("Kreismeisterschaft Luftgewehr", championship.EventName);
             Assert.False(string.IsNullOrEmpty(championship.ExternalCompetitionId));
