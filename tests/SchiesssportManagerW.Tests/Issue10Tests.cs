@@ -32,13 +32,12 @@ public class Issue10Tests
         {
             timer.Tick += delegate
             {
-                foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && !done.Contains(f)).ToList())
-                {
-                    FieldInfo body = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-                    string text = form.Text + " | " + (body != null ? body.GetValue(form) : string.Join(" ", Controls(form).OfType<Label>().Select(l => l.Text)));
-                    if (!answer(form, text)) continue;
-                    done.Add(form); Seen.Add(text);
-                }
+                Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
+                if (form == null || done.Contains(form)) return;
+                FieldInfo body = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                string text = form.Text + " | " + (body != null ? body.GetValue(form) : string.Join(" ", Controls(form).OfType<Label>().Select(l => l.Text)));
+                if (!answer(form, text)) return;
+                done.Add(form); Seen.Add(text);
             };
             timer.Start();
         }
@@ -52,7 +51,7 @@ public class Issue10Tests
         {
             Button button = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == text);
             if (button == null) return false;
-            button.PerformClick();
+            form.BeginInvoke(new Action(button.PerformClick));
             return true;
         }
 
@@ -106,6 +105,133 @@ public class Issue10Tests
             Assert.Equal(3, data.MobileSessions.Count(x => x.ExchangeShooterId == "m-anna-berger" || x.ExchangeShooterId == "m-ben-krause"));
             Assert.Equal(0, data.ImportLogs.Last().NewRecords + data.ImportLogs.Last().UpdatedRecords);
             Assert.Equal(logs + 1, data.ImportLogs.Count);
+        }
+    }
+
+    /// <summary>A copy of a test package with changes, sealed again with its SHA-256 unless told not to.</summary>
+    private static string Package(string name, Action<SmxJsonNode> change, bool seal = true)
+    {
+        SmxJsonNode root = SmxJsonParser.Parse(File.ReadAllText(Data(name)));
+        change(root);
+        if (seal) root.Set("Checksum", SmxJsonNode.String(W1101Exchange.Hash(root.ToCompactJson(true))));
+        string path = Path.Combine(Path.GetTempPath(), "issue10-" + Guid.NewGuid().ToString("N") + ".smx");
+        File.WriteAllText(path, root.ToCompactJson(false));
+        return path;
+    }
+
+    private static string Import(MainForm form, string path)
+    {
+        string error = null;
+        Call(form, "ImportMobileSmx", path, null, new Action<Exception>(ex => error = ex.Message));
+        return error;
+    }
+
+    // Refused before anything changes: a checksum that does not match, another format, another schema.
+    [Fact]
+    public void SmxImportRefusesBadChecksumForeignFormatAndSchema()
+    {
+        using (MainForm form = new MainForm())
+        using (new Dialogs(Accept))
+        {
+            AppData data = Field<AppData>(form, "data");
+            int sessions = data.MobileSessions.Count;
+            Assert.Contains("Die SHA-256-Prüfsumme stimmt nicht", Import(form, Package("m-ben.smx", r => r.Get("Records").ArrayItems[0].Set("Total", SmxJsonNode.Number(399)), false)));
+            Assert.Equal("Unbekanntes Austauschformat.", Import(form, Package("m-ben.smx", r => r.Set("Format", SmxJsonNode.String("OTHER-EXCHANGE")))));
+            Assert.Contains("Schema 9", Import(form, Package("m-ben.smx", r => r.Set("SchemaVersion", SmxJsonNode.Number(10)))));
+            Assert.Equal(sessions, data.MobileSessions.Count);
+        }
+    }
+
+    // A W correction makes a new revision; a later M revision of the same record is then a
+    // conflict that must be decided, and left undecided it stops the import.
+    [Fact]
+    public void CorrectionMakesRevisionAndUndecidedConflictStopsImport()
+    {
+        using (MainForm form = new MainForm())
+        {
+            AppData data = Field<AppData>(form, "data");
+            using (new Dialogs(Accept)) Import(form, Package("m-anna.smx", r => { }));
+            MobileSessionRecord championship = data.MobileSessions.Single(x => x.OriginRecordId == "rec-anna-km-1");
+            int revision = championship.Revision;
+            using (new Dialogs((f, text) =>
+            {
+                if (!text.StartsWith("M-Datensatz korrigieren")) return Answer(f, "OK");
+                Dialogs.Controls(f).OfType<TextBox>().First(t => t.Text == "3").Text = "2";
+                return Dialogs.Click(f, "Neue Revision speichern");
+            }))
+                Call(form, "W1101EditMobileSession", championship);
+            Assert.Equal(revision + 1, championship.Revision);
+            Assert.Equal("2", championship.Placement);
+            Assert.Equal("SMX-Korrektur", data.ImportLogs.Last().ImportType);
+
+            string newer = Package("m-anna.smx", r =>
+            {
+                SmxJsonNode record = r.Get("Records").ArrayItems[1];
+                record.Set("Revision", SmxJsonNode.Number(2));
+                record.Get("SessionSnapshot").Set("note", SmxJsonNode.String("Nachmeldung"));
+            });
+            Dialogs dialogs = null;
+            dialogs = new Dialogs((f, text) =>
+            {
+                if (text.StartsWith("SMX-Importvorschau") && !"tried".Equals(f.Tag)) { f.Tag = "tried"; Dialogs.Click(f, "Vorschau bestätigen"); return false; }
+                if (text.StartsWith("SMX-Importvorschau") && !dialogs.Seen.Any(x => x.Contains("Konflikt"))) return false;
+                if (text.StartsWith("SMX-Importvorschau")) return Dialogs.Click(f, "Abbrechen");
+                return Answer(f, "OK");
+            });
+            using (dialogs) Assert.Null(Import(form, newer));
+            Assert.Contains(dialogs.Seen, x => x.Contains("Bitte jeden Konflikt ausdrücklich entscheiden"));
+            Assert.Equal(revision + 1, championship.Revision);
+            Assert.Equal("", championship.Note);
+        }
+    }
+
+    // J27: the stand-in M device sends a package over the LAN server with its code; it is
+    // imported, a return is staged for the same shooter, fetched, checked and acknowledged.
+    [Fact]
+    public void LanPackageIsImportedAndStagedReturnIsFetchedAndAcknowledged()
+    {
+        using (MainForm form = new MainForm())
+        using (new Dialogs(Accept))
+        {
+            W2520LanServer.Packet packet = null;
+            using (W2520LanServer server = new W2520LanServer(System.Net.IPAddress.Loopback, p => packet = p, true))
+            {
+                typeof(MainForm).GetField("w2520Lan", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, server);
+                string id = MDevice.Send(server.Address, server.Code, File.ReadAllText(Data("m-ben.smx")));
+                Assert.Equal(id, packet.Id);
+                Assert.Equal("pending", MDevice.Status(server.Address, server.Code, id));
+                string file = Path.Combine(Path.GetTempPath(), "W-M-WLAN-" + Guid.NewGuid().ToString("N") + ".smx");
+                File.WriteAllText(file, packet.Payload);
+                bool saved = false;
+                Call(form, "ImportMobileSmx", file, new Action(() => saved = true), null);
+                Assert.True(saved);
+                typeof(MainForm).GetField("w2520Pending", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, packet);
+                typeof(MainForm).GetField("w2520Imported", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
+
+                AppData data = Field<AppData>(form, "data");
+                Call(form, "W1101ExportMobileSelection", data.MobileSessions.Where(x => x.ExchangeShooterId == "m-ben-krause").ToList(), null, true);
+                Assert.Equal("committed", MDevice.Status(server.Address, server.Code, id));
+                SmxJsonNode returned = SmxJsonParser.Parse(MDevice.FetchReturn(server.Address, server.Code));
+                Assert.Equal("m-ben-krause", returned.Get("Recipient").Get("Id").AsString());
+                Assert.Equal("rec-ben-wk-1", returned.Get("Records").ArrayItems.Single().Get("Id").AsString());
+                Assert.False(server.Acknowledged(id));
+                MDevice.Acknowledge(server.Address, server.Code, id);
+                Assert.True(server.Acknowledged(id));
+            }
+        }
+    }
+
+    // The LAN server answers nothing without the right code, and a package not yet committed
+    // cannot be acknowledged.
+    [Fact]
+    public void LanServerRefusesWrongCodeAndEarlyAcknowledgement()
+    {
+        using (W2520LanServer server = new W2520LanServer(System.Net.IPAddress.Loopback, p => { }, true))
+        {
+            Assert.Contains("403", Assert.Throws<IOException>(() => MDevice.Send(server.Address, "00000000" == server.Code ? "11111111" : "00000000", "{}")).Message);
+            string id = MDevice.Send(server.Address, server.Code, "{}");
+            Assert.Contains("409", Assert.Throws<IOException>(() => MDevice.Acknowledge(server.Address, server.Code, id)).Message);
+            Assert.Contains("404", Assert.Throws<IOException>(() => MDevice.FetchReturn(server.Address, server.Code)).Message);
         }
     }
 }
