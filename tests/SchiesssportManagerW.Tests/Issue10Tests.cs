@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using SchiesssportManagerW;
 using Xunit;
 
-[Collection("WinForms")]
 public class Issue10Tests
 {
     private static string Data(string name) { return Path.Combine(Path.GetDirectoryName(typeof(Issue10Tests).Assembly.Location), "data", name); }
