@@ -203,7 +203,34 @@ namespace SchiesssportManagerW
             return root;
         }
 
-        internal static MobileSessionRecord PrepareNativeReturn(CompetitionRecord competition, ParticipantResult participant, MemberRecord recipientMember, string recipient, MobileSessionRecord existing, DateTime createdUtc, int place, int participantCount) { throw new NotImplementedException(); }
+        /// <summary>
+        /// A W competition result as an M session for the return package, with its own snapshot.
+        /// The stored return is given back unchanged when its content is the same.
+        /// </summary>
+        internal static MobileSessionRecord PrepareNativeReturn(CompetitionRecord competition, ParticipantResult participant, MemberRecord recipientMember, string recipient, MobileSessionRecord existing, DateTime createdUtc, int place, int participantCount)
+        {
+            bool withdrawn = IsWithdrawn(participant.RecordStatus) || IsWithdrawn(competition.RecordStatus);
+            string type = string.IsNullOrWhiteSpace(competition.ChampionshipLevel) ? "wettkampf" : "meisterschaft";
+            SmxJsonNode snapshot = Node("date", competition.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), "type", type, "recordStatus", withdrawn ? "zurueckgezogen" : "aktiv",
+                "disciplineCodeSnapshot", competition.DisciplineCode, "disciplineNameSnapshot", competition.DisciplineName, "inputMode", "total", "totalScore", participant.Total,
+                "eventName", competition.Name, "eventLocation", competition.Location, "eventOrganizer", competition.HostClub, "championshipLevel", competition.ChampionshipLevel,
+                "placement", place > 0 ? place.ToString(CultureInfo.InvariantCulture) : "", "participantCount", participantCount > 0 ? participantCount.ToString(CultureInfo.InvariantCulture) : "", "note", participant.Note);
+            snapshot.Set("ruleSnapshot", Node("ruleVersion", competition.RuleVersion, "serien", competition.SeriesCount, "schuesseProSerie", competition.ShotsPerSeries, "maxProSchuss", competition.MaxPerShot, "maximumScore", competition.OfficialMaximumResultSnapshot, "distance", competition.Distance));
+            string checksum = Hash(Canonical(snapshot));
+            if (existing != null && existing.ContentChecksum == checksum) return existing;
+            MobileSessionRecord result = new MobileSessionRecord
+            {
+                MemberId = recipientMember.Id, SenderName = recipientMember.FullName, UserCode = recipientMember.UserCode, ExchangeShooterId = recipient, OriginShooterId = recipient,
+                OriginSystem = "W", OriginRecordId = competition.Id + ":" + participant.Id, Type = type, Date = Text(snapshot, "date"),
+                DisciplineCode = competition.DisciplineCode, DisciplineName = competition.DisciplineName, Federation = competition.Federation, WeaponType = competition.WeaponType, RuleVersion = competition.RuleVersion, Distance = competition.Distance,
+                OrganizationIdSnapshot = participant.OrganizationIdSnapshot, OrganizationNameSnapshot = participant.OrganizationNameSnapshot, MemberNumberSnapshot = participant.MemberNumberSnapshot,
+                SourceSystem = "W", ReleaseLevel = "full", Revision = existing == null ? 1 : checked(existing.Revision + 1), CreatedAt = existing == null ? createdUtc : existing.CreatedAt, ModifiedAt = createdUtc, ImportedAt = createdUtc,
+                SessionSnapshotJson = snapshot.ToCompactJson(false), ContentChecksum = checksum, WithdrawnAt = withdrawn ? createdUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture) : ""
+            };
+            if (existing != null) result.Id = existing.Id;
+            ApplySnapshot(result, snapshot);
+            return result;
+        }
 
         private static string Text(SmxJsonNode node, string name) { SmxJsonNode x = node == null ? null : node.Get(name); return x == null ? "" : x.AsString(); }
 
