@@ -7,8 +7,12 @@ using System.Windows.Forms;
 using SchiesssportManagerW;
 using Xunit;
 
-public class Issue10Tests
+public class Issue10Tests : IDisposable
 {
+    // Saves as W1 queue "Datenstand wurde am Server aktualisiert." for the dashboard; nothing here
+    // shows it, so it is not left for a dashboard timer in a later test.
+    public void Dispose() { W6100MultiUser.TakeNotifications(); }
+
     private static string Data(string name) { return Path.Combine(Path.GetDirectoryName(typeof(Issue10Tests).Assembly.Location), "data", name); }
 
     private static object Call(MainForm form, string name, params object[] args)
@@ -201,9 +205,9 @@ public class Issue10Tests
                 Assert.Equal("pending", MDevice.Status(server.Address, server.Code, id));
                 string file = Path.Combine(Path.GetTempPath(), "W-M-WLAN-" + Guid.NewGuid().ToString("N") + ".smx");
                 File.WriteAllText(file, packet.Payload);
-                bool saved = false;
-                Call(form, "ImportMobileSmx", file, new Action(() => saved = true), null);
-                Assert.True(saved);
+                bool saved = false; string error = null;
+                Call(form, "ImportMobileSmx", file, new Action(() => saved = true), new Action<Exception>(ex => error = ex.Message));
+                Assert.True(saved, error);
                 typeof(MainForm).GetField("w2520Pending", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, packet);
                 typeof(MainForm).GetField("w2520Imported", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
 
