@@ -42,9 +42,9 @@ namespace SchiesssportManagerW
                 discipline.Items.Add(WV2Text.T("Alle Disziplinen")); discipline.Items.AddRange(codes.Skip(1).ToArray());
                 weapon.Items.Add(WV2Text.T("Alle Waffengattungen")); weapon.Items.AddRange(weapons.Skip(1).ToArray());
                 member.Items.Add(WV2Text.T("Alle Schützen")); foreach(MemberRecord x in members) member.Items.Add(x.FullName+" · "+x.Club);
-                discipline.SelectedIndex=Math.Max(0,codes.FindIndex(x=>string.Equals(x,state.DisciplineCode,StringComparison.OrdinalIgnoreCase)));
-                weapon.SelectedIndex=Math.Max(0,weapons.FindIndex(x=>string.Equals(x,state.WeaponType,StringComparison.OrdinalIgnoreCase)));
-                member.SelectedIndex=Math.Max(0,members.FindIndex(x=>x.Id==state.MemberId)+1);
+                discipline.SelectedIndex=Math.Max(0,codes.FindIndex(x=>string.Equals(x,state.Discipline,StringComparison.OrdinalIgnoreCase)));
+                weapon.SelectedIndex=Math.Max(0,weapons.FindIndex(x=>string.Equals(x,state.Weapon,StringComparison.OrdinalIgnoreCase)));
+                member.SelectedIndex=Math.Max(0,members.FindIndex(x=>x.Id==state.Member)+1);
                 CheckBox training=new CheckBox { Text=WV2Text.T("Nur Training"), Checked=state.TrainingOnly, Dock=DockStyle.Fill, AutoSize=false, Tag="NO_NUMBER;NO_LOCALIZE" };
                 NumericUpDown teamSize=new NumericUpDown { Minimum=0, Maximum=1000, Value=0, Dock=DockStyle.Top, AutoSize=false, Height=Math.Max(26,from.PreferredHeight), Margin=new Padding(5) };
                 filters.Controls.Add(WV2Label("Von"),0,0); filters.Controls.Add(from,1,0); filters.SetRowSpan(from,2); filters.Controls.Add(WV2Label("Bis"),2,0); filters.Controls.Add(to,3,0); filters.SetRowSpan(to,2); filters.Controls.Add(training,4,0); filters.SetColumnSpan(training,2); filters.SetRowSpan(training,2);
@@ -97,8 +97,8 @@ namespace SchiesssportManagerW
                 Action calculate=delegate
                 {
                     visibleRows=WV2AnalysisCore.BuildRows(new WV2AnalysisSelection { From=from.Value, To=to.Value, DisciplineCode=discipline.SelectedIndex>0 ? (string)discipline.SelectedItem : "", WeaponType=weapon.SelectedIndex>0 ? (string)weapon.SelectedItem : "", MemberId=teams ? "" : member.SelectedIndex>0 ? members[member.SelectedIndex-1].Id : "", TrainingOnly=training.Checked }, data);
-                    grid.Rows.Clear(); foreach(WV2PerformanceRow r in visibleRows){int index=teams ? grid.Rows.Add(false,r.Member,r.DisciplineCode,r.WeaponType,r.Units,r.Average.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Best.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Last.ToString(System.Globalization.CultureInfo.CurrentCulture),r.LastDate.ToString("dd.MM.yyyy",System.Globalization.CultureInfo.CurrentCulture),r.ProfileLabel) : grid.Rows.Add(r.Member,r.DisciplineCode,r.WeaponType,r.Units,r.Average.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Best.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Last.ToString(System.Globalization.CultureInfo.CurrentCulture),r.LastDate.ToString("dd.MM.yyyy",System.Globalization.CultureInfo.CurrentCulture),r.ProfileLabel); grid.Rows[index].Tag=r;}
-                    details.Text=visibleRows.Count==0 ? WV2Text.Format("NoResults",from.Value.ToString("dd.MM.yyyy",System.Globalization.CultureInfo.CurrentCulture),to.Value.ToString("dd.MM.yyyy",System.Globalization.CultureInfo.CurrentCulture)) : WV2Text.Format("AnalysisDetails",visibleRows.Count,Math.Round(visibleRows.Average(x=>x.Average),2).ToString(System.Globalization.CultureInfo.CurrentCulture),Math.Round(visibleRows.Sum(x=>x.Average*x.Units)/Math.Max(1,visibleRows.Sum(x=>x.Units)),2).ToString(System.Globalization.CultureInfo.CurrentCulture),Math.Round(visibleRows.Average(x=>x.Best),2).ToString(System.Globalization.CultureInfo.CurrentCulture),visibleRows.Sum(x=>x.Units));
+                    grid.Rows.Clear(); foreach(WV2PerformanceRow r in visibleRows){int index=teams ? grid.Rows.Add(false,r.Shooter,r.Discipline,r.Weapon,r.Count,r.Average.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Best.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Last.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Latest.ToString("dd.MM.yyyy",System.Globalization.CultureInfo.CurrentCulture),r.Profile) : grid.Rows.Add(r.Shooter,r.Discipline,r.Weapon,r.Count,r.Average.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Best.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Last.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Latest.ToString("dd.MM.yyyy",System.Globalization.CultureInfo.CurrentCulture),r.Profile); grid.Rows[index].Tag=r;}
+                    details.Text=visibleRows.Count==0 ? WV2Text.Format("NoResults",from.Value.ToString("dd.MM.yyyy",System.Globalization.CultureInfo.CurrentCulture),to.Value.ToString("dd.MM.yyyy",System.Globalization.CultureInfo.CurrentCulture)) : WV2Text.Format("AnalysisDetails",visibleRows.Count,Math.Round(visibleRows.Average(x=>x.Average),2).ToString(System.Globalization.CultureInfo.CurrentCulture),Math.Round(visibleRows.Sum(x=>x.Average*x.Count)/Math.Max(1,visibleRows.Sum(x=>x.Count)),2).ToString(System.Globalization.CultureInfo.CurrentCulture),Math.Round(visibleRows.Average(x=>x.Best),2).ToString(System.Globalization.CultureInfo.CurrentCulture),visibleRows.Sum(x=>x.Count));
                 };
                 refresh.Click+=delegate { calculate(); }; discipline.SelectedIndexChanged+=delegate { calculate(); }; weapon.SelectedIndexChanged+=delegate { calculate(); }; member.SelectedIndexChanged+=delegate { calculate(); }; from.ValueChanged+=delegate { calculate(); }; to.ValueChanged+=delegate { calculate(); }; training.CheckedChanged+=delegate { calculate(); };
                 Action safeRefresh=delegate
@@ -114,9 +114,9 @@ namespace SchiesssportManagerW
                     {
                         if(dialog.ShowDialog(this)!=DialogResult.OK)return;
                         List<string> lines=new List<string>{ string.Join(";",new[]{ "Schütze","Disziplin","Waffengattung","Einheiten","Durchschnitt","Bestwert","Letzter Wert","Datum","Vergleichsprofil" }) };
-                        lines.AddRange(visibleRows.Select(r=>string.Join(";",new[]{ r.Member,r.DisciplineCode,r.WeaponType,r.Units.ToString(),r.Average.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Best.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Last.ToString(System.Globalization.CultureInfo.CurrentCulture),r.LastDate.ToString("dd.MM.yyyy"),r.ProfileLabel}.Select(WV2Csv))));
+                        lines.AddRange(visibleRows.Select(r=>string.Join(";",new[]{ r.Shooter,r.Discipline,r.Weapon,r.Count.ToString(),r.Average.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Best.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Last.ToString(System.Globalization.CultureInfo.CurrentCulture),r.Latest.ToString("dd.MM.yyyy"),r.Profile}.Select(WV2Csv))));
                         WV2AnalysisCore.WriteTextAtomic(dialog.FileName,string.Join(Environment.NewLine,lines));
-                        W500Localization.ShowMessage(WV2Text.T("CsvSaved"));
+                        W500Localization.ShowMessage(WV2Text.Format("CsvSaved"));
                     }
                 };
                 if(teams)
@@ -125,13 +125,13 @@ namespace SchiesssportManagerW
                     {
                         if(string.IsNullOrWhiteSpace(teamRule.Text)){teamRule.Text=WPWorkflowText.T("Keine Zusatzregel hinterlegt");CompetitionRecord selected=competition.SelectedIndex>=0 && competition.SelectedIndex<competitions.Count?competitions[competition.SelectedIndex]:null;string file=selected==null?"":System.IO.Path.Combine(dataDirectory,"Ausschreibungen",RecordFileName.Clean(selected.Id+"-"+selected.Name)+".xml");WPRegistrationStore store=WPRegistrationCore.Load(file);store.CountingRuleDescription=teamRule.Text;store.CountedScoreCount=(int)countedScores.Value;WPRegistrationCore.Save(file,store);}
                     };
-                    best.Click+=delegate { try { requireTeamRule(); List<string> ids=WV2AnalysisCore.SelectBestTeamRows(visibleRows,(int)teamSize.Value); grid.SelectionChanged-=showDetails; grid.ClearSelection(); foreach(DataGridViewRow row in grid.Rows) { WV2PerformanceRow value=row.Tag as WV2PerformanceRow; if(value!=null && value.Units>=(int)teamSize.Value && ids.Contains(value.MemberId)) { ((DataGridViewCheckBoxCell)row.Cells["Selected"]).Value=true; row.Selected=true; } } grid.SelectionChanged+=showDetails; } catch(Exception error) { W500Localization.ShowMessage(error.Message); } };
+                    best.Click+=delegate { try { requireTeamRule(); List<string> ids=WV2AnalysisCore.SelectBestTeamRows(visibleRows,(int)teamSize.Value); grid.SelectionChanged-=showDetails; grid.ClearSelection(); foreach(DataGridViewRow row in grid.Rows) { WV2PerformanceRow value=row.Tag as WV2PerformanceRow; if(value!=null && value.Count>=(int)teamSize.Value && ids.Contains(value.MemberId)) { ((DataGridViewCheckBoxCell)row.Cells["Selected"]).Value=true; row.Selected=true; } } grid.SelectionChanged+=showDetails; } catch(Exception error) { W500Localization.ShowMessage(error.Message); } };
                     drafts.SelectedIndexChanged+=delegate
                     {
                         activeDraft=drafts.SelectedIndex>0?(WV2TeamDraft)drafts.SelectedItem:null;if(activeDraft==null)return;
                         teamName.Text=activeDraft.Name;teamSize.Value=Math.Min(teamSize.Maximum,Math.Max(0,activeDraft.TeamSize));
                         for(int i=0;i<competition.Items.Count;i++)if(competition.Items[i].ToString()==activeDraft.TargetCompetitionLabel){competition.SelectedIndex=i;break;}
-                        grid.ClearSelection();foreach(DataGridViewRow row in grid.Rows){WV2PerformanceRow value=row.Tag as WV2PerformanceRow;bool selected=value!=null&&activeDraft.Rows.Any(x=>string.Equals(x.MemberId,value.MemberId,StringComparison.OrdinalIgnoreCase)&&string.Equals(x.ProfileKey,value.ProfileKey,StringComparison.Ordinal));((DataGridViewCheckBoxCell)row.Cells["Selected"]).Value=selected;row.Selected=selected;}
+                        grid.ClearSelection();foreach(DataGridViewRow row in grid.Rows){WV2PerformanceRow value=row.Tag as WV2PerformanceRow;bool selected=value!=null&&activeDraft.Rows.Any(x=>string.Equals(x.MemberId,value.MemberId,StringComparison.OrdinalIgnoreCase)&&string.Equals(x.Profile,value.Profile,StringComparison.Ordinal));((DataGridViewCheckBoxCell)row.Cells["Selected"]).Value=selected;row.Selected=selected;}
                     };
                     save.Enabled=!readOnlyMode && !W6100MultiUser.ClientModeSelected; save.Click+=delegate
                     {
@@ -141,10 +141,10 @@ namespace SchiesssportManagerW
                             if(WV2AnalysisCore.MissingPersonIdsBySelectedOrExistingTeams(teamStore,activeDraft,selected).Count>0) { W500Localization.ShowMessage("Alle Schützen einer betroffenen Mannschaft müssen geladen und ausgewählt sein. Bitte Zeitraum prüfen."); return; }
                             if(!TryCommitW6100(data, delegate
                             {
-                                WV2TeamDraft saved=WV2AnalysisCore.SaveDraft(activeDraft,teamName.Text.Trim(),teamSize.Value==0?Math.Max(1,selected.Count):(int)teamSize.Value,selected,competition.SelectedIndex>=0 && competition.SelectedIndex<competitions.Count ? competitions[competition.SelectedIndex] : null);
+                                WV2TeamDraft saved=WV2AnalysisCore.SaveDraft(teamStore,activeDraft,teamName.Text.Trim(),teamSize.Value==0?Math.Max(1,selected.Count):(int)teamSize.Value,selected,competition.SelectedIndex>=0 && competition.SelectedIndex<competitions.Count ? competitions[competition.SelectedIndex] : null);
                                 WV2AnalysisCore.SaveTeams(dataDirectory,teamStore);
                                 activeDraft=saved;
-                                if(saved.TargetCompetitionId.Length>0 && selected.Count>=(int)countedScores.Value)
+                                if(saved.CompetitionId.Length>0 && selected.Count>=(int)countedScores.Value)
                                 {
                                     requireTeamRule();
                                     WPRegistrationStore store=WPRegistrationCore.Load(saved.TargetCompetitionFile);
@@ -162,7 +162,7 @@ namespace SchiesssportManagerW
                     };
                     assign.Enabled=!readOnlyMode && !W6100MultiUser.ClientModeSelected; assign.Click+=delegate
                     {
-                        if(competition.SelectedIndex<0 || competition.SelectedIndex>=competitions.Count) { W500Localization.ShowMessage(WPWorkflowText.T("Noice")); return; }
+                        if(competition.SelectedIndex<0 || competition.SelectedIndex>=competitions.Count) { W500Localization.ShowMessage(WPWorkflowText.T("Der Zielwettkampf fehlt.")); return; }
                         try
                         {
                             CompetitionRecord target=competitions[competition.SelectedIndex];
@@ -171,20 +171,22 @@ namespace SchiesssportManagerW
                             if(!TryCommitW6100(data, delegate
                             {
                                 List<string> selectedIds=selected.Select(x=>x.MemberId).ToList();
-                                WV2TeamDraft saved=WV2AnalysisCore.SaveDraft(activeDraft,teamName.Text.Trim(),teamSize.Value==0?Math.Max(1,selected.Count):(int)teamSize.Value,selected,target);
+                                WV2TeamDraft saved=WV2AnalysisCore.SaveDraft(teamStore,activeDraft,teamName.Text.Trim(),teamSize.Value==0?Math.Max(1,selected.Count):(int)teamSize.Value,selected,target);
                                 WV2AnalysisCore.SaveTeams(dataDirectory,teamStore);
                                 activeDraft=saved;
                                 requireTeamRule();
+                                saved.CountedScores=(int)countedScores.Value;saved.RuleDescription=teamRule.Text;WV2AnalysisCore.Handoff(data,saved);
                                 string file=System.IO.Path.Combine(dataDirectory,"Ausschreibungen",RecordFileName.Clean(target.Id+"-"+target.Name)+".xml");
                                 WPRegistrationStore store=WPRegistrationCore.Load(file);
                                 foreach(string id in selectedIds)
                                 {
                                     if(store.Requests.Any(x=>string.Equals(x.PersonId,id,StringComparison.OrdinalIgnoreCase))) continue;
                                     MemberRecord person=data.Members.FirstOrDefault(x=>string.Equals(x.Id,id,StringComparison.OrdinalIgnoreCase));if(person==null) continue;
-                                    string club=(person.Clubs!=null?string.Join(";",person.Clubs):"")+" "+string.Join(";",person.Registrations??new List<string>());
-                                    EntrySportRecord entry=data.Entries.FirstOrDefault(x=>string.Equals(x.Member,id,StringComparison.OrdinalIgnoreCase) && (string.Equals(x.Name,"Mannschaft",StringComparison.OrdinalIgnoreCase)||string.Equals(x.Name,"Mannschaftsmeldung",StringComparison.OrdinalIgnoreCase))&&Guid.TryParse(x.Competition??"",out Guid x_id)&&Guid.TryParse(target.Id,out Guid t_id)&&x_id==t_id);if(entry==null) continue;
+                                    List<string> clubs=data.Memberships.Where(x=>x!=null && x.Active && WV2AnalysisCore.Same(x.MemberId,id)).Select(x=>x.OrganizationName).DefaultIfEmpty(person.Club??"").ToList();
+                                    string club=string.Join(";",clubs)+" "+string.Join(";",data.StartRegistrations.Where(x=>x!=null && WV2AnalysisCore.Same(x.MemberId,id)).Select(x=>x.GuestClub));
+                                    StartRegistration entry=data.StartRegistrations.FirstOrDefault(x=>string.Equals(x.MemberId,id,StringComparison.OrdinalIgnoreCase) && string.Equals(x.Team,saved.Name,StringComparison.OrdinalIgnoreCase)&&Guid.TryParse(x.CompetitionId??"",out Guid x_id)&&Guid.TryParse(target.Id,out Guid t_id)&&x_id==t_id);if(entry==null) continue;
                                     WPRegistrationCore.Upsert(store,new WPRegistrationRequest{PersonId=person.Id,Entry=entry,ClubOrRajon=(club.IndexOf("Rajon",StringComparison.OrdinalIgnoreCase)>=0?
-                                        ("Rajon "+person.Clubs.First().Replace("Rajon","").Trim()):person.Clubs.First()),DecisionNote=WPWorkflowText.T("Registration_DecisionNote")});
+                                        ("Rajon "+clubs.First().Replace("Rajon","").Trim()):clubs.First()),DecisionNote=WPWorkflowText.T("Mannschaftsmeldung aus der M-Analyse")});
                                 }
                                 WPRegistrationCore.ReplaceTeam(store,saved);
                                 WPRegistrationCore.Save(file,store);
