@@ -20,6 +20,9 @@ public class StartTests
             Assert.Contains("WV2OpenAnalysis", names);
             Assert.Contains("WPAdministration", names);
             W5222StartupSecurity.Run(W400Edition.DataSubfolder, dashboard);
+            // Never shown, so FormClosed (which stops the one-second network timer) never runs; a
+            // live timer on the disposed dashboard would show W1 notifications in later tests.
+            ((Timer)typeof(W400DashboardForm).GetField("networkUiTimer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(dashboard)).Dispose();
         }
         string backups = Path.Combine(W1703DataSeparation.DataRoot(W400Edition.DataSubfolder), "Automatische-Sicherungen");
         Assert.NotEmpty(Directory.GetFiles(backups, "W-AUTO-START-*.xml"));
