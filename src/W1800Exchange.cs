@@ -42,12 +42,13 @@ namespace SchiesssportManagerW
 
         /// <summary>
         /// A package without an id gets a stable one, so every revision keeps it: an invitation per
-        /// competition and guest club, a submission per invitation. The file is read back and checked before it replaces the target.
+        /// competition and guest club, a submission per invitation. The file is read back and checked
+        /// before it replaces the target.
         /// </summary>
         internal static void SaveStarterPackage(string path, W1800StarterPackage package)
         {
             if (string.IsNullOrWhiteSpace(package.PackageId))
-                package.PackageId = StableId(new[] { "package", package.PackageType, package.CompetitionId, package.HostClubId, package.ParentPackageId, package.ParentPackageId.Length > 0 ? "" : string.IsNullOrWhiteSpace(package.GuestClubId) ? (package.GuestClubName ?? "").Trim().ToLowerInvariant() : package.GuestClubId.Trim().ToLowerInvariant() });
+                package.PackageId = StableId(new[] { "package", package.PackageType, package.CompetitionId, package.HostClubId, package.ParentPackageId, !string.IsNullOrEmpty(package.ParentPackageId) ? "" : string.IsNullOrWhiteSpace(package.GuestClubId) ? (package.GuestClubName ?? "").Trim().ToLowerInvariant() : package.GuestClubId.Trim().ToLowerInvariant() });
             string payload;
             using (var writer = new Utf8StringWriter()) { new XmlSerializer(typeof(W1800StarterPackage)).Serialize(writer, package); payload = writer.ToString(); }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
