@@ -197,7 +197,9 @@ namespace SchiesssportManagerW
             { "Decision", "Entscheidung" }, { "Id", "ID" }, { "SeriesNumber", "Serie" }, { "Correction", "Korrektur" },
             { "Note", "Bemerkung" }, { "FirstName", "Vorname" }, { "LastName", "Nachname" }, { "BirthDate", "Geburtsdatum" },
             { "Gender", "Geschlecht" }, { "MemberNumber", "Mitgliedsnummer" }, { "FederationNumber", "Verbandsnummer" },
-            { "StateFederationNumber", "Landesverbandsnummer" }, { "Email", "E-Mail" }, { "Phone", "Telefon" }, { "Active", "Aktiv" }
+            { "StateFederationNumber", "Landesverbandsnummer" }, { "Email", "E-Mail" }, { "Phone", "Telefon" }, { "Active", "Aktiv" },
+            { "NoSheet", "Das Tabellenblatt „{0}“ fehlt." }, { "NameColumns", "Vorname und Nachname müssen je einer Spalte zugeordnet sein." },
+            { "RowName", "Zeile {0}: Vorname und Nachname dürfen nicht leer sein." }, { "RowTwice", "Zeile {0}: Dieses Mitglied steht mehrfach in der Datei." }
         };
         internal static string T(string key) { return WKeyText.T(Texts, key); }
     }

@@ -139,7 +139,49 @@ namespace SchiesssportManagerW
             return pages;
         }
 
-        internal static void WritePdf(string path, string title, List<List<string>> pages) { throw new NotImplementedException(); }
+        /// <summary>
+        /// A4 pages in Helvetica (WinAnsi): the title in bold on top, the lines below, the page
+        /// number at the foot. The file ends with "%%EOF\n".
+        /// </summary>
+        internal static void WritePdf(string path, string title, List<List<string>> pages)
+        {
+            Encoding ansi = Encoding.GetEncoding(1252, EncoderFallback.ReplacementFallback, DecoderFallback.ReplacementFallback);
+            Func<string, string> text = value => "(" + ansi.GetString(ansi.GetBytes(value ?? "")).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)").Replace("\r", " ").Replace("\n", " ").Replace("\t", " ") + ")";
+            var objects = new List<byte[]>();
+            Func<string, byte[]> bytes = value => ansi.GetBytes(value);
+            objects.Add(bytes("<< /Type /Catalog /Pages 2 0 R >>"));
+            objects.Add(null);
+            objects.Add(bytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
+            objects.Add(bytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
+            var kids = new List<string>();
+            for (int p = 0; p < pages.Count; p++)
+            {
+                var content = new StringBuilder("BT /F2 13 Tf 50 800 Td " + text(title) + " Tj ET\n");
+                for (int i = 0; i < pages[p].Count; i++) content.Append("BT /F1 10 Tf 50 " + (775 - i * 14).ToString(CultureInfo.InvariantCulture) + " Td " + text(pages[p][i]) + " Tj ET\n");
+                content.Append("BT /F1 9 Tf 500 40 Td " + text((p + 1).ToString(CultureInfo.InvariantCulture) + " / " + pages.Count.ToString(CultureInfo.InvariantCulture)) + " Tj ET\n");
+                byte[] stream = bytes(content.ToString());
+                objects.Add(bytes("<< /Length " + stream.Length.ToString(CultureInfo.InvariantCulture) + " >>\nstream\n").Concat(stream).Concat(bytes("endstream")).ToArray());
+                objects.Add(bytes("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents " + objects.Count.ToString(CultureInfo.InvariantCulture) + " 0 R >>"));
+                kids.Add(objects.Count.ToString(CultureInfo.InvariantCulture) + " 0 R");
+            }
+            objects[1] = bytes("<< /Type /Pages /Kids [" + string.Join(" ", kids) + "] /Count " + pages.Count.ToString(CultureInfo.InvariantCulture) + " >>");
+            using (var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                var offsets = new List<long>();
+                Action<byte[]> put = data => output.Write(data, 0, data.Length);
+                put(bytes("%PDF-1.4\n"));
+                for (int i = 0; i < objects.Count; i++)
+                {
+                    offsets.Add(output.Position);
+                    put(bytes((i + 1).ToString(CultureInfo.InvariantCulture) + " 0 obj\n")); put(objects[i]); put(bytes("\nendobj\n"));
+                }
+                long xref = output.Position;
+                var table = new StringBuilder("xref\n0 " + (objects.Count + 1).ToString(CultureInfo.InvariantCulture) + "\n0000000000 65535 f \n");
+                foreach (long offset in offsets) table.Append(offset.ToString("0000000000", CultureInfo.InvariantCulture) + " 00000 n \n");
+                table.Append("trailer\n<< /Size " + (objects.Count + 1).ToString(CultureInfo.InvariantCulture) + " /Root 1 0 R >>\nstartxref\n" + xref.ToString(CultureInfo.InvariantCulture) + "\n%%EOF\n");
+                put(bytes(table.ToString()));
+            }
+        }
     }
 
     /// <summary>Edits the event fields of one M session.</summary>
