@@ -1,0 +1,295 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using SchiesssportManagerW;
+using Xunit;
+
+// J11-J13: members, Excel registrations and the W file formats.
+public class Issue5Tests
+{
+    static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "issue5-" + Guid.NewGuid().ToString("N"))).FullName;
+
+    static MainForm NewHost()
+    {
+        W1703InstalledRole.Initialize();
+        var form = new MainForm(true);
+        form.CreateControl();
+        return form;
+    }
+
+    static object Call(MainForm form, string method, params object[] args)
+    {
+        return typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+    }
+
+    static AppData Data(MainForm form) { return (AppData)typeof(MainForm).GetField("data", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); }
+
+    static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 8); }
+
+    // J11: 2.3 writes the template for one club, two shooters are filled in, 2.4 reads it back
+    // and creates both members with their starts.
+    [Fact]
+    public void TemplateFilledWithTwoShootersImportsMembersAndStarts()
+    {
+        string club = Unique("SV Gast "), last = Unique("Muster");
+        string template = Path.Combine(Dir, Unique("Teilnehmermeldung_") + ".xlsx");
+        using (var form = NewHost())
+        {
+            using (new ModalDriver((f, text) =>
+            {
+                if (text.Contains("Gastverein auswählen")) { ModalDriver.All(f).OfType<ComboBox>().First().Text = club; ModalDriver.Press(f, "Übernehmen"); }
+                else if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, template);
+                else ModalDriver.Press(f, "No", "OK");
+            }))
+                Call(form, "CreateExcelRegistrationTemplate");
+            Assert.True(File.Exists(template));
+            FillTemplate(template, new[] { new[] { "1", "Anna", last, "36526" }, new[] { "2", "Bernd", last, "" } }, new[] { new[] { "1", "1.10" }, new[] { "2", "1.10" } });
+
+            var seen = new List<string>();
+            using (new ModalDriver((f, text) =>
+            {
+                seen.Add(text);
+                if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, template);
+                else if (text.Contains("eingelesen werden?")) ModalDriver.Press(f, "Yes");
+                else if (!ModalDriver.Press(f, "No", "OK", "← Zurück")) f.Close();
+            }))
+                Call(form, "ImportExcelRegistration");
+            AppData data = Data(form);
+            var members = data.Members.Where(x => x.LastName == last && x.Club == club).ToList();
+            Assert.True(members.Count == 2, string.Join("\n---\n", seen));
+            Assert.Equal("01.01.2000", members.Single(x => x.FirstName == "Anna").BirthDate);
+            Assert.Equal(2, data.StartRegistrations.Count(x => members.Any(m => m.Id == x.MemberId) && x.DisciplineCode == "1.10" && x.GuestClub == club));
+        }
+    }
+
+    // 2.4 refuses a form whose shooter has no first name and asks nothing further.
+    [Fact]
+    public void RegistrationWithoutFirstNameIsRefused()
+    {
+        string template = Path.Combine(Dir, Unique("Meldung_") + ".xlsx");
+        XlsxLite.WriteRegistrationTemplate(template, "Pokal", new DateTime(2026, 5, 1), "SV Heim", "SV Gast", "V");
+        FillTemplate(template, new[] { new[] { "1", "", Unique("Ohne") } }, new string[0][]);
+        using (var form = NewHost())
+        {
+            int before = Data(form).Members.Count;
+            var seen = new List<string>();
+            using (new ModalDriver((f, text) =>
+            {
+                seen.Add(text + string.Concat(ModalDriver.All(f).OfType<TextBox>().Select(x => x.Text)));
+                if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, template);
+                else if (!ModalDriver.Press(f, "No", "OK")) f.Close();
+            }))
+                Call(form, "ImportExcelRegistration");
+            Assert.Contains(seen, x => x.Contains("Schützenblatt: Melde-ID, Vorname oder Nachname fehlt."));
+            Assert.DoesNotContain(seen, x => x.Contains("eingelesen werden?"));
+            Assert.Equal(before, Data(form).Members.Count);
+        }
+    }
+
+    // A template written and read back gives its header fields and the rows filled in.
+    [Fact]
+    public void TemplateReadBackGivesTheSameRows()
+    {
+        string template = Path.Combine(Dir, Unique("Vorlage_") + ".xlsx");
+        XlsxLite.WriteRegistrationTemplate(template, "Frühjahrspokal", new DateTime(2026, 4, 12), "SV Heim", "SSV Gast", "V1");
+        FillTemplate(template, new[] { new[] { "7", "Jörg", "Weiß", "12.03.1980" } }, new[] { new[] { "7", "2.10" } });
+        RegistrationImportFile read = XlsxLite.ReadRegistrationTemplate(template);
+        Assert.Equal("Frühjahrspokal", read.CompetitionName);
+        Assert.Equal(new DateTime(2026, 4, 12), read.CompetitionDate);
+        Assert.Equal("SSV Gast", read.GuestClub);
+        Assert.Equal(new[] { "7", "Jörg", "Weiß", "12.03.1980" }, new[] { "Melde-ID", "Vorname", "Nachname", "Geburtsdatum" }.Select(x => read.MemberRows.Single()[x]));
+        Assert.Equal(new[] { "7", "2.10" }, new[] { "Melde-ID", "Disziplin" }.Select(x => read.StartRows.Single()[x]));
+    }
+
+    // J12: an e-mail to two members builds the draft for the mail program; without one (as here)
+    // the two BCC addresses go to the clipboard.
+    [Fact]
+    public void MemberEmailToTwoMembersHandsOverTheirAddresses()
+    {
+        using (var form = NewHost())
+        {
+            string last = Unique("Mail");
+            var a = new MemberRecord { FirstName = "A", LastName = last, Email = Unique("a") + "@example.org" };
+            var b = new MemberRecord { FirstName = "B", LastName = last, Email = Unique("b") + "@example.org" };
+            Data(form).Members.Add(a); Data(form).Members.Add(b);
+            var seen = new List<string>();
+            using (new ModalDriver((f, text) =>
+            {
+                seen.Add(text);
+                if (text.Contains("Mitglieder per E-Mail informieren"))
+                {
+                    Button open = ModalDriver.All(f).OfType<Button>().First(x => x.Text == "Im E-Mail-Programm öffnen");
+                    f.BeginInvoke((MethodInvoker)delegate { open.PerformClick(); f.Close(); });
+                }
+                else if (!ModalDriver.Press(f, "OK")) f.Close();
+            }))
+                Call(form, "ShowMemberEmailComposer", form, new[] { a.Id, b.Id });
+            Assert.Contains(seen, x => x.Contains("Die BCC-Adressen wurden nach Möglichkeit in die Zwischenablage kopiert."));
+            Assert.Equal(a.Email + ";" + b.Email, Clipboard.GetText());
+        }
+    }
+
+    // J13: members export to XLSX, PDF, CSV and JSON; the XLSX and CSV files import again without changes.
+    [Fact]
+    public void MembersExportToFourFormatsAndImportWithoutChanges()
+    {
+        using (var form = NewHost())
+        {
+            Data(form).Members.Add(new MemberRecord { FirstName = "Eva", LastName = Unique("Export"), Club = "SV Heim", Phone = "+49 1", Note = "zwei;\nZeilen" });
+            var files = new Dictionary<string, string>();
+            foreach (string format in new[] { "XLSX", "PDF", "CSV", "JSON" })
+            {
+                files[format] = Path.Combine(Dir, Unique("W-Mitglieder-") + "." + format.ToLowerInvariant());
+                using (new ModalDriver((f, text) => { if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, files[format]); else ModalDriver.Press(f, "OK"); }))
+                    Call(form, "ExportW2510Data", true, format, form);
+                Assert.True(File.Exists(files[format]), format);
+            }
+            using (var zip = ZipFile.OpenRead(files["XLSX"])) Assert.NotNull(zip.GetEntry("xl/worksheets/sheet1.xml"));
+            Assert.EndsWith("%%EOF\n", Encoding.ASCII.GetString(File.ReadAllBytes(files["PDF"])));
+            foreach (string format in new[] { "XLSX", "CSV" })
+            {
+                var statuses = new List<string>();
+                using (new ModalDriver((f, text) =>
+                {
+                    if (ModalDriver.IsFileDialog(f)) { ModalDriver.ChooseFile(f, files[format]); return; }
+                    var grid = ModalDriver.All(f).OfType<DataGridView>().FirstOrDefault(g => g.Columns.Contains("status"));
+                    if (grid != null) statuses.AddRange(grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["status"].Value)));
+                    if (!ModalDriver.Press(f, "Weiter", "Abbrechen", "OK")) f.Close();
+                }))
+                    Assert.False((bool)Call(form, "ImportW2510Members"));
+                Assert.True(statuses.Count == Data(form).Members.Count && statuses.All(x => x == W2510FormatsText.T("Same")), format + ": " + string.Join(",", statuses));
+            }
+        }
+    }
+
+    // A CSV import whose first or last name column is not mapped is refused.
+    [Fact]
+    public void CsvWithoutMappedNameIsRefused()
+    {
+        string csv = Path.Combine(Dir, Unique("m") + ".csv");
+        File.WriteAllText(csv, "Vorname;Name;Verein\nAnna;Muster;SV\n");
+        W2510Table table = W2510FormatsCore.ReadCsv(csv, ';');
+        var mapping = W2510FormatsCore.GuessMapping(table);
+        Assert.Equal(0, mapping["FirstName"]);
+        Assert.False(mapping.ContainsKey("LastName"));
+        var refused = Assert.Throws<InvalidDataException>(() => W2510FormatsCore.Map(table, mapping));
+        Assert.Equal(W2510FormatsText.T("NameColumns"), refused.Message);
+    }
+
+    // An import whose data changed between plan and consent stops with "Changed" and applies nothing.
+    [Fact]
+    public void ImportOfChangedDataStops()
+    {
+        string last = Unique("Neu");
+        string json = Path.Combine(Dir, Unique("m") + ".json");
+        File.WriteAllText(json, W2510FormatsCore.MembersJson(new[] { new MemberRecord { FirstName = "Nina", LastName = last } }, "V", false));
+        using (var form = NewHost())
+        {
+            var seen = new List<string>();
+            using (new ModalDriver((f, text) =>
+            {
+                seen.Add(text);
+                if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, json);
+                else if (text.Contains(W2510FormatsText.T("Consent"))) { Data(form).Members.Add(new MemberRecord { FirstName = "X", LastName = Unique("Y") }); ModalDriver.Press(f, "Yes"); }
+                else if (!ModalDriver.Press(f, "Übernehmen", "OK")) f.Close();
+            }))
+                Assert.False((bool)Call(form, "ImportW2510Members"));
+            Assert.Contains(seen, x => x.Contains(W2510FormatsText.T("Changed")));
+            Assert.DoesNotContain(Data(form).Members, x => x.LastName == last);
+        }
+    }
+
+    /// <summary>Fills the Schützen and Starts sheets as a spreadsheet program saves them: shared strings, a birth date as a number.</summary>
+    static void FillTemplate(string path, string[][] shooters, string[][] starts)
+    {
+        const string ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        var strings = new List<string>();
+        Func<IEnumerable<string[]>, string[], string> rows = (lines, headers) =>
+        {
+            var text = new StringBuilder("<row r=\"1\">");
+            for (int c = 0; c < headers.Length; c++) { strings.Add(headers[c]); text.Append("<c r=\"" + (char)('A' + c) + "1\" t=\"s\"><v>" + (strings.Count - 1) + "</v></c>"); }
+            text.Append("</row>");
+            int r = 2;
+            foreach (string[] line in lines)
+            {
+                text.Append("<row r=\"" + r + "\">");
+                for (int c = 0; c < line.Length; c++)
+                {
+                    if (line[c] == "") continue;
+                    double number;
+                    if (c == 3 && double.TryParse(line[c], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number)) text.Append("<c r=\"D" + r + "\" s=\"2\"><v>" + line[c] + "</v></c>");
+                    else { strings.Add(System.Security.SecurityElement.Escape(line[c])); text.Append("<c r=\"" + (char)('A' + c) + r + "\" t=\"s\"><v>" + (strings.Count - 1) + "</v></c>"); }
+                }
+                text.Append("</row>");
+                r++;
+            }
+            return "<worksheet xmlns=\"" + ns + "\"><sheetData>" + text + "</sheetData></worksheet>";
+        };
+        string members = rows(shooters, new[] { "Melde-ID", "Vorname", "Nachname", "Geburtsdatum" });
+        string startSheet = rows(starts, new[] { "Melde-ID", "Disziplin" });
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Update))
+        {
+            Action<string, string> put = (name, xml) => { zip.GetEntry(name)?.Delete(); using (var w = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false))) w.Write(xml); };
+            put("xl/worksheets/sheet2.xml", members);
+            put("xl/worksheets/sheet3.xml", startSheet);
+            put("xl/sharedStrings.xml", "<sst xmlns=\"" + ns + "\">" + string.Concat(strings.Select(s => "<si><t>" + s + "</t></si>")) + "</sst>");
+        }
+    }
+}
+
+/// <summary>Answers the modal windows a job opens: a timer on the UI thread hands each new one to a callback.</summary>
+sealed class ModalDriver : IDisposable
+{
+    readonly Timer timer = new Timer { Interval = 150 };
+    readonly HashSet<Form> seen = new HashSet<Form>();
+
+    public ModalDriver(Action<Form, string> respond)
+    {
+        timer.Tick += delegate
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+            {
+                if (!f.Visible || !f.Modal || seen.Contains(f)) continue;
+                seen.Add(f);
+                respond(f, Describe(f));
+            }
+        };
+        timer.Start();
+    }
+
+    public static IEnumerable<Control> All(Control root)
+    {
+        foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
+    }
+
+    static string Describe(Form f)
+    {
+        FieldInfo field = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+        return f.Text + " | " + (field == null ? "" : Convert.ToString(field.GetValue(f))) + " | " + string.Join(" / ", All(f).Select(c => c.Text).Where(x => !string.IsNullOrEmpty(x)));
+    }
+
+    public static bool IsFileDialog(Form f) { return All(f).OfType<ComboBox>().Any(c => c.DropDownStyle == ComboBoxStyle.DropDown) && All(f).OfType<Button>().Any(b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save"); }
+
+    public static void ChooseFile(Form f, string path)
+    {
+        All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        Press(f, "Open", "Save");
+    }
+
+    public static bool Press(Form f, params string[] texts)
+    {
+        foreach (string text in texts)
+        {
+            Button button = All(f).OfType<Button>().FirstOrDefault(b => b.Enabled && b.Text.Replace("&", "") == text);
+            if (button != null) { f.BeginInvoke((MethodInvoker)button.PerformClick); return true; }
+        }
+        return false;
+    }
+
+    public void Dispose() { timer.Stop(); timer.Dispose(); }
+}
