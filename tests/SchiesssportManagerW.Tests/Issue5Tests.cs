@@ -238,6 +238,10 @@ public class Issue5Tests
             put("xl/worksheets/sheet2.xml", members);
             put("xl/worksheets/sheet3.xml", startSheet);
             put("xl/sharedStrings.xml", "<sst xmlns=\"" + ns + "\">" + string.Concat(strings.Select(s => "<si><t>" + s + "</t></si>")) + "</sst>");
+            Func<string, string> read = name => { using (var r = new StreamReader(zip.GetEntry(name).Open())) return r.ReadToEnd(); };
+            string types = read("[Content_Types].xml"), rels = read("xl/_rels/workbook.xml.rels");
+            put("[Content_Types].xml", types.Replace("</Types>", "<Override PartName=\"/xl/sharedStrings.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sharedStrings+xml\" /></Types>"));
+            put("xl/_rels/workbook.xml.rels", rels.Replace("</Relationships>", "<Relationship Id=\"rIdS\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/sharedStrings\" Target=\"sharedStrings.xml\" /></Relationships>"));
         }
     }
 }
