@@ -8,7 +8,7 @@ home=$(mktemp -d)
 out=$(mktemp)
 HOME="$home" XDG_CONFIG_HOME="$home/.config" XDG_DATA_HOME="$home/.local/share" \
   xvfb-run -a -s "-screen 0 1600x1000x24" mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
-  tests/SchiesssportManagerW.Tests/bin/Release/net48/SchiesssportManagerW.Tests.dll -noshadow -parallel none 2>&1 | tee "$out"
+  tests/SchiesssportManagerW.Tests/bin/Release/net48/SchiesssportManagerW.Tests.dll -noshadow 2>&1 | tee "$out"
 line=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$out" | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$line"); errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$line")
 failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$line"); skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$line")

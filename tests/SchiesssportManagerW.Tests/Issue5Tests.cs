@@ -244,56 +244,56 @@ public class Issue5Tests
             put("xl/_rels/workbook.xml.rels", rels.Replace("</Relationships>", "<Relationship Id=\"rIdS\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/sharedStrings\" Target=\"sharedStrings.xml\" /></Relationships>"));
         }
     }
-}
 
-/// <summary>Answers the modal windows a job opens: a timer on the UI thread hands each new one to a callback.</summary>
-sealed class ModalDriver : IDisposable
-{
-    readonly Timer timer = new Timer { Interval = 150 };
-    readonly HashSet<Form> seen = new HashSet<Form>();
-
-    public ModalDriver(Action<Form, string> respond)
+    /// <summary>Answers the modal windows a job opens: a timer on the UI thread hands each new one to a callback.</summary>
+    sealed class ModalDriver : IDisposable
     {
-        timer.Tick += delegate
+        readonly Timer timer = new Timer { Interval = 150 };
+        readonly HashSet<Form> seen = new HashSet<Form>();
+
+        public ModalDriver(Action<Form, string> respond)
         {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+            timer.Tick += delegate
             {
-                if (!f.Visible || !f.Modal || seen.Contains(f)) continue;
-                seen.Add(f);
-                respond(f, Describe(f));
-            }
-        };
-        timer.Start();
-    }
-
-    public static IEnumerable<Control> All(Control root)
-    {
-        foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
-    }
-
-    static string Describe(Form f)
-    {
-        FieldInfo field = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-        return f.Text + " | " + (field == null ? "" : Convert.ToString(field.GetValue(f))) + " | " + string.Join(" / ", All(f).Select(c => c.Text).Where(x => !string.IsNullOrEmpty(x)));
-    }
-
-    public static bool IsFileDialog(Form f) { return All(f).OfType<ComboBox>().Any(c => c.DropDownStyle == ComboBoxStyle.DropDown) && All(f).OfType<Button>().Any(b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save"); }
-
-    public static void ChooseFile(Form f, string path)
-    {
-        All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-        Press(f, "Open", "Save");
-    }
-
-    public static bool Press(Form f, params string[] texts)
-    {
-        foreach (string text in texts)
-        {
-            Button button = All(f).OfType<Button>().FirstOrDefault(b => b.Enabled && b.Text.Replace("&", "") == text);
-            if (button != null) { f.BeginInvoke((MethodInvoker)button.PerformClick); return true; }
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (!f.Visible || !f.Modal || seen.Contains(f)) continue;
+                    seen.Add(f);
+                    respond(f, Describe(f));
+                }
+            };
+            timer.Start();
         }
-        return false;
-    }
 
-    public void Dispose() { timer.Stop(); timer.Dispose(); }
+        public static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
+        }
+
+        static string Describe(Form f)
+        {
+            FieldInfo field = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+            return f.Text + " | " + (field == null ? "" : Convert.ToString(field.GetValue(f))) + " | " + string.Join(" / ", All(f).Select(c => c.Text).Where(x => !string.IsNullOrEmpty(x)));
+        }
+
+        public static bool IsFileDialog(Form f) { return All(f).OfType<ComboBox>().Any(c => c.DropDownStyle == ComboBoxStyle.DropDown) && All(f).OfType<Button>().Any(b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save"); }
+
+        public static void ChooseFile(Form f, string path)
+        {
+            All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            Press(f, "Open", "Save");
+        }
+
+        public static bool Press(Form f, params string[] texts)
+        {
+            foreach (string text in texts)
+            {
+                Button button = All(f).OfType<Button>().FirstOrDefault(b => b.Enabled && b.Text.Replace("&", "") == text);
+                if (button != null) { f.BeginInvoke((MethodInvoker)button.PerformClick); return true; }
+            }
+            return false;
+        }
+
+        public void Dispose() { timer.Stop(); timer.Dispose(); }
+    }
 }
