@@ -20,6 +20,9 @@ public class StartTests
             Assert.Contains("WV2OpenAnalysis", names);
             Assert.Contains("WPAdministration", names);
             W5222StartupSecurity.Run(W400Edition.DataSubfolder, dashboard);
+            // Never shown, so never closed: its one-second network timer (stopped on FormClosed)
+            // would go on showing notifications over later tests' dialogs.
+            ((Timer)typeof(W400DashboardForm).GetField("networkUiTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dashboard)).Stop();
         }
         string backups = Path.Combine(W1703DataSeparation.DataRoot(W400Edition.DataSubfolder), "Automatische-Sicherungen");
         Assert.NotEmpty(Directory.GetFiles(backups, "W-AUTO-START-*.xml"));
