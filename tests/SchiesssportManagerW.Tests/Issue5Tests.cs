@@ -167,6 +167,25 @@ public class Issue5Tests
         }
     }
 
+    // J13: the ranking of the current competition exports to the four formats as well.
+    [Fact]
+    public void RankingExportsToFourFormats()
+    {
+        using (var form = NewHost())
+        {
+            var current = (CompetitionRecord)typeof(MainForm).GetField("current", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            current.Participants.Add(new ParticipantResult { StartNumber = "1", FirstName = "Eva", LastName = "Ring", Club = "SV Heim", SeriesValues = new List<decimal> { 95, 97 } });
+            foreach (string format in new[] { "XLSX", "PDF", "CSV", "JSON" })
+            {
+                string file = Path.Combine(Dir, Unique("W-Rangliste-") + "." + format.ToLowerInvariant());
+                var seen = new List<string>();
+                using (new ModalDriver((f, text) => { seen.Add(text); if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, file); else ModalDriver.Press(f, "OK"); }))
+                    Call(form, "ExportW2510Data", false, format, form);
+                Assert.True(File.Exists(file), format + ": " + string.Join("\n", seen));
+            }
+        }
+    }
+
     // A CSV import whose first or last name column is not mapped is refused.
     [Fact]
     public void CsvWithoutMappedNameIsRefused()
