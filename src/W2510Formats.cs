@@ -117,7 +117,8 @@ namespace SchiesssportManagerW
         /// <summary>A workbook of inline-string sheets; numbers stay numbers, dates become serial numbers with a date format.</summary>
         internal static void WriteXlsx(string path, List<W2510Sheet> sheets)
         {
-            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            using (var stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
             {
                 XNamespace ct = "http://schemas.openxmlformats.org/package/2006/content-types";
                 var types = new XElement(ct + "Types",

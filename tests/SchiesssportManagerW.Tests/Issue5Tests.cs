@@ -91,11 +91,12 @@ public class Issue5Tests
         }
     }
 
-    // A template written and read back gives its header fields and the rows filled in.
+    // A template written (over an older file) and read back gives its header fields and the rows filled in.
     [Fact]
     public void TemplateReadBackGivesTheSameRows()
     {
         string template = Path.Combine(Dir, Unique("Vorlage_") + ".xlsx");
+        File.WriteAllText(template, "an older file of that name is replaced");
         XlsxLite.WriteRegistrationTemplate(template, "Frühjahrspokal", new DateTime(2026, 4, 12), "SV Heim", "SSV Gast", "V1");
         FillTemplate(template, new[] { new[] { "7", "Jörg", "Weiß", "12.03.1980" } }, new[] { new[] { "7", "2.10" } });
         RegistrationImportFile read = XlsxLite.ReadRegistrationTemplate(template);
