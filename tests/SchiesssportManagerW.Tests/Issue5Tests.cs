@@ -32,7 +32,7 @@ public class Issue5Tests
     static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 8); }
 
     // J11: 2.3 writes the template for one club, two shooters are filled in, 2.4 reads it back
-    // and creates both members with their starts.
+    // and creates both members with their starts; J12: 2.1 takes those starts into the competition.
     [Fact]
     public void TemplateFilledWithTwoShootersImportsMembersAndStarts()
     {
@@ -48,7 +48,8 @@ public class Issue5Tests
             }))
                 Call(form, "CreateExcelRegistrationTemplate");
             Assert.True(File.Exists(template));
-            FillTemplate(template, new[] { new[] { "1", "Anna", last, "36526" }, new[] { "2", "Bernd", last, "" } }, new[] { new[] { "1", "1.10" }, new[] { "2", "1.10" } });
+            string code = ((CompetitionRecord)typeof(MainForm).GetField("current", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).DisciplineCode;
+            FillTemplate(template, new[] { new[] { "1", "Anna", last, "36526" }, new[] { "2", "Bernd", last, "" } }, new[] { new[] { "1", code }, new[] { "2", code } });
 
             var seen = new List<string>();
             using (new ModalDriver((f, text) =>
@@ -63,7 +64,14 @@ public class Issue5Tests
             var members = data.Members.Where(x => x.LastName == last && x.Club == club).ToList();
             Assert.True(members.Count == 2, string.Join("\n---\n", seen));
             Assert.Equal("01.01.2000", members.Single(x => x.FirstName == "Anna").BirthDate);
-            Assert.Equal(2, data.StartRegistrations.Count(x => members.Any(m => m.Id == x.MemberId) && x.DisciplineCode == "1.10" && x.GuestClub == club));
+            Assert.Equal(2, data.StartRegistrations.Count(x => members.Any(m => m.Id == x.MemberId) && x.DisciplineCode == code && x.GuestClub == club));
+
+            // J12: 2.1 takes the matching starts into the current competition.
+            var transferred = new List<string>();
+            using (new ModalDriver((f, text) => { transferred.Add(text); if (!ModalDriver.Press(f, "OK")) f.Close(); }))
+                Call(form, "TransferMatchingStartsToCurrentCompetition");
+            var current = (CompetitionRecord)typeof(MainForm).GetField("current", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            Assert.True(current.Participants.Count(x => x.LastName == last && x.Club == club) == 2, string.Join("\n", transferred));
         }
     }
 
