@@ -343,9 +343,9 @@ namespace SchiesssportManagerW
 
         /// <summary>
         /// A4 pages in Helvetica (WinAnsi): the title in bold on top, the lines below, the page
-        /// number at the foot. The file ends with "%%EOF\n".
+        /// number at the foot; a logo (as JPEG) at the top right of the first page. The file ends with "%%EOF\n".
         /// </summary>
-        internal static void WritePdf(string path, string title, List<List<string>> pages)
+        internal static void WritePdf(string path, string title, List<List<string>> pages, Image logo = null)
         {
             Encoding ansi = Encoding.GetEncoding(1252, EncoderFallback.ReplacementFallback, DecoderFallback.ReplacementFallback);
             Func<string, string> text = value => "(" + ansi.GetString(ansi.GetBytes(value ?? "")).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)").Replace("\r", " ").Replace("\n", " ").Replace("\t", " ") + ")";
@@ -355,15 +355,31 @@ namespace SchiesssportManagerW
             objects.Add(null);
             objects.Add(bytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
             objects.Add(bytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
+            string image = "", placement = "";
+            if (logo != null)
+            {
+                byte[] jpeg;
+                using (var flat = new Bitmap(logo.Width, logo.Height))
+                using (var stream = new MemoryStream())
+                {
+                    using (Graphics g = Graphics.FromImage(flat)) { g.Clear(Color.White); g.DrawImage(logo, 0, 0, logo.Width, logo.Height); }
+                    flat.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    jpeg = stream.ToArray();
+                }
+                objects.Add(bytes("<< /Type /XObject /Subtype /Image /Width " + logo.Width.ToString(CultureInfo.InvariantCulture) + " /Height " + logo.Height.ToString(CultureInfo.InvariantCulture) + " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length " + jpeg.Length.ToString(CultureInfo.InvariantCulture) + " >>\nstream\n").Concat(jpeg).Concat(bytes("\nendstream")).ToArray());
+                image = " /XObject << /Im1 " + objects.Count.ToString(CultureInfo.InvariantCulture) + " 0 R >>";
+                float scale = Math.Min(90f / logo.Width, 40f / logo.Height), width = logo.Width * scale, height = logo.Height * scale;
+                placement = string.Format(CultureInfo.InvariantCulture, "q {0:0.##} 0 0 {1:0.##} {2:0.##} {3:0.##} cm /Im1 Do Q\n", width, height, 545 - width, 830 - height);
+            }
             var kids = new List<string>();
             for (int p = 0; p < pages.Count; p++)
             {
-                var content = new StringBuilder("BT /F2 13 Tf 50 800 Td " + text(title) + " Tj ET\n");
+                var content = new StringBuilder((p == 0 ? placement : "") + "BT /F2 13 Tf 50 800 Td " + text(title) + " Tj ET\n");
                 for (int i = 0; i < pages[p].Count; i++) content.Append("BT /F1 10 Tf 50 " + (775 - i * 14).ToString(CultureInfo.InvariantCulture) + " Td " + text(pages[p][i]) + " Tj ET\n");
                 content.Append("BT /F1 9 Tf 500 40 Td " + text((p + 1).ToString(CultureInfo.InvariantCulture) + " / " + pages.Count.ToString(CultureInfo.InvariantCulture)) + " Tj ET\n");
                 byte[] stream = bytes(content.ToString());
                 objects.Add(bytes("<< /Length " + stream.Length.ToString(CultureInfo.InvariantCulture) + " >>\nstream\n").Concat(stream).Concat(bytes("endstream")).ToArray());
-                objects.Add(bytes("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R /F2 4 0 R >> >> /Contents " + objects.Count.ToString(CultureInfo.InvariantCulture) + " 0 R >>"));
+                objects.Add(bytes("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R /F2 4 0 R >>" + image + " >> /Contents " + objects.Count.ToString(CultureInfo.InvariantCulture) + " 0 R >>"));
                 kids.Add(objects.Count.ToString(CultureInfo.InvariantCulture) + " 0 R");
             }
             objects[1] = bytes("<< /Type /Pages /Kids [" + string.Join(" ", kids) + "] /Count " + pages.Count.ToString(CultureInfo.InvariantCulture) + " >>");

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Globalization;
-using System.Linq;
-using System.Text;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -122,66 +118,10 @@ namespace SchiesssportManagerW
             }
         }
 
-        /// <summary>
-        /// A4 pages, Helvetica (WinAnsi): title in bold, the lines, page numbers; the logo (JPEG) at the
-        /// top right of the first page; in the demo edition a DEMO line above the text.
-        /// </summary>
+        /// <summary>The demo edition marks the title, as the other PDF outputs do.</summary>
         private static void Write(string path, string title, List<string> lines, Image logo)
         {
-            if (W6320DemoOutput.IsDemo) lines.Insert(0, "DEMO – 45-Tage-Laufzeitversion, nicht für den offiziellen Gebrauch");
-            Encoding ansi = Encoding.GetEncoding(1252, EncoderFallback.ReplacementFallback, DecoderFallback.ReplacementFallback);
-            Func<string, byte[]> bytes = value => ansi.GetBytes(value);
-            Func<string, string> text = value => "(" + ansi.GetString(ansi.GetBytes(value ?? "")).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ")";
-            var objects = new List<byte[]> { bytes("<< /Type /Catalog /Pages 2 0 R >>"), null, bytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"), bytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>") };
-            string image = "";
-            float logoWidth = 0, logoHeight = 0;
-            if (logo != null)
-            {
-                byte[] jpeg;
-                using (var flat = new Bitmap(logo.Width, logo.Height))
-                using (var stream = new MemoryStream())
-                {
-                    using (Graphics g = Graphics.FromImage(flat)) { g.Clear(Color.White); g.DrawImage(logo, 0, 0, logo.Width, logo.Height); }
-                    flat.Save(stream, ImageFormat.Jpeg);
-                    jpeg = stream.ToArray();
-                }
-                objects.Add(bytes("<< /Type /XObject /Subtype /Image /Width " + logo.Width + " /Height " + logo.Height + " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length " + jpeg.Length + " >>\nstream\n").Concat(jpeg).Concat(bytes("\nendstream")).ToArray());
-                image = " /XObject << /Im1 " + objects.Count + " 0 R >>";
-                float scale = Math.Min(110f / logo.Width, 70f / logo.Height);
-                logoWidth = logo.Width * scale; logoHeight = logo.Height * scale;
-            }
-            const int perPage = 48;
-            int pageCount = Math.Max(1, (lines.Count + perPage - 1) / perPage);
-            var kids = new List<string>();
-            for (int p = 0; p < pageCount; p++)
-            {
-                var content = new StringBuilder();
-                if (p == 0 && logoWidth > 0) content.Append(string.Format(CultureInfo.InvariantCulture, "q {0:0.##} 0 0 {1:0.##} {2:0.##} {3:0.##} cm /Im1 Do Q\n", logoWidth, logoHeight, 545 - logoWidth, 812 - logoHeight));
-                content.Append("BT /F2 14 Tf 50 790 Td " + text(title) + " Tj ET\n");
-                for (int i = 0; i < perPage && p * perPage + i < lines.Count; i++) content.Append("BT /F1 10 Tf 50 " + (755 - i * 14).ToString(CultureInfo.InvariantCulture) + " Td " + text(lines[p * perPage + i]) + " Tj ET\n");
-                content.Append("BT /F1 8 Tf 50 30 Td " + text(DateTime.Now.ToString("dd.MM.yyyy HH:mm") + "   " + (p + 1) + " / " + pageCount) + " Tj ET\n");
-                byte[] stream = bytes(content.ToString());
-                objects.Add(bytes("<< /Length " + stream.Length + " >>\nstream\n").Concat(stream).Concat(bytes("\nendstream")).ToArray());
-                objects.Add(bytes("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R /F2 4 0 R >>" + image + " >> /Contents " + objects.Count + " 0 R >>"));
-                kids.Add(objects.Count + " 0 R");
-            }
-            objects[1] = bytes("<< /Type /Pages /Kids [" + string.Join(" ", kids) + "] /Count " + pageCount + " >>");
-            using (var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
-            {
-                var offsets = new List<long>();
-                Action<byte[]> put = data => output.Write(data, 0, data.Length);
-                put(bytes("%PDF-1.4\n"));
-                for (int i = 0; i < objects.Count; i++)
-                {
-                    offsets.Add(output.Position);
-                    put(bytes((i + 1) + " 0 obj\n")); put(objects[i]); put(bytes("\nendobj\n"));
-                }
-                long xref = output.Position;
-                var table = new StringBuilder("xref\n0 " + (objects.Count + 1) + "\n0000000000 65535 f \n");
-                foreach (long offset in offsets) table.Append(offset.ToString("0000000000", CultureInfo.InvariantCulture) + " 00000 n \n");
-                table.Append("trailer\n<< /Size " + (objects.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
-                put(bytes(table.ToString()));
-            }
+            W1101ReportWriter.WritePdf(path, (W6320DemoOutput.IsDemo ? "DEMO | " : "") + title, W1101ReportWriter.Paginate(lines), logo);
         }
     }
 }
