@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.NetworkInformation;
 
 namespace SchiesssportManagerW
 {
@@ -18,20 +17,6 @@ namespace SchiesssportManagerW
             }
         }
 
-        /// <summary>Invitation addresses of the training reception: http://address:52110 for every private IPv4 address that is up.</summary>
-        private List<string> WPTrainingAddresses()
-        {
-            List<string> result = new List<string>();
-            foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces().Where(x => x.OperationalStatus == OperationalStatus.Up))
-                foreach (UnicastIPAddressInformation unicast in nic.GetIPProperties().UnicastAddresses)
-                    if (WPMTrainingServer.PrivateAddress(unicast.Address, false))
-                    {
-                        string value = "http://" + unicast.Address + ":" + WPMTrainingServer.Port;
-                        if (!result.Contains(value)) result.Add(value);
-                    }
-            return result;
-        }
-
         /// <summary>Shows changed data in the competition list and the participant views.</summary>
         private void RefreshViews()
         {
@@ -39,7 +24,16 @@ namespace SchiesssportManagerW
             RefreshParticipantViews();
         }
 
-        private byte[] WriteWPMTrainingBackupBytes() { throw new NotImplementedException(); }
+        /// <summary>Writes the training journal as it stands to AutoSicherungen and returns its bytes; null without a store.</summary>
+        private byte[] WriteWPMTrainingBackupBytes()
+        {
+            if (wpTrainingStore == null) return null;
+            byte[] journal = wpTrainingStore.ExportJournal();
+            string folder = Path.Combine(dataDirectory, "AutoSicherungen");
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "Trainingsjournal-letzter-Stand.xml"), journal);
+            return journal;
+        }
 
         /// <summary>A failed training synchronisation is shown in the training status line.</summary>
         private void ApplyWPMSyncHealthAlert(Exception error)
@@ -49,6 +43,17 @@ namespace SchiesssportManagerW
         }
 
         /// <summary>Runs the change and saves through the W6100 commit; false when it was not committed.</summary>
-        private bool TryCommitW6100(AppData target, Action change, string operation) { throw new NotImplementedException(); }
+        private bool TryCommitW6100(AppData target, Action change, string operation)
+        {
+            if (readOnlyMode || !ReferenceEquals(target, data)) return false;
+            change();
+            try { SaveData(); }
+            catch (Exception error) when (IsW6100GenerationConflict(error))
+            {
+                W500Localization.ShowMessage(operation + "\r\n" + error.Message);
+                return false;
+            }
+            return true;
+        }
     }
 }

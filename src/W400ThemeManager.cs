@@ -134,12 +134,12 @@ namespace SchiesssportManagerW {
             visibleChanged = (a, b) => {
                 if (form.Visible) queueFinalFit(true);
             };
-            // A DPI change only refits and clamps; it does not recenter a dialog the user may have
-            // moved.
             form.Load += fitAfterLoad;
             form.Shown += fitAfterShown;
             form.VisibleChanged += visibleChanged;
-            detachDpiChanged = AttachDpiChanged(form, () => queueFinalFit(false));
+            // A DPI change only refits and clamps; it does not recenter a dialog the user may have
+            // moved.
+            detachDpiChanged = W2309Dpi.OnChanged(form, () => queueFinalFit(false));
             try {
                 return owner == null ? form.ShowDialog() : form.ShowDialog(owner);
             } finally {
@@ -152,17 +152,6 @@ namespace SchiesssportManagerW {
                 detachDpiChanged();
                 RestoreDialogOwnerFocus(owner);
             }
-        }
-
-        /// <summary>Mono's Windows Forms has no DpiChanged event; there the dialog simply gets no DPI refit.</summary>
-        private static Action AttachDpiChanged(Form form, Action refit) {
-            try { return SubscribeDpiChanged(form, refit); } catch (TypeLoadException) { return () => { }; }
-        }
-
-        private static Action SubscribeDpiChanged(Form form, Action refit) {
-            DpiChangedEventHandler dpiChanged = (a, b) => refit();
-            form.DpiChanged += dpiChanged;
-            return () => form.DpiChanged -= dpiChanged;
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ public class Issue4Tests
             Assert.Equal(new[] { "SG Nachbarort", "SK Bergdorf" }, stored.GuestClubs.ToArray());
             Assert.Equal(new object[] { "DSB", "Druckluft", "2.10", 4, 10 }, new object[] { stored.Federation, stored.WeaponType, stored.DisciplineCode, stored.SeriesCount, stored.ShotsPerSeries });
             var profiles = (Dictionary<string, DisciplineProfile>)Get(host, "disciplines");
-            Assert.StartsWith("2026-07-21", profiles["DSB|Druckluft|2.10"].CatalogStand);
+            Assert.StartsWith("2026-07-21", profiles["BSSB|Druckluft|B.01"].CatalogStand);
         }
     }
 
