@@ -261,9 +261,20 @@ namespace SchiesssportManagerW
 
     internal static class W2530CrestInfo
     {
+        /// <summary>The Fenridor-Software emblem with its name and the program version.</summary>
         internal static void Show(IWin32Window owner)
         {
-            throw new NotImplementedException();
+            using (Form form = new Form { Text = WPWorkflowText.T("Familienwappen / Herkunft"), StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(420, 420), FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false })
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("SchiesssportManagerW.Branding.FenridorSoftware.png"))
+            using (Image emblem = stream == null ? null : Image.FromStream(stream))
+            {
+                form.Controls.Add(new PictureBox { Dock = DockStyle.Fill, Image = emblem, SizeMode = PictureBoxSizeMode.Zoom });
+                form.Controls.Add(new Label { Dock = DockStyle.Bottom, Height = 60, TextAlign = ContentAlignment.MiddleCenter, Text = "Fenridor-Software\r\n" + W400Edition.VersionText, Tag = "NO_LOCALIZE;NO_NUMBER" });
+                Button ok = new Button { Text = "OK", Dock = DockStyle.Bottom, Height = 40, DialogResult = DialogResult.OK };
+                form.Controls.Add(ok);
+                form.AcceptButton = ok;
+                W400ThemeManager.ShowDialogPrepared(form, owner);
+            }
         }
     }
 

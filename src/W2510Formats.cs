@@ -119,7 +119,26 @@ namespace SchiesssportManagerW
     /// <summary>Windows speech recogniser behind the voice input (host component).</summary>
     internal sealed class W2510VoiceWindows : IDisposable
     {
-        internal static W2510VoiceWindows Start(string language, Action<string> recognized, Action<Exception> completed) { throw new NotImplementedException(); }
-        public void Dispose() { throw new NotImplementedException(); }
+        private readonly System.Speech.Recognition.SpeechRecognitionEngine engine;
+
+        private W2510VoiceWindows(System.Speech.Recognition.SpeechRecognitionEngine engine) { this.engine = engine; }
+
+        /// <summary>Dictation from the default microphone; each phrase goes to recognized, the end (with its error) to completed.</summary>
+        internal static W2510VoiceWindows Start(string language, Action<string> recognized, Action<Exception> completed)
+        {
+            var engine = new System.Speech.Recognition.SpeechRecognitionEngine(System.Globalization.CultureInfo.CreateSpecificCulture(language ?? "de"));
+            try
+            {
+                engine.LoadGrammar(new System.Speech.Recognition.DictationGrammar());
+                engine.SetInputToDefaultAudioDevice();
+                engine.SpeechRecognized += (sender, args) => recognized(args.Result.Text);
+                engine.RecognizeCompleted += (sender, args) => completed(args.Error);
+                engine.RecognizeAsync(System.Speech.Recognition.RecognizeMode.Multiple);
+            }
+            catch { engine.Dispose(); throw; }
+            return new W2510VoiceWindows(engine);
+        }
+
+        public void Dispose() { engine.RecognizeAsyncCancel(); engine.Dispose(); }
     }
 }

@@ -631,6 +631,28 @@ namespace SchiesssportManagerW
     }
     internal static class W2300AutoUpdateUi
     {
-        internal static void Check(System.Windows.Forms.IWin32Window owner, bool manual) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Asks the update server for the prepared package. The automatic check stays silent when
+        /// it is switched off or the server cannot be reached; installing needs the user's own step.
+        /// </summary>
+        internal static void Check(System.Windows.Forms.IWin32Window owner, bool manual)
+        {
+            if (!manual && !W1101UiSettings.OnlineUpdateExecutionAllowed) return;
+            string title = W2300AutoUpdateText.T("Check"), text;
+            try
+            {
+                var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(W1101UiSettings.PreparedUpdateEndpoint);
+                request.Method = "HEAD";
+                request.Timeout = 10000;
+                using (var response = (System.Net.HttpWebResponse)request.GetResponse())
+                    text = W500Localization.ProgramText("Auf dem Update-Server liegt ein Update-Paket bereit.") + "\r\n\r\n" + response.ResponseUri + "\r\n" + response.LastModified.ToString("dd.MM.yyyy HH:mm") + " · " + response.ContentLength + " B\r\n\r\n" + W2300AutoUpdateText.T("SettingsHint");
+            }
+            catch (System.Net.WebException ex)
+            {
+                if (!manual) return;
+                text = W500Localization.ProgramText("Der Update-Server ist nicht erreichbar.") + "\r\n\r\n" + ex.Message;
+            }
+            W500Localization.ShowMessage(owner, text, title, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+        }
     }
 }
