@@ -166,7 +166,7 @@ namespace SchiesssportManagerW
 			{
 				// An installed V2 set uses the fixed folder beside the executable; otherwise the
 				// folder depends on the normalized language.
-				string directory = WV2Documents.Installed ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DOKUMENTE", "V2") : W6328DocumentUpdater.OpenDocumentFolderPath(NormalizeDocumentLanguage(languageCode));
+				string directory = WV2Documents.Installed ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DOKUMENTE", "WP") : W6328DocumentUpdater.OpenDocumentFolderPath(NormalizeDocumentLanguage(languageCode));
 				// Thrown so a missing folder reaches the same warning as any other failure instead
 				// of explorer receiving a missing path.
 				if (!Directory.Exists(directory)) throw new DirectoryNotFoundException(directory);

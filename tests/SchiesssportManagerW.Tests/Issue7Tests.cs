@@ -1,0 +1,268 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using SchiesssportManagerW;
+using Xunit;
+
+// Dashboard header, settings, maintenance, help and voice input (issue 7).
+public class Issue7Tests
+{
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    private static object Field(object target, string name) { return target.GetType().GetField(name, Any).GetValue(target); }
+    private static object Call(object target, string name, params object[] args) { return target.GetType().GetMethod(name, Any).Invoke(target, args); }
+
+    /// <summary>
+    /// Opens a modal window through open and hands each dialog that appears to the next step,
+    /// which closes it; left-over dialogs are closed. Returns the texts of the dialogs seen.
+    /// </summary>
+    private static List<string> Modal(Action open, params Action<Form>[] steps)
+    {
+        var seen = new List<string>();
+        var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+        var handled = new HashSet<Form>();
+        int step = 0, ticks = 0;
+        Exception failure = null;
+        using (var timer = new Timer { Interval = 150 })
+        {
+            timer.Tick += delegate
+            {
+                if (++ticks > 200) foreach (Form stray in Application.OpenForms.Cast<Form>().Where(f => !before.Contains(f)).ToList()) stray.Close();
+                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => !before.Contains(f) && !handled.Contains(f) && f.Visible);
+                if (top == null) return;
+                handled.Add(top);
+                seen.Add(top.Text + "|" + string.Join("|", top.GetType().GetFields(Any).Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(top) as string)) + "|" + string.Join("|", Descendants(top).Select(c => c.Text)));
+                Action<Form> act = step < steps.Length ? steps[step++] : f => f.Close();
+                top.BeginInvoke((Action)(() => { try { act(top); } catch (Exception ex) { failure = failure ?? ex; top.Close(); } }));
+            };
+            timer.Start();
+            open();
+        }
+        if (failure != null) throw new InvalidOperationException("A dialog step failed.", failure);
+        return seen;
+    }
+
+    private static IEnumerable<Control> Descendants(Control root)
+    {
+        foreach (Control child in root.Controls)
+        {
+            yield return child;
+            foreach (Control grandchild in Descendants(child)) yield return grandchild;
+        }
+    }
+
+    private static T Find<T>(Control root, Func<T, bool> match) where T : Control { return Descendants(root).OfType<T>().First(match); }
+
+    private static void Pump(Func<bool> done)
+    {
+        DateTime end = DateTime.UtcNow.AddSeconds(10);
+        while (!done() && DateTime.UtcNow < end) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+    }
+
+    // J2, J3: language, theme and layout change on the header buttons and come back in a new dashboard.
+    [Fact]
+    public void HeaderChoicesAreSavedAndRestored()
+    {
+        W1703InstalledRole.Initialize();
+        int theme, layout, language;
+        using (var dashboard = new W400DashboardForm())
+        {
+            dashboard.PrepareWPWorkspace();
+            theme = (int)Field(dashboard, "themeIndex"); layout = (int)Field(dashboard, "layoutIndex");
+            foreach (string name in new[] { "themeButton", "layoutButton", "languageButton" }) Call(Field(dashboard, name), "OnClick", EventArgs.Empty);
+            language = (int)Field(dashboard, "languageIndex");
+            Assert.Equal(language, W500Localization.CurrentIndex);
+        }
+        using (var dashboard = new W400DashboardForm())
+        {
+            dashboard.PrepareWPWorkspace();
+            Assert.NotEqual(theme, (int)Field(dashboard, "themeIndex"));
+            Assert.NotEqual(layout, (int)Field(dashboard, "layoutIndex"));
+            Assert.Equal(language, (int)Field(dashboard, "languageIndex"));
+            Call(dashboard, "WPSetDashboardLanguage", 0);
+        }
+        string ini = Path.Combine(W1703DataSeparation.DataRoot(W400Edition.DataSubfolder), "language-w500.ini");
+        Assert.Equal("de", File.ReadAllText(ini).Trim());
+    }
+
+    // J2 rule: a short press steps on, a hold past 2 s returns to the installation language, a cancelled press does nothing.
+    [Fact]
+    public void LanguagePressShortLongAndCancelled()
+    {
+        using (var form = new Form())
+        using (var button = new Button())
+        {
+            form.Controls.Add(button);
+            string pressed = "";
+            using (var press = new WPLanguagePressController(button, () => pressed += "S", () => pressed += "L"))
+            {
+                var down = new MouseEventArgs(MouseButtons.Left, 1, 2, 2, 0);
+                Call(press, "MouseDown", button, down); Call(press, "MouseUp", button, down); Call(press, "Click", button, EventArgs.Empty);
+                Call(press, "MouseDown", button, down); System.Threading.Thread.Sleep(WPLanguagePressController.HoldMilliseconds + 150);
+                Call(press, "MouseUp", button, down); Call(press, "Click", button, EventArgs.Empty);
+                Call(press, "MouseDown", button, down); press.Cancel(); Call(press, "Click", button, EventArgs.Empty);
+            }
+            Assert.Equal("SL", pressed);
+        }
+    }
+
+    // J3 rule: a theme index out of range in the settings file is clamped to the last theme.
+    [Fact]
+    public void ThemeIndexOutOfRangeIsClamped()
+    {
+        using (var dashboard = new W400DashboardForm())
+        {
+            string file = (string)Field(dashboard, "settingsFile"), kept = File.Exists(file) ? File.ReadAllText(file) : null;
+            try
+            {
+                File.WriteAllText(file, "Theme=99\r\nLayout=-4\r\nLanguageSchema=2\r\n");
+                Call(dashboard, "LoadSettings");
+                Assert.Equal(W400ThemeManager.ThemeCount - 1, (int)Field(dashboard, "themeIndex"));
+                Assert.Equal(0, (int)Field(dashboard, "layoutIndex"));
+            }
+            finally { if (kept != null) File.WriteAllText(file, kept); else File.Delete(file); }
+        }
+    }
+
+    // J18 9.2: an empty default host is refused and nothing is saved; a host is saved and used.
+    [Fact]
+    public void StandSettingsRefuseEmptyHostAndSaveHost()
+    {
+        using (var host = new MainForm(true))
+        {
+            AppData data = (AppData)Field(host, "data");
+            string before = data.Settings.DefaultHostClub;
+            Action<Form> setHost(string value) => form =>
+            {
+                Label label = Find<Label>(form, l => l.Text.EndsWith("Standard-Gastgeber", StringComparison.Ordinal));
+                ((TableLayoutPanel)label.Parent).GetControlFromPosition(1, 3).Text = value;
+                Find<Button>(form, b => b.Text.Contains("Speichern")).PerformClick();
+            };
+            var seen = Modal(() => Call(host, "ShowStandSettings"), setHost(""), message => message.Close(), form => form.Close());
+            Assert.Contains(seen, s => s.Contains("Bitte einen Standard-Gastgeber eintragen."));
+            Assert.Equal(before, data.Settings.DefaultHostClub);
+            Modal(() => Call(host, "ShowStandSettings"), setHost("SV Probe 1920"));
+            Assert.Equal("SV Probe 1920", data.Settings.DefaultHostClub);
+        }
+    }
+
+    // J21 9.8: the maintenance summary, the diagnostic file with its SHA-256, 11.9 audit and the status proof.
+    [Fact]
+    public void MaintenanceWritesDiagnosticAuditAndStatusProof()
+    {
+        using (var host = new MainForm(true))
+        {
+            string dir = (string)Field(host, "dataDirectory");
+            var seen = Modal(() => Call(host, "ShowW6400MaintenanceCenter"));
+            Assert.Contains(seen, s => s.Contains(W6400Text.T("TermLastBackup")));
+            string report = W6400ReportBuilder.BuildDiagnostic(dir, (string)Field(host, "dataFile"), (string)Field(host, "sharedDataFile"), (AppData)Field(host, "data"));
+            string file = Path.Combine(dir, "W-DIAGNOSE-test.txt");
+            string hash = W6400ReportBuilder.WriteVerifiedTextFile(file, report, true);
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                Assert.Equal(hash, BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", ""));
+            Assert.Contains(W400Edition.VersionText, File.ReadAllText(file));
+
+            Modal(() => Call(host, "ShowQualityAudit"));
+            Assert.True(File.Exists(Path.Combine(dir, "QUALITAETSPRUEFUNG-" + W400Edition.VersionText + ".txt")));
+
+            Modal(() => Call(host, "ShowW6400InstalledStatus"), form => { Find<Button>(form, b => b.Text == W6400Text.T("OpenPrint")).PerformClick(); form.Close(); }, message => message.Close());
+            string html = File.ReadAllText(Path.Combine(dir, "Nachweise", "W-INSTALLATIONSSTATUS-DRUCKANSICHT.html"));
+            Assert.Contains("<pre>", html);
+            Assert.Contains(W1703EditionConfig.CustomerId, html);
+        }
+    }
+
+    // J21 rule: a document update whose signature does not verify is refused and installs nothing.
+    [Fact]
+    public void UnsignedDocumentUpdateIsRefused()
+    {
+        string wdu = Path.Combine(Path.GetTempPath(), "w-test-" + Guid.NewGuid().ToString("N") + ".wdu");
+        byte[] pdf = Encoding.ASCII.GetBytes("%PDF-1.4\n%%EOF\n");
+        using (var zip = ZipFile.Open(wdu, ZipArchiveMode.Create))
+        {
+            string sha;
+            using (var hash = System.Security.Cryptography.SHA256.Create()) sha = BitConverter.ToString(hash.ComputeHash(pdf)).Replace("-", "");
+            using (var w = new StreamWriter(zip.CreateEntry("manifest.txt").Open())) w.Write("REVISION=9\nMIN_VERSION=0.0.0.0\nDOC=DE|KURZ|k.pdf|" + sha + "|" + pdf.Length + "|1\n");
+            using (var s = zip.CreateEntry("manifest.sig").Open()) s.Write(new byte[256], 0, 256);
+            using (var s = zip.CreateEntry("k.pdf").Open()) s.Write(pdf, 0, pdf.Length);
+        }
+        W6328DocumentUpdateResult result = W6328DocumentUpdater.Import(wdu);
+        Assert.True(result.Recognized);
+        Assert.False(result.Success);
+        string path; int pages;
+        Assert.False(W6328DocumentUpdater.TryGetDocumentPath("DE", "KURZ", out path, out pages) && path.Contains("k.pdf"));
+        File.Delete(wdu);
+    }
+
+    // J22 11.0: the help centre finds the shipped German short guide, and its card can open it.
+    [Fact]
+    public void HelpCentreOffersTheGuide()
+    {
+        string language = W500Localization.CurrentLanguage;
+        using (var host = new MainForm(true))
+        {
+            W500Localization.SetLanguage(0);
+            bool openEnabled = false;
+            Modal(() => Call(host, "ShowHelpCenter"), form =>
+            {
+                openEnabled = Descendants(form).OfType<Button>().Any(b => b.Text.Contains("W-11-02-80") && b.Enabled);
+                form.Close();
+            });
+            Assert.True(openEnabled);
+            string path; int pages;
+            Assert.True(WV2Documents.TryGet("DE", "KURZ", out path, out pages));
+            Assert.StartsWith("%PDF", File.ReadAllText(path));
+        }
+    }
+
+    // J31 9.10: dictation from the recogniser lands in the preview and goes into the field only on apply.
+    [Fact]
+    public void VoiceInputFillsFieldAfterPreview()
+    {
+        W2510VoicePreferences.Save(true);
+        string spoken = "Kreismeisterschaft Luftgewehr " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        using (var form = new Form())
+        using (var field = new TextBox())
+        {
+            form.Controls.Add(field);
+            form.Show();
+            using (var dialog = new W2510VoiceDialog(new[] { W2510VoiceTarget.Text("W-01.30", "Bezeichnung", field, () => true) }))
+            {
+                dialog.Show(form);
+                Button microphone = Find<Button>(dialog, b => b.Text == W2510VoiceText.T("Microphone"));
+                TextBox preview = Descendants(dialog).OfType<TextBox>().Last();
+                microphone.PerformClick();
+                File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "W-Spracheingabe.txt"), spoken + "\n", new UTF8Encoding(false));
+                Pump(() => preview.Text == spoken);
+                Assert.Equal(spoken, preview.Text);
+                Assert.Equal("", field.Text);
+                microphone.PerformClick();
+                Find<Button>(dialog, b => b.Text == W2510VoiceText.T("Apply")).PerformClick();
+            }
+            Assert.Equal(spoken, field.Text);
+        }
+    }
+
+    // J31 rule: a spoken number outside the field's range is refused and the field stays as it was.
+    [Fact]
+    public void VoiceNumberOutOfRangeIsRefused()
+    {
+        using (var number = new NumericUpDown { Minimum = 0, Maximum = 50, DecimalPlaces = 1, Value = 3 })
+        using (var form = new Form())
+        {
+            form.Controls.Add(number);
+            form.Show();
+            var target = W2510VoiceTarget.Number("W-03.60", "Trefferlage", number, () => true);
+            Assert.Equal("Invalid", target.TryApply(target.Snapshot, "51"));
+            Assert.Equal("Invalid", target.TryApply(target.Snapshot, "2,25"));
+            Assert.Equal(3m, number.Value);
+            Assert.Null(target.TryApply(target.Snapshot, "12,5"));
+            Assert.Equal(12.5m, number.Value);
+        }
+    }
+}
