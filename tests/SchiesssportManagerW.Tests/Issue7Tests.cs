@@ -56,6 +56,9 @@ public class Issue7Tests
         }
     }
 
+    /// <summary>A dashboard that was never shown is not closed, so its one-second header timer is stopped here.</summary>
+    private static void StopTimer(W400DashboardForm dashboard) { ((IDisposable)Field(dashboard, "networkUiTimer"))?.Dispose(); }
+
     private static T Find<T>(Control root, Func<T, bool> match) where T : Control { return Descendants(root).OfType<T>().First(match); }
 
     private static void Pump(Func<bool> done)
@@ -77,6 +80,7 @@ public class Issue7Tests
             foreach (string name in new[] { "themeButton", "layoutButton", "languageButton" }) Call(Field(dashboard, name), "OnClick", EventArgs.Empty);
             language = (int)Field(dashboard, "languageIndex");
             Assert.Equal(language, W500Localization.CurrentIndex);
+            StopTimer(dashboard);
         }
         using (var dashboard = new W400DashboardForm())
         {
@@ -85,6 +89,7 @@ public class Issue7Tests
             Assert.NotEqual(layout, (int)Field(dashboard, "layoutIndex"));
             Assert.Equal(language, (int)Field(dashboard, "languageIndex"));
             Call(dashboard, "WPSetDashboardLanguage", 0);
+            StopTimer(dashboard);
         }
         string ini = Path.Combine(W1703DataSeparation.DataRoot(W400Edition.DataSubfolder), "language-w500.ini");
         Assert.Equal("de", File.ReadAllText(ini).Trim());
@@ -125,7 +130,7 @@ public class Issue7Tests
                 Assert.Equal(W400ThemeManager.ThemeCount - 1, (int)Field(dashboard, "themeIndex"));
                 Assert.Equal(0, (int)Field(dashboard, "layoutIndex"));
             }
-            finally { if (kept != null) File.WriteAllText(file, kept); else File.Delete(file); }
+            finally { if (kept != null) File.WriteAllText(file, kept); else File.Delete(file); StopTimer(dashboard); }
         }
     }
 
