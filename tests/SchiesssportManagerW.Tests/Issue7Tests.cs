@@ -23,6 +23,7 @@ public class Issue7Tests
     /// </summary>
     private static List<string> Modal(Action open, params Action<Form>[] steps)
     {
+        W6100MultiUser.TakeNotifications();
         var seen = new List<string>();
         var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
         var handled = new HashSet<Form>();
@@ -57,7 +58,7 @@ public class Issue7Tests
     }
 
     /// <summary>A dashboard that was never shown is not closed, so its one-second header timer is stopped here.</summary>
-    private static void StopTimer(W400DashboardForm dashboard) { ((IDisposable)Field(dashboard, "networkUiTimer"))?.Dispose(); }
+    private static void StopTimer(W400DashboardForm dashboard) { ((IDisposable)Field(dashboard, "networkUiTimer"))?.Dispose(); W6100MultiUser.TakeNotifications(); }
 
     private static T Find<T>(Control root, Func<T, bool> match) where T : Control { return Descendants(root).OfType<T>().First(match); }
 
