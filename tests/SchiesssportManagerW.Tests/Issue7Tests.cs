@@ -96,6 +96,30 @@ public class Issue7Tests
         Assert.Equal("de", File.ReadAllText(ini).Trim());
     }
 
+    // J4: a left and a right logo stored as the logo menus store them are shown in the dashboard header.
+    [Fact]
+    public void BothLogosShowInHeader()
+    {
+        string sub = W400Edition.DataSubfolder, source = Path.Combine(Path.GetTempPath(), "w-logo-" + Guid.NewGuid().ToString("N") + ".png");
+        using (var bitmap = new System.Drawing.Bitmap(64, 64))
+        {
+            using (var g = System.Drawing.Graphics.FromImage(bitmap)) g.FillEllipse(System.Drawing.Brushes.DarkGreen, 4, 4, 56, 56);
+            bitmap.Save(source, System.Drawing.Imaging.ImageFormat.Png);
+        }
+        try
+        {
+            W1810LogoTransparency.SaveProcessedLogo(source, W1102LeftLogo.UserLogoPath(sub), sub, "Dashboard-linkes-Verbandslogo");
+            W1810LogoTransparency.SaveProcessedLogo(source, W1703RightLogo.UserLogoPath(sub), sub, "Dashboard-rechtes-Logo");
+            using (var dashboard = new W400DashboardForm())
+            {
+                Assert.NotNull(((PictureBox)Field(dashboard, "leftLogoBox")).Image);
+                Assert.NotNull(((PictureBox)Field(dashboard, "rightLogoBox")).Image);
+                StopTimer(dashboard);
+            }
+        }
+        finally { W1102LeftLogo.Remove(sub); W1703RightLogo.Remove(sub); File.Delete(source); }
+    }
+
     // J2 rule: a short press steps on, a hold past 2 s returns to the installation language, a cancelled press does nothing.
     [Fact]
     public void LanguagePressShortLongAndCancelled()
@@ -135,6 +159,20 @@ public class Issue7Tests
         }
     }
 
+    // J5: closing the window asks first (answered No, it stays open); the footer exit closes it.
+    [Fact]
+    public void ExitAsksOnCloseAndFooterExitCloses()
+    {
+        W1703InstalledRole.Initialize();
+        var dashboard = new W400DashboardForm();
+        dashboard.PrepareWPWorkspace();
+        var seen = Modal(() => { dashboard.Show(); Pump(() => dashboard.Visible); dashboard.Close(); });
+        Assert.Contains(seen, s => s.Contains("Wirklich beenden?"));
+        Assert.False(dashboard.IsDisposed);
+        Modal(() => Call(Field(dashboard, "exitButton"), "OnClick", EventArgs.Empty));
+        Assert.True(dashboard.IsDisposed);
+    }
+
     // J18 9.2: an empty default host is refused and nothing is saved; a host is saved and used.
     [Fact]
     public void StandSettingsRefuseEmptyHostAndSaveHost()
@@ -154,6 +192,43 @@ public class Issue7Tests
             Assert.Equal(before, data.Settings.DefaultHostClub);
             Modal(() => Call(host, "ShowStandSettings"), setHost("SV Probe 1920"));
             Assert.Equal("SV Probe 1920", data.Settings.DefaultHostClub);
+        }
+    }
+
+    // J18, J22: the settings, logo, help and info windows open from the host and close again.
+    [Theory]
+    [InlineData("ShowW1800FeatureSettings")]
+    [InlineData("ShowDualStandView")]
+    [InlineData("ShowW2007CommunicationSettings")]
+    [InlineData("ShowW1103LogoAdministration")]
+    [InlineData("ShowFieldHelpOverview")]
+    [InlineData("ShowProgramHistory")]
+    [InlineData("CheckForUpdates")]
+    [InlineData("ShowDevelopmentInfo")]
+    [InlineData("ShowW1703LegalNotice")]
+    [InlineData("ShowW1703LicenseDialog")]
+    [InlineData("ShowW6400Glossary")]
+    [InlineData("ShowW6400NetworkAssistant")]
+    public void SettingsAndHelpWindowsOpen(string entry)
+    {
+        using (var host = new MainForm(true))
+            Assert.NotEmpty(Modal(() => Call(host, entry)));
+    }
+
+    // J22 11.13: an unlock code is refused and the demo stays as it was.
+    [Fact]
+    public void UnlockCodeIsRefused()
+    {
+        using (var host = new MainForm(true))
+        {
+            var seen = Modal(() => Call(host, "ShowW1703LicenseDialog"), form =>
+            {
+                Descendants(form).OfType<TextBox>().First().Text = "W-FULL-1234-5678";
+                Find<Button>(form, b => b.Text.Contains("Freischaltcode")).PerformClick();
+                form.Close();
+            }, message => message.Close());
+            Assert.Contains(seen, s => s.Contains("Der Freischaltcode ist ungültig."));
+            Assert.True(W6320DemoOutput.IsDemo);
         }
     }
 
