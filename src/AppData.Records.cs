@@ -10,17 +10,6 @@ namespace SchiesssportManagerW
         public string Category { get; set; }
         // Members flagged here are left out of the WLAN training invitation list.
         public bool DeleteManaged { get; set; }
-        public List<string> Registrations { get; set; } = new List<string>();
-        [XmlIgnore] public List<string> Clubs { get { return string.IsNullOrWhiteSpace(Club) ? new List<string>() : new List<string> { Club.Trim() }; } }
-    }
-
-    /// <summary>A sport entry of a member for a competition (e.g. a team registration).</summary>
-    [Serializable]
-    public class EntrySportRecord
-    {
-        public string Member { get; set; }
-        public string Name { get; set; }
-        public string Competition { get; set; }
     }
 
     [Serializable]
@@ -161,7 +150,6 @@ namespace SchiesssportManagerW
         public string DisciplineId { get; set; }
         public string DisciplineCode { get; set; }
         public string DisciplineName { get; set; }
-        public string CurrentDisciplineName { get; set; }
         public int DisciplineRevision { get; set; }
         public string LocalDisciplineKey { get; set; }
         public string Federation { get; set; }
@@ -177,7 +165,6 @@ namespace SchiesssportManagerW
         public string MemberNumberSnapshot { get; set; }
         public int ShotCount { get; set; }
         public decimal Total { get; set; }
-        public decimal FinalScore { get; set; }
         public decimal MaxScore { get; set; }
         public decimal Percent { get; set; }
         public decimal AveragePerShot { get; set; }
@@ -186,7 +173,6 @@ namespace SchiesssportManagerW
         public bool IsInvalid { get; set; }
         public bool VoidByReferee { get; set; }
         public string ProofOfOrigin { get; set; }
-        public int RevisionSequence { get; set; }
         public int MobileVersionMajor { get; set; }
         public int MobileVersionMinor { get; set; }
         public int MobileVersionRevision { get; set; }
@@ -327,6 +313,9 @@ namespace SchiesssportManagerW
     public class WPMTrainingArchiveRecord
     {
         public string MemberId { get; set; }
+        public string KeyId { get; set; }
+        public string File { get; set; }
+        public DateTime RotatedUtc { get; set; }
     }
 
     public class CertificateTextRule

@@ -3,7 +3,8 @@ namespace SchiesssportManagerW
     /// <summary>Texts of 9.8 maintenance, the network assistant, the status proof, the help centre and the glossary.</summary>
     internal static partial class W6400Text
     {
-        static W6400Text()
+        /// <summary>Called from the static constructor.</summary>
+        private static void AddMaintenanceTexts()
         {
             // Order: de, ru, en, nl, fr, es, pt, el.
             Set("Yes", "Ja", "Да", "Yes", "Ja", "Oui", "Sí", "Sim", "Ναι");
