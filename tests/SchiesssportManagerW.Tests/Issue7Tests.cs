@@ -195,6 +195,60 @@ public class Issue7Tests
         }
     }
 
+    // J18 9.7: the output mode and internal recipients are saved and read back.
+    [Fact]
+    public void MailAndOutputSettingsAreSaved()
+    {
+        using (var host = new MainForm(true))
+        {
+            string dir = (string)Field(host, "dataDirectory");
+            var seen = Modal(() => Call(host, "ShowW2007CommunicationSettings"), form =>
+            {
+                Descendants(form).OfType<ComboBox>().First().SelectedItem = "PDF";
+                Descendants(form).OfType<TextBox>().First().Text = "  vorstand@verein.example ";
+                Find<Button>(form, b => b.Text.Contains("Speichern")).PerformClick();
+            }, message => message.Close());
+            Assert.Contains(seen, s => s.Contains("Einstellungen wurden gespeichert."));
+            W2007CommunicationSettings settings = W2007CommunicationStorage.Load(dir);
+            Assert.Equal("PDF", settings.DefaultOutputMode);
+            Assert.Equal("vorstand@verein.example", settings.InternalRecipients);
+        }
+    }
+
+    // J18 9.4: a series entered on one stand of the dual view is stored on the participant; an over-maximum value is refused.
+    [Fact]
+    public void DualStandViewStoresSeries()
+    {
+        using (var host = new MainForm(true))
+        {
+            AppData data = (AppData)Field(host, "data");
+            CompetitionRecord competition = data.Competitions.First(c => c.SeriesCount > 0);
+            var shooter = new ParticipantResult { FirstName = "Erika", LastName = "Probe", StartNumber = "7" };
+            competition.Participants.Add(shooter);
+            string status = "";
+            decimal value = competition.ShotsPerSeries * competition.MaxPerShot - 1;
+            Modal(() => Call(host, "ShowDualStandView"), form =>
+            {
+                GroupBox stand = Descendants(form).OfType<GroupBox>().First();
+                ComboBox[] combos = Descendants(stand).OfType<ComboBox>().ToArray();
+                ComboBox participant = combos[0], competitionBox = combos[1];
+                competitionBox.SelectedIndex = competitionBox.Items.Cast<object>().ToList().FindIndex(x => Field(x, "Value") == competition);
+                participant.SelectedIndex = participant.Items.Count - 1;
+                TextBox[] series = Descendants(stand).OfType<TextBox>().ToArray();
+                Button store = Find<Button>(stand, b => b.Text == "Serien speichern");
+                series[0].Text = (value + 2).ToString(System.Globalization.CultureInfo.InvariantCulture); store.PerformClick();
+                status = Descendants(stand).OfType<Label>().Last().Text;
+                foreach (TextBox box in series) box.Text = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                store.PerformClick();
+                form.Close();
+            });
+            competition.Participants.Remove(shooter);
+            typeof(MainForm).GetMethod("SaveData", Any, null, Type.EmptyTypes, null).Invoke(host, null);
+            Assert.Contains("ungültiger Wert", status);
+            Assert.Equal(Enumerable.Repeat(value, competition.SeriesCount), shooter.SeriesValues);
+        }
+    }
+
     // J18, J22: the settings, logo, help and info windows open from the host and close again.
     [Theory]
     [InlineData("ShowW1800FeatureSettings")]
