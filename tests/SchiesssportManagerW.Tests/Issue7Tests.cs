@@ -120,6 +120,24 @@ public class Issue7Tests
         finally { W1102LeftLogo.Remove(sub); W1703RightLogo.Remove(sub); File.Delete(source); }
     }
 
+    // J3 intro options: the intro colour chosen in its selector is kept when the dashboard rewrites its settings.
+    [Fact]
+    public void IntroColourIsSavedBesideDashboardSettings()
+    {
+        using (var dashboard = new W400DashboardForm())
+        {
+            int pick = ((int)Field(dashboard, "themeIndex") + 1) % W400ThemeManager.ThemeCount;
+            Modal(() => W1131StartupOptions.ShowColorSelector(null), form =>
+            {
+                Descendants(form).OfType<ListBox>().First().SelectedIndex = pick;
+                Find<Button>(form, b => b.Text == "OK").PerformClick();
+            });
+            Call(dashboard, "SaveSettings");
+            StopTimer(dashboard);
+            Assert.Equal(W400ThemeManager.DefinitionAt(pick).Name, W1131StartupOptions.ReadTheme(W1131StartupOptions.DefaultSettingsPath).Name);
+        }
+    }
+
     // J2 rule: a short press steps on, a hold past 2 s returns to the installation language, a cancelled press does nothing.
     [Fact]
     public void LanguagePressShortLongAndCancelled()
@@ -334,7 +352,7 @@ public class Issue7Tests
         File.Delete(wdu);
     }
 
-    // J22 11.0: the help centre finds the shipped German short guide, and its card can open it.
+    // J22 11.0: the help centre finds the shipped German short guide, and the flyer goes into an .eml draft.
     [Fact]
     public void HelpCentreOffersTheGuide()
     {
@@ -346,9 +364,13 @@ public class Issue7Tests
             Modal(() => Call(host, "ShowHelpCenter"), form =>
             {
                 openEnabled = Descendants(form).OfType<Button>().Any(b => b.Text.Contains("W-11-02-80") && b.Enabled);
+                Find<Button>(form, b => b.Text.Contains("W-11-04-82")).PerformClick();
                 form.Close();
             });
             Assert.True(openEnabled);
+            string drafts = Path.Combine(W1703DataSeparation.DataRoot(W1703EditionConfig.DataSubfolder), "Versand-Entwuerfe");
+            string draft = Directory.GetFiles(drafts, "W-Flyer-*.eml").OrderBy(File.GetLastWriteTimeUtc).Last();
+            Assert.Contains("Content-Type: application/pdf; name=", File.ReadAllText(draft));
             string path; int pages;
             Assert.True(WV2Documents.TryGet("DE", "KURZ", out path, out pages));
             Assert.StartsWith("%PDF", File.ReadAllText(path));
