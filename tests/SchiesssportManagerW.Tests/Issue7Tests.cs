@@ -233,6 +233,26 @@ public class Issue7Tests
         }
     }
 
+    // J18 2.2.1: a menu switched off and the automatic update check switched off are saved.
+    [Fact]
+    public void OptionalMenusAndUpdatesAreSaved()
+    {
+        W1101UiPreferenceData before = W1101UiSettings.Load();
+        try
+        {
+            Modal(() => W1101UiSettings.Show(null), form =>
+            {
+                Descendants(form).OfType<CheckedListBox>().First().SetItemChecked(0, false);
+                Descendants(form).OfType<CheckBox>().First().Checked = false;
+                Find<Button>(form, b => b.Text == W1101Text.T("Save")).PerformClick();
+            });
+            W1101UiPreferenceData saved = W1101UiSettings.Load();
+            Assert.Contains("mobile", saved.HiddenNavigation);
+            Assert.False(W1101UiSettings.OnlineUpdateExecutionAllowed);
+        }
+        finally { W1101UiSettings.Save(before); }
+    }
+
     // J18 9.4: a series entered on one stand of the dual view is stored on the participant; an over-maximum value is refused.
     [Fact]
     public void DualStandViewStoresSeries()
