@@ -255,7 +255,7 @@ namespace SchiesssportManagerW
         private static string LastBackup(string dataDirectory)
         {
             string folder = Path.Combine(dataDirectory, "Automatische-Sicherungen");
-            FileInfo newest = Directory.Exists(folder) ? new DirectoryInfo(folder).GetFiles().OrderByDescending(x => x.LastWriteTimeUtc).FirstOrDefault() : null;
+            FileInfo newest = Directory.Exists(folder) ? new DirectoryInfo(folder).GetFiles().Where(x => !x.Name.EndsWith(".sha256.txt", StringComparison.OrdinalIgnoreCase)).OrderByDescending(x => x.LastWriteTimeUtc).FirstOrDefault() : null;
             return newest == null ? W6400Text.T("NotAvailable") : newest.Name + " · " + newest.LastWriteTime.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
