@@ -7,6 +7,7 @@ namespace SchiesssportManagerW
         static W6400Text()
         {
             foreach (KeyValuePair<string, string[]> entry in NetworkValues) Values.Add(entry.Key, entry.Value);
+            AddMaintenanceTexts();
         }
 
         /// <summary>
