@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using SchiesssportManagerW;
 using Xunit;
+using static ModalDialogs;
 
 public class Issue10Tests : IDisposable
 {
@@ -15,60 +15,20 @@ public class Issue10Tests : IDisposable
 
     private static string Data(string name) { return Path.Combine(Path.GetDirectoryName(typeof(Issue10Tests).Assembly.Location), "data", name); }
 
-    private static object Call(MainForm form, string name, params object[] args)
+    /// <summary>Answers the modal dialogs the program shows while an action runs, and lists their title and message (or labels).</summary>
+    private static ModalDialogs Dialogs(Func<Form, string, bool> answer)
     {
-        MethodInfo method = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).First(m => m.Name == name && m.GetParameters().Length == args.Length);
-        try { return method.Invoke(form, args); }
-        catch (TargetInvocationException ex) { throw ex.InnerException; }
-    }
-
-    private static T Field<T>(MainForm form, string name) { return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form); }
-
-    /// <summary>Answers the modal dialogs the program shows while an action runs, and lists what it saw.</summary>
-    private sealed class Dialogs : IDisposable
-    {
-        internal readonly List<string> Seen = new List<string>();
-        private readonly Timer timer = new Timer { Interval = 150 };
-        private readonly HashSet<Form> done = new HashSet<Form>();
-
-        internal Dialogs(Func<Form, string, bool> answer)
-        {
-            timer.Tick += delegate
-            {
-                Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
-                if (form == null || done.Contains(form)) return;
-                FieldInfo body = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-                string text = form.Text + " | " + (body != null ? body.GetValue(form) : string.Join(" ", Controls(form).OfType<Label>().Select(l => l.Text)));
-                if (!answer(form, text)) return;
-                done.Add(form); Seen.Add(text);
-            };
-            timer.Start();
-        }
-
-        internal static IEnumerable<Control> Controls(Control root)
-        {
-            foreach (Control child in root.Controls) { yield return child; foreach (Control c in Controls(child)) yield return c; }
-        }
-
-        internal static bool Click(Form form, string text)
-        {
-            Button button = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == text);
-            if (button == null) return false;
-            form.BeginInvoke(new Action(button.PerformClick));
-            return true;
-        }
-
-        public void Dispose() { timer.Stop(); timer.Dispose(); }
+        return new ModalDialogs(answer) { Describe = form => form.Text + " | " + (MessageText(form) ?? string.Join(" ", Descendants(form).OfType<Label>().Select(l => l.Text))) };
     }
 
     /// <summary>Confirms the preview, maps each discipline to the first catalogue entry, answers Yes and OK.</summary>
     private static bool Accept(Form form, string text)
     {
-        if (text.StartsWith("SMX-Importvorschau")) return Dialogs.Click(form, "Vorschau bestätigen");
+        if (text.StartsWith("SMX-Importvorschau")) return Click(form, "Vorschau bestätigen");
         if (text.StartsWith("Disziplin ausdrücklich zuordnen"))
         {
-            Dialogs.Controls(form).OfType<ComboBox>().First().SelectedIndex = 0;
-            return Dialogs.Click(form, "Zuordnung bestätigen");
+            Descendants(form).OfType<ComboBox>().First().SelectedIndex = 0;
+            return Click(form, "Zuordnung bestätigen");
         }
         return Answer(form, "Yes");
     }
@@ -76,7 +36,7 @@ public class Issue10Tests : IDisposable
     /// <summary>Clicks the message box button Yes, No or Cancel when it has one, else OK.</summary>
     private static bool Answer(Form form, string choice)
     {
-        return Dialogs.Click(form, choice) || Dialogs.Click(form, "OK");
+        return Click(form, choice) || Click(form, "OK");
     }
 
     // J26: two M packages (three sessions of two shooters) are imported, shown in 5.2, and a
@@ -85,12 +45,12 @@ public class Issue10Tests : IDisposable
     public void SmxImportStoresShootersAndSessionsAndReimportChangesNothing()
     {
         using (MainForm form = new MainForm())
-        using (Dialogs dialogs = new Dialogs(Accept))
+        using (ModalDialogs dialogs = Dialogs(Accept))
         {
             Call(form, "ImportMobileSmx", Data("m-anna.smx"), null, null);
             Call(form, "ImportMobileSmx", Data("m-ben.smx"), null, null);
             Assert.False(dialogs.Seen.Any(x => x.Contains("fehlgeschlagen")), string.Join("\n", dialogs.Seen));
-            AppData data = Field<AppData>(form, "data");
+            AppData data = (AppData)Get(form, "data");
             List<MobileSessionRecord> sessions = data.MobileSessions.Where(x => x.ExchangeShooterId == "m-anna-berger" || x.ExchangeShooterId == "m-ben-krause").ToList();
             Assert.True(sessions.Count == 3, string.Join("\n", dialogs.Seen));
             MobileSessionRecord championship = sessions.Single(x => x.Type == "meisterschaft");
@@ -99,7 +59,7 @@ public class Issue10Tests : IDisposable
             Assert.Contains(data.Members, x => x.MExchangeShooterId == "m-anna-berger" && x.ExternalResultsInOverallStatistics == true);
             Assert.Contains(data.Memberships, x => x.Id == "ms-anna-svtell");
             Assert.Contains(data.Organizations, x => x.OrganizationCode == "SVTELL");
-            Assert.True(File.Exists(Path.Combine(Field<string>(form, "dataDirectory"), "M-Originale", WV2BackupCore.Hash(File.ReadAllBytes(Data("m-anna.smx"))) + ".smx")));
+            Assert.True(File.Exists(Path.Combine((string)Get(form, "dataDirectory"), "M-Originale", WV2BackupCore.Hash(File.ReadAllBytes(Data("m-anna.smx"))) + ".smx")));
             int logs = data.ImportLogs.Count;
 
             string before = string.Join("|", sessions.Select(x => x.Id + x.Revision + x.ContentChecksum));
@@ -134,9 +94,9 @@ public class Issue10Tests : IDisposable
     public void SmxImportRefusesBadChecksumForeignFormatAndSchema()
     {
         using (MainForm form = new MainForm())
-        using (new Dialogs(Accept))
+        using (Dialogs(Accept))
         {
-            AppData data = Field<AppData>(form, "data");
+            AppData data = (AppData)Get(form, "data");
             int sessions = data.MobileSessions.Count;
             Assert.Contains("Die SHA-256-Prüfsumme stimmt nicht", Import(form, Package("m-ben.smx", r => r.Get("Records").ArrayItems[0].Set("Total", SmxJsonNode.Number(399)), false)));
             Assert.Equal("Unbekanntes Austauschformat.", Import(form, Package("m-ben.smx", r => r.Set("Format", SmxJsonNode.String("OTHER-EXCHANGE")))));
@@ -152,15 +112,15 @@ public class Issue10Tests : IDisposable
     {
         using (MainForm form = new MainForm())
         {
-            AppData data = Field<AppData>(form, "data");
-            using (new Dialogs(Accept)) Import(form, Package("m-anna.smx", r => { }));
+            AppData data = (AppData)Get(form, "data");
+            using (Dialogs(Accept)) Import(form, Package("m-anna.smx", r => { }));
             MobileSessionRecord championship = data.MobileSessions.Single(x => x.OriginRecordId == "rec-anna-km-1");
             int revision = championship.Revision;
-            using (new Dialogs((f, text) =>
+            using (Dialogs((f, text) =>
             {
                 if (!text.StartsWith("M-Datensatz korrigieren")) return Answer(f, "OK");
-                Dialogs.Controls(f).OfType<TextBox>().First(t => t.Text == "3").Text = "2";
-                return Dialogs.Click(f, "Neue Revision speichern");
+                Descendants(f).OfType<TextBox>().First(t => t.Text == "3").Text = "2";
+                return Click(f, "Neue Revision speichern");
             }))
                 Call(form, "W1101EditMobileSession", championship);
             Assert.Equal(revision + 1, championship.Revision);
@@ -173,12 +133,12 @@ public class Issue10Tests : IDisposable
                 record.Set("Revision", SmxJsonNode.Number(2));
                 record.Get("SessionSnapshot").Set("note", SmxJsonNode.String("Nachmeldung"));
             });
-            Dialogs dialogs = null;
-            dialogs = new Dialogs((f, text) =>
+            ModalDialogs dialogs = null;
+            dialogs = Dialogs((f, text) =>
             {
-                if (text.StartsWith("SMX-Importvorschau") && !"tried".Equals(f.Tag)) { f.Tag = "tried"; Dialogs.Click(f, "Vorschau bestätigen"); return false; }
+                if (text.StartsWith("SMX-Importvorschau") && !"tried".Equals(f.Tag)) { f.Tag = "tried"; Click(f, "Vorschau bestätigen"); return false; }
                 if (text.StartsWith("SMX-Importvorschau") && !dialogs.Seen.Any(x => x.Contains("Konflikt"))) return false;
-                if (text.StartsWith("SMX-Importvorschau")) return Dialogs.Click(f, "Abbrechen");
+                if (text.StartsWith("SMX-Importvorschau")) return Click(f, "Abbrechen");
                 return Answer(f, "OK");
             });
             using (dialogs) Assert.Null(Import(form, newer));
@@ -194,12 +154,12 @@ public class Issue10Tests : IDisposable
     public void LanPackageIsImportedAndStagedReturnIsFetchedAndAcknowledged()
     {
         using (MainForm form = new MainForm())
-        using (new Dialogs(Accept))
+        using (Dialogs(Accept))
         {
             W2520LanServer.Packet packet = null;
             using (W2520LanServer server = new W2520LanServer(System.Net.IPAddress.Loopback, p => packet = p, true))
             {
-                typeof(MainForm).GetField("w2520Lan", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, server);
+                Set(form, "w2520Lan", server);
                 string id = MDevice.Send(server.Address, server.Code, File.ReadAllText(Data("m-ben.smx")));
                 Assert.Equal(id, packet.Id);
                 Assert.Equal("pending", MDevice.Status(server.Address, server.Code, id));
@@ -208,10 +168,10 @@ public class Issue10Tests : IDisposable
                 bool saved = false; string error = null;
                 Call(form, "ImportMobileSmx", file, new Action(() => saved = true), new Action<Exception>(ex => error = ex.Message));
                 Assert.True(saved, error);
-                typeof(MainForm).GetField("w2520Pending", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, packet);
-                typeof(MainForm).GetField("w2520Imported", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
+                Set(form, "w2520Pending", packet);
+                Set(form, "w2520Imported", true);
 
-                AppData data = Field<AppData>(form, "data");
+                AppData data = (AppData)Get(form, "data");
                 Call(form, "W1101ExportMobileSelection", data.MobileSessions.Where(x => x.ExchangeShooterId == "m-ben-krause").ToList(), null, true);
                 Assert.Equal("committed", MDevice.Status(server.Address, server.Code, id));
                 SmxJsonNode returned = SmxJsonParser.Parse(MDevice.FetchReturn(server.Address, server.Code));

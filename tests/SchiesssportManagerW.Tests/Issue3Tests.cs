@@ -2,11 +2,11 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using SchiesssportManagerW;
 using Xunit;
+using static ModalDialogs;
 
 // J19 backup and restore, J20 data management, J32 demo licence (issue 3).
 public class Issue3Tests
@@ -21,20 +21,11 @@ public class Issue3Tests
         return folder;
     }
 
-    private static object Call(object target, string name, params object[] args)
-    {
-        Type type = target as Type ?? target.GetType();
-        MethodInfo method = type.GetMethods(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
-            .First(m => m.Name == name && m.GetParameters().Length == args.Length);
-        try { return method.Invoke(target is Type ? null : target, args); }
-        catch (TargetInvocationException ex) { throw ex.InnerException; }
-    }
-
     // The main window's sync timer outlives the disposed form, and its first start queues a
     // notification for the dashboard; both are cleared so nothing reaches later tests' dialogs.
     private static void StopSync(MainForm form)
     {
-        ((System.Windows.Forms.Timer)typeof(MainForm).GetField("w6100SyncTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Dispose();
+        ((System.Windows.Forms.Timer)Get(form, "w6100SyncTimer")).Dispose();
         W6100MultiUser.TakeNotifications();
     }
 

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using SchiesssportManagerW;
 using Xunit;
+using static ModalDialogs;
 
 public class Issue4Tests
 {
@@ -396,33 +397,6 @@ public class Issue4Tests
 
     private static Control Control(string field, MainForm host) { return (Control)Get(host, field); }
 
-    private static object Get(object target, string field)
-    {
-        return target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
-    }
-
-    private static void Set(object target, string field, object value)
-    {
-        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
-    }
-
-    private static object Call(object target, string method, params object[] args)
-    {
-        MethodInfo info = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
-            .First(m => m.Name == method && m.GetParameters().Length == args.Length);
-        try { return info.Invoke(target, args); }
-        catch (TargetInvocationException ex) { throw ex.InnerException; }
-    }
-
-    private static IEnumerable<Control> Descendants(Control root)
-    {
-        foreach (Control child in root.Controls)
-        {
-            yield return child;
-            foreach (Control grandchild in Descendants(child)) yield return grandchild;
-        }
-    }
-
     /// <summary>
     /// Closes the modal windows the program opens while a test runs: message boxes (text kept,
     /// answered with Answer or OK), file dialogs (SaveAs typed in), print dialogs (cancelled),
@@ -430,7 +404,7 @@ public class Issue4Tests
     /// </summary>
     private sealed class ModalDriver : IDisposable
     {
-        private readonly Timer timer = new Timer { Interval = 150 };
+        private readonly ModalDialogs dialogs;
         internal readonly List<string> Messages = new List<string>();
         internal DialogResult Answer = DialogResult.OK;
         internal string SaveAs;
@@ -438,40 +412,33 @@ public class Issue4Tests
 
         internal ModalDriver()
         {
-            timer.Tick += delegate { Tick(); };
-            timer.Start();
+            dialogs = new ModalDialogs(Handle) { Takes = f => f.Visible && !f.IsDisposed, EachWindow = true, Repeat = true };
         }
 
-        private void Tick()
+        private bool Handle(Form form, string text)
         {
-            foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && !f.IsDisposed).ToList())
+            if (IsMessageBox(form))
             {
-                string typeName = form.GetType().Name;
-                if (typeName.Contains("MessageBox"))
-                {
-                    FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-                    Messages.Add(text == null ? form.Text : (string)text.GetValue(form));
-                    List<Button> buttons = Descendants(form).OfType<Button>().ToList();
-                    (buttons.FirstOrDefault(b => b.Text.Replace("&", "") == Answer.ToString()) ?? buttons.First()).PerformClick();
-                }
-                else if (SaveAs != null && Descendants(form).OfType<Button>().Any(b => b.Text.Replace("&", "") == "Save"))
-                {
-                    ComboBox name = Descendants(form).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown);
-                    name.Text = SaveAs;
-                    Descendants(form).OfType<Button>().First(b => b.Text.Replace("&", "") == "Save").PerformClick();
-                    SaveAs = null;
-                }
-                else if (Descendants(form).OfType<CheckBox>().Any(c => c.Text.Replace("&", "").Contains("Print to file")))
-                {
-                    Descendants(form).OfType<Button>().First(b => b.Text.Replace("&", "") == "Cancel").PerformClick();
-                }
-                else if (form.Modal && OnForm != null)
-                {
-                    OnForm(form);
-                }
+                Messages.Add(MessageText(form) ?? form.Text);
+                List<Button> buttons = Descendants(form).OfType<Button>().ToList();
+                (buttons.FirstOrDefault(b => b.Text.Replace("&", "") == Answer.ToString()) ?? buttons.First()).PerformClick();
             }
+            else if (SaveAs != null && Descendants(form).OfType<Button>().Any(b => b.Text.Replace("&", "") == "Save"))
+            {
+                ChooseFile(form, SaveAs);
+                SaveAs = null;
+            }
+            else if (Descendants(form).OfType<CheckBox>().Any(c => c.Text.Replace("&", "").Contains("Print to file")))
+            {
+                Click(form, "Cancel");
+            }
+            else if (form.Modal && OnForm != null)
+            {
+                OnForm(form);
+            }
+            return false;
         }
 
-        public void Dispose() { timer.Stop(); timer.Dispose(); }
+        public void Dispose() { dialogs.Dispose(); }
     }
 }

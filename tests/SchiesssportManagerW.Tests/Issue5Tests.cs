@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using SchiesssportManagerW;
 using Xunit;
+using static ModalDialogs;
 
 // J11-J13: members, Excel registrations and the W file formats.
 public class Issue5Tests
@@ -22,12 +22,7 @@ public class Issue5Tests
         return form;
     }
 
-    static object Call(MainForm form, string method, params object[] args)
-    {
-        return typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
-    }
-
-    static AppData Data(MainForm form) { return (AppData)typeof(MainForm).GetField("data", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); }
+    static AppData Data(MainForm form) { return (AppData)Get(form, "data"); }
 
     static string Unique(string prefix) { return prefix + Guid.NewGuid().ToString("N").Substring(0, 8); }
 
@@ -40,24 +35,24 @@ public class Issue5Tests
         string template = Path.Combine(Dir, Unique("Teilnehmermeldung_") + ".xlsx");
         using (var form = NewHost())
         {
-            using (new ModalDriver((f, text) =>
+            using (Driver((f, text) =>
             {
-                if (text.Contains("Gastverein auswählen")) { ModalDriver.All(f).OfType<ComboBox>().First().Text = club; ModalDriver.Press(f, "Übernehmen"); }
-                else if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, template);
-                else ModalDriver.Press(f, "No", "OK");
+                if (text.Contains("Gastverein auswählen")) { Descendants(f).OfType<ComboBox>().First().Text = club; Press(f, "Übernehmen"); }
+                else if (IsFileDialog(f)) ChooseFile(f, template);
+                else Press(f, "No", "OK");
             }))
                 Call(form, "CreateExcelRegistrationTemplate");
             Assert.True(File.Exists(template));
-            string code = ((CompetitionRecord)typeof(MainForm).GetField("current", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).DisciplineCode;
+            string code = ((CompetitionRecord)Get(form, "current")).DisciplineCode;
             FillTemplate(template, new[] { new[] { "1", "Anna", last, "36526" }, new[] { "2", "Bernd", last, "" } }, new[] { new[] { "1", code }, new[] { "2", code } });
 
             var seen = new List<string>();
-            using (new ModalDriver((f, text) =>
+            using (Driver((f, text) =>
             {
                 seen.Add(text);
-                if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, template);
-                else if (text.Contains("eingelesen werden?")) ModalDriver.Press(f, "Yes");
-                else if (!ModalDriver.Press(f, "No", "OK", "← Zurück")) f.Close();
+                if (IsFileDialog(f)) ChooseFile(f, template);
+                else if (text.Contains("eingelesen werden?")) Press(f, "Yes");
+                else if (!Press(f, "No", "OK", "← Zurück")) f.Close();
             }))
                 Call(form, "ImportExcelRegistration");
             AppData data = Data(form);
@@ -68,9 +63,9 @@ public class Issue5Tests
 
             // J12: 2.1 takes the matching starts into the current competition.
             var transferred = new List<string>();
-            using (new ModalDriver((f, text) => { transferred.Add(text); if (!ModalDriver.Press(f, "OK")) f.Close(); }))
+            using (Driver((f, text) => { transferred.Add(text); if (!Press(f, "OK")) f.Close(); }))
                 Call(form, "TransferMatchingStartsToCurrentCompetition");
-            var current = (CompetitionRecord)typeof(MainForm).GetField("current", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            var current = (CompetitionRecord)Get(form, "current");
             Assert.True(current.Participants.Count(x => x.LastName == last && x.Club == club) == 2, string.Join("\n", transferred));
         }
     }
@@ -86,11 +81,11 @@ public class Issue5Tests
         {
             int before = Data(form).Members.Count;
             var seen = new List<string>();
-            using (new ModalDriver((f, text) =>
+            using (Driver((f, text) =>
             {
-                seen.Add(text + string.Concat(ModalDriver.All(f).OfType<TextBox>().Select(x => x.Text)));
-                if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, template);
-                else if (!ModalDriver.Press(f, "No", "OK")) f.Close();
+                seen.Add(text + string.Concat(Descendants(f).OfType<TextBox>().Select(x => x.Text)));
+                if (IsFileDialog(f)) ChooseFile(f, template);
+                else if (!Press(f, "No", "OK")) f.Close();
             }))
                 Call(form, "ImportExcelRegistration");
             Assert.Contains(seen, x => x.Contains("Schützenblatt: Melde-ID, Vorname oder Nachname fehlt."));
@@ -127,15 +122,15 @@ public class Issue5Tests
             var b = new MemberRecord { FirstName = "B", LastName = last, Email = Unique("b") + "@example.org" };
             Data(form).Members.Add(a); Data(form).Members.Add(b);
             var seen = new List<string>();
-            using (new ModalDriver((f, text) =>
+            using (Driver((f, text) =>
             {
                 seen.Add(text);
                 if (text.Contains("Mitglieder per E-Mail informieren"))
                 {
-                    Button open = ModalDriver.All(f).OfType<Button>().First(x => x.Text == "Im E-Mail-Programm öffnen");
+                    Button open = Descendants(f).OfType<Button>().First(x => x.Text == "Im E-Mail-Programm öffnen");
                     f.BeginInvoke((MethodInvoker)delegate { open.PerformClick(); f.Close(); });
                 }
-                else if (!ModalDriver.Press(f, "OK")) f.Close();
+                else if (!Press(f, "OK")) f.Close();
             }))
                 Call(form, "ShowMemberEmailComposer", form, new[] { a.Id, b.Id });
             Assert.Contains(seen, x => x.Contains("Die BCC-Adressen wurden nach Möglichkeit in die Zwischenablage kopiert."));
@@ -154,7 +149,7 @@ public class Issue5Tests
             foreach (string format in new[] { "XLSX", "PDF", "CSV", "JSON" })
             {
                 files[format] = Path.Combine(Dir, Unique("W-Mitglieder-") + "." + format.ToLowerInvariant());
-                using (new ModalDriver((f, text) => { if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, files[format]); else ModalDriver.Press(f, "OK"); }))
+                using (Driver((f, text) => { if (IsFileDialog(f)) ChooseFile(f, files[format]); else Press(f, "OK"); }))
                     Call(form, "ExportW2510Data", true, format, form);
                 Assert.True(File.Exists(files[format]), format);
             }
@@ -163,12 +158,12 @@ public class Issue5Tests
             foreach (string format in new[] { "XLSX", "CSV" })
             {
                 var statuses = new List<string>();
-                using (new ModalDriver((f, text) =>
+                using (Driver((f, text) =>
                 {
-                    if (ModalDriver.IsFileDialog(f)) { ModalDriver.ChooseFile(f, files[format]); return; }
-                    var grid = ModalDriver.All(f).OfType<DataGridView>().FirstOrDefault(g => g.Columns.Contains("status"));
+                    if (IsFileDialog(f)) { ChooseFile(f, files[format]); return; }
+                    var grid = Descendants(f).OfType<DataGridView>().FirstOrDefault(g => g.Columns.Contains("status"));
                     if (grid != null) statuses.AddRange(grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells["status"].Value)));
-                    if (!ModalDriver.Press(f, "Weiter", "Abbrechen", "OK")) f.Close();
+                    if (!Press(f, "Weiter", "Abbrechen", "OK")) f.Close();
                 }))
                     Assert.False((bool)Call(form, "ImportW2510Members"));
                 Assert.True(statuses.Count == Data(form).Members.Count && statuses.All(x => x == W2510FormatsText.T("Same")), format + ": " + string.Join(",", statuses));
@@ -182,13 +177,13 @@ public class Issue5Tests
     {
         using (var form = NewHost())
         {
-            var current = (CompetitionRecord)typeof(MainForm).GetField("current", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            var current = (CompetitionRecord)Get(form, "current");
             current.Participants.Add(new ParticipantResult { StartNumber = "1", FirstName = "Eva", LastName = "Ring", Club = "SV Heim", SeriesValues = new List<decimal> { 95, 97 } });
             foreach (string format in new[] { "XLSX", "PDF", "CSV", "JSON" })
             {
                 string file = Path.Combine(Dir, Unique("W-Rangliste-") + "." + format.ToLowerInvariant());
                 var seen = new List<string>();
-                using (new ModalDriver((f, text) => { seen.Add(text); if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, file); else ModalDriver.Press(f, "OK"); }))
+                using (Driver((f, text) => { seen.Add(text); if (IsFileDialog(f)) ChooseFile(f, file); else Press(f, "OK"); }))
                     Call(form, "ExportW2510Data", false, format, form);
                 Assert.True(File.Exists(file), format + ": " + string.Join("\n", seen));
             }
@@ -219,12 +214,12 @@ public class Issue5Tests
         using (var form = NewHost())
         {
             var seen = new List<string>();
-            using (new ModalDriver((f, text) =>
+            using (Driver((f, text) =>
             {
                 seen.Add(text);
-                if (ModalDriver.IsFileDialog(f)) ModalDriver.ChooseFile(f, json);
-                else if (text.Contains(W2510FormatsText.T("Consent"))) { Data(form).Members.Add(new MemberRecord { FirstName = "X", LastName = Unique("Y") }); ModalDriver.Press(f, "Yes"); }
-                else if (!ModalDriver.Press(f, "Übernehmen", "OK")) f.Close();
+                if (IsFileDialog(f)) ChooseFile(f, json);
+                else if (text.Contains(W2510FormatsText.T("Consent"))) { Data(form).Members.Add(new MemberRecord { FirstName = "X", LastName = Unique("Y") }); Press(f, "Yes"); }
+                else if (!Press(f, "Übernehmen", "OK")) f.Close();
             }))
                 Assert.False((bool)Call(form, "ImportW2510Members"));
             Assert.Contains(seen, x => x.Contains(W2510FormatsText.T("Changed")));
@@ -273,55 +268,13 @@ public class Issue5Tests
         }
     }
 
-    /// <summary>Answers the modal windows a job opens: a timer on the UI thread hands each new one to a callback.</summary>
-    sealed class ModalDriver : IDisposable
+    /// <summary>Hands each new modal window, with its title, message and control texts, to respond.</summary>
+    static ModalDialogs Driver(Action<Form, string> respond)
     {
-        readonly Timer timer = new Timer { Interval = 150 };
-        readonly HashSet<Form> seen = new HashSet<Form>();
-
-        public ModalDriver(Action<Form, string> respond)
+        return new ModalDialogs((f, text) => { respond(f, text); return true; })
         {
-            timer.Tick += delegate
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                {
-                    if (!f.Visible || !f.Modal || seen.Contains(f)) continue;
-                    seen.Add(f);
-                    respond(f, Describe(f));
-                }
-            };
-            timer.Start();
-        }
-
-        public static IEnumerable<Control> All(Control root)
-        {
-            foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
-        }
-
-        static string Describe(Form f)
-        {
-            FieldInfo field = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-            return f.Text + " | " + (field == null ? "" : Convert.ToString(field.GetValue(f))) + " | " + string.Join(" / ", All(f).Select(c => c.Text).Where(x => !string.IsNullOrEmpty(x)));
-        }
-
-        public static bool IsFileDialog(Form f) { return All(f).OfType<ComboBox>().Any(c => c.DropDownStyle == ComboBoxStyle.DropDown) && All(f).OfType<Button>().Any(b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save"); }
-
-        public static void ChooseFile(Form f, string path)
-        {
-            All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-            Press(f, "Open", "Save");
-        }
-
-        public static bool Press(Form f, params string[] texts)
-        {
-            foreach (string text in texts)
-            {
-                Button button = All(f).OfType<Button>().FirstOrDefault(b => b.Enabled && b.Text.Replace("&", "") == text);
-                if (button != null) { f.BeginInvoke((MethodInvoker)button.PerformClick); return true; }
-            }
-            return false;
-        }
-
-        public void Dispose() { timer.Stop(); timer.Dispose(); }
+            EachWindow = true,
+            Describe = f => f.Text + " | " + (MessageText(f) ?? "") + " | " + string.Join(" / ", Descendants(f).Select(c => c.Text).Where(x => !string.IsNullOrEmpty(x)))
+        };
     }
 }

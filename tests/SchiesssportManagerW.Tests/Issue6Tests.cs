@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using SchiesssportManagerW;
 using Xunit;
+using static ModalDialogs;
 
 // All tests share one HOME and its data pair; run them one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -189,32 +190,19 @@ public class Issue6Tests
     // onForm; once a message was read, those forms are closed too.
     private static List<string> AnswerDialogs(Action act, Action<Form> onForm)
     {
-        var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-        var others = new List<Form>();
         var messages = new List<string>();
-        var timer = new Timer { Interval = 50 };
-        timer.Tick += delegate
+        using (new ModalDialogs((form, text) =>
         {
-            foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+            if (IsMessageBox(form))
             {
-                if (!seen.Add(form)) continue;
-                if (form.GetType().Name.Contains("MessageBox"))
-                {
-                    messages.Add(string.Join("|", form.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(string)).Select(f => (string)f.GetValue(form))));
-                    form.BeginInvoke(new Action(form.Close));
-                }
-                else { others.Add(form); form.BeginInvoke(new Action(() => onForm(form))); }
+                messages.Add(string.Join("|", Strings(form, BindingFlags.Instance | BindingFlags.NonPublic)));
+                form.BeginInvoke(new Action(form.Close));
             }
-            if (messages.Count > 0) foreach (Form form in others.Where(f => !f.IsDisposed && f.Visible).ToList()) form.BeginInvoke(new Action(form.Close));
-        };
-        timer.Start();
-        try { act(); } finally { timer.Stop(); timer.Dispose(); }
+            else form.BeginInvoke(new Action(() => onForm(form)));
+            return true;
+        }) { Interval = 50, Takes = f => true, NewOnly = true, EachWindow = true, CloseAfterMessage = true })
+            act();
         return messages;
-    }
-
-    private static IEnumerable<Control> Descendants(Control root)
-    {
-        foreach (Control child in root.Controls) { yield return child; foreach (Control inner in Descendants(child)) yield return inner; }
     }
 
     private static void Click(Control root, string text) { Descendants(root).OfType<Button>().First(b => b.Text == text).PerformClick(); }

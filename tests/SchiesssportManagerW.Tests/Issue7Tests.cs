@@ -3,20 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using SchiesssportManagerW;
 using Xunit;
+using static ModalDialogs;
 
 // Dashboard header, settings, maintenance, help and voice input (issue 7).
 public class Issue7Tests
 {
-    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-
-    private static object Field(object target, string name) { return target.GetType().GetField(name, Any).GetValue(target); }
-    private static object Call(object target, string name, params object[] args) { return target.GetType().GetMethod(name, Any).Invoke(target, args); }
-
     /// <summary>
     /// Opens a modal window through open and hands each dialog that appears to the next step,
     /// which closes it; left-over dialogs are closed. Returns the texts of the dialogs seen.
@@ -24,41 +19,25 @@ public class Issue7Tests
     private static List<string> Modal(Action open, params Action<Form>[] steps)
     {
         W6100MultiUser.TakeNotifications();
-        var seen = new List<string>();
-        var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-        var handled = new HashSet<Form>();
-        int step = 0, ticks = 0;
+        int step = 0;
         Exception failure = null;
-        using (var timer = new Timer { Interval = 150 })
+        var dialogs = new ModalDialogs((top, text) =>
         {
-            timer.Tick += delegate
-            {
-                if (++ticks > 200) foreach (Form stray in Application.OpenForms.Cast<Form>().Where(f => !before.Contains(f)).ToList()) stray.Close();
-                Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => !before.Contains(f) && !handled.Contains(f) && f.Visible);
-                if (top == null) return;
-                handled.Add(top);
-                seen.Add(top.Text + "|" + string.Join("|", top.GetType().GetFields(Any).Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(top) as string)) + "|" + string.Join("|", Descendants(top).Select(c => c.Text)));
-                Action<Form> act = step < steps.Length ? steps[step++] : f => f.Close();
-                top.BeginInvoke((Action)(() => { try { act(top); } catch (Exception ex) { failure = failure ?? ex; top.Close(); } }));
-            };
-            timer.Start();
-            open();
-        }
+            Action<Form> act = step < steps.Length ? steps[step++] : f => f.Close();
+            top.BeginInvoke((Action)(() => { try { act(top); } catch (Exception ex) { failure = failure ?? ex; top.Close(); } }));
+            return true;
+        })
+        {
+            Takes = f => f.Visible, NewOnly = true, PastAnswered = true, StrayTicks = 200,
+            Describe = f => f.Text + "|" + string.Join("|", Strings(f, AnyMember)) + "|" + string.Join("|", Descendants(f).Select(c => c.Text))
+        };
+        using (dialogs) open();
         if (failure != null) throw new InvalidOperationException("A dialog step failed.", failure);
-        return seen;
-    }
-
-    private static IEnumerable<Control> Descendants(Control root)
-    {
-        foreach (Control child in root.Controls)
-        {
-            yield return child;
-            foreach (Control grandchild in Descendants(child)) yield return grandchild;
-        }
+        return dialogs.Seen;
     }
 
     /// <summary>A dashboard that was never shown is not closed, so its one-second header timer is stopped here.</summary>
-    private static void StopTimer(W400DashboardForm dashboard) { ((IDisposable)Field(dashboard, "networkUiTimer"))?.Dispose(); W6100MultiUser.TakeNotifications(); }
+    private static void StopTimer(W400DashboardForm dashboard) { ((IDisposable)Get(dashboard, "networkUiTimer"))?.Dispose(); W6100MultiUser.TakeNotifications(); }
 
     private static T Find<T>(Control root, Func<T, bool> match) where T : Control { return Descendants(root).OfType<T>().First(match); }
 
@@ -77,18 +56,18 @@ public class Issue7Tests
         using (var dashboard = new W400DashboardForm())
         {
             dashboard.PrepareWPWorkspace();
-            theme = (int)Field(dashboard, "themeIndex"); layout = (int)Field(dashboard, "layoutIndex");
-            foreach (string name in new[] { "themeButton", "layoutButton", "languageButton" }) Call(Field(dashboard, name), "OnClick", EventArgs.Empty);
-            language = (int)Field(dashboard, "languageIndex");
+            theme = (int)Get(dashboard, "themeIndex"); layout = (int)Get(dashboard, "layoutIndex");
+            foreach (string name in new[] { "themeButton", "layoutButton", "languageButton" }) Call(Get(dashboard, name), "OnClick", EventArgs.Empty);
+            language = (int)Get(dashboard, "languageIndex");
             Assert.Equal(language, W500Localization.CurrentIndex);
             StopTimer(dashboard);
         }
         using (var dashboard = new W400DashboardForm())
         {
             dashboard.PrepareWPWorkspace();
-            Assert.NotEqual(theme, (int)Field(dashboard, "themeIndex"));
-            Assert.NotEqual(layout, (int)Field(dashboard, "layoutIndex"));
-            Assert.Equal(language, (int)Field(dashboard, "languageIndex"));
+            Assert.NotEqual(theme, (int)Get(dashboard, "themeIndex"));
+            Assert.NotEqual(layout, (int)Get(dashboard, "layoutIndex"));
+            Assert.Equal(language, (int)Get(dashboard, "languageIndex"));
             Call(dashboard, "WPSetDashboardLanguage", 0);
             StopTimer(dashboard);
         }
@@ -112,8 +91,8 @@ public class Issue7Tests
             W1810LogoTransparency.SaveProcessedLogo(source, W1703RightLogo.UserLogoPath(sub), sub, "Dashboard-rechtes-Logo");
             using (var dashboard = new W400DashboardForm())
             {
-                Assert.NotNull(((PictureBox)Field(dashboard, "leftLogoBox")).Image);
-                Assert.NotNull(((PictureBox)Field(dashboard, "rightLogoBox")).Image);
+                Assert.NotNull(((PictureBox)Get(dashboard, "leftLogoBox")).Image);
+                Assert.NotNull(((PictureBox)Get(dashboard, "rightLogoBox")).Image);
                 StopTimer(dashboard);
             }
         }
@@ -126,7 +105,7 @@ public class Issue7Tests
     {
         using (var dashboard = new W400DashboardForm())
         {
-            int pick = ((int)Field(dashboard, "themeIndex") + 1) % W400ThemeManager.ThemeCount;
+            int pick = ((int)Get(dashboard, "themeIndex") + 1) % W400ThemeManager.ThemeCount;
             Modal(() => W1131StartupOptions.ShowColorSelector(null), form =>
             {
                 Descendants(form).OfType<ListBox>().First().SelectedIndex = pick;
@@ -165,13 +144,13 @@ public class Issue7Tests
     {
         using (var dashboard = new W400DashboardForm())
         {
-            string file = (string)Field(dashboard, "settingsFile"), kept = File.Exists(file) ? File.ReadAllText(file) : null;
+            string file = (string)Get(dashboard, "settingsFile"), kept = File.Exists(file) ? File.ReadAllText(file) : null;
             try
             {
                 File.WriteAllText(file, "Theme=99\r\nLayout=-4\r\nLanguageSchema=2\r\n");
                 Call(dashboard, "LoadSettings");
-                Assert.Equal(W400ThemeManager.ThemeCount - 1, (int)Field(dashboard, "themeIndex"));
-                Assert.Equal(0, (int)Field(dashboard, "layoutIndex"));
+                Assert.Equal(W400ThemeManager.ThemeCount - 1, (int)Get(dashboard, "themeIndex"));
+                Assert.Equal(0, (int)Get(dashboard, "layoutIndex"));
             }
             finally { if (kept != null) File.WriteAllText(file, kept); else File.Delete(file); StopTimer(dashboard); }
         }
@@ -187,7 +166,7 @@ public class Issue7Tests
         var seen = Modal(() => { dashboard.Show(); Pump(() => dashboard.Visible); dashboard.Close(); });
         Assert.Contains(seen, s => s.Contains("Wirklich beenden?"));
         Assert.False(dashboard.IsDisposed);
-        Modal(() => Call(Field(dashboard, "exitButton"), "OnClick", EventArgs.Empty));
+        Modal(() => Call(Get(dashboard, "exitButton"), "OnClick", EventArgs.Empty));
         Assert.True(dashboard.IsDisposed);
     }
 
@@ -197,7 +176,7 @@ public class Issue7Tests
     {
         using (var host = new MainForm(true))
         {
-            AppData data = (AppData)Field(host, "data");
+            AppData data = (AppData)Get(host, "data");
             string before = data.Settings.DefaultHostClub;
             Action<Form> setHost(string value) => form =>
             {
@@ -219,7 +198,7 @@ public class Issue7Tests
     {
         using (var host = new MainForm(true))
         {
-            string dir = (string)Field(host, "dataDirectory");
+            string dir = (string)Get(host, "dataDirectory");
             var seen = Modal(() => Call(host, "ShowW2007CommunicationSettings"), form =>
             {
                 Descendants(form).OfType<ComboBox>().First().SelectedItem = "PDF";
@@ -259,7 +238,7 @@ public class Issue7Tests
     {
         using (var host = new MainForm(true))
         {
-            AppData data = (AppData)Field(host, "data");
+            AppData data = (AppData)Get(host, "data");
             CompetitionRecord competition = data.Competitions.First(c => c.SeriesCount > 0);
             var shooter = new ParticipantResult { FirstName = "Erika", LastName = "Probe", StartNumber = "7" };
             competition.Participants.Add(shooter);
@@ -270,7 +249,7 @@ public class Issue7Tests
                 GroupBox stand = Descendants(form).OfType<GroupBox>().First();
                 ComboBox[] combos = Descendants(stand).OfType<ComboBox>().ToArray();
                 ComboBox participant = combos[0], competitionBox = combos[1];
-                competitionBox.SelectedIndex = competitionBox.Items.Cast<object>().ToList().FindIndex(x => Field(x, "Value") == competition);
+                competitionBox.SelectedIndex = competitionBox.Items.Cast<object>().ToList().FindIndex(x => Get(x, "Value") == competition);
                 participant.SelectedIndex = participant.Items.Count - 1;
                 TextBox[] series = Descendants(stand).OfType<TextBox>().ToArray();
                 Button store = Find<Button>(stand, b => b.Text == "Serien speichern");
@@ -281,7 +260,7 @@ public class Issue7Tests
                 form.Close();
             });
             competition.Participants.Remove(shooter);
-            typeof(MainForm).GetMethod("SaveData", Any, null, Type.EmptyTypes, null).Invoke(host, null);
+            Call(host, "SaveData");
             Assert.Contains("ungültiger Wert", status);
             Assert.Equal(Enumerable.Repeat(value, competition.SeriesCount), shooter.SeriesValues);
         }
@@ -330,10 +309,10 @@ public class Issue7Tests
     {
         using (var host = new MainForm(true))
         {
-            string dir = (string)Field(host, "dataDirectory");
+            string dir = (string)Get(host, "dataDirectory");
             var seen = Modal(() => Call(host, "ShowW6400MaintenanceCenter"));
             Assert.Contains(seen, s => s.Contains(W6400Text.T("TermLastBackup")));
-            string report = W6400ReportBuilder.BuildDiagnostic(dir, (string)Field(host, "dataFile"), (string)Field(host, "sharedDataFile"), (AppData)Field(host, "data"));
+            string report = W6400ReportBuilder.BuildDiagnostic(dir, (string)Get(host, "dataFile"), (string)Get(host, "sharedDataFile"), (AppData)Get(host, "data"));
             string file = Path.Combine(dir, "W-DIAGNOSE-test.txt");
             string hash = W6400ReportBuilder.WriteVerifiedTextFile(file, report, true);
             using (var sha = System.Security.Cryptography.SHA256.Create())

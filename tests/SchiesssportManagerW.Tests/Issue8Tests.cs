@@ -4,24 +4,16 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using SchiesssportManagerW;
 using Xunit;
+using static ModalDialogs;
 
 public class Issue8Tests
 {
-    private static object Call(MainForm form, string name, params object[] args)
-    {
-        MethodInfo method = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).First(m => m.Name == name && m.GetParameters().Length == args.Length);
-        try { return method.Invoke(form, args); }
-        catch (TargetInvocationException ex) { throw ex.InnerException; }
-    }
-
-    private static FieldInfo Field(string name) { return typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic); }
-    private static AppData Data(MainForm form) { return (AppData)Field("data").GetValue(form); }
-    private static string Folder(MainForm form) { return (string)Field("dataDirectory").GetValue(form); }
+    private static AppData Data(MainForm form) { return (AppData)Get(form, "data"); }
+    private static string Folder(MainForm form) { return (string)Get(form, "dataDirectory"); }
 
     private static string TempFolder()
     {
@@ -34,56 +26,15 @@ public class Issue8Tests
     private static MainForm OtherClub(string clubName)
     {
         var form = new MainForm();
-        Field("dataDirectory").SetValue(form, TempFolder());
+        Set(form, "dataDirectory", TempFolder());
         Data(form).Settings.DefaultHostClub = clubName;
         return form;
-    }
-
-    /// <summary>Answers the modal dialogs the program shows while an action runs, and lists what it saw.</summary>
-    private sealed class Dialogs : IDisposable
-    {
-        internal readonly List<string> Seen = new List<string>();
-        private readonly Timer timer = new Timer { Interval = 150 };
-        private readonly HashSet<Form> done = new HashSet<Form>();
-
-        internal Dialogs(Func<Form, string, bool> answer)
-        {
-            timer.Tick += delegate
-            {
-                Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
-                if (form == null || done.Contains(form)) return;
-                FieldInfo body = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-                string text = form.Text + " | " + (body != null ? body.GetValue(form) : "");
-                if (!answer(form, text)) return;
-                done.Add(form); Seen.Add(text);
-            };
-            timer.Start();
-        }
-
-        public void Dispose() { timer.Stop(); timer.Dispose(); }
-    }
-
-    private static IEnumerable<Control> Controls(Control root)
-    {
-        foreach (Control child in root.Controls) { yield return child; foreach (Control c in Controls(child)) yield return c; }
-    }
-
-    private static bool Click(Form form, string text)
-    {
-        Button button = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == text);
-        if (button == null) return false;
-        form.BeginInvoke(new Action(button.PerformClick));
-        return true;
     }
 
     /// <summary>Message boxes get Yes or else OK; a file dialog gets the path typed in.</summary>
     private static bool Standard(Form form, string path)
     {
-        if (Click(form, "Yes") || Click(form, "OK")) return true;
-        ComboBox name = Controls(form).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
-        if (name == null || path == null) return false;
-        name.Text = path;
-        return Click(form, "Open") || Click(form, "Save");
+        return Click(form, "Yes") || Click(form, "OK") || path != null && ChooseFile(form, path);
     }
 
     private static string Logo()
@@ -110,7 +61,7 @@ public class Issue8Tests
     public void CampaignWritesInvitationsReminderAndArchives()
     {
         using (MainForm form = new MainForm())
-        using (Dialogs dialogs = new Dialogs((f, text) => Click(f, "Nach dieser Vorschau ausführen") || Standard(f, null)))
+        using (ModalDialogs dialogs = new ModalDialogs((f, text) => Click(f, "Nach dieser Vorschau ausführen") || Standard(f, null)))
         {
             string host = "SV Gastgeber " + Guid.NewGuid().ToString("N").Substring(0, 6);
             Data(form).ClubDirectory.Add(new ClubDirectoryRecord { Id = Guid.NewGuid().ToString("N"), Name = host, Active = true, LogoDataBase64 = Logo() });
@@ -151,14 +102,14 @@ public class Issue8Tests
         using (MainForm guest = OtherClub("SV Gast"))
         {
             InvitationCampaignRecord campaign = Campaign("SV Gastgeber", "SV Gast");
-            using (new Dialogs((f, text) => Standard(f, null))) Call(host, "ExecuteW2007Campaign", campaign);
+            using (new ModalDialogs((f, text) => Standard(f, null))) Call(host, "ExecuteW2007Campaign", campaign);
             var shooters = new[] { new MemberRecord { Id = Guid.NewGuid().ToString("N"), FirstName = "Anna", LastName = "Amsel", Club = "SV Gast" }, new MemberRecord { Id = Guid.NewGuid().ToString("N"), FirstName = "Ben", LastName = "Buchfink", Club = "SV Gast" } };
             Data(guest).Members.AddRange(shooters);
 
-            using (new Dialogs((f, text) => Standard(f, campaign.Recipients[0].WsxPath))) Call(guest, "ImportW1800InvitationPackages");
-            using (new Dialogs((f, text) =>
+            using (new ModalDialogs((f, text) => Standard(f, campaign.Recipients[0].WsxPath))) Call(guest, "ImportW1800InvitationPackages");
+            using (new ModalDialogs((f, text) =>
             {
-                DataGridView grid = Controls(f).OfType<DataGridView>().FirstOrDefault();
+                DataGridView grid = Descendants(f).OfType<DataGridView>().FirstOrDefault();
                 if (grid == null) return Standard(f, submission);
                 foreach (DataGridViewRow row in grid.Rows) row.Cells["Selected"].Value = shooters.Contains(row.Tag);
                 return Click(f, "Startermeldung erstellen");
@@ -167,7 +118,7 @@ public class Issue8Tests
             Assert.Equal(new[] { "Amsel", "Buchfink" }, sent.Entries.Select(x => x.LastName).OrderBy(x => x).ToArray());
             Assert.Contains(W1800Storage.LoadExchangeStore(Folder(guest)).Audit, x => x.Action == "Startermeldung erstellt" && x.NewRecords == 2);
 
-            using (new Dialogs((f, text) => Standard(f, submission))) Call(host, "ImportW1800SubmissionPackages");
+            using (new ModalDialogs((f, text) => Standard(f, submission))) Call(host, "ImportW1800SubmissionPackages");
             Assert.Equal("Starterliste eingegangen", campaign.Recipients[0].ResponseStatus);
             Assert.Contains(W1800Storage.LoadExchangeStore(Folder(host)).Audit, x => x.Action == "Startermeldung eingelesen" && x.PackageId == sent.PackageId && x.NewRecords == 2);
         }
@@ -190,7 +141,7 @@ public class Issue8Tests
         using (MainForm guest = OtherClub("SV Gast"))
         {
             foreach (string path in new[] { second, first, changed })
-                using (new Dialogs((f, text) => Standard(f, path))) Call(guest, "ImportW1800InvitationPackages");
+                using (new ModalDialogs((f, text) => Standard(f, path))) Call(guest, "ImportW1800InvitationPackages");
             W1800ExchangeStoreData store = W1800Storage.LoadExchangeStore(Folder(guest));
             Assert.Equal(2, Assert.Single(store.Invitations).Revision);
             Assert.Single(store.Audit, x => x.Action == "Einladung eingelesen");
@@ -208,9 +159,9 @@ public class Issue8Tests
             store.Invitations.Add(new W1800StarterPackage { PackageId = "p1", PackageType = "Invitation", CompetitionId = "c1", CompetitionName = "Pokal", Revision = 1, AllowedDisciplines = { "LG" }, AllowedClasses = { "Offen" }, AllowedStarts = { "Start 1" } });
             W1800Storage.SaveExchangeStore(Folder(guest), store);
             Data(guest).Members.Add(new MemberRecord { Id = "m1", FirstName = "Anna", LastName = "Amsel" });
-            using (Dialogs dialogs = new Dialogs((f, text) =>
+            using (ModalDialogs dialogs = new ModalDialogs((f, text) =>
             {
-                if (Controls(f).OfType<DataGridView>().Any()) { f.BeginInvoke(new Action(() => { Controls(f).OfType<Button>().First(b => b.Text == "Startermeldung erstellen").PerformClick(); f.Close(); })); return true; }
+                if (Descendants(f).OfType<DataGridView>().Any()) { f.BeginInvoke(new Action(() => { Descendants(f).OfType<Button>().First(b => b.Text == "Startermeldung erstellen").PerformClick(); f.Close(); })); return true; }
                 return Standard(f, null);
             }))
             {
@@ -219,9 +170,9 @@ public class Issue8Tests
             }
             Assert.Empty(W1800Storage.LoadExchangeStore(Folder(guest)).Submissions);
 
-            using (Dialogs dialogs = new Dialogs((f, text) =>
+            using (ModalDialogs dialogs = new ModalDialogs((f, text) =>
             {
-                if (f.Text.StartsWith("8.1")) { f.BeginInvoke(new Action(() => { Controls(f).OfType<Button>().First(b => b.Text == "Einladungen jetzt erstellen").PerformClick(); f.Close(); })); return true; }
+                if (f.Text.StartsWith("8.1")) { f.BeginInvoke(new Action(() => { Descendants(f).OfType<Button>().First(b => b.Text == "Einladungen jetzt erstellen").PerformClick(); f.Close(); })); return true; }
                 return Standard(f, null);
             }))
             {

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Forms;
 using SchiesssportManagerW;
 using Xunit;
+using static ModalDialogs;
 
 public class StartTests
 {
@@ -22,18 +23,9 @@ public class StartTests
             W5222StartupSecurity.Run(W400Edition.DataSubfolder, dashboard);
             // Never shown, so FormClosed (which stops the one-second network timer) never runs; a
             // live timer on the disposed dashboard would show W1 notifications in later tests.
-            ((Timer)typeof(W400DashboardForm).GetField("networkUiTimer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(dashboard)).Dispose();
+            ((Timer)Get(dashboard, "networkUiTimer")).Dispose();
         }
         string backups = Path.Combine(W1703DataSeparation.DataRoot(W400Edition.DataSubfolder), "Automatische-Sicherungen");
         Assert.NotEmpty(Directory.GetFiles(backups, "W-AUTO-START-*.xml"));
-    }
-
-    private static System.Collections.Generic.IEnumerable<Control> Descendants(Control root)
-    {
-        foreach (Control child in root.Controls)
-        {
-            yield return child;
-            foreach (Control grandchild in Descendants(child)) yield return grandchild;
-        }
     }
 }
