@@ -674,12 +674,11 @@ namespace SchiesssportManagerW
     internal static class W2300AutoUpdateUi
     {
         /// <summary>
-        /// Asks the update server for the prepared package. The automatic check stays silent when
-        /// it is switched off or the server cannot be reached; installing needs the user's own step.
+        /// Asks the update server for the prepared package and says what it reached; installing
+        /// needs the user's own step. Only the manual check in 2.2.1 calls it.
         /// </summary>
         internal static void Check(System.Windows.Forms.IWin32Window owner, bool manual)
         {
-            if (!manual && !W1101UiSettings.OnlineUpdateExecutionAllowed) return;
             string title = W2300AutoUpdateText.T("Check"), text;
             try
             {
@@ -691,7 +690,6 @@ namespace SchiesssportManagerW
             }
             catch (System.Net.WebException ex)
             {
-                if (!manual) return;
                 text = W500Localization.ProgramText("Der Update-Server ist nicht erreichbar.") + "\r\n\r\n" + ex.Message;
             }
             W500Localization.ShowMessage(owner, text, title, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
