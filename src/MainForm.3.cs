@@ -253,6 +253,7 @@ namespace SchiesssportManagerW
                         // A member without an archive gets one rotated in before the invitation is
                         // created.
                         if (WPMTrainingArchive.Find(data, member) == null) WPMTrainingArchive.Rotate(((IList)data.WPMTrainingArchives).Cast<WPMTrainingArchiveRecord>(), member);
+                        wpTrainingStore.SetClubName(club.Text);
                         string credentialText = wpTrainingStore.CreateInvitation(address.SelectedItem.ToString(), member);
                         string managedPath = null;
                         try

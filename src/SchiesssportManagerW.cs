@@ -33,6 +33,8 @@ namespace SchiesssportManagerW
         {
             get { return (FirstName + " " + LastName).Trim(); }
         }
+        // Lists such as the 5.8 member choice show the name (W500Localization formats every list item by ToString).
+        public override string ToString() { return FullName; }
         public string BirthDate { get; set; } // de-DE dd.MM.yyyy
         public string Gender { get; set; }
         public string Club { get; set; }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Windows.Forms;
 using SchiesssportManagerW;
 using SchiesssportManagerW.Stubs;
 using Xunit;
@@ -44,6 +45,44 @@ public class Issue11Tests
         }
         Assert.Equal(3, data.MobileSessions.Count(x => x.MemberId == member.Id && x.TrainingSyncDeviceId != null));
         Assert.Equal(3, data.MobileSessions.Count(WV2AnalysisCore.Active));
+    }
+
+    // J28 through the 5.8 dialog: the member list shows the names, and the club name typed into
+    // "Verein" is stored before the invitation, which carries it.
+    [Fact]
+    public void ReceptionDialogListsNamesAndInvitesWithTheTypedClub()
+    {
+        W1703InstalledRole.Initialize();
+        using (var form = new MainForm(true))
+        {
+            MemberRecord member = new MemberRecord { FirstName = "Anna", LastName = "Dialog", Active = true };
+            ((AppData)ModalDialogs.Get(form, "data")).Members.Add(member);
+            string shown = null, invitation = "";
+            using (new ModalDialogs((f, text) =>
+            {
+                if (ModalDialogs.IsMessageBox(f)) return ModalDialogs.Press(f, "OK");
+                List<ComboBox> combos = ModalDialogs.Descendants(f).OfType<ComboBox>().ToList();
+                List<TextBox> texts = ModalDialogs.Descendants(f).OfType<TextBox>().ToList();
+                if (shown == null)
+                {
+                    shown = combos[1].GetItemText(member);
+                    combos[1].SelectedItem = member;
+                    texts[0].Text = "SG Teststand Nord";
+                    combos[0].Items.Add("http://127.0.0.1:52110"); combos[0].SelectedIndex = 0;
+                    Button invite = ModalDialogs.Descendants(f).OfType<Button>().First();
+                    invite.Enabled = true; invite.PerformClick();
+                    return false;
+                }
+                invitation = texts[1].Text;
+                if (invitation.Length > 0) f.Close();
+                return invitation.Length > 0;
+            }) { PastAnswered = true })
+                form.ShowWPMTrainingSync();
+            ((Timer)ModalDialogs.Get(form, "w6100SyncTimer")).Dispose();
+            W6100MultiUser.TakeNotifications();
+            Assert.Equal("Anna Dialog", shown);
+            Assert.Contains("\"clubName\":\"SG Teststand Nord\"", invitation);
+        }
     }
 
     // Commit rules: a session committed twice is stored once; a conflicting revision, a demo
