@@ -371,7 +371,7 @@ public partial class MainForm : Form
         dataMenu.Items.Add("5.2 Importierte M-Daten anzeigen", null, delegate { ShowImportedMobileData(); });
         dataMenu.Items.Add("5.3 Daten als CSV exportieren", null, delegate { ExportCsv(); });
         dataMenu.Items.Add("5.5 " + W2510FormatsText.T("Title"), null, delegate { ShowW2510Formats(); });
-        dataMenu.Items.Add(W1101Text.T("PersonalExchange"), null, delegate { ShowW2103ReturnExchange(false); });
+        dataMenu.Items.Add(W1101Text.T("PersonalExchange"), null, delegate { ShowW2103ReturnDialog(false); });
 
         var closureMenu = new ContextMenuStrip();
         closureMenu.Items.Add("6.1 Wettkampf vor Abschluss prüfen", null, delegate { ShowW1805ClosureAudit(); });

@@ -111,7 +111,7 @@ public partial class MainForm : Form {
             Tuple.Create<string, EventHandler>("5.2 Importierte M-Daten anzeigen", (a, b) => ShowImportedMobileData()),
             Tuple.Create<string, EventHandler>("5.3 Daten als CSV exportieren", (a, b) => ExportCsv()),
             Tuple.Create<string, EventHandler>("5.5 " + W2510FormatsText.T("Title"), (a, b) => ShowW2510Formats()),
-            Tuple.Create<string, EventHandler>(W1101Text.T("PersonalExchange"), (a, b) => ShowW2103ReturnExchange(false)),
+            Tuple.Create<string, EventHandler>(W1101Text.T("PersonalExchange"), (a, b) => ShowW2103ReturnDialog(false)),
             Tuple.Create<string, EventHandler>("Wettkämpfe außerhalb", (a, b) => ShowW1101ExternalCompetitions()),
             Tuple.Create<string, EventHandler>("Leistungsentwicklung", (a, b) => ShowW1101PersonalDevelopment())
         });

@@ -89,7 +89,7 @@ public partial class MainForm : Form
                 catch (Exception importError) { w2520Lan.Fail(packet.Id); w2520Pending = null; w2520Status.Text = W2520LanText.T("Failed"); W500Localization.ShowMessage(importError.Message); }
                 finally { if (File.Exists(temp)) File.Delete(temp); }
             };
-            prepare.Click += (a, b) => ShowW2103ReturnExchange(true);
+            prepare.Click += (a, b) => ShowW2103ReturnDialog(true);
             close.Click += (a, b) => owner.Close();
             // Resets every shared w2520 field and disposes the server, so a reopened dialog does
             // not see the previous session's packet or status.
