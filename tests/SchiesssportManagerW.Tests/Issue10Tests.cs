@@ -148,6 +148,46 @@ public class Issue10Tests : IDisposable
         }
     }
 
+    // J26: 5.0 "Persönliche Ergebnisse an M" lists a member's result in a closed W competition, and
+    // it goes into his return package (M identity from an earlier import) with its place and total.
+    [Fact]
+    public void ClosedCompetitionResultGoesIntoReturnPackageWithPlaceAndTotal()
+    {
+        using (MainForm form = new MainForm())
+        {
+            AppData data = (AppData)Get(form, "data");
+            using (Dialogs(Accept)) Import(form, Data("m-anna.smx"));
+            MemberRecord anna = data.Members.Single(x => x.MExchangeShooterId == "m-anna-berger");
+            CompetitionRecord competition = new CompetitionRecord { Name = "Vereinsmeisterschaft", Date = new DateTime(2025, 3, 8), DisciplineCode = "1.10", DisciplineName = "Luftgewehr", Status = "Abgeschlossen" };
+            competition.Participants.Add(new ParticipantResult { FirstName = "Ben", LastName = "Krause", SeriesValues = { 98m, 97m } });
+            competition.Participants.Add(new ParticipantResult { MemberId = anna.Id, FirstName = anna.FirstName, LastName = anna.LastName, SeriesValues = { 96m, 95m } });
+            data.Competitions.Add(competition);
+            string file = Path.Combine(Path.GetTempPath(), "W-M-Rueckpaket-" + Guid.NewGuid().ToString("N") + ".smx");
+            bool opened = false, exported = false;
+            using (Dialogs((f, text) =>
+            {
+                if (IsFileDialog(f)) return ChooseFile(f, file);
+                if (IsMessageBox(f)) return Answer(f, "Yes");
+                DataGridView grid = Descendants(f).OfType<DataGridView>().FirstOrDefault();
+                if (grid == null && !opened) return (opened = Click(f, W1101Text.T("PersonalExchange"))) && false;
+                if (grid != null && !exported)
+                {
+                    exported = true;
+                    ComboBox shooter = Descendants(f).OfType<ComboBox>().First();
+                    shooter.SelectedItem = shooter.Items.Cast<object>().First(x => x.ToString().StartsWith(anna.FullName));
+                    DataGridViewRow row = grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => "W".Equals(r.Cells[1].Value));
+                    if (row != null) { row.Selected = true; return Click(f, W1101Text.T("ReturnToM")) && false; }
+                }
+                f.BeginInvoke(new Action(f.Close));
+                return true;
+            }))
+                Call(form, "ShowW1805MobileHub");
+            SmxJsonNode record = SmxJsonParser.Parse(File.ReadAllText(file)).Get("Records").ArrayItems.Single();
+            Assert.Equal("2", record.Get("Placement").AsString());
+            Assert.Equal(191m, record.Get("Total").AsDecimal());
+        }
+    }
+
     // J27: the stand-in M device sends a package over the LAN server with its code; it is
     // imported, a return is staged for the same shooter, fetched, checked and acknowledged.
     [Fact]
