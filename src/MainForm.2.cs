@@ -138,6 +138,15 @@ namespace SchiesssportManagerW
                     SortMode = DataGridViewColumnSortMode.NotSortable
                 };
                 eligibility.Columns.Add(eligibilityStatus);
+                // Mono's combo cell shows its key, opens its editor on the first choice and stores the
+                // chosen label; there the key is shown as its label, selected, and stored back.
+                if (Type.GetType("Mono.Runtime") != null)
+                {
+                    WPChoice[] choices = (WPChoice[])eligibilityStatus.DataSource;
+                    eligibility.CellFormatting += (s, e) => { WPChoice choice = choices.FirstOrDefault(x => e.ColumnIndex == eligibilityStatus.Index && x.Key == Convert.ToString(e.Value)); if (choice != null) { e.Value = choice.Label; e.FormattingApplied = true; } };
+                    eligibility.EditingControlShowing += (s, e) => { if (eligibility.CurrentCell.ColumnIndex == eligibilityStatus.Index) ((ComboBox)e.Control).SelectedValue = Convert.ToString(eligibility.CurrentCell.Value); };
+                    eligibility.CellValueChanged += (s, e) => { WPChoice choice = choices.FirstOrDefault(x => e.ColumnIndex == eligibilityStatus.Index && x.Label == Convert.ToString(eligibility[e.ColumnIndex, e.RowIndex].Value)); if (choice != null) eligibility[e.ColumnIndex, e.RowIndex].Value = choice.Key; };
+                }
                 WPColumn(eligibility, "Note", "Prüfnachweis / Grund", false, 210);
                 WPColumn(eligibility, "By", "Geprüft durch", false, 145);
                 foreach (WPEntrant entrant in entrants)
