@@ -67,6 +67,41 @@ public class Issue4Tests
         }
     }
 
+    // J7 (issue 19): "Zugelassen" chosen in the editor's Startberechtigung cell is stored as the
+    // key "Eligible", and phase 3 then closes.
+    [Fact]
+    public void EligibilityChosenInEditorGridIsStoredAsKeyAndPhase3Closes()
+    {
+        using (var host = NewHost())
+        using (var driver = new ModalDriver())
+        {
+            string id = CreateSavedCompetition(host, driver, "J7 " + Guid.NewGuid().ToString("N").Substring(0, 6));
+            FillParticipant(host, "1", "Anna", "Adler", "48", "47", "49", "46");
+            Call(host, "AddParticipant");
+            WPWorkflowState state = WPWorkflowCore.Clone(WPWorkflowCore.State((CompetitionRecord)Get(host, "current")));
+            state.ActivePhase = 3;
+            Call(host, "WPSaveWorkflow", state, "2026");
+            bool chosen = false;
+            driver.OnForm = form =>
+            {
+                DataGridView grid = Descendants(form).OfType<DataGridView>().FirstOrDefault(g => g.Name == "WPEligibilityGrid");
+                if (grid == null || chosen) return false;
+                grid.Rows[0].Cells["Note"].Value = "Startpass geprüft";
+                grid.Rows[0].Cells["By"].Value = "Max Leiter";
+                grid.CurrentCell = grid.Rows[0].Cells["Status"];
+                grid.BeginEdit(true);
+                var status = (ComboBox)grid.EditingControl;
+                status.SelectedIndex = status.FindStringExact("Zugelassen");
+                chosen = Click(form, "Speichern");
+                return true;
+            };
+            host.ShowWPWorkflowEditor(3);
+            Assert.Equal("Eligible", ReadBack(host, id).Workflow.Eligibility.Single().Status);
+            Assert.True(host.WPAdvancePhase());
+            Assert.Equal(4, WPWorkflowCore.Phase(ReadBack(host, id).Workflow));
+        }
+    }
+
     // J8: three participants entered through W-03, one updated, one deleted and entered again;
     // the ranking shares place 1 on a tie; the 6.2 close stores "Abgeschlossen".
     [Fact]
