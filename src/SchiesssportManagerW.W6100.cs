@@ -545,6 +545,9 @@ namespace SchiesssportManagerW
             }
             try { W6320ProLicense.Refresh(); } catch (Exception ex) { message = W6320LicenseText.T("Die W-Lizenz konnte nicht sicher geprüft werden: ") + ex.Message; lock (gate) if (configuredRole == W6100NetworkRole.Client) { activeRole = W6100NetworkRole.Unavailable; statusMessage = message; } return false; }
             if (W6320ProLicense.HasIntegrityFailure) { message = W6320ProLicense.HasIntegrityFailure ? W6320ProLicense.IntegrityFailureMessage : "Pro ist nicht freigeschaltet. Der Mehrplatzbetrieb bleibt gesperrt."; lock (gate) if (configuredRole == W6100NetworkRole.Client) { activeRole = W6100NetworkRole.Unavailable; statusMessage = message; } return false; }
+            // A session that is already up (e.g. the maintenance tick's connect waited behind the
+            // start-up connect) is left as it is: the W1 refuses a second HELLO of this installation.
+            if (IsClient) { message = StatusMessage; return true; }
             List<string> servers = DiscoverServers(true);
             lock (gate)
             {

@@ -99,6 +99,50 @@ public class Issue12Tests : IDisposable
         Assert.True(Send(logout, sessionKey, serverId).Success);
     }
 
+    // J34: a new W2's 3-second maintenance tick connects once more behind its start-up connect;
+    // that connect finds the session up and leaves the W2 logged in at the W1.
+    [Fact]
+    public void SecondConnectLeavesTheWorkstationLoggedIn()
+    {
+        int before = W6100MultiUser.ConnectedClientCount;
+        AppDomain domain = AppDomain.CreateDomain("W2", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            var workstation = (Workstation)domain.CreateInstanceAndUnwrap(typeof(Workstation).Assembly.FullName, typeof(Workstation).FullName);
+            string message = workstation.Pair(code, (string)Call("ComputeServerId", Call("DeriveProtocolKey", Call("NormalizePairingCode", code))));
+            Assert.True(message == null, message);
+            Assert.True(workstation.ConnectAgain(out message), message);
+            Assert.True(workstation.IsClient, message);
+            Assert.Equal(before + 1, W6100MultiUser.ConnectedClientCount);
+            workstation.Logout();
+        }
+        finally { AppDomain.Unload(domain); }
+    }
+
+    // The W2 in its own application domain (its own network state) with its own data folder; it
+    // knows the W1 at 127.0.0.1, as discovery does not reach it on loopback.
+    public sealed class Workstation : MarshalByRefObject
+    {
+        public string Pair(string pairingCode, string serverId)
+        {
+            typeof(W1703InstalledRole).GetField("installedRole", ModalDialogs.AnyMember).SetValue(null, W1703WorkstationRole.W2);
+            typeof(W1703InstalledRole).GetField("roleLoaded", ModalDialogs.AnyMember).SetValue(null, true);
+            string folder = Path.Combine(W1703DataSeparation.ProductRoot, "W2-" + Guid.NewGuid().ToString("N"));
+            W6100MultiUser.Initialize(Path.Combine(folder, "W-Wettkaempfe.xml"), Path.Combine(folder, "W-Stammdaten.xml"));
+            string message;
+            if (!W6100MultiUser.SetClientPairingCode(pairingCode, out message)) return message;
+            typeof(W6100MultiUser).GetField("lastServerAddress", ModalDialogs.AnyMember).SetValue(null, "127.0.0.1");
+            typeof(W6100MultiUser).GetField("lastServerId", ModalDialogs.AnyMember).SetValue(null, serverId);
+            return W6100MultiUser.RequireClientConnectionAtStartup(out message) ? null : message;
+        }
+
+        public bool ConnectAgain(out string message) { return W6100MultiUser.ConnectAutomatically(out message); }
+
+        public bool IsClient { get { return W6100MultiUser.IsClient; } }
+
+        public void Logout() { string message; W6100MultiUser.SetClientEnabled(false, out message); }
+    }
+
     // J35: a browser logs in over HTTPS, locks a participant, enters a series and saves it; a
     // second browser cannot lock the same participant until the first lets go.
     [Fact]
