@@ -704,6 +704,7 @@ namespace SchiesssportManagerW {
                     }
                 };
                 activatePending.Start();
+                bool dashboardEnabled = Enabled;
                 try
                 {
                     // ShowDialog throws on a form that is already visible, which is why the host
@@ -719,6 +720,10 @@ namespace SchiesssportManagerW {
                     {
                         form.Hide();
                     }
+                    // Mono's ShowDialog sets Enabled = false on the other forms and sets it back
+                    // only when the dialog closes; "← Zurück" hides the host instead of closing
+                    // it, so under Mono the dashboard is given its state back here.
+                    if (Type.GetType("Mono.Runtime") != null) Enabled = dashboardEnabled;
                     W400ThemeManager.RestoreDialogOwnerFocus(this);
                 }
             }

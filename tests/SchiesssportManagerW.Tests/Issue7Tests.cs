@@ -170,6 +170,31 @@ public class Issue7Tests
         Assert.True(dashboard.IsDisposed);
     }
 
+    // J6, J7: after "← Zurück" from the main window the dashboard answers, and a second tile opens the main window again.
+    [Fact]
+    public void BackFromMainWindowLeavesDashboardEnabled()
+    {
+        W1703InstalledRole.Initialize();
+        var dashboard = new W400DashboardForm();
+        dashboard.PrepareWPWorkspace();
+        int mainWindows = 0;
+        Action<string> click = name => Find<Button>(dashboard, b => b.Name == name).PerformClick();
+        // Each trip answers the main window with "← Zurück" and a message box with OK.
+        Func<ModalDialogs> back = () => new ModalDialogs((form, text) =>
+        {
+            if (!(form is MainForm)) return Press(form, "OK");
+            mainWindows++;
+            return Click(form, "← Zurück");
+        });
+        using (back()) { dashboard.Show(); Pump(() => dashboard.Visible && dashboard.CanFocus); }
+        using (back()) click("WPAction1_1");
+        Assert.True(dashboard.Enabled);
+        click("WPPhase5");
+        using (back()) click("WPAction5_0");
+        Assert.Equal(2, mainWindows);
+        Modal(() => Call(Get(dashboard, "exitButton"), "OnClick", EventArgs.Empty));
+    }
+
     // J18 9.2: an empty default host is refused and nothing is saved; a host is saved and used.
     [Fact]
     public void StandSettingsRefuseEmptyHostAndSaveHost()
