@@ -357,7 +357,10 @@ namespace SchiesssportManagerW
 
         private void RefreshMemberships()
         {
-            if (membershipGrid == null) return;
+            // Mono's DataGridView clears its selection while it is disposed, and after
+            // RefreshMembers it can hold two selected rows despite MultiSelect being off, so the
+            // member grid can still report a selection once the membership grid is gone.
+            if (membershipGrid == null || membershipGrid.IsDisposed) return;
             membershipGrid.Rows.Clear();
             foreach (MembershipRecord membership in data.Memberships.Where(x => x != null && x.MemberId == selectedMemberId).OrderBy(x => x.SortOrder).ThenBy(x => x.OrganizationName))
             {
