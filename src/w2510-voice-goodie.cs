@@ -187,10 +187,21 @@ namespace SchiesssportManagerW {
                 // Re-evaluated on every access, including the permission delegate, so a field that
                 // was hidden, disabled, made read-only or turned into a password field drops out
                 // between listening and applying.
-                if (!W2510VoicePolicy.IsAllowedField(Key) || control == null || control.IsDisposed || !control.Visible || !control.Enabled || permission == null || !permission()) return false;
+                if (!W2510VoicePolicy.IsAllowedField(Key) || control == null || control.IsDisposed || !control.Visible || !EnabledInForm(control) || permission == null || !permission()) return false;
                 TextBox text = control as TextBox; NumericUpDown number = control as NumericUpDown;
                 return (number == null || !number.ReadOnly) && (text == null || (!text.ReadOnly && !text.UseSystemPasswordChar && text.PasswordChar == '\0'));
             }
+        }
+        /// <summary>
+        /// Mono sets Enabled = false on every form behind an open dialog, this dialog's owner
+        /// included, so there the own Enabled flags (Mono's is_enabled) of the field and its
+        /// containers are read up to their form, which is what Enabled answers on Windows.
+        /// </summary>
+        private static bool EnabledInForm(Control control) {
+            if (Type.GetType("Mono.Runtime") == null) return control.Enabled;
+            System.Reflection.FieldInfo own = typeof(Control).GetField("is_enabled", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            for (Control item = control; item != null && !(item is Form); item = item.Parent) if (!(bool)own.GetValue(item)) return false;
+            return true;
         }
         /// <summary>
         /// NumericUpDown values are captured in invariant culture so the comparison in TryApply
