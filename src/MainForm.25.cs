@@ -381,10 +381,10 @@ namespace SchiesssportManagerW
                     ApplyLicenseStateToUi();
                 }
                 ApplyNetworkRoleToUi();
-                // Incoming data is pulled only when nothing local could be overwritten: not
-                // read-only, no unsaved changes and no open participant draft.
-                if ((W6100MultiUser.IsClient || W6100MultiUser.IsServer)
-                    && !readOnlyMode && !hasUnsavedChanges && !W1805HasParticipantDraft())
+                // Newer saved data (from the server, or on one workstation from the dashboard's
+                // saves) is pulled only when nothing local could be overwritten: not read-only,
+                // no unsaved changes and no open participant draft.
+                if (!readOnlyMode && !hasUnsavedChanges && !W1805HasParticipantDraft())
                 {
                     AppData authoritative;
                     // While writing is blocked, a full load is tried regardless of generation. A

@@ -9,7 +9,9 @@ namespace SchiesssportManagerW
         internal void VerifyW2510ClubImportEditor(AppData authoritative)
         {
             if(readOnlyMode || dataWriteBlocked || hasUnsavedChanges)throw new InvalidOperationException(dataWriteBlocked ? dataLoadFailure : W2510ClubText.T(hasUnsavedChanges?"Changed":"ReadOnly"));
-            if(!string.Equals(W2510ClubImportPlan.Fingerprint(data),W2510ClubImportPlan.Fingerprint(authoritative),StringComparison.Ordinal))throw new InvalidDataException(W2510ClubText.T("Changed"));
+            // The stored data is compared as this window holds it once taken over: normalised.
+            AppData stored=W2510ClubImportPlan.Clone(authoritative);NormalizeLoadedData(stored);
+            if(!string.Equals(W2510ClubImportPlan.Fingerprint(data),W2510ClubImportPlan.Fingerprint(stored),StringComparison.Ordinal))throw new InvalidDataException(W2510ClubText.T("Changed"));
         }
 
         internal string AdoptW2510ClubImport(W2510ClubCommitResult result,AppData prepared)

@@ -188,10 +188,10 @@ namespace SchiesssportManagerW
             {
                 WPEventChoice choice = events.SelectedItem as WPEventChoice;
                 CompetitionRecord selected = choice == null ? null : choice.Competition;
-                // A selection is acted on only when both the chosen and the current competition
-                // exist and their Ids differ. Reselecting the current event does nothing.
-                if (selected != null && host.WPCurrentCompetition != null &&
-                    selected.Id != host.WPCurrentCompetition.Id)
+                // A selection is acted on when the chosen competition exists and no competition is
+                // current or their Ids differ. Reselecting the current event does nothing.
+                if (selected != null && (host.WPCurrentCompetition == null ||
+                    selected.Id != host.WPCurrentCompetition.Id))
                 {
                     // The viewed phase is reset only if the switch succeeded. The layout is
                     // rebuilt either way so the combo box shows the real current event again.

@@ -109,9 +109,9 @@ namespace SchiesssportManagerW
         internal static bool TryGetNewerData(long knownGeneration, out AppData result)
         {
             result = null;
-            // Returns false in standalone mode or when nothing is newer. Load errors also give
-            // false rather than an exception.
-            if ((!IsClient && !IsServer) || KnownGeneration <= knownGeneration) return false;
+            // Returns false when nothing is newer. Load errors also give false rather than an
+            // exception.
+            if (KnownGeneration <= knownGeneration) return false;
             try { result = LoadAuthoritativeData(); return result != null; }
             catch { return false; }
         }
