@@ -279,7 +279,9 @@ namespace SchiesssportManagerW
                 current.Participants.Add(participant);
                 AddClub(participant.Club);
                 PersistCurrentSilently();
-                RefreshParticipantViews();
+                // The guard keeps the rebuild's first-row selection from loading a row or asking
+                // about the entry just saved.
+                try { w1805SelectionGuard = true; RefreshParticipantViews(); } finally { w1805SelectionGuard = false; }
                 ClearParticipantFields();
                 W1805MarkParticipantDraftClean();
             }
@@ -313,7 +315,21 @@ namespace SchiesssportManagerW
                     current.Participants[index] = participant;
                 AddClub(participant.Club);
                 PersistCurrentSilently();
-                RefreshParticipantViews();
+                // Under the guard the rebuild's first-row selection neither asks about the entry
+                // just saved nor loads that row; the row selected before (else the saved
+                // participant's) is selected again.
+                string shownId = gridParticipants.SelectedRows.Count == 0 ? selectedParticipantId : Convert.ToString(gridParticipants.SelectedRows[0].Cells["Id"].Value);
+                try
+                {
+                    w1805SelectionGuard = true;
+                    RefreshParticipantViews();
+                    foreach (DataGridViewRow row in gridParticipants.Rows)
+                        row.Selected = string.Equals(Convert.ToString(row.Cells["Id"].Value), shownId, StringComparison.Ordinal);
+                }
+                finally
+                {
+                    w1805SelectionGuard = false;
+                }
                 W1805MarkParticipantDraftClean();
             }
             catch (Exception ex)

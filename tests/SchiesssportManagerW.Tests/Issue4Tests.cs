@@ -144,6 +144,30 @@ public class Issue4Tests
         }
     }
 
+    // J8 (issue 22): adding and updating a participant whose row is not the grid's first asks
+    // no W-03 draft question; the updated participant stays loaded and selected.
+    [Fact]
+    public void SavingParticipantsAsksNoDraftQuestion()
+    {
+        using (var host = NewHost())
+        using (var driver = new ModalDriver())
+        {
+            // Shown as the dashboard shows it, so a grid rebuild selects the first row.
+            host.PrepareForFirstDisplay();
+            host.Show();
+            driver.Answer = DialogResult.Cancel;
+            CreateSavedCompetition(host, driver, "D " + Guid.NewGuid().ToString("N").Substring(0, 6));
+            EnterThreeParticipants(host);
+            var grid = (DataGridView)Get(host, "gridParticipants");
+            grid.Rows[2].Selected = true;
+            ((List<TextBox>)Get(host, "seriesValueInputs"))[3].Text = "44";
+            Call(host, "UpdateParticipant");
+            Assert.DoesNotContain(driver.Messages, m => m.StartsWith("In W-03"));
+            Assert.Equal("Conrad", ((CompetitionRecord)Get(host, "current")).Participants.Single(p => p.Id == (string)Get(host, "selectedParticipantId")).LastName);
+            Assert.Equal(2, grid.SelectedRows[0].Index);
+        }
+    }
+
     // J9: 7.1 renders the ranking pages with the demo watermark; 7.2 writes the CSV with the demo
     // marker and the places.
     [Fact]
