@@ -356,7 +356,7 @@ namespace SchiesssportManagerW
                     current.Participants.Remove(participant);
                     selectedParticipantId = null;
                     PersistCurrentSilently();
-                    RefreshParticipantViews();
+                    try { w1805SelectionGuard = true; RefreshParticipantViews(); } finally { w1805SelectionGuard = false; }
                     ClearParticipantFields();
                 }
             }

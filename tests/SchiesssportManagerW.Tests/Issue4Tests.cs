@@ -144,8 +144,8 @@ public class Issue4Tests
         }
     }
 
-    // J8 (issue 22): adding and updating a participant whose row is not the grid's first asks
-    // no W-03 draft question; the updated participant stays loaded and selected.
+    // J8 (issue 22): adding, updating and deleting a participant whose row is not the grid's
+    // first asks no W-03 draft question; the updated participant stays loaded and selected.
     [Fact]
     public void SavingParticipantsAsksNoDraftQuestion()
     {
@@ -165,6 +165,10 @@ public class Issue4Tests
             Assert.DoesNotContain(driver.Messages, m => m.StartsWith("In W-03"));
             Assert.Equal("Conrad", ((CompetitionRecord)Get(host, "current")).Participants.Single(p => p.Id == (string)Get(host, "selectedParticipantId")).LastName);
             Assert.Equal(2, grid.SelectedRows[0].Index);
+            driver.OnForm = f => Press(f, "Löschung weiter prüfen", "Jetzt endgültig löschen");
+            Call(host, "DeleteParticipant");
+            Assert.DoesNotContain(driver.Messages, m => m.StartsWith("In W-03"));
+            Assert.DoesNotContain(((CompetitionRecord)Get(host, "current")).Participants, p => p.LastName == "Conrad");
         }
     }
 
