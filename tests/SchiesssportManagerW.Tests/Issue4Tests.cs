@@ -169,6 +169,7 @@ public class Issue4Tests
             Call(host, "DeleteParticipant");
             Assert.DoesNotContain(driver.Messages, m => m.StartsWith("In W-03"));
             Assert.DoesNotContain(((CompetitionRecord)Get(host, "current")).Participants, p => p.LastName == "Conrad");
+            host.ReleaseDashboardReusableInstance(); // stops the sync timer that Show started
         }
     }
 
