@@ -19,14 +19,16 @@ public class Issue24Tests
         finally { AppDomain.Unload(domain); }
     }
 
-    // The W2 in its own application domain; its start answers Yes to the offer, then cancels the code prompt.
+    // The W2 in its own application domain with its own data folder (the other tests' W1 network
+    // settings stay untouched); its start answers Yes to the offer, then cancels the code prompt.
     public sealed class Workstation : MarshalByRefObject
     {
         public string StartWithCodeNoW1AnswersTo()
         {
             typeof(W1703InstalledRole).GetField("installedRole", AnyMember).SetValue(null, W1703WorkstationRole.W2);
             typeof(W1703InstalledRole).GetField("roleLoaded", AnyMember).SetValue(null, true);
-            W6100MultiUser.Initialize(W1703DataSeparation.WCompetitionFile(W400Edition.DataSubfolder), W1703DataSeparation.SharedFile(W400Edition.DataSubfolder));
+            string folder = System.IO.Path.Combine(W1703DataSeparation.ProductRoot, "W2-" + Guid.NewGuid().ToString("N"));
+            W6100MultiUser.Initialize(System.IO.Path.Combine(folder, "W-Wettkaempfe.xml"), System.IO.Path.Combine(folder, "W-Stammdaten.xml"));
             string message;
             if (!W6100MultiUser.SetClientPairingCode("ABCDEFGHJKLMNPQR", out message)) return message;
             using (var dialogs = new ModalDialogs((f, text) => Press(f, text.Contains("erneut versuchen?") ? "Yes" : "Abbrechen", "OK")))
