@@ -189,7 +189,7 @@ namespace SchiesssportManagerW
                 w6100LoadedGeneration = W6100MultiUser.KnownGeneration;
                 hasUnsavedChanges = false;
                 RefreshHistory();
-                NewCompetition();
+                NewCompetition(false);
                 LoadCurrentToControls();
                 // An empty snapshot result is reported as "not required" rather than as a path.
                 W500Localization.ShowMessage("Der gesamte Datenbestand wurde zurückgesetzt.\n\nAutomatische Notfallsicherung des vorherigen Standes:\n" + (string.IsNullOrWhiteSpace(snapshotMessage) ? "nicht erforderlich" : snapshotMessage), "Datenbestand zurückgesetzt", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -407,8 +407,10 @@ namespace SchiesssportManagerW
                     // A successful load lifts the write block and clears its failure text.
                     dataWriteBlocked = false;
                     dataLoadFailure = "";
-                    // Becomes null when the open competition no longer exists in the new data.
+                    // When the open competition no longer exists in the new data, or was a new one
+                    // never saved, a fresh one is started without the discard prompt.
                     current = string.IsNullOrWhiteSpace(competitionId) ? null : data.Competitions.FirstOrDefault(x => x != null && x.Id == competitionId);
+                    if (current == null) NewCompetition(false);
                     w6100LoadedGeneration = W6100MultiUser.KnownGeneration;
                     RefreshHistory(competitionId);
                     RefreshParticipantViews();

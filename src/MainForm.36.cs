@@ -127,6 +127,7 @@ namespace SchiesssportManagerW
             w6100LoadedGeneration = W6100MultiUser.KnownGeneration;
             NormalizeLoadedData(data);
             current = data.Competitions.FirstOrDefault(x => x != null && x.Id == selectedCompetition);
+            if (current == null) NewCompetition(false);
             RefreshHistory();
             RefreshParticipantViews();
             var applied = W2500SyncCore.Capture(W2500Xml(data), merged, settings.Group, settings.Device);
@@ -263,6 +264,7 @@ namespace SchiesssportManagerW
                 w6100LoadedGeneration = W6100MultiUser.KnownGeneration;
                 NormalizeLoadedData(data);
                 current = data.Competitions.FirstOrDefault(x => x != null && x.Id == selectedCompetition);
+                if (current == null) NewCompetition(false);
                 RefreshHistory();
                 RefreshParticipantViews();
                 // Only the tracked state is updated after a restore. The merge baseline stays as

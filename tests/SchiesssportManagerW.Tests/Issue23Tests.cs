@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using SchiesssportManagerW;
@@ -59,8 +60,8 @@ public class Issue23Tests
         }
     }
 
-    // W1: newer data drops the main window's unsaved draft; a competition chosen in the
-    // dashboard's "Veranstaltung" box then opens.
+    // W1: newer data drops the main window's unsaved draft (a fresh new competition takes its
+    // place, issue 27); a competition chosen in the dashboard's "Veranstaltung" box then opens.
     [Fact]
     public void EventChosenOnTheDashboardOpensAfterTheDraftWasDropped()
     {
@@ -73,12 +74,39 @@ public class Issue23Tests
             try
             {
                 SaveOnDashboardAndSync(dashboard, host, d => { });
-                Assert.Null(host.WPCurrentCompetition);
+                Assert.False(host.WPCurrentIsSaved);
                 ComboBox events = Descendants(dashboard).OfType<ComboBox>().First(c => c.Name == "WPEventSelection");
                 events.SelectedIndex = events.Items.Count - 1;
                 Assert.Equal(((CompetitionRecord)Get(events.SelectedItem, "Competition")).Id, host.WPCurrentCompetition?.Id);
             }
             finally { Stop(dashboard, host); W6100MultiUser.SetServerEnabled(false, out message); }
+        }
+    }
+
+    // One workstation: a new competition open in the main window stays savable when the sync
+    // takes over a dashboard save; it is saved with its typed name (issue 27).
+    [Fact]
+    public void NewCompetitionTypedAfterTheSyncIsSaved()
+    {
+        W1703InstalledRole.Initialize();
+        using (var dashboard = new W400DashboardForm())
+        using (var dialogs = new ModalDialogs((f, text) => Press(f, "OK")))
+        {
+            MainForm host = (MainForm)Get(dashboard, "reusableRouteHost");
+            string name = "J27 " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            try
+            {
+                SaveOnDashboardAndSync(dashboard, host, d => { });
+                ((TextBox)Get(host, "txtCompetitionName")).Text = name;
+                ((ComboBox)Get(host, "cmbHostClub")).Text = "SV Musterstadt";
+                ((TextBox)Get(host, "txtDirector")).Text = "Max Leiter";
+                // As "Vereine ..." enters the two guest clubs the default settings ask for.
+                host.WPCurrentCompetition.GuestClubs = new List<string> { "SG Nachbarort", "SK Bergdorf" };
+                Call(host, "SaveCurrentCompetition");
+            }
+            finally { Stop(dashboard, host); }
+            Assert.Contains(dialogs.Seen, s => s.StartsWith("Wettkampfdaten gespeichert"));
+            Assert.Contains(W6100MultiUser.LoadAuthoritativeData().Competitions, c => c.Name == name);
         }
     }
 }
