@@ -131,7 +131,9 @@ namespace SchiesssportManagerW
             }
             if (IsClient)
             {
-                var response = ClientRequest("LOCK", key, "");
+                W6100WireMessage response;
+                // The server's refusal arrives as an InvalidOperationException with its text.
+                try { response = ClientRequest("LOCK", key, ""); } catch (InvalidOperationException ex) { message = ex.Message; return false; }
                 if (response.Success) lock (gate) { clientHeldLockRevisions[key] = response.RecordRevision; }
                 message = response.Message;
                 return response.Success;
