@@ -411,7 +411,16 @@ namespace SchiesssportManagerW
                     current = string.IsNullOrWhiteSpace(competitionId) ? null : data.Competitions.FirstOrDefault(x => x != null && x.Id == competitionId);
                     w6100LoadedGeneration = W6100MultiUser.KnownGeneration;
                     RefreshHistory(competitionId);
-                    RefreshParticipantViews();
+                    // Under the guard the rebuild's first-row selection neither loads nor locks that
+                    // row; the row of the participant shown is selected again.
+                    try
+                    {
+                        w1805SelectionGuard = true;
+                        RefreshParticipantViews();
+                        foreach (DataGridViewRow row in gridParticipants.Rows)
+                            row.Selected = string.Equals(Convert.ToString(row.Cells["Id"].Value), participantId, StringComparison.Ordinal);
+                    }
+                    finally { w1805SelectionGuard = false; }
                     // Participant fields are reloaded only if that participant is still in the
                     // competition.
                     if (current != null && !string.IsNullOrWhiteSpace(participantId))
