@@ -6,6 +6,7 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using SchiesssportManagerW;
 using Xunit;
 
@@ -117,6 +118,44 @@ public class Issue12Tests : IDisposable
             workstation.Logout();
         }
         finally { AppDomain.Unload(domain); }
+    }
+
+    // J34 (issue 28): a W2 that selects in W-03 a participant the W1 holds is told so and keeps
+    // its window.
+    [Fact]
+    public void SelectingAParticipantTheW1HoldsGivesTheMessage()
+    {
+        string held = competition.Participants[1].Id, message;
+        Assert.True(W6100MultiUser.TryAcquireParticipantLock(competition.Id, held, out message), message);
+        AppDomain domain = AppDomain.CreateDomain("W2", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            var workstation = (Workstation)domain.CreateInstanceAndUnwrap(typeof(Workstation).Assembly.FullName, typeof(Workstation).FullName);
+            message = workstation.Pair(code, (string)Call("ComputeServerId", Call("DeriveProtocolKey", Call("NormalizePairingCode", code))));
+            Assert.True(message == null, message);
+            var screen = (W03)domain.CreateInstanceAndUnwrap(typeof(W03).Assembly.FullName, typeof(W03).FullName);
+            Assert.Contains("Datensatz ist in Bearbeitung | Dieser Schütze wird gerade am Arbeitsplatz", screen.Select(competition.Id, held));
+            workstation.Logout();
+        }
+        finally { AppDomain.Unload(domain); }
+    }
+
+    // W-03 on the W2 (its main window, not shown), with the competition open; selecting the row
+    // answers the message boxes and returns their title and text.
+    public sealed class W03 : MarshalByRefObject
+    {
+        public string Select(string competitionId, string participantId)
+        {
+            using (var host = new MainForm(true))
+            using (var dialogs = new ModalDialogs((f, text) => ModalDialogs.Press(f, "OK")))
+            {
+                host.CreateControl();
+                Assert.True(host.WPSelectCompetition(competitionId));
+                var grid = (DataGridView)ModalDialogs.Get(host, "gridParticipants");
+                grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Id"].Value == participantId).Selected = true;
+                return string.Join("\n", dialogs.Seen);
+            }
+        }
     }
 
     // The W2 in its own application domain (its own network state) with its own data folder; it
