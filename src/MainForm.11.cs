@@ -276,7 +276,7 @@ namespace SchiesssportManagerW
                     SetSpecialDsuProfile(profile, 40, 40, 40m, "16 Zeitabschnitte mit wechselnd 2 oder 3 Schuss; manuelle Parameter erforderlich");
                     break;
                 case "K36LV":
-                    SetSpecialDsuProfile(profile, DemoDays, DemoDays, 480m, "Ringwertung bis 450 plus Zeitwertung; manuelle Parameter erforderlich");
+                    SetSpecialDsuProfile(profile, 48, 48, 480m, "Ringwertung bis 450 plus Zeitwertung; manuelle Parameter erforderlich");
                     break;
                 case "LF1":
                     profile.Distance = "50 / 35 / 25 / 15 m";
