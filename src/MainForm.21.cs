@@ -313,7 +313,7 @@ namespace SchiesssportManagerW
 
                     // For normal saves, a code may appear only once, compared case-insensitively.
                     // The record being edited is excluded so it can be saved under its own code.
-                    if (!foreignSave && data.CustomDisciplines.Any(x => x != selected && string.Equals(x.Code, edited.Code, StringComparison.OrdinalIgnoreCase)))
+                    if (!foreignSave && data.CustomDisciplines.Any(x => x != null && x != selected && string.Equals(x.Code, edited.Code, StringComparison.OrdinalIgnoreCase)))
                     {
                         W500Localization.ShowMessage(W6400Text.T("CodeAlreadyExists"));
                         return;
@@ -408,7 +408,7 @@ namespace SchiesssportManagerW
             int max = 0;
             foreach (CustomDisciplineRecord r in data.CustomDisciplines)
             {
-                Match m = Regex.Match(r.Code ?? "", @"(\d+)$");
+                Match m = Regex.Match(r == null ? "" : r.Code ?? "", @"(\d+)$");
                 int value;
                 if (m.Success && int.TryParse(m.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
                     max = Math.Max(max, value);
