@@ -83,10 +83,11 @@ public partial class MainForm : Form
                     // as failed.
                     File.WriteAllText(temp, packet.Payload, new System.Text.UTF8Encoding(false, true));
                     ImportMobileSmx(temp, () => saved = true, error => failed = true);
-                    if (saved) { w2520Imported = true; review.Enabled = false; w2520Status.Text = W2520LanText.T("Imported"); }
-                    else { if (failed) w2520Lan.Fail(packet.Id); else w2520Lan.Reject(packet.Id); w2520Pending = null; w2520Status.Text = W2520LanText.T(failed ? "Failed" : "Rejected"); }
+                    var current = ReferenceEquals(w2520Pending, packet);
+                    if (saved) { if (current) { w2520Imported = true; review.Enabled = false; w2520Status.Text = W2520LanText.T("Imported"); } }
+                    else { if (failed) w2520Lan.Fail(packet.Id); else w2520Lan.Reject(packet.Id); if (current) { w2520Pending = null; w2520Status.Text = W2520LanText.T(failed ? "Failed" : "Rejected"); } }
                 }
-                catch (Exception importError) { w2520Lan.Fail(packet.Id); w2520Pending = null; w2520Status.Text = W2520LanText.T("Failed"); W500Localization.ShowMessage(importError.Message); }
+                catch (Exception importError) { w2520Lan.Fail(packet.Id); if (ReferenceEquals(w2520Pending, packet)) { w2520Pending = null; w2520Status.Text = W2520LanText.T("Failed"); } W500Localization.ShowMessage(importError.Message); }
                 finally { if (File.Exists(temp)) File.Delete(temp); }
             };
             prepare.Click += (a, b) => ShowW2103ReturnDialog(true);
