@@ -44,6 +44,8 @@ var cancel=new Button{Text=W500Localization.ProgramText("Abbrechen"),DialogResul
 var save=new Button{Text=W500Localization.ProgramText("Neue Revision speichern"),AutoSize=true};
 save.Click+=delegate {
 try {
+// Each attempt starts again from the stored snapshot, so changes from an earlier attempt are not kept.
+snapshot=SmxJsonParser.Parse(session.SessionSnapshotJson);
 foreach(var field in inputs) {
 var value=field.Value.Text.Trim();
 // NumberStyles.None accepts digits only: "12" gives 12, while "-3", "+3" and "1.000" are rejected.
