@@ -317,7 +317,7 @@ namespace SchiesssportManagerW
                         dialog.UseEXDialog = true;
                         dialog.AllowCurrentPage = false;
                         dialog.AllowSelection = false;
-                        dialog.AllowSomePages = true;
+                        dialog.AllowSomePages = false;
                         // Cancelling the dialog returns before Print, and the using block disposes
                         // the document.
                         if (dialog.ShowDialog(this) != DialogResult.OK) return;
@@ -454,8 +454,8 @@ namespace SchiesssportManagerW
                 else federation.SelectedIndex = 0;
                 ComboBox parent = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList };
                 parent.Items.Add(new OrganizationChoice("", "– keine übergeordnete Organisation –"));
-                // The organization being edited is left out of its own parent candidates.
-                foreach (OrganizationRecord candidate in data.Organizations.Where(x => x != null && x.Id != working.Id).OrderBy(x => W3DataTools.OrganizationPath(data, x)))
+                // The organization being edited and its sub-organizations are left out of its own parent candidates.
+                foreach (OrganizationRecord candidate in data.Organizations.Where(x => x != null && x.Id != working.Id && !IsUnderOrganization(x, working.Id)).OrderBy(x => W3DataTools.OrganizationPath(data, x)))
                 {
                     parent.Items.Add(new OrganizationChoice(candidate.Id, W3DataTools.OrganizationPath(data, candidate)));
                 }
@@ -890,6 +890,20 @@ namespace SchiesssportManagerW
             }
             // When no choice matches, the first item is selected.
             if (combo.Items.Count > 0) combo.SelectedIndex = 0;
+        }
+
+        private bool IsUnderOrganization(OrganizationRecord candidate, string ancestorId)
+        {
+            if (String.IsNullOrEmpty(ancestorId)) return false;
+            HashSet<string> seen = new HashSet<string>();
+            string parentId = candidate.ParentId;
+            while (!String.IsNullOrEmpty(parentId) && seen.Add(parentId))
+            {
+                if (parentId == ancestorId) return true;
+                OrganizationRecord parent = data.Organizations.FirstOrDefault(x => x != null && x.Id == parentId);
+                parentId = parent == null ? null : parent.ParentId;
+            }
+            return false;
         }
 
         private class OrganizationChoice
