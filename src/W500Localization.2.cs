@@ -482,7 +482,7 @@ namespace SchiesssportManagerW
             // redraws items that were already displayed with the new handler.
             list.FormattingEnabled = true;
             list.Format += delegate(object sender, ListControlConvertEventArgs e) {
-                string original = Convert.ToString(e.ListItem) ?? string.Empty;
+                string original = Convert.ToString(e.Value) ?? string.Empty;
                 string translated;
                 TryTranslateFormattedText(original, out translated);
                 e.Value = translated;
