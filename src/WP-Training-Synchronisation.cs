@@ -236,7 +236,7 @@ namespace SchiesssportManagerW
             {
                 TcpClient client;
                 try { client = listener.AcceptTcpClient(); }
-                catch (SocketException) { break; }
+                catch (SocketException) { if (closed) break; continue; }
                 catch (ObjectDisposedException) { break; }
                 // Every slot taken here is released exactly once, either in the closed branch or
                 // in the worker's finally.
