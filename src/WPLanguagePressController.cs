@@ -195,14 +195,14 @@ namespace SchiesssportManagerW
                 ConsumeLong();
                 return;
             }
-            // Consumed is set during shortAction so a tick cannot also fire the long action. It is
-            // cleared at once when no press is being timed, for example a programmatic click, so
-            // later clicks still work.
+            // Consumed is set during shortAction so a tick cannot also fire the long action. Once
+            // shortAction returns, the press stops being timed and consumed is cleared, so later
+            // clicks still work.
             consumed = true;
             timer.Stop();
             shortAction();
-            if (active == false)
-                consumed = false;
+            active = false;
+            consumed = false;
         }
 
         /// <summary>
