@@ -392,7 +392,7 @@ namespace SchiesssportManagerW
             {
                 // Custom disciplines are matched by code alone, not by weapon type. A new profile
                 // object is built on every call.
-                CustomDisciplineRecord custom = data.CustomDisciplines.FirstOrDefault(x => string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase));
+                CustomDisciplineRecord custom = data.CustomDisciplines.FirstOrDefault(x => x != null && string.Equals(x.Code, code, StringComparison.OrdinalIgnoreCase));
                 if (custom != null)
                 {
                     return new DisciplineProfile

@@ -416,7 +416,7 @@ namespace SchiesssportManagerW
             {
                 return true;
             }
-            return data.CustomDisciplines.Any(x => NormalizeDisciplineCode(x.Code) == normalized);
+            return data.CustomDisciplines.Any(x => x != null && NormalizeDisciplineCode(x.Code) == normalized);
         }
 
         private string PromptText(string title, string labelText, string initial)
