@@ -691,7 +691,7 @@ namespace SchiesssportManagerW
             // Missing data or settings also fall back to the dialog.
             if (data == null || data.Settings == null || !string.Equals(data.Settings.PrintMode, "Direct", StringComparison.OrdinalIgnoreCase))
             {
-                using (var dialog = new PrintDialog { Document = document, UseEXDialog = true, AllowCurrentPage = false, AllowSelection = false, AllowSomePages = true })
+                using (var dialog = new PrintDialog { Document = document, UseEXDialog = true, AllowCurrentPage = false, AllowSelection = false, AllowSomePages = false })
                 {
                     // Cancelling returns false without printing. On OK, the dialog has already
                     // applied the chosen printer settings to the document.
