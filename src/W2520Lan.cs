@@ -83,7 +83,7 @@ namespace SchiesssportManagerW
             {
                 TcpClient client;
                 try { client = listener.AcceptTcpClient(); }
-                catch (SocketException) { break; }
+                catch (SocketException) { if (closed) break; continue; }
                 catch (ObjectDisposedException) { break; }
                 ThreadPool.QueueUserWorkItem(delegate { using (client) try { Handle(client); } catch (Exception) { } });
             }

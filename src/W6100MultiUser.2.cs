@@ -173,7 +173,7 @@ namespace SchiesssportManagerW {
 			if(offset>=raw.Length)throw new InvalidDataException("Ungültiges Zertifikat.");int first=raw[offset++];if(first<0x80)return first;int bytes=first & 0x7f;if(bytes<1 || bytes>3 || offset+bytes>raw.Length)throw new InvalidDataException("Ungültiges Zertifikat.");int value=0;for(int i=0;i<bytes;i++)value=(value<<8)|raw[offset++];return value;
 		}
 		static void BrowserAcceptLoop(TcpListener listener,X509Certificate2 certificate,long epoch){
-			while(IsServerEpochActive(epoch)){TcpClient accepted;try{accepted=listener.AcceptTcpClient();}catch{break;}
+			while(IsServerEpochActive(epoch)){TcpClient accepted;try{accepted=listener.AcceptTcpClient();}catch(SocketException){continue;}catch{break;}
 			IPAddress ip=((IPEndPoint)accepted.Client.RemoteEndPoint).Address;if(!IsPrivateOrLocalAddress(ip)){accepted.Close();continue;}
 			string remote=ip.ToString();if(!TryEnterConnection(remote)){accepted.Close();continue;}
 			// Non-blocking: when all browser slots are busy, the connection is dropped instead of
