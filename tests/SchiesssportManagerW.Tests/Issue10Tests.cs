@@ -116,15 +116,31 @@ public class Issue10Tests : IDisposable
             using (Dialogs(Accept)) Import(form, Package("m-anna.smx", r => { }));
             MobileSessionRecord championship = data.MobileSessions.Single(x => x.OriginRecordId == "rec-anna-km-1");
             int revision = championship.Revision;
-            using (Dialogs((f, text) =>
+            ModalDialogs correcting = null;
+            correcting = Dialogs((f, text) =>
             {
                 if (!text.StartsWith("M-Datensatz korrigieren")) return Answer(f, "OK");
-                Descendants(f).OfType<TextBox>().First(t => t.Text == "3").Text = "2";
+                TextBox placement = Descendants(f).OfType<TextBox>().First(t => t.Text == "3" || t.Text == "20");
+                CheckBox correctTotal = Descendants(f).OfType<CheckBox>().First(c => c.Text == W1101Text.T("CorrectTotal"));
+                // A total corrected in a refused attempt (place 20 of 17) is not kept once the box is unticked.
+                if (!"tried".Equals(f.Tag))
+                {
+                    f.Tag = "tried";
+                    correctTotal.Checked = true;
+                    Descendants(f).OfType<TextBox>().First(t => t.Text == "371").Text = "380";
+                    placement.Text = "20";
+                    Click(f, "Neue Revision speichern");
+                    return false;
+                }
+                if (!correcting.Seen.Any(x => x.Contains("Teilnehmerzahl liegen"))) return false;
+                correctTotal.Checked = false;
+                placement.Text = "2";
                 return Click(f, "Neue Revision speichern");
-            }))
-                Call(form, "W1101EditMobileSession", championship);
+            });
+            using (correcting) Call(form, "W1101EditMobileSession", championship);
             Assert.Equal(revision + 1, championship.Revision);
             Assert.Equal("2", championship.Placement);
+            Assert.Equal(371m, championship.Total);
             Assert.Equal("SMX-Korrektur", data.ImportLogs.Last().ImportType);
 
             string newer = Package("m-anna.smx", r =>

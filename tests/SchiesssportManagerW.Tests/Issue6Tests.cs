@@ -241,6 +241,16 @@ public class Issue6Tests
             messages = AnswerDialogs(() => Click(form, "3.1.03 Löschen"), f => { });
             Assert.Contains(messages, x => x.Contains("Untergliederungen"));
             Assert.Contains(parent, data.Organizations);
+
+            // Its own sub-organisations are not offered as its parent.
+            List<string> offered = null;
+            AnswerDialogs(() => Click(form, "3.1.02 Bearbeiten"), editor =>
+            {
+                offered = Descendants(editor).OfType<ComboBox>().ElementAt(2).Items.Cast<object>().Select(x => (string)x.GetType().GetField("Id").GetValue(x)).ToList();
+                Click(editor, "Abbrechen");
+            });
+            Assert.Contains("", offered);
+            Assert.DoesNotContain(offered, id => data.Organizations.Any(x => x.Id == id && x.ParentId == parent.Id));
         }
     }
 

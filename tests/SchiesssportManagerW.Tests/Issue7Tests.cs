@@ -117,7 +117,8 @@ public class Issue7Tests
         }
     }
 
-    // J2 rule: a short press steps on, a hold past 2 s returns to the installation language, a cancelled press does nothing.
+    // J2 rule: a short press steps on, a hold past 2 s returns to the installation language, a cancelled press does nothing;
+    // a click that no press times (Enter on the focused button) after a mouse click also steps on.
     [Fact]
     public void LanguagePressShortLongAndCancelled()
     {
@@ -129,12 +130,29 @@ public class Issue7Tests
             using (var press = new WPLanguagePressController(button, () => pressed += "S", () => pressed += "L"))
             {
                 var down = new MouseEventArgs(MouseButtons.Left, 1, 2, 2, 0);
+                Call(press, "MouseDown", button, down); Call(press, "Click", button, EventArgs.Empty); Call(press, "MouseUp", button, down);
+                Call(press, "Click", button, EventArgs.Empty);
                 Call(press, "MouseDown", button, down); Call(press, "MouseUp", button, down); Call(press, "Click", button, EventArgs.Empty);
                 Call(press, "MouseDown", button, down); System.Threading.Thread.Sleep(WPLanguagePressController.HoldMilliseconds + 150);
                 Call(press, "MouseUp", button, down); Call(press, "Click", button, EventArgs.Empty);
                 Call(press, "MouseDown", button, down); press.Cancel(); Call(press, "Click", button, EventArgs.Empty);
             }
-            Assert.Equal("SL", pressed);
+            Assert.Equal("SSSL", pressed);
+        }
+    }
+
+    // J2 rule: a list the language switch translates shows its display member, not the item's own text.
+    [Fact]
+    public void TranslatedListShowsItsDisplayMember()
+    {
+        using (var form = new Form())
+        {
+            var list = new ComboBox { DisplayMember = "Value", ValueMember = "Key" };
+            form.Controls.Add(list);
+            list.DataSource = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("DSB|Luftgewehr|1.10", "Luftgewehr") };
+            form.Show();
+            W500Localization.Apply(form);
+            Assert.Equal("Luftgewehr", list.GetItemText(list.Items[0]));
         }
     }
 
