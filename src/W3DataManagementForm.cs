@@ -78,10 +78,10 @@ namespace SchiesssportManagerW
             demoDelete.ForeColor = Color.DarkOrange;
             demoDelete.Font = new Font("Segoe UI", 10, FontStyle.Bold);
             panel.Controls.Add(demoDelete, 0, 5);
-            Button reset10 = WideButton(W500Localization.ProgramText("9.5.4 Gesamten Datenbestand zurücksetzen"), (sender, e) => { if (reset != null) reset(); });
-            reset10.ForeColor = Color.DarkRed;
-            reset10.Font = new Font("Segoe UI", 10, FontStyle.Bold);
-            panel.Controls.Add(reset10, 0, 6);
+            Button resetButton = WideButton(W500Localization.ProgramText("9.5.4 Gesamten Datenbestand zurücksetzen"), (sender, e) => { if (reset != null) reset(); });
+            resetButton.ForeColor = Color.DarkRed;
+            resetButton.Font = new Font("Segoe UI", 10, FontStyle.Bold);
+            panel.Controls.Add(resetButton, 0, 6);
             Button uninstallButton = WideButton(W500Localization.ProgramText("9.5.5 W vollständig deinstallieren"), (sender, e) => { if (uninstall != null) uninstall(); });
             uninstallButton.ForeColor = Color.DarkRed;
             uninstallButton.Font = new Font("Segoe UI", 10, FontStyle.Bold);

@@ -152,7 +152,7 @@ namespace SchiesssportManagerW {
 			if(browserHosts.Count<1)throw new InvalidDataException("Browser-Zertifikat passt nicht zum Rechnernamen.");
 		}
 		static byte[] CreateBrowserCertificatePfx(){
-			using(RSA rsa=RSA.Create(2048)){CertificateRequest r=new CertificateRequest("CN=W-Browser-"+Environment.MachineName,rsa,HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1);r.CertificateExtensions.Add(new X509BasicConstraintsExtension(false,false,0,true));r.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature|X509KeyUsageFlags.KeyEncipherment,true));OidCollection uses=new OidCollection();uses.Add(new Oid("1.3.6.1.5.5.7.3.1"));r.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(uses,true));SubjectAlternativeNameBuilder san=new SubjectAlternativeNameBuilder();foreach(string host in browserHosts){IPAddress ip;if(IPAddress.TryParse(host,out ip))san.AddIpAddress(ip);else san.AddDnsName(host);}r.CertificateExtensions.Add(san.Build(false));using(X509Certificate2 certificate=r.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1),DateTimeOffset.UtcNow.AddYears(5)))return certificate.Export(X509ContentType.Pfx,"");}
+			using(RSA rsa=RSA.Create(2048)){CertificateRequest request=new CertificateRequest("CN=W-Browser-"+Environment.MachineName,rsa,HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1);request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false,false,0,true));request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature|X509KeyUsageFlags.KeyEncipherment,true));OidCollection uses=new OidCollection();uses.Add(new Oid("1.3.6.1.5.5.7.3.1"));request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(uses,true));SubjectAlternativeNameBuilder san=new SubjectAlternativeNameBuilder();foreach(string host in browserHosts){IPAddress ip;if(IPAddress.TryParse(host,out ip))san.AddIpAddress(ip);else san.AddDnsName(host);}request.CertificateExtensions.Add(san.Build(false));using(X509Certificate2 certificate=request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1),DateTimeOffset.UtcNow.AddYears(5)))return certificate.Export(X509ContentType.Pfx,"");}
 		}
 		static HashSet<string> ReadBrowserCertificateNames(byte[] raw){
 			HashSet<string> names=new HashSet<string>(StringComparer.OrdinalIgnoreCase);int offset=0;
@@ -209,19 +209,19 @@ namespace SchiesssportManagerW {
 			// Only "METHOD target HTTP/1.1" is accepted, with a target of at most 2048 characters
 			// that starts with a single "/".
 			if(first.Length!=3 || first[2]!="HTTP/1.1" || first[1].Length>2048 || !first[1].StartsWith("/",StringComparison.Ordinal) || first[1].StartsWith("//",StringComparison.Ordinal))throw new InvalidDataException("Ungültige HTTP-Anfrage.");
-			BrowserRequest r=new BrowserRequest{Method=first[0],Target=first[1],Remote=remote,Body=""};
+			BrowserRequest request=new BrowserRequest{Method=first[0],Target=first[1],Remote=remote,Body=""};
 			// Header names may contain only letters, digits and "-". Folded continuation lines and
 			// duplicate names are rejected.
-			foreach(string line in lines.Skip(1)){if(line.Length==0)break;int p=line.IndexOf(':');if(p<=0 || char.IsWhiteSpace(line[0]))throw new InvalidDataException("Ungültige HTTP-Kopfzeile.");string key=line.Substring(0,p);if(key.Any(c=>!char.IsLetterOrDigit(c) && c!='-'))throw new InvalidDataException("Ungültige HTTP-Kopfzeile.");if(r.Headers.ContainsKey(key))throw new InvalidDataException("Doppelte HTTP-Kopfzeile.");r.Headers.Add(key,line.Substring(p+1).Trim());}
-			string requestedLanguage;browserLanguage=r.Headers.TryGetValue("X-W-Language",out requestedLanguage)?requestedLanguage:"de";
+			foreach(string line in lines.Skip(1)){if(line.Length==0)break;int p=line.IndexOf(':');if(p<=0 || char.IsWhiteSpace(line[0]))throw new InvalidDataException("Ungültige HTTP-Kopfzeile.");string key=line.Substring(0,p);if(key.Any(c=>!char.IsLetterOrDigit(c) && c!='-'))throw new InvalidDataException("Ungültige HTTP-Kopfzeile.");if(request.Headers.ContainsKey(key))throw new InvalidDataException("Doppelte HTTP-Kopfzeile.");request.Headers.Add(key,line.Substring(p+1).Trim());}
+			string requestedLanguage;browserLanguage=request.Headers.TryGetValue("X-W-Language",out requestedLanguage)?requestedLanguage:"de";
 			// Without Transfer-Encoding the body length comes only from Content-Length.
 			// NumberStyles.None allows digits only, so "+5" fails. The cap is 64 KiB.
-			if(r.Headers.ContainsKey("Transfer-Encoding"))throw new InvalidDataException("Übertragungscodierung wird nicht unterstützt.");int length=0;string value;if(r.Headers.TryGetValue("Content-Length",out value)){if(!int.TryParse(value,NumberStyles.None,CultureInfo.InvariantCulture,out length) || length<0 || length>BrowserBodyLimit)throw new InvalidDataException("Anfrageinhalt ist zu groß oder ungültig.");}
+			if(request.Headers.ContainsKey("Transfer-Encoding"))throw new InvalidDataException("Übertragungscodierung wird nicht unterstützt.");int length=0;string value;if(request.Headers.TryGetValue("Content-Length",out value)){if(!int.TryParse(value,NumberStyles.None,CultureInfo.InvariantCulture,out length) || length<0 || length>BrowserBodyLimit)throw new InvalidDataException("Anfrageinhalt ist zu groß oder ungültig.");}
 			// A POST must send Content-Length, even "0". Any other method must send no body.
-			if(r.Method=="POST" && !r.Headers.ContainsKey("Content-Length"))throw new InvalidDataException("Inhaltslänge fehlt.");if(r.Method!="POST" && length!=0)throw new InvalidDataException("Unerwarteter Anfrageinhalt.");
+			if(request.Method=="POST" && !request.Headers.ContainsKey("Content-Length"))throw new InvalidDataException("Inhaltslänge fehlt.");if(request.Method!="POST" && length!=0)throw new InvalidDataException("Unerwarteter Anfrageinhalt.");
 			// The decoder throws on invalid UTF-8 instead of substituting characters.
-			if(length>0)r.Body=new UTF8Encoding(false,true).GetString(ReadExactly(stream,length));
-			return r;
+			if(length>0)request.Body=new UTF8Encoding(false,true).GetString(ReadExactly(stream,length));
+			return request;
 		}
 	}
 }
