@@ -170,7 +170,7 @@ namespace SchiesssportManagerW
         /// The Host header must end in exactly ":52101", and the part before it must be in
         /// browserHosts. A Host without a port is rejected, as is one longer than 260 characters.
         /// </summary>
-        private static bool IsBrowserHostAllowed(string host) { if (host == null || host.Length > 260) return false; string suffix = ":" + 52101.ToString(); if (!host.EndsWith(suffix, StringComparison.Ordinal)) return false; lock (gate) return browserHosts.Contains(host.Substring(0, host.Length - suffix.Length)); }
+        private static bool IsBrowserHostAllowed(string host) { if (host == null || host.Length > 260) return false; string suffix = ":" + BrowserPort.ToString(); if (!host.EndsWith(suffix, StringComparison.Ordinal)) return false; lock (gate) return browserHosts.Contains(host.Substring(0, host.Length - suffix.Length)); }
         private static string BrowserQuery(string target, string name)
         {
             // The first parameter with that exact name wins. UnescapeDataString does not turn '+'

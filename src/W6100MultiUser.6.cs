@@ -129,7 +129,7 @@ namespace SchiesssportManagerW {
                     listener.Client.ReceiveTimeout = 900;
                     byte[] request = System.Text.Encoding.UTF8.GetBytes(DiscoveryRequest);
                     foreach (IPAddress address in GetBroadcastAddresses()) {
-                        try { listener.Send(request, request.Length, new IPEndPoint(address, 52101)); } catch { }
+                        try { listener.Send(request, request.Length, new IPEndPoint(address, DiscoveryPort)); } catch { }
                     }
                     DateTime deadline = DateTime.UtcNow.AddMilliseconds(1000);
                     while (DateTime.UtcNow < deadline) {
