@@ -654,7 +654,7 @@ namespace SchiesssportManagerW
                     // Each session may hold at most 4 locks. Both caps are skipped when the key
                     // already exists, so AcquireLock alone decides about a key that is already
                     // locked.
-                    if (recordLocks.Values.Count(x => x.SessionId == session.SessionId) >= 4 && !recordLocks.ContainsKey(request.LockKey)) return NewResponse(false, "Dieser Arbeitsplatz hält bereits die maximal zulässige Anzahl von Datensatzsperren.");
+                    if (recordLocks.Values.Count(x => x.SessionId == session.SessionId) >= MaximumLocksPerSession && !recordLocks.ContainsKey(request.LockKey)) return NewResponse(false, "Dieser Arbeitsplatz hält bereits die maximal zulässige Anzahl von Datensatzsperren.");
                     bool locked = AcquireLock(request.LockKey, session.SessionId, session.ComputerName, out resultLockMessage);
                     var lockResponse = NewResponse(locked, resultLockMessage);
                     // The revision is reported only for a granted lock. A refusal carries 0.

@@ -119,7 +119,7 @@ namespace SchiesssportManagerW {
         private static int ApplyClientResultUpdates(AppData authoritative, W6100ResultUpdateBatch batch, string ownerSessionId) {
             if (authoritative == null || batch == null || batch.Updates == null)
                 throw new InvalidDataException("Ungültiges Ergebnisdatenpaket.");
-            if (batch.Updates.Count < 1 || batch.Updates.Count > 4)
+            if (batch.Updates.Count < 1 || batch.Updates.Count > MaximumResultUpdates)
                 throw new InvalidDataException("Pro Speichervorgang sind ein bis vier Ergebnisdatensätze zulässig.");
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int changedCount = 0;
@@ -323,7 +323,7 @@ namespace SchiesssportManagerW {
             if (value == null) throw new InvalidDataException("Der W-Datenstand ist leer.");
             using (MemoryStream ms = new MemoryStream()) {
                 dataSerializer.Serialize(ms, value);
-                if (ms.Length > 8388608L) throw new InvalidDataException("W-Datenbestand ist größer als 8 MiB.");
+                if (ms.Length > MaximumDataBytes) throw new InvalidDataException("W-Datenbestand ist größer als 8 MiB.");
                 ms.Position = 0;
                 return (AppData)dataSerializer.Deserialize(ms);
             }

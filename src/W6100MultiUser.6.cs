@@ -226,7 +226,7 @@ namespace SchiesssportManagerW {
                 if (!ipAdmissions.TryGetValue(address, out info)) { info = new W6100IpAdmissionInfo { HelloWindowUtc = now }; ipAdmissions.Add(address, info); }
                 // Each address may hold at most 6 connections at once. Every successful call must
                 // be paired with ExitConnection, or the slot stays taken.
-                if (info.ActiveConnections >= 6) return false;
+                if (info.ActiveConnections >= MaximumConnectionsPerAddress) return false;
                 info.ActiveConnections++;
                 info.LastSeenUtc = now;
                 return true;
@@ -296,7 +296,7 @@ namespace SchiesssportManagerW {
             using (MemoryStream raw = new MemoryStream()) {
                 dataSerializer.Serialize(raw, value);
                 // 8388608 bytes is 8 MiB (8*1024*1024).
-                if (raw.Length > 8388608L) throw new InvalidDataException("W-Datenbestand ist größer als 8 MiB.");
+                if (raw.Length > MaximumDataBytes) throw new InvalidDataException("W-Datenbestand ist größer als 8 MiB.");
                 return Convert.ToBase64String(raw.ToArray());
             }
         }

@@ -333,7 +333,7 @@ namespace SchiesssportManagerW
                         // and 4194304 bytes, and at most 16384 for pairing. Only the media type of
                         // Content-Type is compared, so parameters such as charset are ignored.
                         if (!values.TryGetValue("Content-Length", out length) || !int.TryParse(length, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out size) ||
-                            size < 1 || size > 4194304 || (route.EndsWith("/pair", StringComparison.Ordinal) && size > 16384) || !values.TryGetValue("Content-Type", out type) || type.Split(';')[0].Trim() != "application/json")
+                            size < 1 || size > TrainingSyncCrypto.MaximumBodyBytes || (route.EndsWith("/pair", StringComparison.Ordinal) && size > 16384) || !values.TryGetValue("Content-Type", out type) || type.Split(';')[0].Trim() != "application/json")
                             throw new System.IO.InvalidDataException("Trainingspaket ist zu groß oder ungültig.");
                         // The body is read in full, and a stream that ends early gives a 400.
                         byte[] payload = new byte[size];

@@ -78,7 +78,7 @@ namespace SchiesssportManagerW
         /// <summary>
         /// At most 16 network connections are handled at once.
         /// </summary>
-        static readonly SemaphoreSlim connectionSlots = new SemaphoreSlim(16, 16);
+        static readonly SemaphoreSlim connectionSlots = new SemaphoreSlim(MaximumConcurrentConnections, MaximumConcurrentConnections);
         static readonly Dictionary<string, W6100SessionInfo> sessions =
             new Dictionary<string, W6100SessionInfo>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<string, W6100LockInfo> recordLocks =
