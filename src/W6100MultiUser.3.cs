@@ -102,7 +102,7 @@ namespace SchiesssportManagerW
             string code = NormalizePairingCode(BrowserString(values, "code")); string installation = BrowserString(values, "installationId"); string name = BrowserString(values, "name");
             // Checks run after normalising the code: 16 characters, a 32-character hex browser id,
             // and a name of 1 to 50 characters.
-            if (code.Length != 16 || installation.Length != 32 || installation.Any(c => !Uri.IsHexDigit(c)) || name.Length < 1 || name.Length > 50) return BrowserJson(400, false, "Arbeitsplatzname, Browserkennung oder Arbeitsplatz-Code ist ungültig.");
+            if (code.Length != PairingCodeLength || installation.Length != 32 || installation.Any(c => !Uri.IsHexDigit(c)) || name.Length < 1 || name.Length > 50) return BrowserJson(400, false, "Arbeitsplatzname, Browserkennung oder Arbeitsplatz-Code ist ungültig.");
             W6320ProLicense.Refresh();
             lock (gate)
             {

@@ -405,7 +405,7 @@ namespace SchiesssportManagerW {
                 return false; }
             string normalized = NormalizePairingCode(code);
             // The code must be exactly 16 characters, all taken from PairingAlphabet.
-            if (normalized.Length != 16 || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0)) { message = "Der Arbeitsplatz-Code muss aus genau 16 zulässigen Buchstaben/Ziffern bestehen."; return false; }
+            if (normalized.Length != PairingCodeLength || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0)) { message = "Der Arbeitsplatz-Code muss aus genau 16 zulässigen Buchstaben/Ziffern bestehen."; return false; }
             try {
                 if (String.IsNullOrWhiteSpace(clientPairingFile)) throw new InvalidOperationException("W-Datenordner ist noch nicht initialisiert.");
                 // The file is written before any in-memory state changes, so a failed write leaves
@@ -436,7 +436,7 @@ namespace SchiesssportManagerW {
             if (File.Exists(serverPairingFile)) {
                 try { code = NormalizePairingCode(ReadProtectedPairingFile(serverPairingFile, "SERVER")); }
                 catch (Exception ex) { throw new InvalidDataException("Der geschützte Server-Paarungscode ist beschädigt oder gehört nicht zu diesem Windows-Benutzer. Er wird nicht unbemerkt ersetzt.", ex); }
-                if (code.Length != 16 || code.Any(c => PairingAlphabet.IndexOf(c) < 0)) {
+                if (code.Length != PairingCodeLength || code.Any(c => PairingAlphabet.IndexOf(c) < 0)) {
                     throw new InvalidDataException("Der geschützte Server-Paarungscode ist ungültig. Er wird nicht unbemerkt ersetzt.");
                 }
             } else {

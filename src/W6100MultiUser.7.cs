@@ -32,7 +32,7 @@ namespace SchiesssportManagerW
                 string normalized = NormalizePairingCode(protectedCode);
                 // IsLetterOrDigit also lets non-ASCII letters through normalization. The alphabet
                 // check here is what rejects them.
-                if (normalized.Length != 16 || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0))
+                if (normalized.Length != PairingCodeLength || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0))
                     throw new InvalidDataException("Der gespeicherte Arbeitsplatz-Code ist ungültig.");
                 clientProtocolKey = DeriveProtocolKey(normalized);
             }
@@ -66,14 +66,14 @@ namespace SchiesssportManagerW
             string normalized = NormalizePairingCode(code);
             // Only a 16-character code is grouped, e.g. ABCDEFGHIJKLMNOP becomes
             // ABCD-EFGH-IJKL-MNOP. Other lengths come back normalized but ungrouped.
-            if (normalized.Length != 16) return normalized;
+            if (normalized.Length != PairingCodeLength) return normalized;
             return string.Join("-", Enumerable.Range(0, 4).Select(i => normalized.Substring(i * 4, 4)).ToArray());
         }
 
         private static string GeneratePairingCode()
         {
-            byte[] random = RandomBytes(16);
-            var chars = new char[16];
+            byte[] random = RandomBytes(PairingCodeLength);
+            var chars = new char[PairingCodeLength];
             for (int i = 0; i < chars.Length; i++)
                 chars[i] = PairingAlphabet[random[i] & 31];
             return new string(chars);
