@@ -129,7 +129,7 @@ namespace SchiesssportManagerW {
                     listener.Client.ReceiveTimeout = 900;
                     byte[] request = System.Text.Encoding.UTF8.GetBytes(DiscoveryRequest);
                     foreach (IPAddress address in GetBroadcastAddresses()) {
-                        try { listener.Send(request, request.Length, new IPEndPoint(address, 52101)); } catch { }
+                        try { listener.Send(request, request.Length, new IPEndPoint(address, DiscoveryPort)); } catch { }
                     }
                     DateTime deadline = DateTime.UtcNow.AddMilliseconds(1000);
                     while (DateTime.UtcNow < deadline) {
@@ -226,7 +226,7 @@ namespace SchiesssportManagerW {
                 if (!ipAdmissions.TryGetValue(address, out info)) { info = new W6100IpAdmissionInfo { HelloWindowUtc = now }; ipAdmissions.Add(address, info); }
                 // Each address may hold at most 6 connections at once. Every successful call must
                 // be paired with ExitConnection, or the slot stays taken.
-                if (info.ActiveConnections >= 6) return false;
+                if (info.ActiveConnections >= MaximumConnectionsPerAddress) return false;
                 info.ActiveConnections++;
                 info.LastSeenUtc = now;
                 return true;
@@ -296,7 +296,7 @@ namespace SchiesssportManagerW {
             using (MemoryStream raw = new MemoryStream()) {
                 dataSerializer.Serialize(raw, value);
                 // 8388608 bytes is 8 MiB (8*1024*1024).
-                if (raw.Length > 8388608L) throw new InvalidDataException("W-Datenbestand ist größer als 8 MiB.");
+                if (raw.Length > MaximumDataBytes) throw new InvalidDataException("W-Datenbestand ist größer als 8 MiB.");
                 return Convert.ToBase64String(raw.ToArray());
             }
         }
@@ -405,7 +405,7 @@ namespace SchiesssportManagerW {
                 return false; }
             string normalized = NormalizePairingCode(code);
             // The code must be exactly 16 characters, all taken from PairingAlphabet.
-            if (normalized.Length != 16 || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0)) { message = "Der Arbeitsplatz-Code muss aus genau 16 zulässigen Buchstaben/Ziffern bestehen."; return false; }
+            if (normalized.Length != PairingCodeLength || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0)) { message = "Der Arbeitsplatz-Code muss aus genau 16 zulässigen Buchstaben/Ziffern bestehen."; return false; }
             try {
                 if (String.IsNullOrWhiteSpace(clientPairingFile)) throw new InvalidOperationException("W-Datenordner ist noch nicht initialisiert.");
                 // The file is written before any in-memory state changes, so a failed write leaves
@@ -436,7 +436,7 @@ namespace SchiesssportManagerW {
             if (File.Exists(serverPairingFile)) {
                 try { code = NormalizePairingCode(ReadProtectedPairingFile(serverPairingFile, "SERVER")); }
                 catch (Exception ex) { throw new InvalidDataException("Der geschützte Server-Paarungscode ist beschädigt oder gehört nicht zu diesem Windows-Benutzer. Er wird nicht unbemerkt ersetzt.", ex); }
-                if (code.Length != 16 || code.Any(c => PairingAlphabet.IndexOf(c) < 0)) {
+                if (code.Length != PairingCodeLength || code.Any(c => PairingAlphabet.IndexOf(c) < 0)) {
                     throw new InvalidDataException("Der geschützte Server-Paarungscode ist ungültig. Er wird nicht unbemerkt ersetzt.");
                 }
             } else {
