@@ -7,13 +7,13 @@ using SchiesssportManagerW;
 using Xunit;
 using static ModalDialogs;
 
-public class Issue10Tests : IDisposable
+public class MDataImportAndLanExchangeTests : IDisposable
 {
     // Saves as W1 queue "Datenstand wurde am Server aktualisiert." for the dashboard; nothing here
     // shows it, so it is not left for a dashboard timer in a later test.
     public void Dispose() { W6100MultiUser.TakeNotifications(); }
 
-    private static string Data(string name) { return Path.Combine(Path.GetDirectoryName(typeof(Issue10Tests).Assembly.Location), "data", name); }
+    private static string Data(string name) { return Path.Combine(Path.GetDirectoryName(typeof(MDataImportAndLanExchangeTests).Assembly.Location), "data", name); }
 
     /// <summary>Answers the modal dialogs the program shows while an action runs, and lists their title and message (or labels).</summary>
     private static ModalDialogs Dialogs(Func<Form, string, bool> answer)

@@ -10,7 +10,7 @@ using Xunit;
 using static ModalDialogs;
 
 // Dashboard header, settings, maintenance, help and voice input (issue 7).
-public class Issue7Tests
+public class DashboardSettingsAndHelpTests
 {
     /// <summary>
     /// Opens a modal window through open and hands each dialog that appears to the next step,

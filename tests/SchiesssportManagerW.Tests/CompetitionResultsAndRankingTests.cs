@@ -10,7 +10,7 @@ using SchiesssportManagerW;
 using Xunit;
 using static ModalDialogs;
 
-public class Issue4Tests
+public class CompetitionResultsAndRankingTests
 {
     // J6: an empty name is refused with the program's message; a complete competition is saved
     // and read back from the data file.

@@ -7,7 +7,7 @@ using SchiesssportManagerW;
 using Xunit;
 
 // J25 cloud folder: two installations (two devices of one group) share one folder.
-public class Issue9Tests
+public class CloudFolderSyncTests
 {
     private static string Xml(params string[] members)
     {

@@ -8,7 +8,7 @@ using static ModalDialogs;
 
 // J14, J15, J7: the main window takes what the dashboard's 4.1 and club directory saved, and the
 // dashboard's "Veranstaltung" box opens a competition when none is current (issue 23).
-public class Issue23Tests
+public class DashboardAndMainWindowSyncTests
 {
     /// <summary>Changes the shared data and saves it as 4.1 and the club directory do on the dashboard, then runs the main window's sync once.</summary>
     private static AppData SaveOnDashboardAndSync(W400DashboardForm dashboard, MainForm host, Action<AppData> change)

@@ -10,7 +10,7 @@ using Xunit;
 using static ModalDialogs;
 
 // J11-J13: members, Excel registrations and the W file formats.
-public class Issue5Tests
+public class MembersRegistrationsAndFormatsTests
 {
     static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "issue5-" + Guid.NewGuid().ToString("N"))).FullName;
 

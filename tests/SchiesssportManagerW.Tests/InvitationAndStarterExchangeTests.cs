@@ -10,7 +10,7 @@ using SchiesssportManagerW;
 using Xunit;
 using static ModalDialogs;
 
-public class Issue8Tests
+public class InvitationAndStarterExchangeTests
 {
     private static AppData Data(MainForm form) { return (AppData)Get(form, "data"); }
     private static string Folder(MainForm form) { return (string)Get(form, "dataDirectory"); }

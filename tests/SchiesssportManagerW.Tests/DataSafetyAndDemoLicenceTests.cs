@@ -9,7 +9,7 @@ using Xunit;
 using static ModalDialogs;
 
 // J19 backup and restore, J20 data management, J32 demo licence (issue 3).
-public class Issue3Tests
+public class DataSafetyAndDemoLicenceTests
 {
     private static string DataRoot { get { return W1703DataSeparation.DataRoot(W1703EditionConfig.DataSubfolder); } }
     private static string DurableClock { get { return Path.Combine(W1703DataSeparation.ProductRoot, "LIZENZ", "demozeit.dat"); } }

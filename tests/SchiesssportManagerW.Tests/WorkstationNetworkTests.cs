@@ -11,13 +11,13 @@ using SchiesssportManagerW;
 using Xunit;
 
 // J33-J35: W1 server, a W2 workstation's wire requests and browser access, on loopback.
-public class Issue12Tests : IDisposable
+public class WorkstationNetworkTests : IDisposable
 {
     private const string Host = "https://127.0.0.1:52101";
     private readonly CompetitionRecord competition;
     private readonly string code;
 
-    public Issue12Tests()
+    public WorkstationNetworkTests()
     {
         W1703InstalledRole.Initialize();
         W6100MultiUser.Initialize(W1703DataSeparation.WCompetitionFile(W400Edition.DataSubfolder), W1703DataSeparation.SharedFile(W400Edition.DataSubfolder));

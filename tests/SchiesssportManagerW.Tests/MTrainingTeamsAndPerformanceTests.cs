@@ -8,11 +8,11 @@ using SchiesssportManagerW;
 using SchiesssportManagerW.Stubs;
 using Xunit;
 
-public class Issue11Tests
+public class MTrainingTeamsAndPerformanceTests
 {
     private static List<Dictionary<string, object>> Trainings()
     {
-        string file = Path.Combine(Path.GetDirectoryName(typeof(Issue11Tests).Assembly.Location), "data", "m-trainings.json");
+        string file = Path.Combine(Path.GetDirectoryName(typeof(MTrainingTeamsAndPerformanceTests).Assembly.Location), "data", "m-trainings.json");
         return ((object[])TrainingSyncCrypto.Json().DeserializeObject(File.ReadAllText(file))).Cast<Dictionary<string, object>>().ToList();
     }
 

@@ -4,7 +4,7 @@ using Xunit;
 using static ModalDialogs;
 
 // J34: a W2 whose start is blocked while a code is stored offers to enter the code again.
-public class Issue24Tests
+public class WorkstationBlockedStartTests
 {
     [Fact]
     public void BlockedStartAnsweredYesDeletesTheCodeAndAsksForIt()

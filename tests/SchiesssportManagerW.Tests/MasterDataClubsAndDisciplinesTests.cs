@@ -13,7 +13,7 @@ using static ModalDialogs;
 // All tests share one HOME and its data pair; run them one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class Issue6Tests
+public class MasterDataClubsAndDisciplinesTests
 {
     private static string TempFile(string name)
     {
