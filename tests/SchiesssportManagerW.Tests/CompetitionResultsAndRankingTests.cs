@@ -67,7 +67,7 @@ public class CompetitionResultsAndRankingTests
         }
     }
 
-    // J7 (issue 19): "Zugelassen" chosen in the editor's Startberechtigung cell is stored as the
+    // J7: "Zugelassen" chosen in the editor's Startberechtigung cell is stored as the
     // key "Eligible", and phase 3 then closes.
     [Fact]
     public void EligibilityChosenInEditorGridIsStoredAsKeyAndPhase3Closes()
@@ -144,7 +144,7 @@ public class CompetitionResultsAndRankingTests
         }
     }
 
-    // J8 (issue 22): adding, updating and deleting a participant whose row is not the grid's
+    // J8: adding, updating and deleting a participant whose row is not the grid's
     // first asks no W-03 draft question; the updated participant stays loaded and selected.
     [Fact]
     public void SavingParticipantsAsksNoDraftQuestion()

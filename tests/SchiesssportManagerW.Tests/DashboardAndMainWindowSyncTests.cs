@@ -7,7 +7,7 @@ using Xunit;
 using static ModalDialogs;
 
 // J14, J15, J7: the main window takes what the dashboard's 4.1 and club directory saved, and the
-// dashboard's "Veranstaltung" box opens a competition when none is current (issue 23).
+// dashboard's "Veranstaltung" box opens a competition when none is current.
 public class DashboardAndMainWindowSyncTests
 {
     /// <summary>Changes the shared data and saves it as 4.1 and the club directory do on the dashboard, then runs the main window's sync once.</summary>
@@ -61,7 +61,7 @@ public class DashboardAndMainWindowSyncTests
     }
 
     // W1: newer data drops the main window's unsaved draft (a fresh new competition takes its
-    // place, issue 27); a competition chosen in the dashboard's "Veranstaltung" box then opens.
+    // place); a competition chosen in the dashboard's "Veranstaltung" box then opens.
     [Fact]
     public void EventChosenOnTheDashboardOpensAfterTheDraftWasDropped()
     {
@@ -84,7 +84,7 @@ public class DashboardAndMainWindowSyncTests
     }
 
     // One workstation: a new competition open in the main window stays savable when the sync
-    // takes over a dashboard save; it is saved with its typed name (issue 27).
+    // takes over a dashboard save; it is saved with its typed name.
     [Fact]
     public void NewCompetitionTypedAfterTheSyncIsSaved()
     {

@@ -9,7 +9,7 @@ using SchiesssportManagerW;
 using Xunit;
 using static ModalDialogs;
 
-// Dashboard header, settings, maintenance, help and voice input (issue 7).
+// Dashboard header, settings, maintenance, help and voice input.
 public class DashboardSettingsAndHelpTests
 {
     /// <summary>

@@ -8,7 +8,7 @@ using SchiesssportManagerW;
 using Xunit;
 using static ModalDialogs;
 
-// J19 backup and restore, J20 data management, J32 demo licence (issue 3).
+// J19 backup and restore, J20 data management, J32 demo licence.
 public class DataSafetyAndDemoLicenceTests
 {
     private static string DataRoot { get { return W1703DataSeparation.DataRoot(W1703EditionConfig.DataSubfolder); } }

@@ -120,7 +120,7 @@ public class WorkstationNetworkTests : IDisposable
         finally { AppDomain.Unload(domain); }
     }
 
-    // J34 (issue 28): a W2 that selects in W-03 a participant the W1 holds is told so and keeps
+    // J34: a W2 that selects in W-03 a participant the W1 holds is told so and keeps
     // its window.
     [Fact]
     public void SelectingAParticipantTheW1HoldsGivesTheMessage()
