@@ -16,7 +16,7 @@ public class DataSafetyAndDemoLicenceTests
 
     private static string TempFolder()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "issue3-" + Guid.NewGuid().ToString("N"));
+        string folder = Path.Combine(Path.GetTempPath(), "datasafety-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
     }
@@ -95,7 +95,7 @@ public class DataSafetyAndDemoLicenceTests
         }
         Assert.Throws<InvalidDataException>(() => WV2BackupCore.Read(changed));
 
-        string root = Path.Combine(W1703DataSeparation.ProductRoot, "issue3-" + Guid.NewGuid().ToString("N"));
+        string root = Path.Combine(W1703DataSeparation.ProductRoot, "datasafety-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(root, "M-Analyse"));
         File.WriteAllText(Path.Combine(root, "M-Analyse", "Mannschaften.xml"), "<kaputt");
         byte[] old = File.ReadAllBytes(target);

@@ -17,7 +17,7 @@ public class InvitationAndStarterExchangeTests
 
     private static string TempFolder()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "issue8-" + Guid.NewGuid().ToString("N"));
+        string folder = Path.Combine(Path.GetTempPath(), "invitations-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
     }

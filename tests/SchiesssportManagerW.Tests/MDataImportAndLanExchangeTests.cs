@@ -77,7 +77,7 @@ public class MDataImportAndLanExchangeTests : IDisposable
         SmxJsonNode root = SmxJsonParser.Parse(File.ReadAllText(Data(name)));
         change(root);
         if (seal) root.Set("Checksum", SmxJsonNode.String(W1101Exchange.Hash(root.ToCompactJson(true))));
-        string path = Path.Combine(Path.GetTempPath(), "issue10-" + Guid.NewGuid().ToString("N") + ".smx");
+        string path = Path.Combine(Path.GetTempPath(), "mdata-" + Guid.NewGuid().ToString("N") + ".smx");
         File.WriteAllText(path, root.ToCompactJson(false));
         return path;
     }

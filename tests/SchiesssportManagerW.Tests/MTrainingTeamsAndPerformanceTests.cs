@@ -18,7 +18,7 @@ public class MTrainingTeamsAndPerformanceTests
 
     private static string TempRoot()
     {
-        string root = Path.Combine(Path.GetTempPath(), "issue11-" + Guid.NewGuid().ToString("N"));
+        string root = Path.Combine(Path.GetTempPath(), "mtraining-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         return root;
     }

@@ -17,7 +17,7 @@ public class MasterDataClubsAndDisciplinesTests
 {
     private static string TempFile(string name)
     {
-        string folder = Path.Combine(Path.GetTempPath(), "issue6-" + Guid.NewGuid().ToString("N"));
+        string folder = Path.Combine(Path.GetTempPath(), "masterdata-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return Path.Combine(folder, name);
     }

@@ -12,7 +12,7 @@ using static ModalDialogs;
 // J11-J13: members, Excel registrations and the W file formats.
 public class MembersRegistrationsAndFormatsTests
 {
-    static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "issue5-" + Guid.NewGuid().ToString("N"))).FullName;
+    static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "members-" + Guid.NewGuid().ToString("N"))).FullName;
 
     static MainForm NewHost()
     {
