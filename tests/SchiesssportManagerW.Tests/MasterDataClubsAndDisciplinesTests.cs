@@ -13,11 +13,11 @@ using static ModalDialogs;
 // All tests share one HOME and its data pair; run them one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class Issue6Tests
+public class MasterDataClubsAndDisciplinesTests
 {
     private static string TempFile(string name)
     {
-        string folder = Path.Combine(Path.GetTempPath(), "issue6-" + Guid.NewGuid().ToString("N"));
+        string folder = Path.Combine(Path.GetTempPath(), "masterdata-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return Path.Combine(folder, name);
     }

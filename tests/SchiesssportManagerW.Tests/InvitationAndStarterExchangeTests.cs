@@ -10,14 +10,14 @@ using SchiesssportManagerW;
 using Xunit;
 using static ModalDialogs;
 
-public class Issue8Tests
+public class InvitationAndStarterExchangeTests
 {
     private static AppData Data(MainForm form) { return (AppData)Get(form, "data"); }
     private static string Folder(MainForm form) { return (string)Get(form, "dataDirectory"); }
 
     private static string TempFolder()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "issue8-" + Guid.NewGuid().ToString("N"));
+        string folder = Path.Combine(Path.GetTempPath(), "invitations-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
     }

@@ -9,8 +9,8 @@ using SchiesssportManagerW;
 using Xunit;
 using static ModalDialogs;
 
-// Dashboard header, settings, maintenance, help and voice input (issue 7).
-public class Issue7Tests
+// Dashboard header, settings, maintenance, help and voice input.
+public class DashboardSettingsAndHelpTests
 {
     /// <summary>
     /// Opens a modal window through open and hands each dialog that appears to the next step,

@@ -10,7 +10,7 @@ using SchiesssportManagerW;
 using Xunit;
 using static ModalDialogs;
 
-public class Issue4Tests
+public class CompetitionResultsAndRankingTests
 {
     // J6: an empty name is refused with the program's message; a complete competition is saved
     // and read back from the data file.
@@ -67,7 +67,7 @@ public class Issue4Tests
         }
     }
 
-    // J7 (issue 19): "Zugelassen" chosen in the editor's Startberechtigung cell is stored as the
+    // J7: "Zugelassen" chosen in the editor's Startberechtigung cell is stored as the
     // key "Eligible", and phase 3 then closes.
     [Fact]
     public void EligibilityChosenInEditorGridIsStoredAsKeyAndPhase3Closes()
@@ -144,7 +144,7 @@ public class Issue4Tests
         }
     }
 
-    // J8 (issue 22): adding, updating and deleting a participant whose row is not the grid's
+    // J8: adding, updating and deleting a participant whose row is not the grid's
     // first asks no W-03 draft question; the updated participant stays loaded and selected.
     [Fact]
     public void SavingParticipantsAsksNoDraftQuestion()

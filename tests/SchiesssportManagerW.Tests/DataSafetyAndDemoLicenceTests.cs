@@ -8,15 +8,15 @@ using SchiesssportManagerW;
 using Xunit;
 using static ModalDialogs;
 
-// J19 backup and restore, J20 data management, J32 demo licence (issue 3).
-public class Issue3Tests
+// J19 backup and restore, J20 data management, J32 demo licence.
+public class DataSafetyAndDemoLicenceTests
 {
     private static string DataRoot { get { return W1703DataSeparation.DataRoot(W1703EditionConfig.DataSubfolder); } }
     private static string DurableClock { get { return Path.Combine(W1703DataSeparation.ProductRoot, "LIZENZ", "demozeit.dat"); } }
 
     private static string TempFolder()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "issue3-" + Guid.NewGuid().ToString("N"));
+        string folder = Path.Combine(Path.GetTempPath(), "datasafety-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
     }
@@ -95,7 +95,7 @@ public class Issue3Tests
         }
         Assert.Throws<InvalidDataException>(() => WV2BackupCore.Read(changed));
 
-        string root = Path.Combine(W1703DataSeparation.ProductRoot, "issue3-" + Guid.NewGuid().ToString("N"));
+        string root = Path.Combine(W1703DataSeparation.ProductRoot, "datasafety-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(root, "M-Analyse"));
         File.WriteAllText(Path.Combine(root, "M-Analyse", "Mannschaften.xml"), "<kaputt");
         byte[] old = File.ReadAllBytes(target);

@@ -8,17 +8,17 @@ using SchiesssportManagerW;
 using SchiesssportManagerW.Stubs;
 using Xunit;
 
-public class Issue11Tests
+public class MTrainingTeamsAndPerformanceTests
 {
     private static List<Dictionary<string, object>> Trainings()
     {
-        string file = Path.Combine(Path.GetDirectoryName(typeof(Issue11Tests).Assembly.Location), "data", "m-trainings.json");
+        string file = Path.Combine(Path.GetDirectoryName(typeof(MTrainingTeamsAndPerformanceTests).Assembly.Location), "data", "m-trainings.json");
         return ((object[])TrainingSyncCrypto.Json().DeserializeObject(File.ReadAllText(file))).Cast<Dictionary<string, object>>().ToList();
     }
 
     private static string TempRoot()
     {
-        string root = Path.Combine(Path.GetTempPath(), "issue11-" + Guid.NewGuid().ToString("N"));
+        string root = Path.Combine(Path.GetTempPath(), "mtraining-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         return root;
     }
