@@ -9,7 +9,7 @@ namespace SchiesssportManagerW
 {
     public partial class MainForm : Form
     {
-        // Closure scopes of the team comparison page (ax.TransferTeam in 04-forms.cs).
+        // Closure scopes of the team comparison page (ax.TransferTeam in MainForm.DialogScopes.cs).
         private sealed class WV2TeamPageScope { public MainForm bhu; }
 
         private sealed class WV2TeamScope
