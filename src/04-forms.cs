@@ -10,31 +10,31 @@ namespace SchiesssportManagerW
 {
 public partial class MainForm : Form
 {
-private sealed partial class ax {
+private sealed partial class WV2TeamTransferScope {
 internal void TransferTeam(object a, System.EventArgs b) {
 try { requireTeamRule();} catch(Exception ex) { W500Localization.ShowMessage(ex.Message); return;}
-biv.grid.EndEdit(); var chosen=biv.grid.Rows.Cast<DataGridViewRow>().Where(r=>true.Equals(r.Cells[0].Value)).Select(r=>(WV2PerformanceRow)r.Tag).ToList();
-if(chosen.Count!=(int)biv.size.Value || chosen.Select(x=>x.MemberId).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=chosen.Count || chosen.Any(x=>string.IsNullOrWhiteSpace(x.MemberId)) || chosen.Select(x=>x.Profile).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=1){
+teamScope.grid.EndEdit(); var chosen=teamScope.grid.Rows.Cast<DataGridViewRow>().Where(r=>true.Equals(r.Cells[0].Value)).Select(r=>(WV2PerformanceRow)r.Tag).ToList();
+if(chosen.Count!=(int)teamScope.size.Value || chosen.Select(x=>x.MemberId).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=chosen.Count || chosen.Any(x=>string.IsNullOrWhiteSpace(x.MemberId)) || chosen.Select(x=>x.Profile).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=1){
  W500Localization.ShowMessage(WV2Text.T("Bitte die gewünschte Anzahl unterschiedlicher Schützen mit demselben Vergleichsprofil auswählen."));return;}
-if(biv.competition.SelectedIndex<0){
+if(teamScope.competition.SelectedIndex<0){
  W500Localization.ShowMessage(WV2Text.T("Bitte einen Zielwettkampf anlegen oder auswählen."));return;}
-var selectedMobile=biv.bia.bhu.data.MobileSessions.Where(WV2AnalysisCore.Active).First(x=>WV2AnalysisCore.Same(x.MemberId,chosen[0].MemberId)&&WV2AnalysisCore.Same(WV2AnalysisCore.Profile(x),chosen[0].Profile));
-var draft=new WV2TeamDraft{TeamSize=(int)biv.size.Value,CountedScores=(int)biv.countedScores.Value,RuleDescription=biv.teamRule.Text.Trim(),Name=biv.teamName.Text.Trim(),CompetitionId=biv.competitions[biv.competition.SelectedIndex].Id,DisciplineCode=selectedMobile.DisciplineCode,Federation=selectedMobile.Federation,WeaponType=selectedMobile.WeaponType,Distance=selectedMobile.Distance,Profile=chosen[0].Profile,MemberIds=chosen.Select(x=>x.MemberId).ToList(),From=biv.from.Value.Date,To=biv.to.Value.Date,ModifiedUtc=DateTime.UtcNow};
-if(biv.activeDraft!=null&&(biv.activeDraft.Status=="Entwurf" || biv.activeDraft.Name==draft.Name&&biv.activeDraft.CompetitionId==draft.CompetitionId&&biv.activeDraft.Profile==draft.Profile&&biv.activeDraft.MemberIds.SequenceEqual(draft.MemberIds)))draft.Id=biv.activeDraft.Id;
-var errors=WV2AnalysisCore.ValidateHandoff(biv.bia.bhu.data,draft);if(errors.Count>0){W500Localization.ShowMessage(string.Join(Environment.NewLine,errors));return;}
-if(W500Localization.ShowMessage(draft.Name+Environment.NewLine+biv.competitions[biv.competition.SelectedIndex]+Environment.NewLine+WPWorkflowText.T("Mannschaftsgröße")+": "+draft.TeamSize+" · "+WPWorkflowText.T("Gewertete Leistungen")+": "+draft.CountedScores+Environment.NewLine+draft.RuleDescription+Environment.NewLine+WPWorkflowText.T("Übergeben werden Meldungen und Mannschaftszuordnungen. Trainingswerte ergeben keine Wettkampfpunkte.")+Environment.NewLine+Environment.NewLine+string.Join(Environment.NewLine,chosen.Select(x=>x.Shooter+" · Ø "+x.Average.ToString("0.##")).ToArray())+Environment.NewLine+Environment.NewLine+WV2Text.T("Die Mannschaft wird als Meldung übergeben. Vorhandene Ergebnisse bleiben erhalten."),WV2Text.T("Mannschaftsübergabe prüfen"),MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;
-var before=biv.bia.bhu.CloneW1800AppData(biv.bia.bhu.data);try{
-biv.bia.bhu.CreateW1703ImportSafetyBackup();
-biv.store.Drafts.RemoveAll(d=>d.Id==draft.Id);biv.store.Drafts.Add(draft);WV2AnalysisCore.SaveTeams(biv.bia.bhu.dataDirectory,biv.store);
-var count=WV2AnalysisCore.Handoff(biv.bia.bhu.data,draft);
-if(!biv.bia.bhu.data.ImportLogs.Any(log=>log.ImportType=="Mannschaftsübergabe"&&log.SourceFile==draft.Id))biv.bia.bhu.data.ImportLogs.Add(new ImportLogRecord{ImportType="Mannschaftsübergabe",SourceSystem="W",SourceFile=draft.Id,NewRecords=count,Details=draft.Name+"; "+chosen.Count+" Schützen; Ziel="+draft.CompetitionId});
-biv.bia.bhu.SaveData();
+var selectedMobile=teamScope.pageScope.owner.data.MobileSessions.Where(WV2AnalysisCore.Active).First(x=>WV2AnalysisCore.Same(x.MemberId,chosen[0].MemberId)&&WV2AnalysisCore.Same(WV2AnalysisCore.Profile(x),chosen[0].Profile));
+var draft=new WV2TeamDraft{TeamSize=(int)teamScope.size.Value,CountedScores=(int)teamScope.countedScores.Value,RuleDescription=teamScope.teamRule.Text.Trim(),Name=teamScope.teamName.Text.Trim(),CompetitionId=teamScope.competitions[teamScope.competition.SelectedIndex].Id,DisciplineCode=selectedMobile.DisciplineCode,Federation=selectedMobile.Federation,WeaponType=selectedMobile.WeaponType,Distance=selectedMobile.Distance,Profile=chosen[0].Profile,MemberIds=chosen.Select(x=>x.MemberId).ToList(),From=teamScope.from.Value.Date,To=teamScope.to.Value.Date,ModifiedUtc=DateTime.UtcNow};
+if(teamScope.activeDraft!=null&&(teamScope.activeDraft.Status=="Entwurf" || teamScope.activeDraft.Name==draft.Name&&teamScope.activeDraft.CompetitionId==draft.CompetitionId&&teamScope.activeDraft.Profile==draft.Profile&&teamScope.activeDraft.MemberIds.SequenceEqual(draft.MemberIds)))draft.Id=teamScope.activeDraft.Id;
+var errors=WV2AnalysisCore.ValidateHandoff(teamScope.pageScope.owner.data,draft);if(errors.Count>0){W500Localization.ShowMessage(string.Join(Environment.NewLine,errors));return;}
+if(W500Localization.ShowMessage(draft.Name+Environment.NewLine+teamScope.competitions[teamScope.competition.SelectedIndex]+Environment.NewLine+WPWorkflowText.T("Mannschaftsgröße")+": "+draft.TeamSize+" · "+WPWorkflowText.T("Gewertete Leistungen")+": "+draft.CountedScores+Environment.NewLine+draft.RuleDescription+Environment.NewLine+WPWorkflowText.T("Übergeben werden Meldungen und Mannschaftszuordnungen. Trainingswerte ergeben keine Wettkampfpunkte.")+Environment.NewLine+Environment.NewLine+string.Join(Environment.NewLine,chosen.Select(x=>x.Shooter+" · Ø "+x.Average.ToString("0.##")).ToArray())+Environment.NewLine+Environment.NewLine+WV2Text.T("Die Mannschaft wird als Meldung übergeben. Vorhandene Ergebnisse bleiben erhalten."),WV2Text.T("Mannschaftsübergabe prüfen"),MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;
+var before=teamScope.pageScope.owner.CloneW1800AppData(teamScope.pageScope.owner.data);try{
+teamScope.pageScope.owner.CreateW1703ImportSafetyBackup();
+teamScope.store.Drafts.RemoveAll(d=>d.Id==draft.Id);teamScope.store.Drafts.Add(draft);WV2AnalysisCore.SaveTeams(teamScope.pageScope.owner.dataDirectory,teamScope.store);
+var count=WV2AnalysisCore.Handoff(teamScope.pageScope.owner.data,draft);
+if(!teamScope.pageScope.owner.data.ImportLogs.Any(log=>log.ImportType=="Mannschaftsübergabe"&&log.SourceFile==draft.Id))teamScope.pageScope.owner.data.ImportLogs.Add(new ImportLogRecord{ImportType="Mannschaftsübergabe",SourceSystem="W",SourceFile=draft.Id,NewRecords=count,Details=draft.Name+"; "+chosen.Count+" Schützen; Ziel="+draft.CompetitionId});
+teamScope.pageScope.owner.SaveData();
 draft.Status="Übergeben";draft.Receipt=DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss")+" · "+chosen.Count+" "+WV2Text.T("Schützen")+" · "+WV2Text.T("Neue Meldungen")+": "+count;
-try{WV2AnalysisCore.SaveTeams(biv.bia.bhu.dataDirectory,biv.store);}catch(Exception persistenceEx){W500Localization.ShowMessage(WV2Text.T("Die Meldungen sind gespeichert. Der Mannschaftsstatus konnte nicht aktualisiert werden.")+Environment.NewLine+persistenceEx.Message);}
-biv.details.Text=draft.Status+Environment.NewLine+draft.Receipt;
-biv.drafts.Items.Clear();biv.drafts.Items.Add(WV2Text.T(""));foreach(var d in biv.store.Drafts)biv.drafts.Items.Add(d);biv.drafts.SelectedItem=draft;
-biv.bia.bhu.RefreshHistory();biv.bia.bhu.RefreshParticipantViews();
-}catch(Exception ex){if(!MainForm.IsW6100GenerationConflict(ex))biv.bia.bhu.data=before;W500Localization.ShowMessage(ex.Message);}
+try{WV2AnalysisCore.SaveTeams(teamScope.pageScope.owner.dataDirectory,teamScope.store);}catch(Exception persistenceEx){W500Localization.ShowMessage(WV2Text.T("Die Meldungen sind gespeichert. Der Mannschaftsstatus konnte nicht aktualisiert werden.")+Environment.NewLine+persistenceEx.Message);}
+teamScope.details.Text=draft.Status+Environment.NewLine+draft.Receipt;
+teamScope.drafts.Items.Clear();teamScope.drafts.Items.Add(WV2Text.T(""));foreach(var d in teamScope.store.Drafts)teamScope.drafts.Items.Add(d);teamScope.drafts.SelectedItem=draft;
+teamScope.pageScope.owner.RefreshHistory();teamScope.pageScope.owner.RefreshParticipantViews();
+}catch(Exception ex){if(!MainForm.IsW6100GenerationConflict(ex))teamScope.pageScope.owner.data=before;W500Localization.ShowMessage(ex.Message);}
 }
 }
 private sealed class TeamChoiceScope {
@@ -134,7 +134,7 @@ private sealed class InvitationScope
 {
     public Form form;
     public W1800StarterPackage invitation;
-    public MainForm caa;
+    public MainForm owner;
     internal void CloseForm(object sender, EventArgs actionEventArgs)
     {
         form.Close();
@@ -145,10 +145,10 @@ private sealed class InvitationScope
         return x != null && x.ParentPackageId == invitation.PackageId;
     }
 }
-private sealed partial class hf
+private sealed partial class InvitationSubmissionScope
 {
     public DataGridView grid;
-    public MainForm.InvitationScope cad;
+    public MainForm.InvitationScope invitationScope;
 }
 }
 }

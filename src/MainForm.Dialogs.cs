@@ -9,12 +9,12 @@ namespace SchiesssportManagerW
 {
     public partial class MainForm : Form
     {
-        // Closure scopes of the team comparison page (ax.TransferTeam in 04-forms.cs).
-        private sealed class WV2TeamPageScope { public MainForm bhu; }
+        // Closure scopes of the team comparison page (WV2TeamTransferScope.TransferTeam in 04-forms.cs).
+        private sealed class WV2TeamPageScope { public MainForm owner; }
 
         private sealed class WV2TeamScope
         {
-            public WV2TeamPageScope bia;
+            public WV2TeamPageScope pageScope;
             public DataGridView grid;
             public NumericUpDown size, countedScores;
             public TextBox teamRule, teamName, details;
@@ -25,9 +25,9 @@ namespace SchiesssportManagerW
             public WV2TeamStore store;
         }
 
-        private sealed partial class ax
+        private sealed partial class WV2TeamTransferScope
         {
-            public WV2TeamScope biv;
+            public WV2TeamScope teamScope;
             public Action requireTeamRule;
         }
 

@@ -10,7 +10,7 @@ namespace SchiesssportManagerW
 {
     public partial class MainForm : Form
     {
-        private sealed partial class hf
+        private sealed partial class InvitationSubmissionScope
         {
             /// <summary>
             /// Every checked row must have a discipline, class and start. The first incomplete row
@@ -45,7 +45,7 @@ namespace SchiesssportManagerW
                     // The id combines the member, the competition and this row's discipline, class
                     // and start. Two rows of the same member get different parts only if one of
                     // those choices differs.
-                    string recordId = W1800Storage.StableId(new[] { "starter", member.Id, cad.invitation.CompetitionId, discipline, className, start });
+                    string recordId = W1800Storage.StableId(new[] { "starter", member.Id, invitationScope.invitation.CompetitionId, discipline, className, start });
                     entries.Add(new W1800StarterEntry
                     {
                         RecordId = recordId,
@@ -53,7 +53,7 @@ namespace SchiesssportManagerW
                         ExternalMemberId = member.ExternalId,
                         FirstName = member.FirstName,
                         LastName = member.LastName,
-                        ClubId = W1800Storage.LoadSettings(cad.caa.dataDirectory).LocalClubId,
+                        ClubId = W1800Storage.LoadSettings(invitationScope.owner.dataDirectory).LocalClubId,
                         ClubName = member.Club,
                         Discipline = discipline,
                         ClassName = className,
@@ -69,11 +69,11 @@ namespace SchiesssportManagerW
                     return;
                 }
 
-                W1800ExchangeStoreData store = W1800Storage.LoadExchangeStore(cad.caa.dataDirectory);
+                W1800ExchangeStoreData store = W1800Storage.LoadExchangeStore(invitationScope.owner.dataDirectory);
                 // Continues the numbering per invitation package. Existing revisions 1 and 2 give
                 // 3, and none gives 1. Null submissions are skipped.
                 int revision = store.Submissions
-                    .Where(x => x != null && x.ParentPackageId == cad.invitation.PackageId)
+                    .Where(x => x != null && x.ParentPackageId == invitationScope.invitation.PackageId)
                     .Select(x => x.Revision)
                     .DefaultIfEmpty(0)
                     .Max() + 1;
@@ -81,34 +81,34 @@ namespace SchiesssportManagerW
                 foreach (W1800StarterEntry entry in entries)
                     entry.Revision = revision;
 
-                W1800FeatureSettings settings = W1800Storage.LoadSettings(cad.caa.dataDirectory);
+                W1800FeatureSettings settings = W1800Storage.LoadSettings(invitationScope.owner.dataDirectory);
                 var package = new W1800StarterPackage
                 {
                     PackageType = "Submission",
-                    ParentPackageId = cad.invitation.PackageId,
-                    CompetitionId = cad.invitation.CompetitionId,
-                    CompetitionName = cad.invitation.CompetitionName,
-                    CompetitionDate = cad.invitation.CompetitionDate,
-                    Deadline = cad.invitation.Deadline,
-                    HostClubId = cad.invitation.HostClubId,
-                    HostClubName = cad.invitation.HostClubName,
+                    ParentPackageId = invitationScope.invitation.PackageId,
+                    CompetitionId = invitationScope.invitation.CompetitionId,
+                    CompetitionName = invitationScope.invitation.CompetitionName,
+                    CompetitionDate = invitationScope.invitation.CompetitionDate,
+                    Deadline = invitationScope.invitation.Deadline,
+                    HostClubId = invitationScope.invitation.HostClubId,
+                    HostClubName = invitationScope.invitation.HostClubName,
                     GuestClubId = settings.LocalClubId,
-                    GuestClubName = cad.caa.data.Settings == null ? "" : cad.caa.data.Settings.DefaultHostClub,
-                    ReplyToEmail = cad.invitation.ReplyToEmail,
+                    GuestClubName = invitationScope.owner.data.Settings == null ? "" : invitationScope.owner.data.Settings.DefaultHostClub,
+                    ReplyToEmail = invitationScope.invitation.ReplyToEmail,
                     Revision = revision,
-                    AllowedDisciplines = new List<string>(cad.invitation.AllowedDisciplines),
-                    AllowedClasses = new List<string>(cad.invitation.AllowedClasses),
-                    AllowedStarts = new List<string>(cad.invitation.AllowedStarts),
+                    AllowedDisciplines = new List<string>(invitationScope.invitation.AllowedDisciplines),
+                    AllowedClasses = new List<string>(invitationScope.invitation.AllowedClasses),
+                    AllowedStarts = new List<string>(invitationScope.invitation.AllowedStarts),
                     Entries = entries
                 };
 
                 using (var dialog = new SaveFileDialog())
                 {
                     dialog.Filter = "W-Starteraustausch (*.wsx)|*.wsx";
-                    dialog.FileName = "W-Startermeldung-" + cad.caa.SanitizeW1800FileName(cad.invitation.CompetitionName) + "-R" + revision + ".wsx";
+                    dialog.FileName = "W-Startermeldung-" + invitationScope.owner.SanitizeW1800FileName(invitationScope.invitation.CompetitionName) + "-R" + revision + ".wsx";
                     // A cancel writes nothing, so the same revision number is offered again next
                     // time.
-                    if (dialog.ShowDialog(cad.form) != DialogResult.OK)
+                    if (dialog.ShowDialog(invitationScope.form) != DialogResult.OK)
                         return;
 
                     // The file is written before the store. If this throws, the store keeps no
@@ -130,11 +130,11 @@ namespace SchiesssportManagerW
                         RemovedRecords = entries.Count(x => x.Status == "abgemeldet"),
                         SourceFile = dialog.FileName
                     });
-                    W1800Storage.SaveExchangeStore(cad.caa.dataDirectory, store);
+                    W1800Storage.SaveExchangeStore(invitationScope.owner.dataDirectory, store);
 
                     bool mailOpened = W1800Mail.OpenDraft(
-                        cad.invitation.ReplyToEmail,
-                        "Startermeldung - " + cad.invitation.CompetitionName,
+                        invitationScope.invitation.ReplyToEmail,
+                        "Startermeldung - " + invitationScope.invitation.CompetitionName,
                         "Anbei die Startermeldung.\r\nRevision: " + revision,
                         dialog.FileName);
                     // Without a mail draft the file is shown in Explorer instead. Any failure
@@ -150,7 +150,7 @@ namespace SchiesssportManagerW
                         }
                     }
                     W500Localization.ShowMessage("Die Startermeldung wurde erstellt und geprüft." + (mailOpened ? "\nDas Standard-Mailprogramm wurde mit Anlage geöffnet." : "\nDie Datei wurde im Explorer markiert."));
-                    cad.form.Close();
+                    invitationScope.form.Close();
                 }
             }
         }

@@ -205,7 +205,7 @@ namespace SchiesssportManagerW
     {
         /// <summary>
         /// "Schützen melden": pick a read invitation and the shooters with discipline, class and start;
-        /// hf.CreateSubmission writes the package. The latest earlier submission fills the rows in.
+        /// InvitationSubmissionScope.CreateSubmission writes the package. The latest earlier submission fills the rows in.
         /// </summary>
         private void CreateW1800SubmissionPackage()
         {
@@ -221,7 +221,7 @@ namespace SchiesssportManagerW
                 dialog.Text = W1800Text.T("Schützen melden");
                 dialog.StartPosition = FormStartPosition.CenterParent;
                 dialog.Size = new System.Drawing.Size(1100, 680);
-                var scope = new InvitationScope { form = dialog, caa = this };
+                var scope = new InvitationScope { form = dialog, owner = this };
                 ComboBox invitationBox = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
                 foreach (string item in invitations.Select(x => x.CompetitionDate.ToString("dd.MM.yyyy") + " – " + x.CompetitionName + " – " + x.HostClubName + " (R" + x.Revision + ", " + W1800Text.T("Meldefrist") + " " + x.Deadline.ToString("dd.MM.yyyy") + ")")) invitationBox.Items.Add(item);
                 DataGridView grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
@@ -251,7 +251,7 @@ namespace SchiesssportManagerW
                     }
                 };
                 invitationBox.SelectedIndexChanged += delegate { fill(); };
-                var handler = new hf { grid = grid, cad = scope };
+                var handler = new InvitationSubmissionScope { grid = grid, invitationScope = scope };
                 FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 58, FlowDirection = FlowDirection.RightToLeft };
                 buttons.Controls.Add(MakeButton(W1800Text.T("Abbrechen"), scope.CloseForm, false));
                 buttons.Controls.Add(MakeButton(W1800Text.T("Startermeldung erstellen"), handler.CreateSubmission, true));
