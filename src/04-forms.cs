@@ -60,8 +60,8 @@ public System.Windows.Forms.ComboBox shooter;
 public System.Action refresh;
 public MainForm.ReturnDialogScope dialog;
 internal void FillGrid() {
-grid.Rows.Clear(); var member3=dialog.owner.W1101CurrentMember(shooter); if(member3==null)return; foreach(var c in dialog.owner.data.Competitions.Where(x=>!x.IsDemo).OrderByDescending(x=>x.Date)){foreach(var p in (c.Participants??new List<ParticipantResult>()).Where(x=>x!=null&&!x.IsDemo&&string.Equals(x.MemberId,member3.Id,StringComparison.OrdinalIgnoreCase))){int i=grid.Rows.Add(c.Date.ToShortDateString(),"W",c.EventType,c.Name,c.DisciplineCode+" · "+c.DisciplineName,p.Total.ToString("0.##"),W1101Exchange.IsWithdrawn(p.RecordStatus)||W1101Exchange.IsWithdrawn(c.RecordStatus)?W1101Text.T("Withdrawn"):W1101Text.T("NativeResult")+" · "+W500Localization.ProgramText(c.Status??"Entwurf"),p.Revision);grid.Rows[i].Tag=new W2103ReturnChoice{Competition=c,Participant=p};}}
-foreach(var m in dialog.owner.data.MobileSessions.Where(x=>x!=null&&string.Equals(x.MemberId,member3.Id,StringComparison.OrdinalIgnoreCase)).OrderByDescending(x=>x.Date)){if(m.OriginSystem=="W"&&dialog.owner.data.Competitions.Any(c=>c!=null&&(c.Participants??new List<ParticipantResult>()).Any(p=>p!=null&&c.Id+":"+p.Id==m.OriginRecordId)))continue;int i=grid.Rows.Add(m.Date,"M",dialog.owner.SmxMobileTypeText(m.Type),m.EventName,dialog.owner.SmxMobileDisciplineText(m),m.Total.ToString("0.##"),W1101Exchange.IsWithdrawn(m.RecordStatus)?W1101Text.T("Withdrawn"):W1101Text.T("MVersion"),m.Revision);grid.Rows[i].Tag=new W2103ReturnChoice{Mobile=m};}
+grid.Rows.Clear(); var member=dialog.owner.W1101CurrentMember(shooter); if(member==null)return; foreach(var c in dialog.owner.data.Competitions.Where(x=>!x.IsDemo).OrderByDescending(x=>x.Date)){foreach(var p in (c.Participants??new List<ParticipantResult>()).Where(x=>x!=null&&!x.IsDemo&&string.Equals(x.MemberId,member.Id,StringComparison.OrdinalIgnoreCase))){int i=grid.Rows.Add(c.Date.ToShortDateString(),"W",c.EventType,c.Name,c.DisciplineCode+" · "+c.DisciplineName,p.Total.ToString("0.##"),W1101Exchange.IsWithdrawn(p.RecordStatus)||W1101Exchange.IsWithdrawn(c.RecordStatus)?W1101Text.T("Withdrawn"):W1101Text.T("NativeResult")+" · "+W500Localization.ProgramText(c.Status??"Entwurf"),p.Revision);grid.Rows[i].Tag=new W2103ReturnChoice{Competition=c,Participant=p};}}
+foreach(var m in dialog.owner.data.MobileSessions.Where(x=>x!=null&&string.Equals(x.MemberId,member.Id,StringComparison.OrdinalIgnoreCase)).OrderByDescending(x=>x.Date)){if(m.OriginSystem=="W"&&dialog.owner.data.Competitions.Any(c=>c!=null&&(c.Participants??new List<ParticipantResult>()).Any(p=>p!=null&&c.Id+":"+p.Id==m.OriginRecordId)))continue;int i=grid.Rows.Add(m.Date,"M",dialog.owner.SmxMobileTypeText(m.Type),m.EventName,dialog.owner.SmxMobileDisciplineText(m),m.Total.ToString("0.##"),W1101Exchange.IsWithdrawn(m.RecordStatus)?W1101Text.T("Withdrawn"):W1101Text.T("MVersion"),m.Revision);grid.Rows[i].Tag=new W2103ReturnChoice{Mobile=m};}
 grid.ClearSelection();
 }
 internal void RefreshClicked(object a, System.EventArgs b) {
@@ -80,11 +80,11 @@ var sel=grid.SelectedRows[0].Tag as W2103ReturnChoice; if(sel!=null&&sel.Mobile!
 }
 }
 private sealed class ReturnMemberFilter {
-public MemberRecord member3;
+public MemberRecord member;
 public System.Func<ParticipantResult,bool> participantFilter;
 public System.Func<MobileSessionRecord,bool> mobileFilter;
-internal bool IsMemberParticipant(ParticipantResult x){return x!=null&&!x.IsDemo&&string.Equals(x.MemberId,member3.Id,StringComparison.OrdinalIgnoreCase);}
-internal bool IsMemberSession(MobileSessionRecord x){return x!=null&&string.Equals(x.MemberId,member3.Id,StringComparison.OrdinalIgnoreCase);}
+internal bool IsMemberParticipant(ParticipantResult x){return x!=null&&!x.IsDemo&&string.Equals(x.MemberId,member.Id,StringComparison.OrdinalIgnoreCase);}
+internal bool IsMemberSession(MobileSessionRecord x){return x!=null&&string.Equals(x.MemberId,member.Id,StringComparison.OrdinalIgnoreCase);}
 }
 private sealed class ReturnMobileScope {
 public MobileSessionRecord mobile;

@@ -151,14 +151,14 @@ namespace SchiesssportManagerW
 			int index = Array.IndexOf(DocumentLanguageCodes, NormalizeDocumentLanguage(languageCode));
 			// Unknown or unlisted languages fall back to the first column.
 			if (index < 0) index = 0;
-			string[][] base2 = new string[][] {
+			string[][] texts = new string[][] {
 				new[] { "W - Schießsport-Manager Wettkampf: aktueller Flyer ohne Preisliste.", "W - Менеджер соревнований по стрелковому спорту: актуальный флаер без прайс-листа.", "W - Shooting Sports Competition Manager: current flyer without a price list.", "W - Schietsport-Manager Wedstrijd: actuele flyer zonder prijslijst.", "W - Gestionnaire de compétition de tir sportif : dépliant actuel sans liste de prix.", "W - Gestor de competición de tiro deportivo: folleto actual sin lista de precios.", "W - Gestor de competição de tiro desportivo: folheto atual sem tabela de preços.", "W - Διαχειριστής αγώνων σκοποβολής: τρέχον φυλλάδιο χωρίς τιμοκατάλογο." },
 				new[] { "W - Schießsport-Manager Wettkampf - aktueller Flyer", "W - Менеджер соревнований по стрелковому спорту - актуальный флаер", "W - Shooting Sports Competition Manager - current flyer", "W - Schietsport-Manager Wedstrijd - actuele flyer", "W - Gestionnaire de compétition de tir sportif - dépliant actuel", "W - Gestor de competición de tiro deportivo - folleto actual", "W - Gestor de competição de tiro desportivo - folheto atual", "W - Διαχειριστής αγώνων σκοποβολής - τρέχον φυλλάδιο" },
 				new[] { "Guten Tag,\r\n\r\nim Anhang befindet sich der aktuelle Flyer ohne Preisliste zu W - Schießsport-Manager Wettkampf und zum Zusammenspiel mit M.\r\n\r\nViele Grüße", "Здравствуйте!\r\n\r\nВо вложении находится актуальный флаер без прайс-листа о W - менеджере соревнований по стрелковому спорту и его взаимодействии с M.\r\n\r\nС уважением", "Hello,\r\n\r\nAttached is the current flyer without a price list for W - Shooting Sports Competition Manager and its interaction with M.\r\n\r\nKind regards", "Goedendag,\r\n\r\nbijgevoegd vindt u de actuele flyer zonder prijslijst voor W - Schietsport-Manager Wedstrijd en de samenwerking met M.\r\n\r\nMet vriendelijke groet", "Bonjour,\r\n\r\nveuillez trouver ci-joint le dépliant actuel sans liste de prix pour W - Gestionnaire de compétition de tir sportif et son interaction avec M.\r\n\r\nCordialement", "Buenos días,\r\n\r\nse adjunta el folleto actual sin lista de precios de W - Gestor de competición de tiro deportivo y su interacción con M.\r\n\r\nUn saludo", "Bom dia,\r\n\r\nsegue em anexo o folheto atual sem tabela de preços do W - Gestor de competição de tiro desportivo e da sua interação com o M.\r\n\r\nCom os melhores cumprimentos", "Γεια σας,\r\n\r\nΣτο συνημμένο θα βρείτε το τρέχον φυλλάδιο χωρίς τιμοκατάλογο για το W - Διαχειριστή αγώνων σκοποβολής και για τη συνεργασία του με το M.\r\n\r\nΜε φιλικούς χαιρετισμούς" }
 			};
 			// Each row must hold one text per entry of DocumentLanguageCodes, in the same order,
 			// or the index lands on the wrong language or outside the row.
-			return base2[Math.Max(0, Math.Min(kind, base2.Length - 1))][index];
+			return texts[Math.Max(0, Math.Min(kind, texts.Length - 1))][index];
 		}
 		private void OpenExternalDocumentFolder(string languageCode)
 		{

@@ -30,9 +30,9 @@ namespace SchiesssportManagerW
 
         private void LoadExternalDisciplineCatalogs()
         {
-            string base2 = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "KATALOGE");
+            string catalogFolder = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "KATALOGE");
             // A missing folder means there is nothing to load and records no failure.
-            if (!System.IO.Directory.Exists(base2)) return;
+            if (!System.IO.Directory.Exists(catalogFolder)) return;
             try
             {
                 // The batch is all-or-nothing. Every file is merged into this copy of the built-in
@@ -48,7 +48,7 @@ namespace SchiesssportManagerW
                 // Files whose names start with "Verbaende-Disziplinen-" load first, and the rest
                 // follow alphabetically, ignoring case. The order matters because a key repeated
                 // in a later file needs ReplaceExisting=true, and the last replacement wins.
-                var catalogFiles = System.IO.Directory.GetFiles(base2, "*.xml").OrderBy(file => !System.IO.Path.GetFileName(file).StartsWith("Verbaende-Disziplinen-", System.StringComparison.OrdinalIgnoreCase) ? 1 : 0).ThenBy(file => System.IO.Path.GetFileName(file), System.StringComparer.OrdinalIgnoreCase).ToArray();
+                var catalogFiles = System.IO.Directory.GetFiles(catalogFolder, "*.xml").OrderBy(file => !System.IO.Path.GetFileName(file).StartsWith("Verbaende-Disziplinen-", System.StringComparison.OrdinalIgnoreCase) ? 1 : 0).ThenBy(file => System.IO.Path.GetFileName(file), System.StringComparer.OrdinalIgnoreCase).ToArray();
                 foreach (string @file in catalogFiles)
                 {
                     // DTDs are prohibited and no resolver is set, so no external entity or DTD is

@@ -46,7 +46,7 @@ namespace SchiesssportManagerW
                 tabs.TabPages.Add(clubsTab);
                 tabs.TabPages.Add(outputTab);
 
-                TableLayoutPanel form1 = new TableLayoutPanel
+                TableLayoutPanel competitionLayout = new TableLayoutPanel
                 {
                     Dock = DockStyle.Fill,
                     AutoScroll = true,
@@ -55,17 +55,17 @@ namespace SchiesssportManagerW
                     RowCount = 13,
                     GrowStyle = TableLayoutPanelGrowStyle.FixedSize
                 };
-                form1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
-                form1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
-                form1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 155));
-                form1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+                competitionLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
+                competitionLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+                competitionLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 155));
+                competitionLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
                 for (int i = 0; i < 10; i++)
                 {
-                    form1.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
+                    competitionLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
                 }
-                form1.RowStyles.Add(new RowStyle(SizeType.Absolute, 100));
-                form1.RowStyles.Add(new RowStyle(SizeType.Absolute, 120));
-                form1.RowStyles.Add(new RowStyle(SizeType.Absolute, 52));
+                competitionLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 100));
+                competitionLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 120));
+                competitionLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 52));
 
                 ComboBox competitionBox = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList };
                 foreach (var item in competitions)
@@ -105,22 +105,22 @@ namespace SchiesssportManagerW
                 templateLine.Controls.Add(saveTemplate);
                 templateLine.Controls.Add(deleteTemplate);
 
-                AddW2007WideRow(form1, 0, W2007Text.T("Wettkampf"), competitionBox);
-                AddW2007PairRow(form1, 1, "Datum", date, W2007Text.T("Beginn"), start);
-                AddW2007PairRow(form1, 2, W2007Text.T("Meldeschluss"), deadline, W2007Text.T("Startgeld"), fee);
-                AddW2007WideRow(form1, 3, W2007Text.T("Austragungsort"), venue);
-                AddW2007WideRow(form1, 4, W2007Text.T(""), address);
-                AddW2007WideRow(form1, 5, W2007Text.T("Disziplinen"), disciplines);
-                AddW2007WideRow(form1, 6, "Zahlungsangaben", payment);
-                AddW2007PairRow(form1, 7, W2007Text.T("Ansprechpartner"), contact, W2007Text.T("Antwort-E-Mail"), reply);
-                AddW2007WideRow(form1, 8, W2007Text.T("Zusätzliche Hinweise"), notes);
-                AddW2007WideRow(form1, 9, W2007Text.T("Betreff"), subject);
-                AddW2007WideRow(form1, 10, W2007Text.T("Einladungstext"), invitationText);
-                AddW2007WideRow(form1, 11, W2007Text.T("E-Mail-Text"), mailBody);
-                AddW2007WideRow(form1, 12, "Vorlage", templateLine);
+                AddW2007WideRow(competitionLayout, 0, W2007Text.T("Wettkampf"), competitionBox);
+                AddW2007PairRow(competitionLayout, 1, "Datum", date, W2007Text.T("Beginn"), start);
+                AddW2007PairRow(competitionLayout, 2, W2007Text.T("Meldeschluss"), deadline, W2007Text.T("Startgeld"), fee);
+                AddW2007WideRow(competitionLayout, 3, W2007Text.T("Austragungsort"), venue);
+                AddW2007WideRow(competitionLayout, 4, W2007Text.T(""), address);
+                AddW2007WideRow(competitionLayout, 5, W2007Text.T("Disziplinen"), disciplines);
+                AddW2007WideRow(competitionLayout, 6, "Zahlungsangaben", payment);
+                AddW2007PairRow(competitionLayout, 7, W2007Text.T("Ansprechpartner"), contact, W2007Text.T("Antwort-E-Mail"), reply);
+                AddW2007WideRow(competitionLayout, 8, W2007Text.T("Zusätzliche Hinweise"), notes);
+                AddW2007WideRow(competitionLayout, 9, W2007Text.T("Betreff"), subject);
+                AddW2007WideRow(competitionLayout, 10, W2007Text.T("Einladungstext"), invitationText);
+                AddW2007WideRow(competitionLayout, 11, W2007Text.T("E-Mail-Text"), mailBody);
+                AddW2007WideRow(competitionLayout, 12, "Vorlage", templateLine);
                 W5209ResponsiveLayout.BindWrappedFlowHeight(templateLine, 52);
 
-                competitionTab.Controls.Add(form1);
+                competitionTab.Controls.Add(competitionLayout);
                 Action loadCompetition = delegate
                 {
                     CompetitionRecord selected = competitionBox.SelectedItem as CompetitionRecord;
