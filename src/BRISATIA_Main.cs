@@ -645,8 +645,7 @@ namespace SchiesssportManagerW
 			Form f = control as Form ?? control.FindForm();
 			int deviceDpi;
 			if ((f != null)) deviceDpi = W2309Dpi.Of(f); else deviceDpi = 96;
-			int dpi = deviceDpi;
-			return Math.Max(1, (int)Math.Round(logical * dpi / 96.0));
+			return Math.Max(1, (int)Math.Round(logical * deviceDpi / 96.0));
 		}
 	}
 }
