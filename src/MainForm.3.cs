@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
@@ -252,7 +251,7 @@ namespace SchiesssportManagerW
                         var member = (MemberRecord)members.SelectedItem;
                         // A member without an archive gets one rotated in before the invitation is
                         // created.
-                        if (WPMTrainingArchive.Find(data, member) == null) WPMTrainingArchive.Rotate(((IList)data.WPMTrainingArchives).Cast<WPMTrainingArchiveRecord>(), member);
+                        if (WPMTrainingArchive.Find(data, member) == null) WPMTrainingArchive.Rotate(data.WPMTrainingArchives, member);
                         wpTrainingStore.SetClubName(club.Text);
                         string credentialText = wpTrainingStore.CreateInvitation(address.SelectedItem.ToString(), member);
                         string managedPath = null;
