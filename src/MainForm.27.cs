@@ -276,7 +276,7 @@ namespace SchiesssportManagerW
                 {
                     // Hidden records are never exported, even when "show hidden" is on and they
                     // are checked.
-                    List<CustomDisciplineRecord> selected = list.CheckedItems.Cast<object>().OfType<CustomDisciplineRecord>().Where(x => !x.Hidden).ToList();
+                    List<CustomDisciplineRecord> selected = list.CheckedItems.OfType<CustomDisciplineRecord>().Where(x => !x.Hidden).ToList();
                     if (selected.Count == 0)
                     {
                         W500Localization.ShowMessage(form, W6400Text.T("SelectAtLeastOne"));

@@ -132,7 +132,7 @@ namespace SchiesssportManagerW {
             // Success is judged afterwards by whether current carries the id, not by the
             // assignment itself.
             RefreshHistory(current == null ? "" : current.Id);
-            cmbHistory.SelectedItem = cmbHistory.Items.Cast<object>().OfType<CompetitionRecord>().FirstOrDefault(x => x.Id == id);
+            cmbHistory.SelectedItem = cmbHistory.Items.OfType<CompetitionRecord>().FirstOrDefault(x => x.Id == id);
             return current != null && current.Id == id;
         }
         internal void WPNewCompetition() { NewCompetition(); }
