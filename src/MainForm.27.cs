@@ -45,10 +45,10 @@ namespace SchiesssportManagerW
                 // A listener on these ports is expected when this machine runs as server. On a
                 // client the same hit means another program holds the port. These port numbers
                 // must match the firewall rules in ConfigureW6400Firewall.
-                bool tcpUsed = tcp.Any(x => x.Port == 52100);
-                bool udpUsed = udp.Any(x => x.Port == 52101);
-                builder.AppendLine("TCP " + 52100 + ": " + (!tcpUsed ? W6400Text.T("LocallyFree") : (W6100MultiUser.IsServer ? W6400Text.T("ServerListening") : W6400Text.T("AlreadyInUse"))));
-                builder.AppendLine("UDP " + 52101 + ": " + (!udpUsed ? W6400Text.T("LocallyFree") : (W6100MultiUser.IsServer ? W6400Text.T("SearchListening") : W6400Text.T("AlreadyInUse"))));
+                bool tcpUsed = tcp.Any(x => x.Port == W6100MultiUser.TcpPort);
+                bool udpUsed = udp.Any(x => x.Port == W6100MultiUser.DiscoveryPort);
+                builder.AppendLine("TCP " + W6100MultiUser.TcpPort + ": " + (!tcpUsed ? W6400Text.T("LocallyFree") : (W6100MultiUser.IsServer ? W6400Text.T("ServerListening") : W6400Text.T("AlreadyInUse"))));
+                builder.AppendLine("UDP " + W6100MultiUser.DiscoveryPort + ": " + (!udpUsed ? W6400Text.T("LocallyFree") : (W6100MultiUser.IsServer ? W6400Text.T("SearchListening") : W6400Text.T("AlreadyInUse"))));
             }
             catch (Exception ex)
             {

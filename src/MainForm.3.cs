@@ -127,7 +127,7 @@ namespace SchiesssportManagerW
                 if (wpTrainingStore.Enabled && wpTrainingServer == null)
                 {
                     W2520InstallationGuard.Check();
-                    wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, 52110, false, -1);
+                    wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, WPMTrainingServer.Port, false, -1);
                 }
             }
             catch (Exception ex) { wpTrainingFailure = ex.Message; }
@@ -175,7 +175,7 @@ namespace SchiesssportManagerW
                     foreach (var unicast in nic.GetIPProperties().UnicastAddresses)
                         if (unicast.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && WPMTrainingServer.PrivateAddress(unicast.Address, false))
                         {
-                            string value = "http://" + unicast.Address + ":" + 52110;
+                            string value = "http://" + unicast.Address + ":" + WPMTrainingServer.Port;
                             if (!address.Items.Contains(value)) address.Items.Add(value);
                         }
                 if (address.Items.Count > 0) address.SelectedIndex = 0;
@@ -239,7 +239,7 @@ namespace SchiesssportManagerW
                     }, TaskScheduler.Current);
                 });
                 long invitationExpires = 0;
-                start.Click += delegate { runTraining(delegate { wpTrainingStore.Start(); if (wpTrainingServer == null) wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, 52110, false, -1); }); };
+                start.Click += delegate { runTraining(delegate { wpTrainingStore.Start(); if (wpTrainingServer == null) wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, WPMTrainingServer.Port, false, -1); }); };
                 // The server is disposed before the store is paused, in the same order as on
                 // shutdown.
                 pause.Click += delegate { runTraining(delegate { if (wpTrainingServer != null) wpTrainingServer.Dispose(); wpTrainingServer = null; wpTrainingStore.Pause(); }); };
@@ -291,7 +291,7 @@ namespace SchiesssportManagerW
                     runTraining(delegate
                     {
                         wpTrainingStore.Revoke(device.DeviceId);
-                        if (wpTrainingServer != null) { wpTrainingServer.Dispose(); wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, 52110, false, -1); }
+                        if (wpTrainingServer != null) { wpTrainingServer.Dispose(); wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, WPMTrainingServer.Port, false, -1); }
                     });
                 };
                 close.Click += delegate { form.Close(); };

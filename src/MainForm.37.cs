@@ -43,7 +43,7 @@ namespace SchiesssportManagerW
                     wpTrainingStore.SetClubName(club.Text);
                     wpTrainingStore.SetEnabled(true);
                     if (wpTrainingServer == null)
-                        wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, 52110, false, -1);
+                        wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, WPMTrainingServer.Port, false, -1);
                 });
             });
             Button stop = Button(W500Localization.T("WPTrainingDisable"), delegate {

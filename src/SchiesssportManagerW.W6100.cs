@@ -367,7 +367,7 @@ namespace SchiesssportManagerW
                     if (serverData == null) throw new InvalidDataException("Der autoritative Server-Datenstand ist leer.");
                     tcpListener = new TcpListener(IPAddress.Any, TcpPort);
                     tcpListener.Start(16);
-                    discoveryListener = new UdpClient(52101);
+                    discoveryListener = new UdpClient(DiscoveryPort);
                     discoveryListener.EnableBroadcast = true;
                     activeRole = W6100NetworkRole.Server;
                     configuredRole = W6100NetworkRole.Server;
