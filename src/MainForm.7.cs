@@ -104,7 +104,7 @@ var result=new W1101PeriodControls {Period=new ComboBox{DropDownStyle=ComboBoxSt
 result.Period.Items.Add(W1101Text.T("PreviousMonth"));for(int months=1;months<4;months++) result.Period.Items.Add(W1101Text.F("Months",WDevelopmentPeriods.MonthsForSelection(months)));result.Period.Items.Add(W1101Text.T("FreePeriod"));result.Period.SelectedIndex=0;
 result.Panel.Controls.AddRange(new Control[] { W1101FilterLabel("Period"),result.Period,W1101FilterLabel("From"),result.From,W1101FilterLabel("To"),result.To });
 // Setting both picker values raises ValueChanged twice, and each change refreshes the grid.
-result.Period.SelectedIndexChanged+=delegate{bool custom=result.Period.SelectedIndex==4;result.From.Enabled=custom;result.To.Enabled=custom;if(!custom){var dates=WDevelopmentPeriods.Resolve(result.Period.SelectedIndex,DateTime.Today,result.From.Value,result.To.Value);result.From.Value=dates[0];result.To.Value=dates[1];}};
+result.Period.SelectedIndexChanged+=delegate{bool custom=result.Period.SelectedIndex==WDevelopmentPeriods.CustomIndex;result.From.Enabled=custom;result.To.Enabled=custom;if(!custom){var dates=WDevelopmentPeriods.Resolve(result.Period.SelectedIndex,DateTime.Today,result.From.Value,result.To.Value);result.From.Value=dates[0];result.To.Value=dates[1];}};
 result.From.Enabled=false;result.To.Enabled=false;
 WAttachDevelopmentPeriodHelp(result.Panel,result.Period,result.From,result.To);
 return result;

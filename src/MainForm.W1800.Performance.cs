@@ -251,7 +251,7 @@ namespace SchiesssportManagerW
 
                 period.SelectedIndexChanged += delegate
                 {
-                    bool custom = period.SelectedIndex == 4;
+                    bool custom = period.SelectedIndex == WDevelopmentPeriods.CustomIndex;
                     from.Enabled = custom;
                     to.Enabled = custom;
                     populate();
