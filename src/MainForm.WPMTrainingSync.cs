@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
@@ -128,7 +127,7 @@ namespace SchiesssportManagerW
                 if (wpTrainingStore.Enabled && wpTrainingServer == null)
                 {
                     W2520InstallationGuard.Check();
-                    wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, 52110, false, -1);
+                    wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, WPMTrainingServer.Port, false, -1);
                 }
             }
             catch (Exception ex) { wpTrainingFailure = ex.Message; }
@@ -176,7 +175,7 @@ namespace SchiesssportManagerW
                     foreach (var unicast in nic.GetIPProperties().UnicastAddresses)
                         if (unicast.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && WPMTrainingServer.PrivateAddress(unicast.Address, false))
                         {
-                            string value = "http://" + unicast.Address + ":" + 52110;
+                            string value = "http://" + unicast.Address + ":" + WPMTrainingServer.Port;
                             if (!address.Items.Contains(value)) address.Items.Add(value);
                         }
                 if (address.Items.Count > 0) address.SelectedIndex = 0;
@@ -240,7 +239,7 @@ namespace SchiesssportManagerW
                     }, TaskScheduler.Current);
                 });
                 long invitationExpires = 0;
-                start.Click += delegate { runTraining(delegate { wpTrainingStore.Start(); if (wpTrainingServer == null) wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, 52110, false, -1); }); };
+                start.Click += delegate { runTraining(delegate { wpTrainingStore.Start(); if (wpTrainingServer == null) wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, WPMTrainingServer.Port, false, -1); }); };
                 // The server is disposed before the store is paused, in the same order as on
                 // shutdown.
                 pause.Click += delegate { runTraining(delegate { if (wpTrainingServer != null) wpTrainingServer.Dispose(); wpTrainingServer = null; wpTrainingStore.Pause(); }); };
@@ -252,7 +251,7 @@ namespace SchiesssportManagerW
                         var member = (MemberRecord)members.SelectedItem;
                         // A member without an archive gets one rotated in before the invitation is
                         // created.
-                        if (WPMTrainingArchive.Find(data, member) == null) WPMTrainingArchive.Rotate(((IList)data.WPMTrainingArchives).Cast<WPMTrainingArchiveRecord>(), member);
+                        if (WPMTrainingArchive.Find(data, member) == null) WPMTrainingArchive.Rotate(data.WPMTrainingArchives, member);
                         wpTrainingStore.SetClubName(club.Text);
                         string credentialText = wpTrainingStore.CreateInvitation(address.SelectedItem.ToString(), member);
                         string managedPath = null;
@@ -292,7 +291,7 @@ namespace SchiesssportManagerW
                     runTraining(delegate
                     {
                         wpTrainingStore.Revoke(device.DeviceId);
-                        if (wpTrainingServer != null) { wpTrainingServer.Dispose(); wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, 52110, false, -1); }
+                        if (wpTrainingServer != null) { wpTrainingServer.Dispose(); wpTrainingServer = new WPMTrainingServer(wpTrainingStore, null, WPMTrainingServer.Port, false, -1); }
                     });
                 };
                 close.Click += delegate { form.Close(); };
