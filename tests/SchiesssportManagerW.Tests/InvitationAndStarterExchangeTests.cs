@@ -28,6 +28,8 @@ public class InvitationAndStarterExchangeTests
         var form = new MainForm();
         Set(form, "dataDirectory", TempFolder());
         Data(form).Settings.DefaultHostClub = clubName;
+        // Another installation: the sync tick of this shared process would pull the host's saves in.
+        ((Timer)Get(form, "w6100SyncTimer")).Stop();
         return form;
     }
 
