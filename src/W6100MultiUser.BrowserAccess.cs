@@ -174,7 +174,7 @@ namespace SchiesssportManagerW {
 		}
 		static void BrowserAcceptLoop(TcpListener listener,X509Certificate2 certificate,long epoch){
 			while(IsServerEpochActive(epoch)){TcpClient accepted;try{accepted=listener.AcceptTcpClient();}catch(SocketException){continue;}catch{break;}
-			IPAddress ip=((IPEndPoint)accepted.Client.RemoteEndPoint).Address;if(!IsPrivateOrLocalAddress(ip)){accepted.Close();continue;}
+			IPAddress ip;try{ip=((IPEndPoint)accepted.Client.RemoteEndPoint).Address;}catch(SocketException){accepted.Close();continue;}if(!IsPrivateOrLocalAddress(ip)){accepted.Close();continue;}
 			string remote=ip.ToString();if(!TryEnterConnection(remote)){accepted.Close();continue;}
 			// Non-blocking: when all browser slots are busy, the connection is dropped instead of
 			// waiting.
