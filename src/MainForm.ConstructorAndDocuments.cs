@@ -88,7 +88,7 @@ namespace SchiesssportManagerW
 				// draft; the empty To: leaves the recipient to the user.
 				message.AppendLine("X-Unsent: 1");
 				message.AppendLine("To:");
-				message.AppendLine("Subject: " + subject);
+				message.AppendLine("Subject: " + W1800Mail.Header(subject));
 				message.AppendLine("MIME-Version: 1.0");
 				message.AppendLine("Content-Type: multipart/mixed; boundary=\"" + boundary + "\"");
 				message.AppendLine();
@@ -98,7 +98,7 @@ namespace SchiesssportManagerW
 				message.AppendLine();
 				message.AppendLine(bodyBase64);
 				message.AppendLine("--" + boundary);
-				string attachmentName = ExternalDocumentVisibleFileName(path, visibleLanguage);
+				string attachmentName = W1800Mail.Header(ExternalDocumentVisibleFileName(path, visibleLanguage));
 				message.AppendLine("Content-Type: application/pdf; name=\"" + attachmentName + "\"");
 				message.AppendLine("Content-Transfer-Encoding: base64");
 				message.AppendLine("Content-Disposition: attachment; filename=\"" + attachmentName + "\"");

@@ -126,7 +126,7 @@ namespace SchiesssportManagerW
             }
         }
 
-        private static string Header(string text) { return "=?utf-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes(text ?? "")) + "?="; }
+        internal static string Header(string text) { return "=?utf-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes(text ?? "")) + "?="; }
     }
 
     public class W1800FeatureSettings

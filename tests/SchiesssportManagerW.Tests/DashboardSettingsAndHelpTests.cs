@@ -394,7 +394,8 @@ public class DashboardSettingsAndHelpTests
         File.Delete(wdu);
     }
 
-    // J22 11.0: the help centre finds the shipped German short guide, and the flyer goes into an .eml draft.
+    // J22 11.0: the help centre finds the shipped German short guide, and the flyer goes into an .eml draft
+    // whose subject and file name are MIME encoded words.
     [Fact]
     public void HelpCentreOffersTheGuide()
     {
@@ -412,7 +413,8 @@ public class DashboardSettingsAndHelpTests
             Assert.True(openEnabled);
             string drafts = Path.Combine(W1703DataSeparation.DataRoot(W1703EditionConfig.DataSubfolder), "Versand-Entwuerfe");
             string draft = Directory.GetFiles(drafts, "W-Flyer-*.eml").OrderBy(File.GetLastWriteTimeUtc).Last();
-            Assert.Contains("Content-Type: application/pdf; name=", File.ReadAllText(draft));
+            Assert.Contains("Content-Type: application/pdf; name=\"=?utf-8?B?", File.ReadAllText(draft));
+            Assert.Contains("Subject: =?utf-8?B?", File.ReadAllText(draft));
             string path; int pages;
             Assert.True(WV2Documents.TryGet("DE", "KURZ", out path, out pages));
             Assert.StartsWith("%PDF", File.ReadAllText(path));
