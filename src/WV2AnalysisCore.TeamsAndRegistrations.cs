@@ -31,7 +31,7 @@ namespace SchiesssportManagerW
         internal static List<string> SelectBestTeamRows(List<WV2PerformanceRow> rows, int teamSize)
         {
             if (teamSize <= 0) throw new InvalidOperationException(WPWorkflowText.T("Mannschaftsgröße und gewertete Leistungen ausdrücklich festlegen."));
-            List<WV2PerformanceRow> best = rows.Where(x => x != null && x.Count >= teamSize).GroupBy(x => x.Profile, StringComparer.Ordinal).Select(g => g.OrderBy(x => Lower(x.Direction) ? x.Average : -x.Average).ToList()).Where(g => g.Select(x => x.MemberId).Distinct(StringComparer.OrdinalIgnoreCase).Count() >= teamSize).OrderByDescending(g => g.Count).FirstOrDefault();
+            List<WV2PerformanceRow> best = rows.Where(x => x != null).GroupBy(x => x.Profile, StringComparer.Ordinal).Select(g => g.OrderBy(x => Lower(x.Direction) ? x.Average : -x.Average).ToList()).Where(g => g.Select(x => x.MemberId).Distinct(StringComparer.OrdinalIgnoreCase).Count() >= teamSize).OrderByDescending(g => g.Count).FirstOrDefault();
             if (best == null) throw new InvalidOperationException("Für diese Mannschaftsgröße liegen nicht genug Schützen mit gleichem Vergleichsprofil vor.");
             return best.Select(x => x.MemberId).Distinct(StringComparer.OrdinalIgnoreCase).Take(teamSize).ToList();
         }

@@ -153,6 +153,40 @@ public class MTrainingTeamsAndPerformanceTests
         Assert.Equal(best.OrderBy(x => x), data.StartRegistrations.Where(x => x.CompetitionId == target.Id && x.Team == "Mannschaft 1").Select(x => x.MemberId).OrderBy(x => x));
     }
 
+    // 5.5 "Beste passende auswählen" ticks exactly the best members: a row ticked before is cleared,
+    // and members with fewer sessions than the team size still count.
+    [Fact]
+    public void BestSelectionInTheTeamPageTicksExactlyTheBestMembers()
+    {
+        CompetitionRecord target;
+        AppData data = TeamData(out target);
+        List<string> ofTwo = null, ofThree = null;
+        using (var form = new MainForm(true))
+        {
+            ModalDialogs.Set(form, "data", data);
+            using (new ModalDialogs((f, text) =>
+            {
+                if (ModalDialogs.IsMessageBox(f)) return ModalDialogs.Press(f, "OK");
+                DataGridView grid = ModalDialogs.Descendants(f).OfType<DataGridView>().First();
+                NumericUpDown size = ModalDialogs.Descendants(f).OfType<NumericUpDown>().First(n => n.Name != "WPTeamCountedScores");
+                Button best = ModalDialogs.Descendants(f).OfType<Button>().First(b => b.Text == "Beste passende auswählen");
+                Func<List<string>> ticked = () => grid.Rows.Cast<DataGridViewRow>().Where(r => true.Equals(r.Cells["Selected"].Value)).Select(r => ((WV2PerformanceRow)r.Tag).MemberId).OrderBy(x => x).ToList();
+                grid.Rows.Cast<DataGridViewRow>().First(r => ((WV2PerformanceRow)r.Tag).MemberId == data.Members[0].Id).Cells["Selected"].Value = true;
+                f.BeginInvoke(new Action(() =>
+                {
+                    size.Value = 2; best.PerformClick(); ofTwo = ticked();
+                    size.Value = 3; best.PerformClick(); ofThree = ticked();
+                    f.Close();
+                }));
+                return true;
+            }))
+                ModalDialogs.Call(form, "ShowWV2Analysis", "teams");
+            ((Timer)ModalDialogs.Get(form, "w6100SyncTimer")).Dispose();
+        }
+        Assert.Equal(new[] { data.Members[1].Id, data.Members[2].Id }.OrderBy(x => x), ofTwo);
+        Assert.Equal(data.Members.Select(x => x.Id).OrderBy(x => x), ofThree);
+    }
+
     // A team without its size and counted scores set is refused and nothing is registered.
     [Fact]
     public void TeamWithoutSizeAndCountedScoresIsRefused()
