@@ -261,7 +261,7 @@ namespace SchiesssportManagerW
                 team.Click += delegate
                 {
                     if (discipline.SelectedIndex <= 0) { W500Localization.ShowMessage("Für einen Mannschaftsvorschlag muss genau eine Disziplin gewählt werden. Unterschiedliche Disziplinen werden nicht vermischt."); return; }
-                    List<W1800PerformanceRow> ranking = calculate();
+                    List<W1800PerformanceRow> ranking = calculate().GroupBy(x => x.Key.Split('|')[0], StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
                     int count = Math.Min((int)teamSize.Value, ranking.Count);
                     if (count < 1) { W500Localization.ShowMessage("Für den gewählten Zeitraum liegen keine geeigneten Leistungsdaten vor."); return; }
                     List<W1800PerformanceRow> proposal = ranking.Take(count).ToList();

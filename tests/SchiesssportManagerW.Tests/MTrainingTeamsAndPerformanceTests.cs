@@ -213,6 +213,42 @@ public class MTrainingTeamsAndPerformanceTests
         Assert.Equal(2, W1101Performance.Build(data, data.Members[0].Id, new DateTime(2026, 9, 1), new DateTime(2026, 10, 31), "").Count);
     }
 
+    // 5.7 team proposal: a shooter with sessions of two shot counts in the discipline takes one place.
+    [Fact]
+    public void TeamProposalGivesEachShooterOnePlace()
+    {
+        CompetitionRecord target;
+        AppData data = TeamData(out target);
+        foreach (string date in new[] { "2026-10-02", "2026-10-16" })
+            data.MobileSessions.Add(new MobileSessionRecord { Id = Guid.NewGuid().ToString("N"), MemberId = data.Members[2].Id, Type = "training", Date = date, DisciplineCode = "1.10", WeaponType = "Luftgewehr", Distance = "10 m", ScoreUnit = "Ringe", ScoreDirection = "higher", ShotCount = 60, MaxScore = 600, Total = 560 });
+        string proposal = null;
+        using (var form = new MainForm(true))
+        {
+            ModalDialogs.Set(form, "data", data);
+            using (new ModalDialogs((f, text) =>
+            {
+                if (proposal == null && ModalDialogs.Descendants(f).OfType<ComboBox>().Count() == 2)
+                {
+                    List<ComboBox> combos = ModalDialogs.Descendants(f).OfType<ComboBox>().ToList();
+                    List<DateTimePicker> dates = ModalDialogs.Descendants(f).OfType<DateTimePicker>().ToList();
+                    combos[0].SelectedIndex = WDevelopmentPeriods.CustomIndex; combos[1].SelectedIndex = 1;
+                    dates[0].Value = new DateTime(2026, 10, 1); dates[1].Value = new DateTime(2026, 10, 31);
+                    ModalDialogs.Descendants(f).OfType<NumericUpDown>().First().Value = 2;
+                    Button team = ModalDialogs.Descendants(f).OfType<Button>().First(b => b.Text == "MANNSCHAFTSVORSCHLAG");
+                    f.BeginInvoke(new Action(() => { team.PerformClick(); f.Close(); }));
+                    return true;
+                }
+                proposal = ModalDialogs.Descendants(f).OfType<TextBox>().First().Text;
+                f.Close();
+                return true;
+            }))
+                ModalDialogs.Call(form, "ShowW1800PerformanceCenter");
+            ((Timer)ModalDialogs.Get(form, "w6100SyncTimer")).Dispose();
+        }
+        Assert.Contains("1. Anna Dritte", proposal);
+        Assert.Contains("2. Anna Zweite", proposal);
+    }
+
     // Comparison periods: presets are whole months before today's month; a reversed free range is
     // swapped and compared with the same number of days before it.
     [Fact]
