@@ -44,11 +44,18 @@ public class MDataImportAndLanExchangeTests : IDisposable
     [Fact]
     public void SmxImportStoresShootersAndSessionsAndReimportChangesNothing()
     {
+        int preselected = -2;
         using (MainForm form = new MainForm())
-        using (ModalDialogs dialogs = Dialogs(Accept))
+        using (ModalDialogs dialogs = Dialogs((f, text) =>
+        {
+            if (text.StartsWith("Disziplin ausdrücklich zuordnen") && preselected == -2) preselected = Descendants(f).OfType<ComboBox>().First().SelectedIndex;
+            return Accept(f, text);
+        }))
         {
             Call(form, "ImportMobileSmx", Data("m-anna.smx"), null, null);
             Call(form, "ImportMobileSmx", Data("m-ben.smx"), null, null);
+            // The discipline is mapped on purpose: the mapping dialog opens with no entry chosen.
+            Assert.Equal(-1, preselected);
             Assert.False(dialogs.Seen.Any(x => x.Contains("fehlgeschlagen")), string.Join("\n", dialogs.Seen));
             AppData data = (AppData)Get(form, "data");
             List<MobileSessionRecord> sessions = data.MobileSessions.Where(x => x.ExchangeShooterId == "m-anna-berger" || x.ExchangeShooterId == "m-ben-krause").ToList();
