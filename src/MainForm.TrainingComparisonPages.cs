@@ -146,7 +146,7 @@ namespace SchiesssportManagerW
             from.ValueChanged += delegate { safeRefresh(); }; to.ValueChanged += delegate { safeRefresh(); };
             discipline.SelectedIndexChanged += delegate { safeRefresh(); }; weapon.SelectedIndexChanged += delegate { safeRefresh(); }; member.SelectedIndexChanged += delegate { safeRefresh(); };
             training.CheckedChanged += delegate { safeRefresh(); };
-            if (teams) grid.CellValueChanged += delegate { safeRefresh(); };
+            if (teams) grid.CellValueChanged += delegate(object sender, DataGridViewCellEventArgs e) { if (e.ColumnIndex > 0) safeRefresh(); };
             grid.SelectionChanged += delegate { if(grid.SelectedRows.Count>0 && grid.SelectedRows[0].Tag is WV2PerformanceRow){ WV2PerformanceRow row=(WV2PerformanceRow)grid.SelectedRows[0].Tag; details.Text=row.Shooter+Environment.NewLine+row.Profile+Environment.NewLine+WV2Text.T("Einheit")+": "+row.Unit; } };
             Button export = Button(WV2Text.T("CSV exportieren"), delegate {
                 using (SaveFileDialog save = new SaveFileDialog{Filter="CSV (*.csv)|*.csv",FileName="M-Analyse-"+DateTime.Today.ToString("yyyy-MM-dd")+".csv",OverwritePrompt=true}) {
