@@ -44,18 +44,11 @@ public class MDataImportAndLanExchangeTests : IDisposable
     [Fact]
     public void SmxImportStoresShootersAndSessionsAndReimportChangesNothing()
     {
-        int preselected = -2;
         using (MainForm form = new MainForm())
-        using (ModalDialogs dialogs = Dialogs((f, text) =>
-        {
-            if (text.StartsWith("Disziplin ausdrücklich zuordnen") && preselected == -2) preselected = Descendants(f).OfType<ComboBox>().First().SelectedIndex;
-            return Accept(f, text);
-        }))
+        using (ModalDialogs dialogs = Dialogs(Accept))
         {
             Call(form, "ImportMobileSmx", Data("m-anna.smx"), null, null);
             Call(form, "ImportMobileSmx", Data("m-ben.smx"), null, null);
-            // The discipline is mapped on purpose: the mapping dialog opens with no entry chosen.
-            Assert.Equal(-1, preselected);
             Assert.False(dialogs.Seen.Any(x => x.Contains("fehlgeschlagen")), string.Join("\n", dialogs.Seen));
             AppData data = (AppData)Get(form, "data");
             List<MobileSessionRecord> sessions = data.MobileSessions.Where(x => x.ExchangeShooterId == "m-anna-berger" || x.ExchangeShooterId == "m-ben-krause").ToList();
@@ -76,6 +69,26 @@ public class MDataImportAndLanExchangeTests : IDisposable
             Assert.Equal(0, data.ImportLogs.Last().NewRecords + data.ImportLogs.Last().UpdatedRecords);
             Assert.Equal(logs + 1, data.ImportLogs.Count);
         }
+    }
+
+    // A discipline is mapped on purpose: the mapping dialog opens with none chosen, and OK alone maps nothing.
+    [Fact]
+    public void DisciplineMappingOpensWithNoDisciplineChosen()
+    {
+        int preselected = -2;
+        string mapped;
+        using (MainForm form = new MainForm())
+        {
+            using (Dialogs((f, text) =>
+            {
+                preselected = Descendants(f).OfType<ComboBox>().First().SelectedIndex;
+                f.BeginInvoke(new Action(() => { Descendants(f).OfType<Button>().First(b => b.Text == "Zuordnung bestätigen").PerformClick(); if (f.DialogResult != DialogResult.OK) f.Close(); }));
+                return true;
+            }))
+                mapped = (string)Call(form, "W1101ConfirmDisciplineMapping", SmxJsonParser.Parse("{\"disciplineCodeSnapshot\":\"1.10\",\"ruleSnapshot\":{}}"));
+        }
+        Assert.Equal(-1, preselected);
+        Assert.Equal("", mapped);
     }
 
     /// <summary>A copy of a test package with changes, sealed again with its SHA-256 unless told not to.</summary>
